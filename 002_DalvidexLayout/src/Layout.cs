@@ -1,0 +1,17 @@
+/*
+ * Plain option sets for layout parts; in each, the first member has value zero and is the enum's
+ * default.
+ */
+namespace Dalvidex.Layout;
+
+public enum TextAlign { Left, Centre, Right }
+
+public enum VerticalTextAlign { Top, Centre, Bottom }
+
+public enum ImageFit { Fill, Uniform, UniformToFill, None }
+
+public enum LampShape { Panel, Bulb }
+
+public enum MoneyReadoutSource { Credit, Bank }
+
+public enum RomRole { Game, Master, Station }

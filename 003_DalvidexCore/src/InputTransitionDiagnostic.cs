@@ -1,0 +1,3 @@
+namespace Dalvidex.Core;
+
+public sealed record InputTransitionDiagnostic(long Cycle, string Name, bool Down);

@@ -1,0 +1,12 @@
+/*
+ * Reasons an autoplay soak run ends, plus None.
+ */
+namespace Dalvidex.Core.Soak;
+
+public enum AutoplayStopReason
+{
+    None,
+    GameLimit,
+    DriftLimit,
+    MachineStuck
+}
