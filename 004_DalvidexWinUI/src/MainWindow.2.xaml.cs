@@ -127,7 +127,7 @@ public sealed partial class MainWindow
         BodyRootGrid.Background = _savedBodyBackground;
         // The card's background is cleared rather than reassigned, since nothing was saved for it,
         // and clearing lets its XAML or style value apply again.
-        CabinetCard.ClearValue(Control.BackgroundProperty);
+        CabinetCard.ClearValue(Border.BackgroundProperty);
         var presenter = AppWindow.Presenter as OverlappedPresenter;
         if (presenter is not null)
         {

@@ -154,6 +154,7 @@ public sealed partial class MainWindow
         _machineOpen = _host.Profile.RomPath.Length != 0;
         // The named XAML elements used by every call below exist only after this runs.
         InitializeComponent();
+        ComposeWindow();
         Instance = this;
         _lampOnText = ResourceBrush("LampOnTextBrush");
         _buttonOff = ResourceBrush("CabinetSurfaceRaisedBrush");

@@ -352,7 +352,9 @@ public sealed partial class MainWindow : Window
     {
         RootGrid.Loaded += OnRootLoaded;
 
-        DesktopMachineMoveGrip.PointerPressed += OnDesktopMachineMoveGripPressed;
+        // A button marks its own presses handled, so the grip listens for handled presses too.
+        DesktopMachineMoveGrip.AddHandler(UIElement.PointerPressedEvent,
+            new Microsoft.UI.Xaml.Input.PointerEventHandler(OnDesktopMachineMoveGripPressed), true);
         DesktopMachineExitButton.Click += OnDesktopMachineExitClick;
         ArcadeCloseButton.Click += OnArcadeCloseClick;
 
