@@ -82,11 +82,8 @@ public sealed partial class MainWindow
         FontIcon Glyph(string glyph) => new() { Glyph = glyph };
         Border Dock(Border dock, double width, UIElement content)
         {
+            dock.Style = NamedStyle("CardStyle");
             dock.Width = width;
-            dock.Background = Resource("PanelBackgroundBrush");
-            dock.BorderBrush = Resource("PanelBorderBrush");
-            dock.BorderThickness = new Thickness(1);
-            dock.CornerRadius = new CornerRadius(8);
             dock.Padding = new Thickness(8);
             dock.Child = content;
             return dock;
@@ -119,6 +116,7 @@ public sealed partial class MainWindow
         TitleBarRoot.ColumnDefinitions.Add(TitleBarRightSpacer);
         TitleBarRoot.Children.Add(MainMenuBar);
         TitleBarText.Style = NamedStyle("CaptionStyle");
+        TitleBarText.TextWrapping = TextWrapping.NoWrap;
         TitleBarText.VerticalAlignment = VerticalAlignment.Center;
         TitleBarText.TextTrimming = TextTrimming.CharacterEllipsis;
         TitleBarText.Margin = new Thickness(12, 0, 12, 0);
