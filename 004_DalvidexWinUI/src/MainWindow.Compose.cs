@@ -527,7 +527,6 @@ public sealed partial class MainWindow
         WelcomeOpenLayoutButton.Content = "Open a Layout...";
         WelcomeOpenRomButton.Content = "Open a ROM...";
         WelcomeBrowseMachinesButton.Content = "Browse Machines...";
-        WelcomeShippedMachine.Content = "Start shipped machine";
         WelcomeArcadeButton.Content = "Arcade...";
         WelcomeRelaunchArcade.Content = "Relaunch Arcade";
         WelcomeCloseArcade.Content = "Close Arcade";
@@ -649,7 +648,13 @@ public sealed partial class MainWindow
         ScratchBadge.Padding = new Thickness(6, 1, 6, 1);
         ScratchBadge.VerticalAlignment = VerticalAlignment.Center;
         ScratchBadge.Visibility = Visibility.Collapsed;
-        ScratchBadge.Child = new TextBlock { Text = "SCRATCH", FontSize = 11, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold };
+        ScratchBadge.Child = new TextBlock
+        {
+            Text = "SCRATCH",
+            FontSize = 11,
+            FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
+            Foreground = new SolidColorBrush(Colors.Black),
+        };
         ToolTipService.SetToolTip(ScratchBadge, "This window plays a copy of a machine another cabinet owns: nothing it does is saved.");
         StatusBarRoot.Children.Add(ScratchBadge);
         StatusText.TextTrimming = TextTrimming.CharacterEllipsis;
