@@ -107,8 +107,10 @@ internal static class UpdateChecker
             ContentHotfixTable.Install(ContentHotfixTable.TryLoadFrom(layoutsFolder) ?? ContentHotfixTable.Empty);
             return true;
         }
+        // Parse raises InvalidOperationException for a value of the wrong JSON type, e.g. a text
+        // schema number.
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException
-            or IOException or UnauthorizedAccessException)
+            or InvalidOperationException or IOException or UnauthorizedAccessException)
         {
             return false;
         }
