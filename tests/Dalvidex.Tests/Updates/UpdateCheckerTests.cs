@@ -9,8 +9,8 @@ using Dalvidex.WinUI.Updates;
 namespace Dalvidex.Tests.Updates;
 
 /// <summary>
-/// The checker sets process-wide variables (the feed address and the data directory), so these tests
-/// run alone.
+/// The checker reads process-wide state (the feed address, the data directory and the installed
+/// hot-fix table), so these tests run alone.
 /// </summary>
 [CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class UpdateFeedCollection
@@ -26,6 +26,7 @@ public sealed class UpdateCheckerTests : IDisposable
     private readonly string _root = Directory.CreateTempSubdirectory("dalvidex-updates-").FullName;
     private readonly string? _feedBefore = Environment.GetEnvironmentVariable(UpdateChecker.FeedVariable);
     private readonly string? _dataBefore = Environment.GetEnvironmentVariable(DalvidexDataDirectory.EnvironmentVariable);
+    private readonly ContentHotfixTable _hotfixesBefore = ContentHotfixTable.Current;
     private readonly LocalUpdateFeed _feed;
 
     public UpdateCheckerTests()
@@ -45,6 +46,7 @@ public sealed class UpdateCheckerTests : IDisposable
         _feed.Dispose();
         Environment.SetEnvironmentVariable(UpdateChecker.FeedVariable, _feedBefore);
         Environment.SetEnvironmentVariable(DalvidexDataDirectory.EnvironmentVariable, _dataBefore);
+        ContentHotfixTable.Install(_hotfixesBefore);
         Directory.Delete(_root, recursive: true);
     }
 
