@@ -75,7 +75,7 @@ public static class ElementFactory
                 Width = 160,
                 Height = 120,
                 Image = imagePath,
-                Fit = ImageFit.Contain,
+                Fit = ImageFit.Uniform,
             },
             InsertElementKind.GlassOverlay => new GlassOverlayElement
             {
@@ -83,7 +83,7 @@ public static class ElementFactory
                 Width = 400,
                 Height = 300,
                 Image = imagePath,
-                Fit = ImageFit.Stretch,
+                Fit = ImageFit.Fill,
             },
             InsertElementKind.TextLabel => new TextLabelElement
             {
@@ -93,8 +93,8 @@ public static class ElementFactory
                 Text = "Text",
                 FontSize = 18,
                 Colour = "CabinetTextBrush",
-                Align = TextAlign.Center,
-                VerticalAlign = VerticalTextAlign.Center,
+                Align = TextAlign.Centre,
+                VerticalAlign = VerticalTextAlign.Centre,
                 BackgroundColour = "CabinetSurfaceRaisedBrush",
                 BorderColour = "CabinetBorderBrush",
                 BorderThickness = 1,
@@ -212,7 +212,7 @@ public static class ElementFactory
                 Width = canvasWidth,
                 Height = canvasHeight,
                 Colour = "CabinetSurfaceBrush",
-                Fit = ImageFit.Stretch,
+                Fit = ImageFit.Fill,
             },
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "Unknown element kind."),
         };

@@ -208,7 +208,7 @@ public static class LinkedCabinetComposer
                 FontSize = Math.Max(12, glassHeight * 0.13),
                 Weight = "bold",
                 Colour = "FaceTitleBrush",
-                Align = TextAlign.Center,
+                Align = TextAlign.Centre,
             });
 
             // Each note line gets its own label. Each line starts 1.45 font sizes below the
@@ -234,7 +234,7 @@ public static class LinkedCabinetComposer
                     Width = width * 0.9,
                     FontSize = fontSize,
                     Colour = "FaceTitleAccentBrush",
-                    Align = TextAlign.Center,
+                    Align = TextAlign.Centre,
                 });
             }
         }
@@ -406,7 +406,7 @@ public static class LinkedCabinetComposer
     }
 
     /// <summary>The left, top, right, bottom, width and height of the box that holds every element.</summary>
-    internal static (double, double, double, double, double, double) BoundsOf(IEnumerable<LayoutElement> elements)
+    internal static (double Left, double Top, double Right, double Bottom, double Width, double Height) BoundsOf(IEnumerable<LayoutElement> elements)
     {
         // The sequence is materialised once because it is read four times. From a 10-wide element
         // at x 0 and a 20-wide element at x 30, the result is left 0, right 50 and width 50.

@@ -10,8 +10,8 @@ public enum VerticalTextAlign { Top, Centre, Bottom }
 
 public enum ImageFit { Fill, Uniform, UniformToFill, None }
 
-public enum LampShape { Panel, Bulb }
+public enum LampShape { Rectangle, RoundedSquare, Round }
 
 public enum MoneyReadoutSource { Credit, Bank }
 
-public enum RomRole { Game, Master, Station }
+public enum RomRole { Program, Driven, Player, Sibling, TopBox, Data }

@@ -39,7 +39,7 @@ public static class PhotoAnchorGeometry
 	/// </summary>
 	/// <remarks>
 	/// <para>
-	/// <see cref="ImageFit.Stretch"/> gives the whole screen; <see cref="ImageFit.None"/>
+	/// <see cref="ImageFit.Fill"/> gives the whole screen; <see cref="ImageFit.None"/>
 	/// gives the picture at its own size, centred.  This driver never draws a
 	/// background at <see cref="ImageFit.None"/> - the screen is too large for an
 	/// image that was not uploaded for it (spec 15.13) - but the geometry is defined

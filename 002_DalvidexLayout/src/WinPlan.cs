@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Dalvidex.Core.Usc;
 
 namespace Dalvidex.Layout;
 

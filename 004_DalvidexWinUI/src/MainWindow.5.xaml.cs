@@ -958,13 +958,11 @@ namespace Dalvidex.WinUI
 
             try
             {
-                // The manifest is read straight from the file, while the assets and preview come
-                // from the bundle loaded next to it. When that bundle is null, AdoptLayout
-                // receives null for both.
-                LayoutManifest manifest = new LayoutBundleReader().ReadFile(path).Manifest;
-                LayoutBundle? clean = LayoutBundleResolver.LoadAdjacent(path);
+                // The manifest and its assets are read back from the file, and the artwork is
+                // unpacked from those assets as on any other open.
+                LayoutBundle clean = LayoutBundleReader.ReadFile(path);
                 // The path is passed through, so the reverted layout stays bound to its file.
-                AdoptLayout(manifest, clean?.Assets, clean?.PreviewImage, path);
+                AdoptLayout(clean.Manifest, clean.Assets, UnpackArtwork(clean), path);
                 SetStatus($"Reverted to {Path.GetFileName(path)}.");
             }
             catch (Exception ex) when (ex is InvalidDataException or FileNotFoundException or IOException)
@@ -1038,7 +1036,7 @@ namespace Dalvidex.WinUI
             IReadOnlyList<RomBinding> roms =
                 _editModel?.ToManifest().Roms is { Count: > 0 } existing
                     ? existing
-                    : [new RomBinding { Role = RomRole.Game, Path = RomReference(_host.Profile.RomPath), Sha256 = _host.Profile.RomSha256 }];
+                    : [new RomBinding { Role = RomRole.Program, Path = RomReference(_host.Profile.RomPath), Sha256 = _host.Profile.RomSha256 }];
 
             // The manifest gets a fresh id and a name taken from the running profile, and the
             // canvas takes the dialog's size.

@@ -362,12 +362,12 @@ public sealed partial class MainWindow
                 return;
             }
             ke.Handled = true;
-            commit(new KeyChord { Key = (uint)ke.Key, Modifiers = modifiers });
+            commit(new KeyChord((int)ke.Key, modifiers));
         };
         // Escape, a rejected key and losing focus all restore the chord this row was built with,
         // because that value was captured once at construction.
         capture.LostFocus += (_, _) => display.Text = KeyChordRules.Describe(current);
-        clear.Click += (_, _) => commit(KeyChord.None);
+        clear.Click += (_, _) => commit(null!);
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 4, 0, 0) };
         row.Children.Add(new TextBlock { Text = "Shortcut:", VerticalAlignment = VerticalAlignment.Center });
         row.Children.Add(display);

@@ -5,8 +5,6 @@
  */
 namespace Dalvidex.Layout.Modes;
 
-public enum ArcadeAnchor { Left, Centre, Right }
-
 /// <summary>
 /// As a readonly record struct, two rectangles with equal X, Y, Width and Height compare equal, and
 /// none can be changed after it is built.

@@ -2115,7 +2115,7 @@ public sealed partial class CabinetView : MuiUserControl
     /// </summary>
     private static TextAlignment Alignment(TextAlign align) => align switch
     {
-        TextAlign.Center => TextAlignment.Center,
+        TextAlign.Centre => TextAlignment.Center,
         TextAlign.Right => TextAlignment.Right,
         _ => TextAlignment.Left,
     };
@@ -2125,7 +2125,7 @@ public sealed partial class CabinetView : MuiUserControl
     /// </summary>
     private static VerticalAlignment Vertical(VerticalTextAlign align) => align switch
     {
-        VerticalTextAlign.Center => VerticalAlignment.Center,
+        VerticalTextAlign.Centre => VerticalAlignment.Center,
         VerticalTextAlign.Bottom => VerticalAlignment.Bottom,
         _ => VerticalAlignment.Top,
     };
