@@ -5,6 +5,11 @@ using Dalvidex.Layout;
 
 namespace Dalvidex.Tests.Layout;
 
+/// <summary>
+/// In the collection of every test that installs the process-wide hot-fix table, so that no
+/// other install lands while a bundle here is read.
+/// </summary>
+[Collection(nameof(ContentHotfixTable))]
 public sealed class LayoutBundleTests : IDisposable
 {
     private static readonly byte[] Png = [0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R', 0, 0, 2, 128, 0, 0, 1, 224];
