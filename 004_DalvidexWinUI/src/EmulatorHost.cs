@@ -1459,7 +1459,7 @@ public sealed class EmulatorHost : IDisposable
         // first step.
         if (_profile.DoorRestsClosedCircuit)
         {
-            machine.ScheduleDoorState(machine.Cpu.Cycles, "serv-door", DoorState.Closed);
+            machine.ScheduleDoorState(machine.Cpu.Cycles, "serv-door", DoorState.Shut);
         }
 
         // The community bank is attached only to a single cabinet.

@@ -1,11 +1,11 @@
 /*
- * Four override settings for a cabinet strap: fitment, low, high or undriven.
+ * Four override settings for a cabinet strap: none (the fitment decides), low, high or undriven.
  */
 namespace Dalvidex.Core.Devices;
 
 public enum CabinetStrapOverride
 {
-    Fitment,
+    None,
     Low,
     High,
     Undriven

@@ -6,7 +6,7 @@ namespace Dalvidex.Core.Devices;
 
 public interface ICcTalkPeripheral
 {
-    byte[] ReceiveByte(byte value, long cycle, int port = 0);
+    byte[]? ReceiveByte(byte value, long cycle, int port = 0);
     void Reset();
 }
 

@@ -6,7 +6,7 @@ namespace Dalvidex.Core.Soak;
 public enum AutoplayStopReason
 {
     None,
-    GameLimit,
-    DriftLimit,
-    MachineStuck
+    ReachedGameLimit,
+    DriftExceeded,
+    Stuck
 }

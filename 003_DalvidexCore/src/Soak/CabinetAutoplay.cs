@@ -191,13 +191,13 @@ public sealed class CabinetAutoplay
             if (StopAfterGames is > 0 && cabinetGames - _activationStartGames >= StopAfterGames.Value)
             {
                 _activationStopped = true;
-                return AutoplayStopReason.GameLimit;
+                return AutoplayStopReason.ReachedGameLimit;
             }
             if (StopWhenDriftExceedsPence is > 0
                 && liveDriftPence >= StopWhenDriftExceedsPence.Value)
             {
                 _activationStopped = true;
-                return AutoplayStopReason.DriftLimit;
+                return AutoplayStopReason.DriftExceeded;
             }
         }
         else if (driving)
@@ -208,7 +208,7 @@ public sealed class CabinetAutoplay
         if (StuckTimeoutMilliseconds > 0 && _activeNoGameMilliseconds >= StuckTimeoutMilliseconds)
         {
             _activationStopped = true;
-            return AutoplayStopReason.MachineStuck;
+            return AutoplayStopReason.Stuck;
         }
         return AutoplayStopReason.None;
     }
