@@ -321,8 +321,8 @@ public sealed class Machine
         var input = Bus.Fpga.Input(name);
         switch (input.Source)
         {
-            case CabinetInputSource.FpgaIo:
-            case CabinetInputSource.FpgaMatrix:
+            case CabinetInputSource.FpgaBoardStatus:
+            case CabinetInputSource.FpgaSwitchBank:
                 Bus.Fpga.SetInputState(input.Name, down);
                 return;
             case CabinetInputSource.I2cRegister:

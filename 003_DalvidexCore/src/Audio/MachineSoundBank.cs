@@ -106,4 +106,24 @@ public static class MachineSoundProbe
     /// constructor.
     /// </summary>
     public static bool Enabled => LogPath is not null;
+
+    /// <summary>
+    /// Appends one line stamped with the local time. Writers on the engine and audio threads take
+    /// turns under Gate, and a line that cannot be written is dropped.
+    /// </summary>
+    public static void Log(string message)
+    {
+        if (LogPath is null)
+            return;
+        lock (Gate)
+        {
+            try
+            {
+                File.AppendAllText(LogPath, $"{DateTime.Now:HH:mm:ss.fff} {message}{Environment.NewLine}");
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+            }
+        }
+    }
 }

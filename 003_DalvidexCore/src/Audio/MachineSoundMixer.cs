@@ -185,6 +185,75 @@ public sealed partial class MachineSoundMixer
         }
     }
 
+    /// <summary>Adds every sounding voice into <paramref name="frames"/>, the emulated
+    /// stream's interleaved stereo samples, in place. Each mono voice sample is scaled by
+    /// <see cref="Volume"/> (and by its fade) and goes to both channels, and each summed sample
+    /// is <see cref="SoftLimit"/>-ed back to 16 bits. A one-shot ends at its last frame, a loop
+    /// wraps to its start, and a fading loop falls silent when its fade runs out.</summary>
+    public void Mix(Span<short> frames)
+    {
+        const int channels = PlutoAudioCodec.ChannelCount;
+        var volume = _volume;
+        // The voice sum of each frame is built in an int buffer on the stack, at most
+        // StackAllocSampleCap frames at a time, so mixing never allocates.
+        Span<int> sums = stackalloc int[StackAllocSampleCap];
+        lock (_gate)
+        {
+            if (!Array.Exists(_voices, static voice => voice.Active))
+            {
+                return;
+            }
+            BuffersMixed++;
+            var frameCount = frames.Length / channels;
+            for (var first = 0; first < frameCount; first += StackAllocSampleCap)
+            {
+                var chunk = Math.Min(StackAllocSampleCap, frameCount - first);
+                sums[..chunk].Clear();
+                for (var i = 0; i < _voices.Length; i++)
+                {
+                    MixVoice(ref _voices[i], sums[..chunk], volume);
+                }
+                for (var frame = 0; frame < chunk; frame++)
+                {
+                    var start = (first + frame) * channels;
+                    for (var channel = 0; channel < channels; channel++)
+                    {
+                        frames[start + channel] = SoftLimit(frames[start + channel] + sums[frame]);
+                    }
+                }
+            }
+        }
+    }
+
+    private static void MixVoice(ref Voice voice, Span<int> sums, float volume)
+    {
+        for (var frame = 0; frame < sums.Length && voice.Active; frame++)
+        {
+            var gain = volume;
+            if (voice.FadeRemaining > 0)
+            {
+                // A linear ramp: the first faded frame plays at 128/128 and the last at 1/128.
+                gain *= voice.FadeRemaining / (float)LoopFadeFrames;
+                voice.FadeRemaining--;
+                if (voice.FadeRemaining == 0)
+                {
+                    voice.Active = false;
+                }
+            }
+            sums[frame] += (int)(voice.Pcm[voice.Position] * gain);
+            if (++voice.Position < voice.Pcm.Length)
+            {
+                continue;
+            }
+            // Loops and fading loops carry on from the start; a one-shot has finished.
+            voice.Position = 0;
+            if (!voice.Looping && voice.FadeRemaining == 0)
+            {
+                voice.Active = false;
+            }
+        }
+    }
+
     /// <summary>Passes a sum under <see cref="SoftLimitKnee"/> through unchanged and bends
     /// the part above it towards full scale instead of clipping it.</summary>
     private static short SoftLimit(int sum)

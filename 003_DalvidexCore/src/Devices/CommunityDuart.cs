@@ -149,6 +149,24 @@ public sealed class CommunityDuart
         _interruptChanged();
     }
 
+    /// <summary>
+    /// Reading offset 5 gives the interrupt status, where a write sets the mask. Otherwise the
+    /// offset picks the channel as Write does: local register 1 reads that channel's status and
+    /// local register 3 takes its next received byte. Every other register reads as zero.
+    /// </summary>
+    public byte Read(uint offset)
+    {
+        if (offset == InterruptRegister)
+            return InterruptStatus;
+        Channel Channel = _channels[offset >= ChannelStride ? 1 : 0];
+        return (offset % ChannelStride) switch
+        {
+            1 => Channel.Status,
+            3 => ReadData(Channel),
+            _ => 0,
+        };
+    }
+
     public void Advance(long cycles)
     {
         // Any non-negative count works, and even zero cycles re-arms every emptied holding

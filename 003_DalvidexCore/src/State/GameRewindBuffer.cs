@@ -17,7 +17,7 @@ public sealed class GameRewindBuffer
     private readonly int _capacity;
     private readonly int _maximumBytes;
     /// <summary>
-    /// Running sum of State.Length over retained frames, kept in step by Capture and both removal
+    /// Running sum of Payload.Length over retained frames, kept in step by Capture and both removal
     /// helpers.
     /// </summary>
     private int _retainedBytes;
@@ -84,11 +84,36 @@ public sealed class GameRewindBuffer
             throw new ArgumentOutOfRangeException(nameof(id), "That rewind frame is no longer retained.");
         }
 
-        using MemoryStream stream = new(node.Value.State, writable: false);
+        using MemoryStream stream = new(node.Value.Payload, writable: false);
         // The machine is restored before any frame is pruned, so a throwing restore removes
         // nothing.
         MachineState.Restore(machine, stream);
         // Drops only frames newer than the target; the target stays, so it can be restored again.
+        while (!ReferenceEquals(_frames.First, node))
+        {
+            RemoveNewest();
+        }
+
+        return node.Value;
+    }
+
+    /// <summary>
+    /// Hands back a retained frame for the caller to restore, dropping every newer frame as Restore
+    /// does, so that frame becomes the newest; null when the frame is no longer retained.
+    /// </summary>
+    public GameRewindFrame? Take(long id)
+    {
+        LinkedListNode<GameRewindFrame>? node = _frames.First;
+        while (node is not null && node.Value.Id != id)
+        {
+            node = node.Next;
+        }
+
+        if (node is null)
+        {
+            return null;
+        }
+
         while (!ReferenceEquals(_frames.First, node))
         {
             RemoveNewest();
@@ -111,7 +136,7 @@ public sealed class GameRewindBuffer
             return;
         }
 
-        _retainedBytes -= removed.State.Length;
+        _retainedBytes -= removed.Payload.Length;
         _frames.RemoveFirst();
     }
 
@@ -123,13 +148,13 @@ public sealed class GameRewindBuffer
             return;
         }
 
-        _retainedBytes -= removed.State.Length;
+        _retainedBytes -= removed.Payload.Length;
         _frames.RemoveLast();
     }
 }
 
 /// <summary>
-/// Metadata recorded by the caller at capture, with State holding the exact bytes MachineState.Save
+/// Metadata recorded by the caller at capture, with Payload holding the exact bytes MachineState.Save
 /// produced.
 /// </summary>
 public sealed class GameRewindFrame
@@ -147,7 +172,7 @@ public sealed class GameRewindFrame
         CapturedAt = capturedAt;
         CreditPence = creditPence;
         BankPence = bankPence;
-        State = state;
+        Payload = state;
     }
 
     public long Id { get; }
@@ -155,5 +180,5 @@ public sealed class GameRewindFrame
     public DateTimeOffset CapturedAt { get; }
     public int CreditPence { get; }
     public int BankPence { get; }
-    internal byte[] State { get; }
+    public byte[] Payload { get; }
 }

@@ -90,7 +90,7 @@ public static class FatVolumeBuilder
         WriteFatCopies(image, root, layout);
         WriteDirectoriesAndFiles(image, root, layout);
 
-        return new MemoryBlockDevice(image, writable: true);
+        return new MemoryBlockDevice(image, takeOwnership: true);
     }
 
     /// <summary>

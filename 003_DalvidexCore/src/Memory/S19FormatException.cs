@@ -2,7 +2,7 @@
  * Reports, as a FormatException carrying a message and optionally an underlying cause, input
  * rejected as not being a valid Motorola S-record file.
  */
-namespace Dalvidex.Core.Storage;
+namespace Dalvidex.Core.Memory;
 
 /// <summary>
 /// Thrown when a file presented as a Motorola S-record is not one. The firmware is
