@@ -23,7 +23,7 @@ public static class CabinetFeatureCatalog
     }
 
     internal static uint? BuiltInMasterFeaturePointer(string? imageSha256) =>
-        CabinetPrograms.Is(imageSha256, CabinetPrograms.DoubleDecker)
+        CabinetPrograms.Is(imageSha256, CabinetPrograms.DoubleDeckerMaster)
             ? DoubleDeckerMasterFeaturePointer
             : null;
 }

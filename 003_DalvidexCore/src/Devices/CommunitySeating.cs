@@ -4,6 +4,7 @@
  * ForProgramFile loads the file and passes the loaded bytes and base address to For. For runs a
  * fresh miner on every call. Derived is true only when the count came from the image itself.
  */
+using Dalvidex.Core.Memory;
 using Dalvidex.Core.Programs.Mining;
 
 namespace Dalvidex.Core.Devices;
@@ -16,6 +17,17 @@ public readonly record struct CommunitySeating(int Stations, string Authority, b
 {
     /// <summary>The seat count of the house pattern.</summary>
     public const int HouseStations = 3;
+
+    /// <summary>The fewest stations a linked cabinet seats: a master with nothing to poll is no link.</summary>
+    public const int MinimumStations = 1;
+
+    /// <summary>
+    /// The most stations a linked cabinet seats: one per terminal-id plug nibble, terminals 2 to 16.
+    /// </summary>
+    public const int MaximumStations = 15;
+
+    /// <summary>The stations beyond the first, so a three-seat count gives two.</summary>
+    public int ExtraStations => Stations - 1;
 
     /// <summary>
     /// The house pattern: three seats, used whenever the master names no bank.
@@ -47,16 +59,16 @@ public readonly record struct CommunitySeating(int Stations, string Authority, b
 
     /// <summary>
     /// The count a machine loading the program file at <paramref name="masterRom"/> reads for itself: <see cref="For"/> applied to the
-    /// image <see cref="ProgramImageLoader"/> loads, or the house pattern when that image cannot be read.
+    /// image <see cref="S19Image.Load"/> loads, or the house pattern when that image cannot be read.
     /// </summary>
     public static CommunitySeating ForProgramFile(string masterRom)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(masterRom);
 
-        ProgramImage program;
+        S19Image program;
         try
         {
-            program = ProgramImageLoader.Load(masterRom);
+            program = S19Image.Load(masterRom);
         }
         catch (Exception exception) when (
             exception is IOException or InvalidDataException or UnauthorizedAccessException or FormatException)

@@ -55,18 +55,18 @@ public sealed class ProgramRecordExporter
     // it does not accept a hostile cabinet-supplied string as a promotion.
     private static (string Sha256, string Title, ProgramRole Role) Identity(string imageSha256)
     {
-        if (CabinetPrograms.Is(imageSha256, CabinetPrograms.QuickHitTrainMasterSha256))
+        if (CabinetPrograms.Is(imageSha256, CabinetPrograms.PTP))
         {
             return ("D0DA4CFD92F4ABF58EAE73B26CCEC8517223E7A9B61DA1FA5F537885C2440E9E", "PTP", ProgramRole.Single);
         }
 
-        if (CabinetPrograms.Is(imageSha256, CabinetPrograms.DoubleDeckerMasterSha256))
+        if (CabinetPrograms.Is(imageSha256, CabinetPrograms.DoubleDeckerMaster))
         {
             return ("9F067E61851E6F60669F61B95742F7830F7EB586049BCAB8CF02AAFFC631B4E4", "PT Double Decker Master",
                 ProgramRole.Master);
         }
 
-        if (CabinetPrograms.Is(imageSha256, CabinetPrograms.DoubleDeckerStationSha256))
+        if (CabinetPrograms.Is(imageSha256, CabinetPrograms.DoubleDeckerStation))
         {
             return ("8D88C559CED24C98581A509D2E9C1CE4104C59F52764894CC8CF42FE81EA76C5", "PT Double Decker Station",
                 ProgramRole.Station);
@@ -80,7 +80,7 @@ public sealed class ProgramRecordExporter
     // guess, so the PT master is not given an unverified generic-family table.
     private static IReadOnlyList<ProgramLampDefinition>? ExportLamps(string imageSha256)
     {
-        if (CabinetPrograms.Is(imageSha256, CabinetPrograms.QuickHitTrainMasterSha256))
+        if (CabinetPrograms.Is(imageSha256, CabinetPrograms.PTP))
         {
             // The PT table has not been independently decoded yet. Preserve that
             // uncertainty rather than silently applying the generic grouping.
@@ -115,7 +115,7 @@ public sealed class ProgramRecordExporter
             // On PT the reels from the fourth on are a transcription derived
             // from the registers, not a whole-cabinet hardware observation, so
             // they must not be imported under the watched source label.
-            FactSource source = CabinetPrograms.Is(imageSha256, CabinetPrograms.QuickHitTrainMasterSha256)
+            FactSource source = CabinetPrograms.Is(imageSha256, CabinetPrograms.PTP)
                 && index >= 3 ? FactSource.RomTable : FactSource.Watched;
             // A strip table owns the resting step; a missing strip leaves it absent.
             ProgramFact<int>? restingStep = null;
@@ -151,7 +151,7 @@ public sealed class ProgramRecordExporter
 
     private static ProgramMoneyMap? ExportMoney(string imageSha256)
     {
-        if (CabinetPrograms.Is(imageSha256, CabinetPrograms.DoubleDeckerStationSha256))
+        if (CabinetPrograms.Is(imageSha256, CabinetPrograms.DoubleDeckerStation))
         {
             return null;
         }

@@ -67,3 +67,20 @@ public sealed record ProgramLampDefinition(
 public sealed record ProgramLedTable(
     IReadOnlyList<CabinetLedDigit> Digits,
     FactSource Source);
+
+public enum FactSource
+{
+    BuiltIn,
+    RomTable,
+    Watched,
+    Manual
+}
+
+public enum ProgramRole
+{
+    Single,
+    Master,
+    Station,
+    CashOutReturn,
+    CashInReturn
+}

@@ -39,7 +39,7 @@ public sealed record CabinetMeterMap
     /// a map the endpoint recorded still wins over it.
     /// </remarks>
     internal static CabinetMeterMap BuiltInForImage(string imageSha256)
-        => Devices.CabinetPrograms.Is(imageSha256, Devices.CabinetPrograms.DoubleDeckerCredited)
+        => Devices.CabinetPrograms.Is(imageSha256, Devices.CabinetPrograms.DoubleDeckerStation)
             ? DoubleDeckerStation
             : PTP;
 
@@ -64,7 +64,7 @@ public sealed record CabinetMeterMap
         ArgumentNullException.ThrowIfNull(store);
 
         return store.TryGet(imageSha256, out var record) && record?.Money is { } money
-            ? money.Money()
+            ? ProgramRecordCatalogAdapter.Money(money)
             : BuiltInForImage(imageSha256);
     }
 
@@ -85,20 +85,20 @@ public sealed record CabinetMeterMap
 
         if (store.TryGet(imageSha256, out var record) && record?.Money is { } money)
         {
-            map = money.Money();
+            map = ProgramRecordCatalogAdapter.Money(money);
             provenance = "the programme's own record";
             return true;
         }
 
         // The traced layouts, each named by where it came from.
-        if (Devices.CabinetPrograms.Is(imageSha256, Devices.CabinetPrograms.DoubleDeckerCredited))
+        if (Devices.CabinetPrograms.Is(imageSha256, Devices.CabinetPrograms.DoubleDeckerStation))
         {
             map = DoubleDeckerStation;
             provenance = "the traced Double Decker station addresses";
             return true;
         }
 
-        if (Devices.CabinetPrograms.Is(imageSha256, Devices.CabinetPrograms.Ptp))
+        if (Devices.CabinetPrograms.Is(imageSha256, Devices.CabinetPrograms.PTP))
         {
             map = PTP;
             provenance = "the traced PTP addresses";

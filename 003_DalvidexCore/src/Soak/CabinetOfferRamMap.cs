@@ -21,10 +21,10 @@ public sealed record CabinetOfferRamMap
     /// </remarks>
     internal static CabinetOfferRamMap? BuiltInForImage(string imageSha256)
     {
-        if (Devices.CabinetPrograms.Is(imageSha256, Devices.CabinetPrograms.DoubleDeckerCredited))
+        if (Devices.CabinetPrograms.Is(imageSha256, Devices.CabinetPrograms.DoubleDeckerStation))
             return DoubleDeckerStation;
 
-        return Devices.CabinetPrograms.Is(imageSha256, Devices.CabinetPrograms.Ptp) ? PTP : null;
+        return Devices.CabinetPrograms.Is(imageSha256, Devices.CabinetPrograms.PTP) ? PTP : null;
     }
 
     /// <summary>The map a running system should use for the image it was built from.</summary>
@@ -50,7 +50,7 @@ public sealed record CabinetOfferRamMap
         ArgumentNullException.ThrowIfNull(store);
 
         return store.TryGet(imageSha256, out var record) && record?.Offers is { } offers
-            ? offers.Offers()
+            ? ProgramRecordCatalogAdapter.Offers(offers)
             : BuiltInForImage(imageSha256);
     }
 

@@ -340,3 +340,31 @@ public sealed record MoneyWordMatch
 
     public required bool UsedA1Fallback { get; init; }
 }
+
+public enum CabinetStrapCoding
+{
+    Normalised,
+    SetIfEqual,
+    HardCoded
+}
+
+public enum CommunityPort
+{
+    None,
+    Uart1,
+    Uart2,
+    FpgaPort
+}
+
+public enum MinedTableKind
+{
+    Lamp,
+    Switch
+}
+
+public enum TableSplitConfidence
+{
+    Low,
+    Medium,
+    High
+}
