@@ -34,7 +34,7 @@ public static class CpuCallout
         // routine's return apart from the interrupted code itself reaching that PC.
         var returnSp = sp;
         sp -= 4;
-        machine.Bus.WriteLong(sp, saved.PC);
+        machine.Bus.WriteLong(sp, saved.Pc);
         cpu.A7 = sp;
         cpu.PC = routineAddress;
 
@@ -42,7 +42,7 @@ public static class CpuCallout
         for (var step = 0; step < StepBudget && !cpu.HaltDiagnostic; step++)
         {
             machine.Step();
-            if (cpu.PC == saved.PC && cpu.A7 == returnSp)
+            if (cpu.PC == saved.Pc && cpu.A7 == returnSp)
             {
                 returned = true;
                 break;
@@ -54,8 +54,8 @@ public static class CpuCallout
         cpu.D4 = saved.D4; cpu.D5 = saved.D5; cpu.D6 = saved.D6; cpu.D7 = saved.D7;
         cpu.A0 = saved.A0; cpu.A1 = saved.A1; cpu.A2 = saved.A2; cpu.A3 = saved.A3;
         cpu.A4 = saved.A4; cpu.A5 = saved.A5; cpu.A6 = saved.A6; cpu.A7 = saved.A7;
-        cpu.PC = saved.PC;
-        cpu.SR = saved.SR;
+        cpu.PC = saved.Pc;
+        cpu.SR = saved.Sr;
         return result;
     }
 }

@@ -1137,8 +1137,7 @@ public sealed class Coldfire
         if (effectiveAddress.Kind == EffectiveAddressKind.AddressRegister)
         {
             var addressResult = (opcode & 0x0100) == 0 ? current + data : current - data;
-            var writable = effectiveAddress;
-            writable.Size = OperandSize.Long;
+            var writable = effectiveAddress with { Size = OperandSize.Long };
             WriteEa(writable, addressResult);
             return;
         }

@@ -198,7 +198,7 @@ public sealed class Mcf5206eMbus
         if ((!wasEnabled || !wasMaster) && masterBitAfterWrite)
         {
             // UT p. 13-8: MSTA 0->1 initiates a START followed by the transfer of the address in MBDR.
-            _bus.Start(repeatedStart: false, ElapsedCycles);
+            _bus.Start(repeated: false, ElapsedCycles);
             // START marks the bus busy (MBB).
             Mbsr |= 0x20;
             _addressExpected = true;
@@ -206,7 +206,7 @@ public sealed class Mcf5206eMbus
         else if (wasMaster && masterBitAfterWrite && repeatedStart)
         {
             // UT p. 13-8: MSTA 1->1 with RSTA=1 generates a repeated START while in master mode.
-            _bus.Start(repeatedStart: true, ElapsedCycles);
+            _bus.Start(repeated: true, ElapsedCycles);
             Mbsr |= 0x20;
             _addressExpected = true;
         }

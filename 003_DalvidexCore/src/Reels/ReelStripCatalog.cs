@@ -100,7 +100,7 @@ public sealed class ReelStripCatalog
         int position,
         int symbolCount,
         int stepsPerSymbol,
-        int calibrationOffset)
+        int calibrationOffset = 0)
     {
         // Position must be non-negative and steps per symbol positive, since both feed the modulo
         // and the division below.
@@ -127,12 +127,12 @@ public sealed class ReelStripCatalog
         // Current is indexed directly because PaylineIndex already wraps into range; the
         // neighbours wrap through Modulo.
         return new ReelSymbolWindow(
-            Previous: reel.Symbols[Modulo(paylineIndex - 1, reel.SymbolCount)],
-            Current: reel.Symbols[paylineIndex],
-            Next: reel.Symbols[Modulo(paylineIndex + 1, reel.SymbolCount)],
-            PreviousPrevious: reel.Symbols[Modulo(paylineIndex - 2, reel.SymbolCount)],
+            Above: reel.Symbols[Modulo(paylineIndex - 1, reel.SymbolCount)],
+            Payline: reel.Symbols[paylineIndex],
+            Below: reel.Symbols[Modulo(paylineIndex + 1, reel.SymbolCount)],
+            Following: reel.Symbols[Modulo(paylineIndex + 2, reel.SymbolCount)],
             PaylineIndex: paylineIndex,
-            PartialOffset: offset);
+            ScrollFraction: offset);
     }
 
     /// <summary>
@@ -143,7 +143,7 @@ public sealed class ReelStripCatalog
         int position,
         int symbolCount,
         int stepsPerSymbol,
-        int calibrationOffset,
+        int calibrationOffset = 0,
         int? restingStep = null)
     {
         var travelFromCentre = TravelFromCentre(position, symbolCount, stepsPerSymbol, restingStep);
