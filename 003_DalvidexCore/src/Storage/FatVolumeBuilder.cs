@@ -484,7 +484,7 @@ public static class FatVolumeBuilder
         boot[0] = 0xEB;
         boot[1] = 0x58;
         boot[2] = 0x90;
-        Encoding.ASCII.GetBytes("DALVIDEX1.0 ").CopyTo(boot[3..11]);
+        Encoding.ASCII.GetBytes("DALVIDEX").CopyTo(boot[3..11]);
         BinaryPrimitives.WriteUInt16LittleEndian(boot[11..], SectorSize);
         boot[0x0D] = SectorsPerCluster;
         // Checked, so a reserved count above 65535 throws instead of being truncated.

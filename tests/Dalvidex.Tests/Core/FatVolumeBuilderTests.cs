@@ -1,0 +1,72 @@
+using System.Buffers.Binary;
+using System.Text;
+using Dalvidex.Core.Storage;
+
+namespace Dalvidex.Tests.Core;
+
+public class FatVolumeBuilderTests
+{
+    [Fact]
+    public void Build_Fat16_PutsTheProgramFolderFilesInTheRootReadableBySector()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var program = Directory.CreateDirectory(Path.Combine(root, "Standard")).FullName;
+        var contents = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("S0030000FC\n", 600)));
+        File.WriteAllBytes(Path.Combine(program, "dram.s19"), contents);
+        File.WriteAllText(Path.Combine(program, "A long file name.txt"), "x");
+
+        var card = FatVolumeBuilder.Build(root, FatFileSystemType.Fat16);
+
+        var sector = new byte[card.SectorSize];
+        card.ReadSector(0, sector);
+        Assert.Equal(0xAA55, BinaryPrimitives.ReadUInt16LittleEndian(sector.AsSpan(510)));
+        Assert.Equal(0x06, sector[450]);
+        var partitionStart = BinaryPrimitives.ReadUInt32LittleEndian(sector.AsSpan(454));
+
+        card.ReadSector(partitionStart, sector);
+        int sectorsPerCluster = sector[13];
+        int reserved = BinaryPrimitives.ReadUInt16LittleEndian(sector.AsSpan(14));
+        int fatCount = sector[16];
+        int rootEntries = BinaryPrimitives.ReadUInt16LittleEndian(sector.AsSpan(17));
+        int sectorsPerFat = BinaryPrimitives.ReadUInt16LittleEndian(sector.AsSpan(22));
+        var rootStart = partitionStart + (uint)(reserved + fatCount * sectorsPerFat);
+        var dataStart = rootStart + (uint)(rootEntries * 32 / card.SectorSize);
+
+        var names = new List<string>();
+        (ushort Cluster, uint Size)? dram = null;
+        for (uint index = 0; index < rootEntries * 32 / card.SectorSize; index++)
+        {
+            card.ReadSector(rootStart + index, sector);
+            for (var entry = 0; entry < card.SectorSize; entry += 32)
+            {
+                if (sector[entry] == 0 || sector[entry + 11] == 0x0F)
+                    continue;
+                var name = Encoding.ASCII.GetString(sector, entry, 11);
+                names.Add(name);
+                if (name == "DRAM    S19")
+                    dram = (BinaryPrimitives.ReadUInt16LittleEndian(sector.AsSpan(entry + 26)),
+                        BinaryPrimitives.ReadUInt32LittleEndian(sector.AsSpan(entry + 28)));
+            }
+        }
+
+        Assert.Contains("STANDARD   ", names);
+        Assert.Contains("A_LONG~1TXT", names);
+        Assert.NotNull(dram);
+        Assert.Equal((uint)contents.Length, dram.Value.Size);
+        var read = new byte[(contents.Length + card.SectorSize - 1) / card.SectorSize * card.SectorSize];
+        var first = dataStart + (uint)((dram.Value.Cluster - 2) * sectorsPerCluster);
+        for (var index = 0; index < read.Length / card.SectorSize; index++)
+            card.ReadSector(first + (uint)index, read.AsSpan(index * card.SectorSize, card.SectorSize));
+        Assert.Equal(contents, read[..contents.Length]);
+    }
+
+    [Fact]
+    public void ResolveCardSource_RefusesARootWithTwoProgramFolders()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        foreach (var folder in new[] { "One", "Two" })
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, folder)).FullName, "dram.s19"), "");
+
+        Assert.Throws<InvalidDataException>(() => FatVolumeBuilder.ResolveCardSource(root));
+    }
+}
