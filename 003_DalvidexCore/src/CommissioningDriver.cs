@@ -1,8 +1,8 @@
 /*
  * A scripted engineer for a board that starts without a commissioned battery. Ticked with emulated
  * milliseconds, it first gets the board through a RAM clear: unless the board has logged one of
- * its own or has re-entered reset, it opens the service door, holds the RAM clear switch and shuts
- * the door again, up to three times a few seconds apart. Then, while the display shows a
+ * its own or has re-entered reset, it opens the service door, holds the RAM clear switch and puts
+ * the door back as it was, up to three times a few seconds apart. Then, while the display shows a
  * commissioning prompt (clock, date or stake), it presses start to accept what is shown, once per
  * interval. The clock counts as set once the board writes its commissioned flag in battery RAM,
  * and a stake acceptance is pending from the moment a stake prompt shows until it goes.
@@ -61,10 +61,13 @@ public sealed class CommissioningDriver
         {
             var now = machine.Cpu.Cycles;
             var released = now + PressMilliseconds * CyclesPerMillisecond;
+            // The door goes back to the line level it had, so a cabinet whose door rests shut (or
+            // open) is left as it was.
+            var doorLine = machine.Bus.Fpga.IsInputDown("serv-door");
             machine.ScheduleDoorState(now, "serv-door", DoorState.Open);
             machine.ScheduleInput(new ScheduledInputEvent(now, "ram-clear", true));
             machine.ScheduleInput(new ScheduledInputEvent(released, "ram-clear", false));
-            machine.ScheduleDoorState(released, "serv-door", DoorState.Shut);
+            machine.ScheduleInput(new ScheduledInputEvent(released, "serv-door", doorLine));
             _ramClearAttempts++;
             LastAttemptMilliseconds = currentMilliseconds;
             return;
