@@ -8,8 +8,8 @@ namespace Dalvidex.Core;
 /// <summary>The DIL switches a board is fitted with; a new value has every switch off.</summary>
 public sealed record CabinetDilSwitches
 {
-    public const int Banks = 2;
-    public const int SwitchesPerBank = 8;
+    private const int Banks = 2;
+    private const int SwitchesPerBank = 8;
 
     private readonly ushort _bits;
 

@@ -23,7 +23,7 @@ namespace Dalvidex.Core.Programs.Mining;
 public sealed class CabinetStrapMiner
 {
     /// <summary>The switch bank as the CPU addresses it: the FPGA window at 0x20000000.</summary>
-    public const uint SwitchBankAddress = 0x2000_0000 + PlutoFpga.SwitchBankOffset;
+    private const uint SwitchBankAddress = 0x2000_0000 + PlutoFpga.SwitchBankOffset;
 
     // Each opcode is given for register 0. The data register of the load and of the bit test sits
     // in bits 9 to 11 and bits 0 to 2 respectively; the others carry theirs in bits 0 to 2.

@@ -19,7 +19,7 @@ namespace Dalvidex.Core.Programs.Mining;
 public sealed class CoinChannelMiner
 {
     /// <summary>One word per ccTalk credit code, 1 to 16.</summary>
-    public const int Channels = 16;
+    private const int Channels = 16;
 
     /// <summary>The opcode of <c>lea abs.l,A0</c>; bits 9 to 11 name the address register.</summary>
     private const ushort LoadEffectiveAddressLong = 0x41F9;

@@ -20,9 +20,9 @@ public sealed record CommunityWiringMatch(
     uint SenderAddress)
 {
     /// <summary>The first DIL device, bank 1 switch 1; bank 2 switch 8 is device 47.</summary>
-    public const int FirstDilDevice = 32;
+    internal const int FirstDilDevice = 32;
 
-    public const int LastDilDevice = 47;
+    internal const int LastDilDevice = 47;
 
     /// <summary>Whether the image reads its seat from the DIL switches.</summary>
     public bool SeatIsStrapped => SeatDevices.Count > 0;
