@@ -85,7 +85,7 @@ internal static class MachineLibrary
     /// lower-case hex SHA-256 of the whole bundle file, so an edited bundle gets a new file, while
     /// an unchanged one reuses any cached file with that name and any extension.
     /// </summary>
-    private static string CacheThumbnail(string bundlePath)
+    internal static string CacheThumbnail(string bundlePath)
     {
         using FileStream bundleStream = File.OpenRead(bundlePath);
         string content = Convert.ToHexString(SHA256.HashData(bundleStream))

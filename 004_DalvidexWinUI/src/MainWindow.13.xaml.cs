@@ -565,7 +565,7 @@ public sealed partial class MainWindow : Window
             // This dialog is hidden before the import starts, because WinUI allows only one
             // ContentDialog open at a time.
             this.dialog.Hide();
-            this.owner.ImportSkinAsync();
+            this.owner.ImportCabinetStyleAsync();
         }
 
         internal void AddPhotoSkin(object e, RoutedEventArgs p)

@@ -515,7 +515,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     {
         try
         {
-            var summary = await Task.Run(BundleRepository.FactoryResetLayouts);
+            var summary = await Task.Run(() => BundleRepository.FactoryResetLayouts(LayoutsFolder));
             foreach (var path in summary.Updated)
             {
                 await RefreshThumbnailAsync(path);

@@ -40,7 +40,6 @@ using Dalvidex.Layout;
 using Dalvidex.Layout.Themes;
 using Dalvidex.WinUI.Cabinet;
 using Dalvidex.WinUI.Controls;
-using Dalvidex.WinUI.Dialogs;
 using Dalvidex.WinUI.Rendering;
 using Dalvidex.WinUI.RomEditing;
 using Dalvidex.WinUI.Video;
@@ -253,7 +252,7 @@ namespace Dalvidex.WinUI
             _extracting = true;
             _pendingExtract = null;
             _extractKind = kind;
-            // ExtractNewElementAsync later takes its board from SelectedId and its stacking
+            // ExtractNewElementAsync later takes its board from SelectedElementId and its stacking
             // position from AboveSelection, and both read the selection cleared here.
             ClearSelection();
             SetStatus($"Drag a box round the {Name(kind)} on the photo. Escape cancels.");
@@ -541,9 +540,9 @@ namespace Dalvidex.WinUI
                     );
             }
 
-            // The board is read from SelectedId at this point, while the photo came from
+            // The board is read from SelectedElementId at this point, while the photo came from
             // WorkingBoard() above.
-            int board = BoardOf(SelectedId);
+            int board = BoardOf(SelectedElementId);
             LayoutElement element = Create(kind, darkPath, litPath, box, anchor, board);
             // ModifyAs runs the Add as a change made by this window under the element's name, and
             // AboveSelection supplies its stacking position.

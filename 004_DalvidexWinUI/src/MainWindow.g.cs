@@ -131,7 +131,7 @@ namespace Dalvidex.WinUI
             ExtractSlots slots,
             Func<LayoutElement, ExtractSlots, string, LayoutElement> apply)
         {
-            var commit = new cq
+            var commit = new ExtractApplyScope
             {
                 apply = apply
             };
@@ -200,7 +200,7 @@ namespace Dalvidex.WinUI
                 ? Placed(PhotoAnchorGeometry.DeriveBox(commit.anchor, ref frame))
                 : bounds;
 
-            Commit<LayoutElement>(id, commit.app);
+            Commit<LayoutElement>(id, commit.Apply);
 
             UpdatePropertyDock();
             SetStatus($"Cut {Describe(slots)} out of the photo, {commit.anchor.Width} by {commit.anchor.Height} pixels.");
@@ -208,9 +208,9 @@ namespace Dalvidex.WinUI
 
         private async Task ImportCabinetStyleAsync()
         {
-            var dialogState = new cx
+            var dialogState = new StyleNameValidation
             {
-                apx = this
+                owner = this
             };
 
             if (!_editMode || _editModel is null)
@@ -329,7 +329,7 @@ namespace Dalvidex.WinUI
             };
 
             importDialog.XamlRoot = RootGrid.XamlRoot;
-            importDialog.Closing += dialogState.apy;
+            importDialog.Closing += dialogState.OnClosing;
 
             if (await importDialog.ShowAsync() != ContentDialogResult.Primary)
             {
@@ -370,11 +370,11 @@ namespace Dalvidex.WinUI
                 : $"Imported {imported.Name}; {unmatched.Count} source element{(unmatched.Count == 1 ? "" : "s")} did not match by name and kind: " +
                     string.Join(", ", unmatched));
 
-            SwitchActiveSkin(imported.Id, autoApply: true);
+            SwitchActiveSkin(imported.Id, true);
 
             if (otherMachine)
             {
-                await OfferImportNotesAsync(Path.GetFileName(path), imported.Name);
+                await PromptWriteReadMeCheckNotesAsync(Path.GetFileName(path), imported.Name);
             }
         }
     }

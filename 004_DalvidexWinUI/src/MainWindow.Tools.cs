@@ -1,0 +1,251 @@
+/*
+ * The main window's prompts and menu commands that open dialogs: the save prompt every command
+ * that replaces the layout asks first, the autosave recovery offered once the window has loaded,
+ * the rewind and arcade dialogs behind their menu items, building a new linked cabinet, and the
+ * re-check notes offered after a style is imported from another machine. It also reports where the
+ * reel strips came from, refreshes gallery thumbnails after a factory reset, and pluralises counts.
+ */
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Dalvidex.Core.Devices;
+using Dalvidex.Core.Programs;
+using Dalvidex.Core.State;
+using Dalvidex.Editing;
+using Dalvidex.Layout;
+
+namespace Dalvidex.WinUI;
+
+public sealed partial class MainWindow
+{
+    /// <summary>
+    /// Asks about unsaved layout changes before a command replaces or rewrites the layout. True
+    /// when the command may go on: nothing was unsaved, the layout was saved, or the changes were
+    /// discarded. False when the user cancels, or the save did not reach disk.
+    /// </summary>
+    private async Task<bool> PromptToSaveAsync(string title, string message)
+    {
+        if (!_dirty || _editModel is null)
+        {
+            return true;
+        }
+        var dialog = new ContentDialog
+        {
+            Title = title,
+            Content = new TextBlock { Text = message, TextWrapping = TextWrapping.WrapWholeWords },
+            PrimaryButtonText = "Save",
+            SecondaryButtonText = "Don't save",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = RootGrid.XamlRoot,
+            RequestedTheme = (ElementTheme)RootGrid.ActualTheme,
+        };
+        switch (await dialog.ShowAsync())
+        {
+            case ContentDialogResult.Primary:
+                // A layout with no file, or a shipped one, goes through Save As; a cancelled
+                // picker or a failed write leaves it dirty, which keeps the command from going on.
+                SaveLayout();
+                return !_dirty;
+            case ContentDialogResult.Secondary:
+                return true;
+            default:
+                return false;
+        }
+    }
+
+    private Task OfferRecoveryAsync() => OfferRecoverUnsavedAdjustmentAsync();
+
+    private Task ShowArcadeDialogAsync() => OnVenueArcadeClick(RootGrid, new RoutedEventArgs());
+
+    private void OnMenuMachineRewind(object sender, RoutedEventArgs e) => OnRewind(sender, e);
+
+    /// <summary>
+    /// Builds one list row per frame, in the order `_host.RewindFrames` returns them. Each row's
+    /// Tag carries the frame Id, which is read back after Restore to pick the frame.
+    /// </summary>
+    private async void OnRewind(object sender, RoutedEventArgs e)
+    {
+        IReadOnlyList<GameRewindFrame> frames = _host.RewindFrames;
+        var list = new ListView { SelectionMode = ListViewSelectionMode.Single, MinWidth = 430, MaxHeight = 360 };
+        foreach (var frame in frames)
+            list.Items.Add(new ListViewItem
+            {
+                Content = $"Game {frame.GameNumber:N0}   {frame.CapturedAt.ToLocalTime():HH:mm:ss}   credit {Pounds(frame.CreditPence)}   bank {Pounds(frame.BankPence)}",
+                Tag = frame.Id,
+            });
+        // Preselecting the first row lets Restore work straight away; with no frames the list
+        // stays empty and Restore starts disabled.
+        if (list.Items.Count > 0) list.SelectedIndex = 0;
+        var content = new StackPanel
+        {
+            Spacing = 10,
+            Children =
+            {
+                new TextBlock { Text = frames.Count == 0 ? "No completed games have reached a rewind boundary yet." : "Newest completed game first. Restoring removes only the newer entries.", TextWrapping = TextWrapping.Wrap },
+                list,
+            },
+        };
+        var dialog = new ContentDialog
+        {
+            Title = "Rewind", Content = content, PrimaryButtonText = "Restore", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary,
+            IsPrimaryButtonEnabled = list.SelectedItem != null, XamlRoot = RootGrid.XamlRoot,
+        };
+        // Keeps Restore enabled only while a row is selected, so the Tag read below has a row to
+        // come from.
+        list.SelectionChanged += (_, _) => dialog.IsPrimaryButtonEnabled = list.SelectedItem != null;
+        // The pattern matches only when Tag holds a boxed long, which is the type stored from
+        // `frame.Id`. The restore is only requested here; the status says it is under way, not
+        // finished.
+        if (await dialog.ShowAsync() == ContentDialogResult.Primary && list.SelectedItem is ListViewItem { Tag: long id })
+        {
+            _host.RequestRewind(id);
+            SetStatus("Restoring the selected completed game.");
+        }
+    }
+
+    /// <summary>
+    /// Writes the notes file at a path derived from the saved layout path, so it needs a saved
+    /// layout. The notes title is the edit model's manifest name, or else the layout file name
+    /// without its extension: "C:\layouts\Club.dalvidex" gives "Club".
+    /// </summary>
+    private async Task PromptWriteReadMeCheckNotesAsync(string? sourceFileName, string? styleName)
+    {
+        // An unsaved layout has no folder to write the notes into, so it only gets a status hint.
+        if (_layoutPath == null)
+        {
+            SetStatus("Imported from a different machine. Save the layout, and the next such import can leave re-check notes beside it.");
+            return;
+        }
+        var dialog = new ContentDialog
+        {
+            Title = "Write re-check notes?",
+            Content = "The style came from a different machine. DALVIDEX can write a plain-text notes file beside the layout listing what to re-check: lamp bindings, button bindings, reel windows and symbols, display bindings and coin channels.",
+            PrimaryButtonText = "Write notes",
+            CloseButtonText = "No thanks",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = RootGrid.XamlRoot,
+        };
+        // Close, Escape or any other non-primary result leaves no notes file behind.
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
+        var target = SkinImportNotes.PathFor(_layoutPath);
+        try
+        {
+            // File.WriteAllText replaces any notes file already at the target path.
+            File.WriteAllText(target, SkinImportNotes.Build(_editModel?.ToManifest().Name ?? Path.GetFileNameWithoutExtension(_layoutPath), sourceFileName, styleName, DateTimeOffset.Now));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // Only disk and permission failures are reported here; any other exception type still
+            // propagates to the caller.
+            SetStatus("Could not write the notes: " + ex.Message); return;
+        }
+        SetStatus("Re-check notes written to " + Path.GetFileName(target) + ".");
+    }
+
+    /// <summary>
+    /// Builds a linked cabinet from a station machine, seated as many times as asked, with an
+    /// optional master machine in the top box, then saves it as a new layout and restarts on it.
+    /// </summary>
+    private async Task NewLinkedCabinetAsync()
+    {
+        if (!await PromptToSaveAsync(
+            "Save the layout first?",
+            "A new linked cabinet replaces the cabinet's face, and this one has changes that have never been saved."))
+        {
+            return;
+        }
+        if (PickLinkedSource("Choose the station machine: the layout or program every seat runs") is not { } station)
+        {
+            return;
+        }
+        // The master is optional: cancelling its picker leaves the top box as a captioned placeholder.
+        LinkedSource? master = PickLinkedSource("Choose the master machine for the top box, or cancel to build without one");
+        if (master is not null
+            && IsCataloguedPair(master.RomSha256, station.RomSha256) == false
+            && !await ConfirmAsync(
+                "Not a catalogued pair",
+                $"The bring-up catalogue does not list {Path.GetFileName(master.BundlePath)} as the master of "
+                + $"{Path.GetFileName(station.BundlePath)}.\nA master that does not know these stations may refuse to seat them.",
+                "Link them anyway"))
+        {
+            return;
+        }
+        // The master reads its own seat count from its program; without one the house pattern stands.
+        string? masterRom = master is null ? null : CabinetProfileFactory.ResolveRom(master.Binding.Path, master.BundlePath);
+        CommunitySeating seating = masterRom is null ? CommunitySeating.House : CommunitySeating.ForProgramFile(masterRom);
+        if (await PromptStationCountAsync(seating) is not int stations)
+        {
+            return;
+        }
+
+        LayoutManifest linked;
+        var assets = new Dictionary<string, byte[]>(station.Assets, StringComparer.OrdinalIgnoreCase);
+        try
+        {
+            linked = LinkedCabinetComposer.Compose(station.Face, master?.Face, master?.Binding, station.RomSha256, stations);
+            if (master is not null)
+            {
+                linked = LinkedCabinetComposer.CarryMasterArtwork(linked, master.Assets, assets);
+            }
+        }
+        catch (InvalidDataException error)
+        {
+            SetStatus("Could not build the linked cabinet: " + error.Message);
+            return;
+        }
+
+        string? path = FileDialog.PickSaveFile(
+            WindowHandle,
+            LayoutsLocation.Resolve(_settings),
+            Sanitise($"{station.Face.Name} x{stations}") + ".dalvidex",
+            new (string, string)[] { ("Cabinet layout (*.dalvidex)", "*.dalvidex") },
+            "dalvidex",
+            caption: "Save the linked cabinet");
+        if (path is null)
+        {
+            return;
+        }
+        // A new file is a new cabinet, so it takes an id of its own rather than the station's.
+        linked = linked with { Id = Guid.NewGuid().ToString("N"), Name = Path.GetFileNameWithoutExtension(path) };
+        WriteAndRestart(new LayoutBundle(linked, assets), path, $"built as a linked cabinet of {stations} stations");
+    }
+
+    /// <summary>
+    /// Says at start-up when the running program's reel strips do not come from its own tables:
+    /// the built-in calibration, or the fallback program's strips when nothing is catalogued.
+    /// </summary>
+    private void ReportLegacyCalibration()
+    {
+        if (!_machineOpen || _host.Profile.RomSha256 is not { Length: > 0 } sha)
+        {
+            return;
+        }
+        if (ProgramRecordStore.Default.TryGet(sha, out ProgramRecord? record) && record?.Strips is not null)
+        {
+            return;
+        }
+        _calibrationNotice = _reelLibrary.IsCatalogued(sha)
+            ? "Reel strips from the built-in calibration: this program's own tables are not on record"
+            : "Reel strips not catalogued for this program: showing the fallback strips";
+    }
+
+    /// <summary>Caches the thumbnail of a rewritten bundle, so the gallery shows it as it now is.</summary>
+    private static async Task RefreshThumbnailAsync(string path)
+    {
+        try
+        {
+            await Task.Run(() => MachineLibrary.CacheThumbnail(path));
+        }
+        catch (Exception ex) when (
+            ex is IOException or UnauthorizedAccessException or InvalidDataException
+                or UnsupportedSchemaVersionException or UnsupportedFeatureException
+                or System.Text.Json.JsonException or System.Security.Cryptography.CryptographicException
+                or ArgumentException or NotSupportedException)
+        {
+            // A missing thumbnail only leaves the gallery to draw one the next time it opens.
+        }
+    }
+
+    /// <summary>"s" for any count but one.</summary>
+    private static string Plural(int count) => count == 1 ? string.Empty : "s";
+}
