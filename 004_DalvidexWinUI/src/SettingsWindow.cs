@@ -45,9 +45,13 @@ public sealed class SettingsWindow : Window
 
         var panels = SecondaryWindowLayout.Stack(16,
             SoundPanel(), AutoplayPanel(), AppearancePanel(), LayoutsPanel(), DiagnosticsPanel(), UpdatesPanel());
-        // Read-only settings are still shown, so a tile's player can see what it runs with.
-        panels.IsHitTestVisible = !owner.SettingsAreReadOnly;
-        panels.Opacity = owner.SettingsAreReadOnly ? 0.6 : 1;
+        // Read-only settings are still shown, disabled, so a tile's player can see what it runs with.
+        var settings = new ContentControl
+        {
+            Content = panels,
+            IsEnabled = !owner.SettingsAreReadOnly,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+        };
 
         _search.TextChanged += OnSearchTextChanged;
         _search.SuggestionChosen += (sender, args) => sender.Text = ((SettingSearchEntry)args.SelectedItem).Title;
@@ -59,7 +63,7 @@ public sealed class SettingsWindow : Window
                 ? "This is an arcade tile: its settings are fixed by the arcade that launched it and cannot be changed here."
                 : "Every change takes effect and is saved as soon as it is made."),
             _search,
-            panels));
+            settings));
         DalvidexWindowChrome.PrepareSecondary(this, 640, 820);
     }
 
