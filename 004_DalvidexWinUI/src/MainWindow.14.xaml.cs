@@ -34,6 +34,46 @@ namespace Dalvidex.WinUI;
 public sealed partial class MainWindow : Window
 {
     /// <summary>
+    /// Writes the notes file at a path derived from the saved layout path, so it needs a saved
+    /// layout. The notes title is the edit model's manifest name, or else the layout file name
+    /// without its extension: "C:\layouts\Club.dalvidex" gives "Club".
+    /// </summary>
+    private async Task PromptWriteReadMeCheckNotesAsync(string? sourceFileName, string? styleName)
+    {
+        // An unsaved layout has no folder to write the notes into, so it only gets a status hint.
+        if (_layoutPath == null)
+        {
+            SetStatus("Imported from a different machine. Save the layout, and the next such import can leave re-check notes beside it.");
+            return;
+        }
+        var dialog = new ContentDialog
+        {
+            Title = "Write re-check notes?",
+            Content = "The style came from a different machine. DALVIDEX can write a plain-text notes file beside the layout listing what to re-check: lamp bindings, button bindings, reel windows and symbols, display bindings and coin channels.",
+            PrimaryButtonText = "Write notes",
+            CloseButtonText = "No thanks",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = RootGrid.XamlRoot,
+        };
+        // Close, Escape or any other non-primary result leaves no notes file behind.
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
+        var target = SkinImportNotes.PathFor(_layoutPath);
+        try
+        {
+            // File.WriteAllText replaces any notes file already at the target path.
+            File.WriteAllText(target, SkinImportNotes.Build(_editModel?.ToManifest().Name ?? Path.GetFileNameWithoutExtension(_layoutPath), sourceFileName, styleName, DateTimeOffset.Now));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // Only disk and permission failures are reported here; any other exception type still
+            // propagates to the caller.
+            SetStatus("Could not write the notes: " + ex.Message); return;
+        }
+        SetStatus("Re-check notes written to " + Path.GetFileName(target) + ".");
+    }
+
+
+    /// <summary>
     /// Needs Edit Mode and a loaded edit model; otherwise it only sets a status message. Every
     /// button handler below works on `_editModel` and then calls refresh so the list shows the
     /// model's current styles.

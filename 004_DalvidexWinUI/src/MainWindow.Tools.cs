@@ -1,9 +1,9 @@
 /*
  * The main window's prompts and menu commands that open dialogs: the save prompt every command
  * that replaces the layout asks first, the autosave recovery offered once the window has loaded,
- * the rewind and arcade dialogs behind their menu items, building a new linked cabinet, and the
- * re-check notes offered after a style is imported from another machine. It also reports where the
- * reel strips came from, refreshes gallery thumbnails after a factory reset, and pluralises counts.
+ * the rewind and arcade dialogs behind their menu items, and building a new linked cabinet. It also
+ * reports where the reel strips came from, refreshes gallery thumbnails after a factory reset, and
+ * pluralises counts.
  */
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -101,45 +101,6 @@ public sealed partial class MainWindow
             _host.RequestRewind(id);
             SetStatus("Restoring the selected completed game.");
         }
-    }
-
-    /// <summary>
-    /// Writes the notes file at a path derived from the saved layout path, so it needs a saved
-    /// layout. The notes title is the edit model's manifest name, or else the layout file name
-    /// without its extension: "C:\layouts\Club.dalvidex" gives "Club".
-    /// </summary>
-    private async Task PromptWriteReadMeCheckNotesAsync(string? sourceFileName, string? styleName)
-    {
-        // An unsaved layout has no folder to write the notes into, so it only gets a status hint.
-        if (_layoutPath == null)
-        {
-            SetStatus("Imported from a different machine. Save the layout, and the next such import can leave re-check notes beside it.");
-            return;
-        }
-        var dialog = new ContentDialog
-        {
-            Title = "Write re-check notes?",
-            Content = "The style came from a different machine. DALVIDEX can write a plain-text notes file beside the layout listing what to re-check: lamp bindings, button bindings, reel windows and symbols, display bindings and coin channels.",
-            PrimaryButtonText = "Write notes",
-            CloseButtonText = "No thanks",
-            DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = RootGrid.XamlRoot,
-        };
-        // Close, Escape or any other non-primary result leaves no notes file behind.
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-        var target = SkinImportNotes.PathFor(_layoutPath);
-        try
-        {
-            // File.WriteAllText replaces any notes file already at the target path.
-            File.WriteAllText(target, SkinImportNotes.Build(_editModel?.ToManifest().Name ?? Path.GetFileNameWithoutExtension(_layoutPath), sourceFileName, styleName, DateTimeOffset.Now));
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            // Only disk and permission failures are reported here; any other exception type still
-            // propagates to the caller.
-            SetStatus("Could not write the notes: " + ex.Message); return;
-        }
-        SetStatus("Re-check notes written to " + Path.GetFileName(target) + ".");
     }
 
     /// <summary>
