@@ -161,7 +161,7 @@ public sealed partial class MainWindow
             Sanitise($"{station.Face.Name} x{stations}") + ".dalvidex",
             new (string, string)[] { ("Cabinet layout (*.dalvidex)", "*.dalvidex") },
             "dalvidex",
-            caption: "Save the linked cabinet");
+            "Save the linked cabinet");
         if (path is null)
         {
             return;
