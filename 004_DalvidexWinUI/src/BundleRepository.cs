@@ -5,7 +5,6 @@
  * copy. Layouts saved under other names are never touched. Failures are thrown to the caller,
  * which reports them.
  */
-using Dalvidex.Layout;
 
 namespace Dalvidex.WinUI;
 
