@@ -1,10 +1,9 @@
 /*
  * One row of the editor's element list: the element's id, its label, its kind (with the board on a
- * linked cabinet), and whether it is locked and shown in play. The row template binds to these,
- * and the lock and visibility buttons carry the id in their Tag.
+ * linked cabinet), and whether it is locked and shown in play. The row's lock and visibility
+ * buttons carry the id in their Tag.
  */
 namespace Dalvidex.WinUI;
 
 /// <summary>A row of the element list.</summary>
-[Microsoft.UI.Xaml.Data.Bindable]
-public sealed record ElementListEntry(string Id, string Label, string Kind, bool IsLocked, bool IsVisible);
+public sealed record ElementListEntry(string Id, string Label, string Kind, bool Locked, bool Visible);
