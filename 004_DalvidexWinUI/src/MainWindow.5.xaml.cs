@@ -915,7 +915,7 @@ namespace Dalvidex.WinUI
                 suggested,
                 new (string, string)[] { ("Cabinet layout (*.dalvidex)", "*.dalvidex") },
                 "dalvidex",
-                caption: "Save the cabinet layout"
+                "Save the cabinet layout"
             );
 
             if (path is null)
