@@ -72,7 +72,7 @@ public sealed class LayoutEditModel
     }
 
     /// <summary>Apply a plug-fitment override to ROM board <paramref name="board"/>.</summary>
-    public void SetRomFitment(int board, PlugFitmentOverride fitment)
+    public void SetRomFitment(int board, PlugFitmentOverride? fitment)
     {
         _manifest = _manifest.WithBoardFitment(board, fitment);
     }
@@ -157,6 +157,47 @@ public sealed class LayoutEditModel
     /// Appending puts the element in front of everything else in draw order.
     /// </summary>
     public void Add(LayoutElement element) => Insert(_elements.Count, element);
+
+    /// <summary>Insert an element at <paramref name="index"/> in draw order, as <see cref="Insert"/> does.</summary>
+    public void Add(LayoutElement element, int index) => Insert(index, element);
+
+    /// <summary>
+    /// The history that records the edits this model commits itself; set by
+    /// <see cref="EditActionStack.ResetToCurrent"/>, null until then.
+    /// </summary>
+    internal EditActionStack? History { get; set; }
+
+    /// <summary>
+    /// Put <paramref name="changed"/> in place of the element with its id, as an edit made by
+    /// <paramref name="owner"/>, and record it as one undoable step.
+    /// </summary>
+    public void Commit(object owner, LayoutElement changed)
+    {
+        ArgumentNullException.ThrowIfNull(changed);
+        var before = Find(changed.Id)
+            ?? throw new InvalidOperationException($"The layout carries no element '{changed.Id}' to commit.");
+        Replace(changed);
+        History?.Push(new ElementReplaceAction(this, [(before, changed)]));
+    }
+
+    /// <summary>
+    /// Run <paramref name="change"/> (any edits of this model) as one edit made by
+    /// <paramref name="owner"/> under <paramref name="label"/>, recorded as a single undoable step
+    /// that restores the whole layout as it was before.
+    /// </summary>
+    public void ModifyAs(object owner, string? label, Action change)
+    {
+        ArgumentNullException.ThrowIfNull(change);
+        var before = ToManifest();
+        change();
+        History?.Push(new ManifestReplaceAction(this, before, ToManifest()));
+    }
+
+    /// <summary>
+    /// Take the layout as it stands now as the baseline: the edits recorded so far can no longer
+    /// be undone.
+    /// </summary>
+    public void CommitBaseline() => History?.Clear();
 
     /// <summary>Remove the element with <paramref name="id"/>; false when it is not in the layout.</summary>
     public bool Remove(string id)
