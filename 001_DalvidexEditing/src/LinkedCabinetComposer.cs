@@ -359,7 +359,7 @@ public static class LinkedCabinetComposer
     /// Only backgrounds, static images and lamps carry an Image that is remapped; every other
     /// element type comes back unchanged.
     /// </summary>
-    private static LayoutElement WithImportedArtwork(LayoutElement element, Func<string, string> remap)
+    private static LayoutElement WithImportedArtwork(LayoutElement element, Func<string?, string?> remap)
     {
         return element switch
         {

@@ -94,7 +94,7 @@ public static class SkinImport
 
         // Returns empty and null paths unchanged. A path missing from sourceAssets is also kept as
         // is, and nothing is copied for it.
-        string remap(string path)
+        string? remap(string? path)
         {
             if (path is not { Length: > 0 })
             {
@@ -167,7 +167,7 @@ public static class SkinImport
     /// Only these four element kinds carry an image path. Any other element is returned as is, with
     /// nothing remapped.
     /// </summary>
-    private static LayoutElement WithImportedAssets(LayoutElement element, Func<string, string> remap) => element switch
+    private static LayoutElement WithImportedAssets(LayoutElement element, Func<string?, string?> remap) => element switch
     {
         BackgroundElement background => background with { Image = remap(background.Image) },
         StaticImageElement image => image with { Image = remap(image.Image) },
