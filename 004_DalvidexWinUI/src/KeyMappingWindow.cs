@@ -206,14 +206,14 @@ public sealed partial class KeyMappingWindow : Window
                 out var proposed,
                 out var conflictName);
             // The key is not marked handled and capture stays active, waiting for another key.
-            if (outcome == KeyChordCaptureOutcome.NoChange)
+            if (outcome == KeyChordCaptureOutcome.Ignored)
             {
                 return;
             }
 
             // Every other outcome consumes the key so it routes no further.
             args.Handled = true;
-            if (outcome == KeyChordCaptureOutcome.Cancel)
+            if (outcome == KeyChordCaptureOutcome.Cancelled)
             {
                 StatusText.Text = "Shortcut unchanged.";
                 capturing = false;
@@ -230,7 +230,7 @@ public sealed partial class KeyMappingWindow : Window
 
             // Looked up before the await; this entry is the one cleared and reported to _apply.
             var conflict = FindConflict(entry, (int)args.Key, modifiers);
-            if (outcome == KeyChordCaptureOutcome.Replace)
+            if (outcome == KeyChordCaptureOutcome.Conflict)
             {
                 // The chord is rebuilt from the pressed key and held modifiers, and declining the
                 // dialog leaves both entries as they were.

@@ -233,9 +233,9 @@ public sealed partial class MainWindow : Window
         try
         {
             // As with adding, a roster refusal leaves the file untouched and the machine running.
-            bundle.Manifest = LinkedCabinetRoster.RemoveStation(bundle.Manifest);
+            bundle.Manifest = LinkedCabinetRoster.RemoveStation(bundle.Manifest, players[^1].Board);
         }
-        catch (InvalidDataException error)
+        catch (Exception error) when (error is ArgumentException or InvalidOperationException)
         {
             SetStatus($"Could not remove the station: {error.Message}");
             return;

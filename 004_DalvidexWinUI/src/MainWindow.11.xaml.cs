@@ -36,18 +36,18 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private static readonly ValueTuple<InsertElementKind, string, string>[] InsertTools =
     [
-        (InsertElementKind.Screen, "Image", "\uEB9F"),
-        (InsertElementKind.Glass, "Glass", "\uE706"),
-        (InsertElementKind.Text, "Text", "\uE8D2"),
+        (InsertElementKind.StaticImage, "Image", "\uEB9F"),
+        (InsertElementKind.GlassOverlay, "Glass", "\uE706"),
+        (InsertElementKind.TextLabel, "Text", "\uE8D2"),
         (InsertElementKind.Lamp, "Lamp", "\uEA80"),
         (InsertElementKind.Button, "Button", "\uE8FB"),
-        (InsertElementKind.Reel, "Reel", "\uE7C4"),
-        (InsertElementKind.Segmented, "VFD", "\uE950"),
-        (InsertElementKind.DotMatrix, "LED", "\uE950"),
-        (InsertElementKind.Payout, "Payout", "\uE8C7"),
-        (InsertElementKind.Wins, "Wins", "\uE9D9"),
-        (InsertElementKind.Video, "Screen", "\uE7F4"),
-        (InsertElementKind.Backglass, "Back", "\uE91B"),
+        (InsertElementKind.ReelWindow, "Reel", "\uE7C4"),
+        (InsertElementKind.VfdDisplay, "VFD", "\uE950"),
+        (InsertElementKind.LedDisplay, "LED", "\uE950"),
+        (InsertElementKind.PayoutChute, "Payout", "\uE8C7"),
+        (InsertElementKind.WinPlan, "Wins", "\uE9D9"),
+        (InsertElementKind.VideoDisplay, "Screen", "\uE7F4"),
+        (InsertElementKind.Background, "Back", "\uE91B"),
     ];
     /// <summary>
     /// Always empty and only exposed read-only, so one instance can be shared wherever no artwork

@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
 
     private bool TryPickArtwork(out string assetPath)
     {
-        // The out value must be assigned on every path. The importer then fills it through the ref
+        // The out value must be assigned on every path. The importer then fills it through its out
         // argument.
         assetPath = string.Empty;
         // The dialog opens in the layout file's folder, or in the resolved layouts location when
@@ -134,7 +134,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         if (source is null)
             return false;
         string? note = null;
-        if (!ImageAssetImporter.TryAdd(source, _layoutAssets, ref assetPath, ref note))
+        if (!ImageAssetImporter.TryAdd(source, _layoutAssets, out assetPath, out note))
         {
             SetStatus(note ?? "The selected image could not be imported.");
             return false;

@@ -477,7 +477,7 @@ public sealed partial class MainWindow : Window
             _editModel.Add(copy);
             _selected.Add(copy.Id);
         }
-        _undo.Push(new ElementAddRemoveAction(_editModel, inserts, wasAdded: true));
+        _undo.Push(new ElementAddRemoveAction(_editModel, inserts, added: true));
         AfterStructuralEdit(verb + " " + Describe(inserts.Count) + ".");
     }
 

@@ -315,7 +315,7 @@ public sealed partial class MainWindow : Window
             args.Handled = true;
             switch (outcome)
             {
-                case KeyChordCaptureOutcome.Unchanged:
+                case KeyChordCaptureOutcome.Cancelled:
                     owner.SetStatus("Shortcut unchanged.");
                     break;
                 case KeyChordCaptureOutcome.Reserved:

@@ -59,9 +59,9 @@ public sealed partial class MainWindow : Window
                 DisarmFormatPainter(false); SetStatus("The copied format source no longer exists. Format painter cancelled."); return;
             case FormatPaintOutcome.TargetMissing:
                 SetStatus("That element no longer exists. Choose another format target."); return;
-            case FormatPaintOutcome.NotSameType:
+            case FormatPaintOutcome.SourceClicked:
                 SetStatus("Choose another element of the same type to paint."); return;
-            case FormatPaintOutcome.UnlikeTypes:
+            case FormatPaintOutcome.TypeMismatch:
                 var source = model.Find(_formatPainter.SourceId ?? string.Empty);
                 var target = model.Find(targetId);
                 SetStatus(source == null || target == null
@@ -107,9 +107,9 @@ public sealed partial class MainWindow : Window
                 return;
             case FormatPaintOutcome.SourceMissing:
                 DisarmFormatPainter(false); SetStatus("The copied format source no longer exists. Format painter cancelled."); return;
-            case FormatPaintOutcome.NotSameType:
+            case FormatPaintOutcome.SourceClicked:
                 SetStatus("The selection is only the copied element. Select others to paint."); return;
-            case FormatPaintOutcome.UnlikeTypes:
+            case FormatPaintOutcome.TypeMismatch:
                 var source = model.Find(_formatPainter.SourceId ?? string.Empty);
                 SetStatus(source == null
                     ? "Nothing in the selection matches the copied type."

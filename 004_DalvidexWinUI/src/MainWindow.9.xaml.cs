@@ -711,7 +711,7 @@ public sealed partial class MainWindow
         _editModel = new LayoutEditModel(manifest);
         // Loaded before anything renders, so the first paint already has the layout's skin.
         InitialiseSkinState(manifest);
-        _undo.Clear();
+        _undo.ResetToCurrent(_editModel);
         _selected.Clear();
         ClearGroups();
         _editBoard = null;

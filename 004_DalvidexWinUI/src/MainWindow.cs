@@ -167,9 +167,10 @@ public sealed partial class MainWindow
         element = null!;
         if (!_editMode || _editModel == null) return false;
         string? source = null;
-        // Because && short-circuits, the picker opens only for Image and Backglass. A cancel stops
+        // Because && short-circuits, the picker opens only for an image and a glass overlay, the two
+        // kinds the factory gives the picked artwork to. A cancel stops
         // the insert before any element exists.
-        if (kind is InsertElementKind.Image or InsertElementKind.Backglass && !TryPickArtwork(out source)) return false;
+        if (kind is InsertElementKind.StaticImage or InsertElementKind.GlassOverlay && !TryPickArtwork(out source)) return false;
 
         // Against the board the new element is going to, not the whole cabinet: a multi-machine cabinet can have one
         // background per machine, and "already has a background" must mean that board's, not any of them.
@@ -243,7 +244,7 @@ public sealed partial class MainWindow
         // The selection is replaced, not extended, so only the new element is selected afterwards.
         _selected.Clear();
         _selected.Add(element.Id);
-        _undo.Push(new ElementAddRemoveAction(_editModel, [(insertIndex, element)], IsAdd: true));
+        _undo.Push(new ElementAddRemoveAction(_editModel, [(insertIndex, element)], added: true));
         AfterStructuralEdit($"Inserted {ElementDescription.Kind(element).ToLowerInvariant()}.");
     }
 

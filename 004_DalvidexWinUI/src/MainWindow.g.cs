@@ -345,7 +345,7 @@ namespace Dalvidex.WinUI
 
             IReadOnlyList<string> unmatched = default;
             IReadOnlyList<SkinElementOverride> overrides = SkinImport.MatchVisuals(visuals.Elements, before.Elements,
-                bundle.Assets, _layoutAssets, ref unmatched);
+                bundle.Assets, _layoutAssets, out unmatched);
 
             if (overrides.Count == 0)
             {
