@@ -21,10 +21,10 @@ namespace Dalvidex.Editing;
 public static class LayoutScaffold
 {
     /// <summary>Outer margin between the canvas and every generated element (mockup pixels).</summary>
-    private const double Margin = 24;
+    internal const double Margin = 24;
 
     /// <summary>Gap between neighbouring elements in the generated flow (mockup pixels).</summary>
-    private const double Gap = 12;
+    internal const double Gap = 12;
 
     /// <summary>Push-button cell size (mockup pixels).</summary>
     private const double ButtonWidth = 120;
@@ -40,14 +40,14 @@ public static class LayoutScaffold
 
     /// <summary>The cabinet's reel windows.</summary>
     private const double ReelWidth = 168;
-    private const double ReelHeight = 306;
+    internal const double ReelHeight = 306;
 
     /// <summary>LED digit-bank size.</summary>
-    private const double LedWidth = 300;
+    internal const double LedWidth = 300;
     private const double LedHeight = 56;
 
     /// <summary>The full-width VFD status readout.</summary>
-    private const double VfdHeight = 70;
+    internal const double VfdHeight = 70;
 
     /// <summary>Digits per LED bank.</summary>
     private const int BankDigits = 4;
