@@ -79,7 +79,7 @@ public static class LinkedCabinetComposer
         {
             roms.Add(new RomBinding
             {
-                Role = RomRole.Driven,
+                Role = RomRole.Player,
                 Path = stationProgram.Path,
                 Sha256 = stationProgram.Sha256 ?? stationSha256,
                 Board = seat,
