@@ -31,8 +31,8 @@ public sealed partial class MainWindow : Window
     private static readonly Windows.UI.Color GroupOutlineColour = Windows.UI.Color.FromArgb(255, 232, 166, 58);
     private static readonly Windows.UI.Color GuideColour = Windows.UI.Color.FromArgb(255, 24, 200, 200);
     /// <summary>
-    /// Each entry pairs an element kind with its tool label and glyph string; Segmented and
-    /// DotMatrix use the same glyph, so only their labels tell them apart.
+    /// Each entry pairs an element kind with its tool label and glyph string; VfdDisplay and
+    /// LedDisplay use the same glyph, so only their labels tell them apart.
     /// </summary>
     private static readonly ValueTuple<InsertElementKind, string, string>[] InsertTools =
     [
