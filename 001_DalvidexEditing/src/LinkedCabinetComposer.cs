@@ -79,7 +79,7 @@ public static class LinkedCabinetComposer
         {
             roms.Add(new RomBinding
             {
-                Role = RomRole.Driven,
+                Role = RomRole.Player,
                 Path = stationProgram.Path,
                 Sha256 = stationProgram.Sha256 ?? stationSha256,
                 Board = seat,
@@ -359,7 +359,7 @@ public static class LinkedCabinetComposer
     /// Only backgrounds, static images and lamps carry an Image that is remapped; every other
     /// element type comes back unchanged.
     /// </summary>
-    private static LayoutElement WithImportedArtwork(LayoutElement element, Func<string, string> remap)
+    private static LayoutElement WithImportedArtwork(LayoutElement element, Func<string?, string?> remap)
     {
         return element switch
         {

@@ -31,23 +31,23 @@ public sealed partial class MainWindow : Window
     private static readonly Windows.UI.Color GroupOutlineColour = Windows.UI.Color.FromArgb(255, 232, 166, 58);
     private static readonly Windows.UI.Color GuideColour = Windows.UI.Color.FromArgb(255, 24, 200, 200);
     /// <summary>
-    /// Each entry pairs an element kind with its tool label and glyph string; Segmented and
-    /// DotMatrix use the same glyph, so only their labels tell them apart.
+    /// Each entry pairs an element kind with its tool label and glyph string; VfdDisplay and
+    /// LedDisplay use the same glyph, so only their labels tell them apart.
     /// </summary>
     private static readonly ValueTuple<InsertElementKind, string, string>[] InsertTools =
     [
-        (InsertElementKind.Screen, "Image", "\uEB9F"),
-        (InsertElementKind.Glass, "Glass", "\uE706"),
-        (InsertElementKind.Text, "Text", "\uE8D2"),
+        (InsertElementKind.StaticImage, "Image", "\uEB9F"),
+        (InsertElementKind.GlassOverlay, "Glass", "\uE706"),
+        (InsertElementKind.TextLabel, "Text", "\uE8D2"),
         (InsertElementKind.Lamp, "Lamp", "\uEA80"),
         (InsertElementKind.Button, "Button", "\uE8FB"),
-        (InsertElementKind.Reel, "Reel", "\uE7C4"),
-        (InsertElementKind.Segmented, "VFD", "\uE950"),
-        (InsertElementKind.DotMatrix, "LED", "\uE950"),
-        (InsertElementKind.Payout, "Payout", "\uE8C7"),
-        (InsertElementKind.Wins, "Wins", "\uE9D9"),
-        (InsertElementKind.Video, "Screen", "\uE7F4"),
-        (InsertElementKind.Backglass, "Back", "\uE91B"),
+        (InsertElementKind.ReelWindow, "Reel", "\uE7C4"),
+        (InsertElementKind.VfdDisplay, "VFD", "\uE950"),
+        (InsertElementKind.LedDisplay, "LED", "\uE950"),
+        (InsertElementKind.PayoutChute, "Payout", "\uE8C7"),
+        (InsertElementKind.WinPlan, "Wins", "\uE9D9"),
+        (InsertElementKind.VideoDisplay, "Screen", "\uE7F4"),
+        (InsertElementKind.Background, "Back", "\uE91B"),
     ];
     /// <summary>
     /// Always empty and only exposed read-only, so one instance can be shared wherever no artwork
