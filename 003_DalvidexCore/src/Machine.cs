@@ -17,6 +17,7 @@ using Dalvidex.Core.Cpu;
 using Dalvidex.Core.Devices;
 using Dalvidex.Core.Memory;
 using Dalvidex.Core.State;
+using Dalvidex.Core.Storage;
 using Dalvidex.Core.Programs.Mining;
 
 namespace Dalvidex.Core;
@@ -36,7 +37,7 @@ public sealed class Machine
     public CoinChannelMatch CoinChannels { get; }
     public Dalvidex.Core.Programs.ProgramCabinetFitment Fitment { get; }
     public PlutoBus Bus { get; }
-    public AtaDevice Ata => Bus.Ata;
+    public AtaDevice Ata => Bus.Ata!;
     public I2cBus I2cBus { get; }
     /// <summary>
     /// Null when the address-0x60 slave is absent; SetInputState then rejects register-backed
@@ -224,6 +225,139 @@ public sealed class Machine
     /// 0x3001283E, and masking with 0x1FFF gives slot 0x083E.
     /// </summary>
     private static uint WatchedPcSlot(uint pc) => (pc >> 1) & WatchedPcFilterMask;
+
+    /// <summary>
+    /// Builds the board for one program image: the CompactFlash card synthesised from
+    /// <paramref name="compactFlashRoot"/>, the I2C slaves, the bus with the image's ccTalk devices
+    /// and the image loaded into DRAM, the CPU and the event schedules. The image is mined for its
+    /// door list, terminal-id list, cabinet strap and coin channels; the strap, plugs, DIL switches
+    /// and seat are then applied and the diagnostic hooks set before the first Reset.
+    /// </summary>
+    /// <param name="diagnosticI2cSlavePresent">Whether the address-0x60 slave is fitted.</param>
+    /// <param name="enkaAttached">Whether the address-0x50 slave is fitted.</param>
+    /// <param name="plugs">The key plugs; null takes the program's recorded set, or PTP.</param>
+    /// <param name="dils">The DIL switches; null has every switch off.</param>
+    /// <param name="strapOverride">None lets the fitment decide how the cabinet strap is driven.</param>
+    /// <param name="communitySeat">The board's terminal on the community link, when it has one.</param>
+    /// <param name="captureReelWrites">
+    /// Watches writes to the reel state region (or the override window) instead of the fault bitmap.
+    /// </param>
+    public Machine(
+        S19Image image,
+        string compactFlashRoot,
+        FatFileSystemType fileSystemType = FatFileSystemType.Fat16,
+        bool diagnosticI2cSlavePresent = DefaultDiagnosticI2cSlavePresent,
+        bool enkaAttached = false,
+        int? sampleRateHz = null,
+        CabinetPlugs? plugs = null,
+        UartAttachment uart1Attachment = UartAttachment.CcTalk,
+        CabinetDilSwitches? dils = null,
+        UartAttachment uart2Attachment = UartAttachment.CcTalk,
+        UncataloguedInputLevel? uncataloguedInputs = null,
+        CabinetStrapOverride strapOverride = CabinetStrapOverride.None,
+        int? communitySeat = null,
+        bool captureReelSeeds = false,
+        bool captureReelWrites = false,
+        uint writeWatchStart = 0,
+        int writeWatchLength = 0,
+        bool writeWatchDistinctValues = false,
+        long reelWriteFromCycle = 0)
+    {
+        ArgumentNullException.ThrowIfNull(image);
+        ImageSha256 = image.Sha256;
+        _captureReelSeeds = captureReelSeeds;
+        _reelMoveSeeds = new List<ReelMoveSeed>();
+        _reelOptoPulseCounts = new long[PlutoFpga.ReelCount];
+        _captureReelWrites = captureReelWrites;
+        _writeWatchStartOverride = writeWatchStart;
+        _writeWatchLenOverride = writeWatchLength;
+        _writeWatchDistinctValues = writeWatchDistinctValues;
+        _writeWatchSeenValues = new HashSet<uint>();
+        _reelWriteFromCycle = reelWriteFromCycle;
+        _reelWrites = new List<ReelWriteCapture>();
+
+        var ata = new AtaDevice(FatVolumeBuilder.Build(compactFlashRoot, fileSystemType));
+        I2cBus = new I2cBus();
+        if (diagnosticI2cSlavePresent)
+        {
+            DiagnosticI2cSlave = new DiagnosticI2cSlave();
+            I2cBus.Register(0x60, DiagnosticI2cSlave);
+        }
+        if (enkaAttached)
+        {
+            DiagnosticI2cSlave50 = new DiagnosticI2cSlave();
+            I2cBus.Register(0x50, DiagnosticI2cSlave50);
+        }
+
+        Bus = new PlutoBus(ata, I2cBus, sampleRateHz, uart1Attachment, uart2Attachment,
+            CabinetCoinAcceptorCatalog.ForImage(ImageSha256), uncataloguedInputs,
+            CabinetHopperCatalog.ForImage(ImageSha256), CabinetNoteAcceptorCatalog.ForImage(ImageSha256));
+        Bus.LoadDram(image.BaseAddress, image.Data);
+        Bus.Fpga.InputCatalog = CabinetInputCatalog.ForImage(ImageSha256);
+        Bus.Fpga.LampCatalog = CabinetLampCatalog.ForImage(ImageSha256);
+        Bus.Fpga.LedDigits = CabinetLedCatalog.ForImage(ImageSha256);
+        Bus.Fpga.SetReelSymbolCounts(CabinetReelCatalog.ForImage(ImageSha256));
+        Cpu = new Coldfire(Bus, Bus.Mbar.InterruptController);
+        InputEvents = new InputEventScheduler();
+        CoinEvents = new CoinEventScheduler();
+        _applyScheduledCoin = ApplyScheduledCoin;
+        _applyScheduledInput = ApplyScheduledInput;
+
+        // Each miner yields nothing for an image without its table; the fallbacks say so in the
+        // match's own terms.
+        DoorList = new DoorListMiner().Mine(image.Data, image.BaseAddress)
+            ?? new DoorListMatch(0, Array.Empty<ushort>(), "no door walker recognised");
+        TerminalIdentity = new TerminalIdentityMiner().Mine(image.Data, image.BaseAddress)
+            ?? new TerminalIdentityMatch(0, Array.Empty<ushort>(), 0);
+        CabinetStrap = new CabinetStrapMiner().Mine(image.Data)
+            ?? new CabinetStrapMatch(null, false, CabinetStrapCoding.HardCoded, 0);
+        CoinChannels = new CoinChannelMiner().Mine(image.Data, image.BaseAddress)
+            ?? new CoinChannelMatch(0, Array.Empty<int>());
+        Fitment = Programs.ProgramRecordStore.Default.TryGet(ImageSha256, out var record) && record?.Fitment is { } recorded
+            ? recorded
+            : new Programs.ProgramCabinetFitment
+            {
+                DriveStrapLineHigh = CabinetStrap.LineHigh,
+                CabinetType = CabinetStrap.Coding.ToString(),
+                Note = CabinetStrap.Bit is { } bit
+                    ? $"mined: the image samples switch-bank bit {bit}"
+                    : "mined: the image drives no strap line",
+            };
+        Plugs = plugs ?? CabinetPlugs.ForProgram(ImageSha256);
+        Dils = dils ?? new CabinetDilSwitches();
+        CommunitySeat = communitySeat;
+
+        Bus.Fpga.CabinetStrapBit = strapOverride == CabinetStrapOverride.Undriven ? null : CabinetStrap.Bit;
+        Bus.Fpga.CabinetStrapLineHigh = strapOverride switch
+        {
+            CabinetStrapOverride.Low => false,
+            CabinetStrapOverride.High => true,
+            _ => Fitment.DriveStrapLineHigh,
+        };
+        Bus.Mbar.CoinAcceptor.ChannelValues = CoinChannels.Pence;
+        if (communitySeat is >= 2 and <= 16)
+            Bus.Fpga.TerminalIdPlugNibble = PlutoFpga.PlugNibbleForTerminal(communitySeat.Value);
+
+        Bus.Mbar.Uart1.TransmitObserver = OnCcTalkTransmit;
+        if (_captureReelWrites)
+        {
+            uint start = _writeWatchStartOverride != 0 ? _writeWatchStartOverride : ReelStateRegionStart;
+            uint length = _writeWatchLenOverride > 0
+                ? (uint)_writeWatchLenOverride
+                : ReelStateRegionEndExclusive - ReelStateRegionStart;
+            Bus.SetWriteObserver(start, start + length, OnReelWrite);
+        }
+        else
+        {
+            Bus.SetWriteObserver(FaultBitmapAddress, FaultBitmapAddress + 4, OnFaultBitmapWrite);
+        }
+        I2cBus.SlaveReadObserver = ObserveI2cRead;
+
+        _watchedPcFilter = new bool[WatchedPcFilterSize];
+        foreach (var pc in WatchedPcs)
+            _watchedPcFilter[WatchedPcSlot(pc)] = true;
+        Reset();
+    }
 
     /// <summary>
     /// Delivers one coin on the given channel; CoinEvents calls it once for each event that is due.
