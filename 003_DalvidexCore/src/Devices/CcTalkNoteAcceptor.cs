@@ -1,8 +1,8 @@
 /*
  * Emulates a ccTalk bill validator at address 40 that answers valid requests from host address 1,
  * assembling its frames byte by byte itself. It identifies itself, keeps the inhibit registers the
- * host writes, and reports an empty bill event buffer, since no note is ever inserted. It is not
- * part of the machine's saved state.
+ * host writes, and reports an empty bill event buffer, since no note is ever inserted. SaveState
+ * and RestoreState carry the inhibit registers and any unfinished frame.
  */
 namespace Dalvidex.Core.Devices;
 
@@ -77,6 +77,22 @@ public sealed class CcTalkNoteAcceptor : ICcTalkPeripheral
     {
         InhibitMask = value;
         return Ack();
+    }
+
+    internal void SaveState(System.IO.BinaryWriter writer)
+    {
+        State.StateSection.Write(writer, "CCTN");
+        writer.Write(InhibitMask);
+        writer.Write(MasterInhibit);
+        _frames.SaveState(writer);
+    }
+
+    internal void RestoreState(System.IO.BinaryReader reader)
+    {
+        State.StateSection.Expect(reader, "CCTN");
+        InhibitMask = reader.ReadUInt16();
+        MasterInhibit = reader.ReadByte();
+        _frames.RestoreState(reader);
     }
 
     private static byte[] Ack() => Reply([]);

@@ -614,6 +614,7 @@ public sealed class MbarBlock
         InterruptController.SaveState(writer);
         Timer1.SaveState(writer);
         Timer2.SaveState(writer);
+        Uart1.SaveState(writer);
         Uart2.SaveState(writer);
         Mbus.SaveState(writer);
         Dma0.SaveState(writer);
@@ -621,6 +622,7 @@ public sealed class MbarBlock
         CoinAcceptor.SaveState(writer);
         HopperA.SaveState(writer);
         HopperB.SaveState(writer);
+        NoteAcceptor.SaveState(writer);
     }
 
     internal void RestoreState(BinaryReader reader)
@@ -651,6 +653,7 @@ public sealed class MbarBlock
         InterruptController.RestoreState(reader);
         Timer1.RestoreState(reader);
         Timer2.RestoreState(reader);
+        Uart1.RestoreState(reader);
         Uart2.RestoreState(reader);
         Mbus.RestoreState(reader);
         Dma0.RestoreState(reader);
@@ -658,6 +661,7 @@ public sealed class MbarBlock
         CoinAcceptor.RestoreState(reader);
         HopperA.RestoreState(reader);
         HopperB.RestoreState(reader);
+        NoteAcceptor.RestoreState(reader);
         // The history and statistics are not saved, so they restart empty after a restore.
         _accesses.Clear();
         _offsetStatistics.Clear();

@@ -24,7 +24,7 @@ public static class MachineState
     /// <summary>
     /// Restore accepts only an exact match, so any change to a section's layout needs a new number.
     /// </summary>
-    public const int FormatVersion = 5;
+    public const int FormatVersion = 6;
 
     private const int Sha256ByteCount = 32;
 
