@@ -70,8 +70,8 @@ internal sealed class TestImages
     }
 
     /// <summary>
-    /// Writes the program as S3 records (all-zero lines are left out; the loader fills the gaps)
-    /// and an S7 entry record, and loads it back.
+    /// Writes the program as S3 records (all-zero lines but the last are left out; the loader fills
+    /// the gaps) and an S7 entry record, and loads it back.
     /// </summary>
     public (S19Image Image, string CompactFlashRoot) Save()
     {
@@ -81,7 +81,7 @@ internal sealed class TestImages
         for (var offset = 0; offset < _bytes.Length; offset += 16)
         {
             var line = _bytes.AsSpan(offset, Math.Min(16, _bytes.Length - offset));
-            if (line.IndexOfAnyExcept((byte)0) >= 0)
+            if (line.IndexOfAnyExcept((byte)0) >= 0 || offset + 16 >= _bytes.Length)
                 lines.Add(S19ImageTests.Record('3', Base + (uint)offset, 4, line.ToArray()));
         }
 
