@@ -321,7 +321,7 @@ public sealed class Machine
                 CabinetType = CabinetStrap.Coding.ToString(),
                 Note = CabinetStrap.Bit is { } bit
                     ? $"mined: the image samples switch-bank bit {bit}"
-                    : "mined: the image drives no strap line",
+                    : "mined: the strap line decides nothing in this image",
             };
         Plugs = plugs ?? CabinetPlugs.ForProgram(ImageSha256);
         Dils = dils ?? new CabinetDilSwitches();
