@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
 #pragma warning disable CS8600 // Converting null literal or possible null value to non-nullable type.
@@ -35,13 +36,19 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
 
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
+    internal static class NativeMethods
+    {
+        [DllImport("Microsoft.WindowsAppRuntime.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+        internal static extern int WindowsAppRuntime_EnsureIsLoaded();
+    }
+
     internal class AutoInitialize
     {
         internal static void AccessWindowsAppSDK()
         {
             // The variable is set first so it is already in the environment when the load call
             // runs, and BaseDirectory is the folder holding the app's assemblies.
-            System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", AppContext.BaseDirectory);
+            global::System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", AppContext.BaseDirectory);
             NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
         }
     }
