@@ -49,8 +49,8 @@ public sealed class MachineInfoWindow : Window
             SecondaryWindowLayout.Caption("Path"),
             SecondaryWindowLayout.Mono(identity.Value.Path),
             SecondaryWindowLayout.Caption("SHA-256"),
-            SecondaryWindowLayout.Mono(identity.Value.Hash),
+            SecondaryWindowLayout.Mono(identity.Value.Sha256),
             SecondaryWindowLayout.Caption("CompactFlash root"),
-            SecondaryWindowLayout.Mono(identity.Value.Root));
+            SecondaryWindowLayout.Mono(identity.Value.Cartridge));
     }
 }

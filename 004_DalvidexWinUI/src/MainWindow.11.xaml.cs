@@ -89,12 +89,7 @@ public sealed partial class MainWindow : Window
 
     private sealed record ButtonAction(string Label, string Input, int? CoinChannel);
 
-    private sealed record ExtractSource(
-        string Label, byte[] Bytes, double X, double Y, double Width, double Height, ImageFit Fit);
-
     private sealed record PendingExtract(string What, Func<ElementBounds, Task> Complete);
-
-    private sealed partial record ImportedSprite(string AssetPath, int Width, int Height, bool Keyed);
 
     /// <summary>
     /// Indexes 0, 4 and 8 go to major and 1, 2 and 3 to minor; a negative index such as -4 also

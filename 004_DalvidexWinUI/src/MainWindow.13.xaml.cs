@@ -498,7 +498,7 @@ public sealed partial class MainWindow : Window
                 // The edit is applied before the switch and the reload, because Reload reads the
                 // skins from the edit model and must see the new one to select its row.
                 this.owner.ApplySkinManifestEdit(layoutManifest, manifest, "Duplicated " + MainWindow.StyleName(layoutManifest, guid) + ".");
-                this.owner.SwitchActiveSkin(new global::System.Nullable<global::System.Guid>(item.Id), restoreLayout: true);
+                this.owner.SwitchActiveSkin(new global::System.Nullable<global::System.Guid>(item.Id), remember: true);
                 this.Reload(new global::System.Nullable<global::System.Guid>(item.Id));
             }
         }
@@ -552,7 +552,7 @@ public sealed partial class MainWindow : Window
             // that no longer exists.
             if (this.owner._activeSkinId == guid)
             {
-                this.owner.SwitchActiveSkin(null, restoreLayout: true);
+                this.owner.SwitchActiveSkin(null, remember: true);
             }
 
             // Passing null makes Reload fall back to the active skin, which is Base after deleting

@@ -616,8 +616,8 @@ public sealed partial class MainWindow
     private void OnMenuArrangeAlignTop(object sender, RoutedEventArgs e) => Align(AlignEdge.Top);
     private void OnMenuArrangeAlignMiddle(object sender, RoutedEventArgs e) => Align(AlignEdge.CentreY);
     private void OnMenuArrangeAlignBottom(object sender, RoutedEventArgs e) => Align(AlignEdge.Bottom);
-    private void OnMenuArrangeDistributeHorizontally(object sender, RoutedEventArgs e) => Distribute(horizontal: true);
-    private void OnMenuArrangeDistributeVertically(object sender, RoutedEventArgs e) => Distribute(horizontal: false);
+    private void OnMenuArrangeDistributeHorizontally(object sender, RoutedEventArgs e) => Distribute(horizontally: true);
+    private void OnMenuArrangeDistributeVertically(object sender, RoutedEventArgs e) => Distribute(horizontally: false);
 
     private void Restack(bool toFront)
     {

@@ -27,7 +27,7 @@ namespace Dalvidex.WinUI
     /// The application window: its toolbar, status bar, statistics panels
     /// and cabinet style editing.
     /// </summary>
-    public sealed partial class MainWindow : Window, IComponentConnector
+    public sealed partial class MainWindow : Window
     {
         private void OnSkinSelectorChanged(object sender, SelectionChangedEventArgs e)
         {

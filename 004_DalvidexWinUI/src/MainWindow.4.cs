@@ -67,7 +67,7 @@ public sealed partial class MainWindow
     // identity as well as the slot, so a hand still on another peripheral
     // cannot release this one's input. The timestamp is refreshed while the
     // repeat arrives so an emulator or UI stall cannot read as release.
-    private readonly Dictionary<VirtualKey, (int Slot, DateTime LastSeenUtc)> _heldKeys = [];
+    private readonly Dictionary<VirtualKey, (int Board, DateTime At)> _heldKeys = [];
     /// <summary>
     /// A set, so one device and slot pair is recorded as held at most once however many presses
     /// arrive.

@@ -286,7 +286,7 @@ public sealed partial class MainWindow : Window
         // narrowed selection.
         RebuildEditorLayer();
         RebuildElementList();
-        OnSelectionChanged(rebuildPropertyDock: true);
+        OnSelectionChanged(syncList: true);
         SetStatus(board is { } focused
             ? $"Working on {BoardLabel(focused)}. The rest of the cabinet is still drawn, and nothing on it can be selected or dragged."
             : "Working on the whole cabinet again.");
@@ -333,7 +333,7 @@ public sealed partial class MainWindow : Window
                 // The element may have left the focused board, so redraw at once.
                 RebuildEditorLayer();
                 RebuildElementList();
-                OnSelectionChanged(rebuildPropertyDock: true);
+                OnSelectionChanged(syncList: true);
             }
             return;
         }
@@ -358,7 +358,7 @@ public sealed partial class MainWindow : Window
         CommitElementChange(records);
         RebuildEditorLayer();
         RebuildElementList();
-        OnSelectionChanged(rebuildPropertyDock: true);
+        OnSelectionChanged(syncList: true);
         SetStatus($"Moved {Describe(records.Count)} onto {BoardLabel(board)}.");
     }
 
@@ -504,10 +504,10 @@ public sealed partial class MainWindow : Window
         menu.Items.Add(SelectionContextItem("Duplicate", hasSelection, model, ids, DuplicateSelection));
         menu.Items.Add(SelectionContextItem("Delete", hasSelection, model, ids, DeleteSelection));
         menu.Items.Add(new MenuFlyoutSeparator());
-        menu.Items.Add(SelectionContextItem("Bring to Front", hasSelection, model, ids, () => Restack(front: true)));
+        menu.Items.Add(SelectionContextItem("Bring to Front", hasSelection, model, ids, () => Restack(toFront: true)));
         menu.Items.Add(SelectionContextItem("Bring Forward", hasSelection, model, ids, () => RestackOneStep(true)));
         menu.Items.Add(SelectionContextItem("Send Backward", hasSelection, model, ids, () => RestackOneStep(false)));
-        menu.Items.Add(SelectionContextItem("Send to Back", hasSelection, model, ids, () => Restack(front: false)));
+        menu.Items.Add(SelectionContextItem("Send to Back", hasSelection, model, ids, () => Restack(toFront: false)));
         menu.Items.Add(new MenuFlyoutSeparator());
         // A locked element offers only Unlock. Pinning is shown but disabled until it is unlocked.
         if (pressedLocked)

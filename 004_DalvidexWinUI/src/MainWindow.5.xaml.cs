@@ -80,24 +80,6 @@ namespace Dalvidex.WinUI
         );
 
         /// <summary>
-        /// A crop pending placement.
-        /// </summary>
-        private sealed class PendingExtract
-        {
-            /// <summary>
-            /// Noun phrase dropped into the status prompt "Drag a box round the {What}", so it has
-            /// to read as the thing being cut out.
-            /// </summary>
-            public string What { get; init; } = "";
-            /// <summary>
-            /// Receives the dragged canvas box once it passes ExtractAsync's size check, and its
-            /// task is what ExtractAsync returns. Every creator must set it, because ExtractAsync
-            /// calls it without a null check.
-            /// </summary>
-            public Func<ElementBounds, Task> Complete { get; init; } = null!;
-        }
-
-        /// <summary>
         /// Which element type ExtractNewElementAsync builds from a fresh crop. In Create, Name and
         /// NextStep any value other than Lamp or Button falls to the Image branch.
         /// </summary>
@@ -106,6 +88,7 @@ namespace Dalvidex.WinUI
             Image,
             Lamp,
             Button,
+            Tile,
         }
 
         /// <summary>

@@ -11,6 +11,7 @@
 using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -516,7 +517,7 @@ public sealed partial class MainWindow : Window
                 // the text is still committed.
                 try
                 {
-                    swatch.Fill = LayoutBrushes.Resolve(box.Text);
+                    swatch.Fill = LayoutBrushes.ResolveOrNull(box.Text) ?? swatch.Fill;
                 }
                 catch
                 {

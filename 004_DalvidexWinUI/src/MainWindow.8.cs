@@ -205,13 +205,6 @@ public sealed partial class MainWindow : Window
         Lit,
     }
 
-    private enum ExtractedKind
-    {
-        Image,
-        Lamp,
-        Button,
-    }
-
     /// <summary>
     /// Four ints in sequential layout; the order left, right, top, bottom is the layout handed
     /// across interop.

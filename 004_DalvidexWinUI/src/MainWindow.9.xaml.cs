@@ -291,7 +291,7 @@ public sealed partial class MainWindow
     /// Losing focus with a key still held would leave that input pressed forever, so
     /// everything is released when the window stops being the foreground one.
     /// </summary>
-    private void OnWindowActivated(object sender, WindowActivatedEventArgs args)
+    private void OnWindowActivated(object sender, Microsoft.UI.Xaml.WindowActivatedEventArgs args)
     {
         if (args.WindowActivationState == WindowActivationState.Deactivated)
         {
@@ -446,7 +446,7 @@ public sealed partial class MainWindow
     /// the edited button takes the chord. Both replacements go into one undo action, so a single
     /// undo restores both.
     /// </summary>
-    private void ApplyKeyMappingChange(KeyMappingEntry entry, KeyChord chord, KeyMappingEntry? conflict)
+    private void ApplyKeyMappingChange(KeyMappingEntry entry, KeyChord? chord, KeyMappingEntry? conflict)
     {
         if (_editModel?.Find(entry.Id) is not ButtonElement edited)
         {
@@ -558,8 +558,8 @@ public sealed partial class MainWindow
     private void RegisterKioskAccelerators()
     {
         // ExitKiosk closes the window rather than restoring an unlocked view.
-        AddAppKey(VirtualKey.Q, VirtualKeyModifiers.Control | VirtualKeyModifiers.Shift, ExitKiosk, global: true);
-        AddAppKey(VirtualKey.G, VirtualKeyModifiers.Control | VirtualKeyModifiers.Shift, ToggleActiveStationAutoplay, global: true);
+        AddAppKey(VirtualKey.Q, VirtualKeyModifiers.Control | VirtualKeyModifiers.Shift, ExitKiosk, availableInKiosk: true);
+        AddAppKey(VirtualKey.G, VirtualKeyModifiers.Control | VirtualKeyModifiers.Shift, ToggleActiveStationAutoplay, availableInKiosk: true);
     }
 
     private void ExitKiosk()
@@ -721,7 +721,7 @@ public sealed partial class MainWindow
         RenderWorkingLayout();
         RebuildBoardFilter();
         RebuildElementList();
-        OnSelectionChanged(reselected: true);
+        OnSelectionChanged(syncList: true);
     }
 
     /// <summary>

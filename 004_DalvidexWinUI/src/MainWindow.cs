@@ -455,11 +455,11 @@ public sealed partial class MainWindow
     // handlers and the insert tools, then brings the chrome up to date.
     void InitialiseEditor()
     {
-        AddAppKey(VirtualKey.F2, VirtualKeyModifiers.None, () => SetEditMode(!_editMode), capture: false);
-        AddAppKey(VirtualKey.S, VirtualKeyModifiers.Control, SaveLayout, capture: false);
+        AddAppKey(VirtualKey.F2, VirtualKeyModifiers.None, () => SetEditMode(!_editMode), availableInKiosk: false);
+        AddAppKey(VirtualKey.S, VirtualKeyModifiers.Control, SaveLayout, availableInKiosk: false);
         // The save-as task is discarded, so the key handler returns before the dialog finishes.
-        AddAppKey(VirtualKey.S, VirtualKeyModifiers.Control | VirtualKeyModifiers.Shift, () => _ = SaveLayoutAsAsync(), capture: false);
-        AddAppKey(VirtualKey.N, VirtualKeyModifiers.Control, NewLayout, capture: false);
+        AddAppKey(VirtualKey.S, VirtualKeyModifiers.Control | VirtualKeyModifiers.Shift, () => _ = SaveLayoutAsAsync(), availableInKiosk: false);
+        AddAppKey(VirtualKey.N, VirtualKeyModifiers.Control, NewLayout, availableInKiosk: false);
         RegisterEditAccelerators();
         RegisterEditorLayerHandlers();
         // The insert tools are created before UpdateEditMenuState, whose UpdateInsertState walks
@@ -527,7 +527,7 @@ public sealed partial class MainWindow
             // These clean-ups run only when leaving edit mode; turning it on keeps nothing from
             // before.
             FinishNudgeBurst();
-            DisarmFormatPainter(quiet: true);
+            DisarmFormatPainter(announce: false);
             StopLampIdentify();
         }
         // The flag is set before the chrome rebuilds below, because UpdateEditMenuState and others

@@ -13,7 +13,7 @@ using Dalvidex.Layout;
 
 namespace Dalvidex.WinUI
 {
-    public sealed partial class MainWindow : Window, Microsoft.UI.Xaml.Markup.IComponentConnector
+    public sealed partial class MainWindow : Window
     {
         private async Task ExtractFromBoxAsync(ElementBounds box)
         {
@@ -370,7 +370,7 @@ namespace Dalvidex.WinUI
                 : $"Imported {imported.Name}; {unmatched.Count} source element{(unmatched.Count == 1 ? "" : "s")} did not match by name and kind: " +
                     string.Join(", ", unmatched));
 
-            SwitchActiveSkin(imported.Id, autoApply: true);
+            SwitchActiveSkin(imported.Id, remember: true);
 
             if (otherMachine)
             {

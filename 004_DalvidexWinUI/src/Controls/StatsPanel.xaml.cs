@@ -299,7 +299,7 @@ public sealed partial class StatsPanel : UserControl
         _liveDrift.Fold(
             CabinetAccountingSnapshot.CalculateDriftPence(percent, _life.StakedPence, _life.WinningsPence),
             CabinetAccountingSnapshot.CalculateDriftPence(percent, stats.StakedPence, stats.WinningsPence),
-            freshStart: _life.StakedPence == 0 && _life.WinningsPence == 0);
+            machineCleared: _life.StakedPence == 0 && _life.WinningsPence == 0);
 
         // The meters' own basis, counted fresh while the meters' turnover and winnings are both zero.
         _meterDrift.Fold(
@@ -307,7 +307,7 @@ public sealed partial class StatsPanel : UserControl
                 percent, stats.MeterTurnoverPence, stats.MeterWinningsPence),
             CabinetAccountingSnapshot.CalculateDriftPence(
                 percent, stats.SessionMeterTurnoverPence, stats.SessionMeterWinningsPence),
-            freshStart: stats.MeterTurnoverPence == 0 && stats.MeterWinningsPence == 0);
+            machineCleared: stats.MeterTurnoverPence == 0 && stats.MeterWinningsPence == 0);
 
         // _life was replaced in Accumulate, so the watermarks are copied back into it on every
         // tick for SaveOwnLifetime to write.
