@@ -31,19 +31,11 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Dalvidex.Core.Audio;
-using Dalvidex.Core.Backplot;
-using Dalvidex.Core.Database;
-using Dalvidex.Core.Savestates;
-using Dalvidex.Core.TraceLog;
 using Dalvidex.Editing;
 using Dalvidex.Layout;
-using Dalvidex.Layout.Themes;
-using Dalvidex.WinUI.Cabinet;
 using Dalvidex.WinUI.Controls;
 using Dalvidex.WinUI.Dialogs;
 using Dalvidex.WinUI.Rendering;
-using Dalvidex.WinUI.RomEditing;
-using Dalvidex.WinUI.Video;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Graphics.Imaging;
@@ -51,8 +43,6 @@ using Windows.Storage;
 using Windows.System;
 using Windows.UI;
 using WinRT.Interop;
-using MouseButton = Dalvidex.Core.Output.MouseButton;
-using Dalvidex.WinUI.HiScores;
 
 namespace Dalvidex.WinUI
 {
