@@ -693,7 +693,7 @@ public sealed partial class MainWindow
         Cabinet.InputChanged += (_, args) =>
         {
             TrackPointerHeldInput(args.Input, args.Down, args.Board);
-            _host.SetInputState(args.Input, args.Down, downForMs: args.Down ? 0 : MinPressHoldMs, board: args.Board);
+            _host.SetInputState(args.Input, args.Down, delayMs: args.Down ? 0 : MinPressHoldMs, board: args.Board);
         };
         Cabinet.CoinInserted += (_, args) => _host.InjectCoin(args.Channel, args.Board);
     }
