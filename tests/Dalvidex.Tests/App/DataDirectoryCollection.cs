@@ -1,0 +1,31 @@
+namespace Dalvidex.Tests.App;
+
+/// <summary>
+/// Tests that point DALVIDEX_DATA_DIR at a temporary folder run one at a time: the variable is
+/// process-wide, and the app's storage paths read it on every call.
+/// </summary>
+[CollectionDefinition(Name)]
+public sealed class DataDirectoryCollection
+{
+    public const string Name = "DALVIDEX_DATA_DIR";
+}
+
+/// <summary>A temporary data directory, set as DALVIDEX_DATA_DIR for the life of the test.</summary>
+internal sealed class TempDataDirectory : IDisposable
+{
+    private readonly string? _previous = Environment.GetEnvironmentVariable("DALVIDEX_DATA_DIR");
+
+    public TempDataDirectory()
+    {
+        Path = Directory.CreateTempSubdirectory("dalvidex-app-").FullName;
+        Environment.SetEnvironmentVariable("DALVIDEX_DATA_DIR", Path);
+    }
+
+    public string Path { get; }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("DALVIDEX_DATA_DIR", _previous);
+        try { Directory.Delete(Path, recursive: true); } catch (IOException) { }
+    }
+}
