@@ -34,7 +34,6 @@ using Dalvidex.Core.Audio;
 using Dalvidex.Editing;
 using Dalvidex.Layout;
 using Dalvidex.WinUI.Controls;
-using Dalvidex.WinUI.Dialogs;
 using Dalvidex.WinUI.Rendering;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;

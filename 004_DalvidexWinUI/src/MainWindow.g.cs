@@ -370,7 +370,7 @@ namespace Dalvidex.WinUI
                 : $"Imported {imported.Name}; {unmatched.Count} source element{(unmatched.Count == 1 ? "" : "s")} did not match by name and kind: " +
                     string.Join(", ", unmatched));
 
-            SwitchActiveSkin(imported.Id, remember: true);
+            SwitchActiveSkin(imported.Id, autoApply: true);
 
             if (otherMachine)
             {
