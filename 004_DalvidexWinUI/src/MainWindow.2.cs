@@ -393,12 +393,12 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     /// Pairs each selected Id with the element object the model holds now, dropping Ids it cannot
     /// find. CommitElementChange later compares these objects with whatever Find returns then.
     /// </summary>
-    private List<(string Id, LayoutElement Before)> SelectionRecords()
+    private List<(string Id, LayoutElement Element)> SelectionRecords()
     {
         return _selected
             .Select(id => (Id: id, Element: _editModel?.Find(id)))
             .Where(item => item.Element is not null)
-            .Select(item => (item.Id, Before: item.Element!))
+            .Select(item => (item.Id, item.Element!))
             .ToList();
     }
 

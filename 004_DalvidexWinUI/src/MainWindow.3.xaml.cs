@@ -114,8 +114,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
 
     private bool TryPickArtwork(out string assetPath)
     {
-        // The out value must be assigned on every path. The importer then fills it through the ref
-        // argument.
+        // The out value must be assigned on every path. The importer then fills it through its own
+        // out argument.
         assetPath = string.Empty;
         // The dialog opens in the layout file's folder, or in the resolved layouts location when
         // the layout has no path yet.
@@ -131,7 +131,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         if (source is null)
             return false;
         string? note = null;
-        if (!ImageAssetImporter.TryAdd(source, _layoutAssets, ref assetPath, ref note))
+        if (!ImageAssetImporter.TryAdd(source, _layoutAssets, out assetPath, out note))
         {
             SetStatus(note ?? "The selected image could not be imported.");
             return false;
@@ -192,7 +192,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     {
         if (_editModel?.Find(id) is null || !TryPickArtwork(out var assetPath))
             return;
-        Commit(id, element => apply(element, assetPath));
+        Commit<LayoutElement>(id, element => apply(element, assetPath));
         UpdatePropertyDock();
         SetStatus("Artwork changed.");
     }
@@ -202,7 +202,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         if (_editModel?.Find(id) is null)
             return;
         // Null is passed as the path, which leaves the slot empty.
-        Commit(id, element => apply(element, null));
+        Commit<LayoutElement>(id, element => apply(element, null));
         UpdatePropertyDock();
         SetStatus(note);
     }
@@ -311,14 +311,14 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     }
 
     /// One tidy lamp-reference row: the binding as a catalogue-backed picker, plus the matrix clipboard.
-    private void AddLampPickerRow(string elementId, string header, string? current, bool allowNone, Action<string> commit)
+    private void AddLampPickerRow(string elementId, string header, string? current, bool blankAllowed, Action<string> commit)
     {
         // Board 0 is used when the element cannot be found.
         var board = _editModel?.Find(elementId)?.Board ?? 0;
         var picker = new Button { Content = LampLabel(current, board), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
         // Both handlers update the captured current value, so reopening the picker starts from the
         // latest binding.
-        picker.Click += (_, _) => OpenLampPicker(picker, elementId, current, allowNone, lamp => { commit(lamp); current = lamp; picker.Content = LampLabel(lamp, board); });
+        picker.Click += (_, _) => OpenLampPicker(picker, elementId, current, blankAllowed, lamp => { commit(lamp); current = lamp; picker.Content = LampLabel(lamp, board); });
         var paste = new Button { Content = "Paste" };
         ToolTipService.SetToolTip(paste, "Bind the lamp reference on the clipboard, copied from the lamp matrix.");
         paste.Click += async (_, _) =>
