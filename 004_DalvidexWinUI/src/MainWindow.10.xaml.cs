@@ -233,7 +233,7 @@ public sealed partial class MainWindow : Window
         try
         {
             // As with adding, a roster refusal leaves the file untouched and the machine running.
-            bundle.Manifest = LinkedCabinetRoster.RemoveStation(bundle.Manifest);
+            bundle.Manifest = LinkedCabinetRoster.RemoveStation(bundle.Manifest, players[^1].Board);
         }
         catch (InvalidDataException error)
         {
