@@ -2,9 +2,9 @@ namespace Dalvidex.Tests.App;
 
 /// <summary>
 /// Tests that point DALVIDEX_DATA_DIR at a temporary folder run one at a time: the variable is
-/// process-wide, and the app's storage paths read it on every call.
+/// process-wide, and the app's storage paths read it on every call, so they run apart from all others.
 /// </summary>
-[CollectionDefinition(Name)]
+[CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class DataDirectoryCollection
 {
     public const string Name = "DALVIDEX_DATA_DIR";

@@ -3,7 +3,7 @@ using Dalvidex.WinUI;
 namespace Dalvidex.Tests.App;
 
 [Collection(DataDirectoryCollection.Name)]
-public sealed class CrashLogTests
+public sealed class StartPathLogTests
 {
     [Fact]
     public void Each_failure_is_appended_with_its_source_exception_and_detail()
