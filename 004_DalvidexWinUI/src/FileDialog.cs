@@ -80,7 +80,7 @@ internal static partial class FileDialog
     /// <returns>The chosen path, or null if the user cancelled.</returns>
     public static string? PickSaveFile(nint ownerHandle, string? initialFolder,
         string suggestedName, (string Name, string Spec)[]? filters,
-        string defaultExtension, string caption)
+        string defaultExtension, string title)
     {
         IFileSaveDialog dialog = (IFileSaveDialog)new FileSaveDialogRcw();
 
@@ -96,7 +96,7 @@ internal static partial class FileDialog
                 dialog.SetFileTypes((uint)specs.Length, specs);
             }
 
-            dialog.SetTitle(caption);
+            dialog.SetTitle(title);
             // SetFileName pre-fills the name box; SetDefaultExtension appends the extension when
             // the typed name has none, so "report" with "txt" is saved as "report.txt".
             dialog.SetFileName(suggestedName);

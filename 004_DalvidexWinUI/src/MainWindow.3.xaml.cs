@@ -114,8 +114,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
 
     private bool TryPickArtwork(out string assetPath)
     {
-        // The out value must be assigned on every path. The importer then fills it through its own
-        // out argument.
+        // The out value must be assigned on every path. The importer then fills it through its out
+        // argument.
         assetPath = string.Empty;
         // The dialog opens in the layout file's folder, or in the resolved layouts location when
         // the layout has no path yet.
