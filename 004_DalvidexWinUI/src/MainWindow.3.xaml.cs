@@ -25,11 +25,8 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
 using Dalvidex.Core.Devices;
-using Dalvidex.Core.Diagnostics;
 using Dalvidex.Layout;
 using Dalvidex.Editing;
-using Dalvidex.Hardware;
-using Dalvidex.UI;
 using CabBg = Dalvidex.Layout.BackgroundElement;
 using CabGlass = Dalvidex.Layout.GlassOverlayElement;
 using Windows.Storage.Pickers;
@@ -195,7 +192,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     {
         if (_editModel?.Find(id) is null || !TryPickArtwork(out var assetPath))
             return;
-        Commit(id, element => apply(element, assetPath));
+        Commit<LayoutElement>(id, element => apply(element, assetPath));
         UpdatePropertyDock();
         SetStatus("Artwork changed.");
     }
@@ -205,7 +202,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         if (_editModel?.Find(id) is null)
             return;
         // Null is passed as the path, which leaves the slot empty.
-        Commit(id, element => apply(element, null));
+        Commit<LayoutElement>(id, element => apply(element, null));
         UpdatePropertyDock();
         SetStatus(note);
     }
@@ -314,14 +311,14 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     }
 
     /// One tidy lamp-reference row: the binding as a catalogue-backed picker, plus the matrix clipboard.
-    private void AddLampPickerRow(string elementId, string header, string? current, bool allowNone, Action<string> commit)
+    private void AddLampPickerRow(string elementId, string header, string? current, bool blankAllowed, Action<string> commit)
     {
         // Board 0 is used when the element cannot be found.
         var board = _editModel?.Find(elementId)?.Board ?? 0;
         var picker = new Button { Content = LampLabel(current, board), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
         // Both handlers update the captured current value, so reopening the picker starts from the
         // latest binding.
-        picker.Click += (_, _) => OpenLampPicker(picker, elementId, current, allowNone, lamp => { commit(lamp); current = lamp; picker.Content = LampLabel(lamp, board); });
+        picker.Click += (_, _) => OpenLampPicker(picker, elementId, current, blankAllowed, lamp => { commit(lamp); current = lamp; picker.Content = LampLabel(lamp, board); });
         var paste = new Button { Content = "Paste" };
         ToolTipService.SetToolTip(paste, "Bind the lamp reference on the clipboard, copied from the lamp matrix.");
         paste.Click += async (_, _) =>

@@ -31,18 +31,10 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Dalvidex.Core.Audio;
-using Dalvidex.Core.Backplot;
-using Dalvidex.Core.Database;
-using Dalvidex.Core.Savestates;
-using Dalvidex.Core.TraceLog;
 using Dalvidex.Editing;
 using Dalvidex.Layout;
-using Dalvidex.Layout.Themes;
-using Dalvidex.WinUI.Cabinet;
 using Dalvidex.WinUI.Controls;
 using Dalvidex.WinUI.Rendering;
-using Dalvidex.WinUI.RomEditing;
-using Dalvidex.WinUI.Video;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Graphics.Imaging;
@@ -50,8 +42,6 @@ using Windows.Storage;
 using Windows.System;
 using Windows.UI;
 using WinRT.Interop;
-using MouseButton = Dalvidex.Core.Output.MouseButton;
-using Dalvidex.WinUI.HiScores;
 
 namespace Dalvidex.WinUI
 {
@@ -79,24 +69,6 @@ namespace Dalvidex.WinUI
         );
 
         /// <summary>
-        /// A crop pending placement.
-        /// </summary>
-        private sealed class PendingExtract
-        {
-            /// <summary>
-            /// Noun phrase dropped into the status prompt "Drag a box round the {What}", so it has
-            /// to read as the thing being cut out.
-            /// </summary>
-            public string What { get; init; } = "";
-            /// <summary>
-            /// Receives the dragged canvas box once it passes ExtractAsync's size check, and its
-            /// task is what ExtractAsync returns. Every creator must set it, because ExtractAsync
-            /// calls it without a null check.
-            /// </summary>
-            public Func<ElementBounds, Task> Complete { get; init; } = null!;
-        }
-
-        /// <summary>
         /// Which element type ExtractNewElementAsync builds from a fresh crop. In Create, Name and
         /// NextStep any value other than Lamp or Button falls to the Image branch.
         /// </summary>
@@ -105,6 +77,7 @@ namespace Dalvidex.WinUI
             Image,
             Lamp,
             Button,
+            Tile,
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ using Dalvidex.Layout;
 
 namespace Dalvidex.WinUI
 {
-    public sealed partial class MainWindow : Window, Microsoft.UI.Xaml.Markup.IComponentConnector
+    public sealed partial class MainWindow : Window
     {
         private async Task ExtractFromBoxAsync(ElementBounds box)
         {
