@@ -352,7 +352,7 @@ namespace Dalvidex.WinUI
             // The key encodes each station's board and machine in claim order. For example, boards
             // 0 and 1 running machines A and B give "0:A|1:B", and any change to that order or set
             // forces a rebuild.
-            var key = string.Join('|', stations.Select(station => $"{station.Profile.Board}:{station.Machine}"));
+            var key = string.Join('|', stations.Select(station => $"{station.Profile.Board}:{station.BatteryPath}"));
             if (key == _stationStatsKey) { return; }
             _stationStatsKey = key;
 
