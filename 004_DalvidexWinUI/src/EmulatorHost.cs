@@ -1367,7 +1367,12 @@ public sealed class EmulatorHost : IDisposable
     private void Run()
     {
         // 1 ms timer resolution for the whole engine life, released in finally.
-        timeBeginPeriod(1);
+        // The multimedia timer is a Windows API; elsewhere the scheduler's own resolution stands.
+        if (OperatingSystem.IsWindows())
+        {
+            timeBeginPeriod(1);
+        }
+
         try
         {
             // The image is read once for the whole program life, not once per power-up.
@@ -1400,7 +1405,10 @@ public sealed class EmulatorHost : IDisposable
         {
             // A repeat of the per-power-up close; by now the sink list is usually already empty.
             CloseAudio();
-            timeEndPeriod(1);
+            if (OperatingSystem.IsWindows())
+            {
+                timeEndPeriod(1);
+            }
         }
     }
 
