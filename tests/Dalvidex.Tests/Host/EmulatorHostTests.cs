@@ -1,0 +1,265 @@
+/*
+ * The engine host's jobs, run through its own source linked from the app: a cabinet opened from a
+ * hand-made S19 image starts on the host's thread and publishes what the image does. The image
+ * writes "HI" to the VFD over the display's clock and data lines, puts a marker in battery SRAM,
+ * sets a 20p stake and a credit in the PTP meter words, then takes one stake off the credit after
+ * every delay, which the accounting counts as a game.
+ */
+using System.Text;
+using Dalvidex.Core.State;
+using Dalvidex.WinUI;
+using Microsoft.Data.Sqlite;
+
+namespace Dalvidex.Tests.Host;
+
+[CollectionDefinition(nameof(HostDataDirectory), DisableParallelization = true)]
+public sealed class HostDataDirectory
+{
+}
+
+[Collection(nameof(HostDataDirectory))]
+public sealed class EmulatorHostTests : IDisposable
+{
+    private static readonly TimeSpan Patience = TimeSpan.FromSeconds(60);
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "dalvidex-host-" + Guid.NewGuid().ToString("N"));
+    private readonly string? _previousDataDirectory = Environment.GetEnvironmentVariable(DalvidexDataDirectory.EnvironmentVariable);
+
+    public EmulatorHostTests()
+    {
+        Directory.CreateDirectory(_root);
+        Environment.SetEnvironmentVariable(DalvidexDataDirectory.EnvironmentVariable, Path.Combine(_root, "data"));
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable(DalvidexDataDirectory.EnvironmentVariable, _previousDataDirectory);
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_root, recursive: true);
+    }
+
+    [Fact]
+    public void TheHostStartsAndPublishesTheTextTheImageWrote()
+    {
+        using EmulatorHost host = StartHost();
+
+        CabinetSnapshot snapshot = WaitFor(host, s => s.VfdText.StartsWith("HI", StringComparison.Ordinal));
+
+        Assert.Equal(CabinetRunState.Booting, snapshot.State);
+        Assert.True(snapshot.Instructions > 0);
+        Assert.Contains("<AF>HI", snapshot.DisplayText, StringComparison.Ordinal);
+    }
+
+    [Fact]
+    public void AnInputAndACoinReachTheBoard()
+    {
+        using EmulatorHost host = StartHost();
+        WaitFor(host, s => s.Instructions > 0);
+
+        host.SetInputState("start", true);
+        host.InjectCoin(3);
+
+        CabinetSnapshot snapshot = WaitFor(host, s => s.InputStates["start"] && s.CoinsAccepted + s.CoinsRejected == 1);
+        Assert.False(snapshot.InputStates["collect"]);
+    }
+
+    [Fact]
+    public void ASavedStateRestoredGivesBackTheSavedMachine()
+    {
+        using EmulatorHost host = StartHost();
+        WaitFor(host, s => s.Stats.GamesPlayed >= 1);
+        host.Paused = true;
+        CabinetSnapshot saved = WaitFor(host, s => s.Paused);
+        string path = Path.Combine(_root, "saved.state");
+
+        host.RequestSaveState(path);
+        WaitFor(host, _ => host.LastSnapshotResult is not null);
+        Assert.StartsWith("Save state written", host.LastSnapshotResult);
+        host.Paused = false;
+        WaitFor(host, s => s.Stats.CreditPence < saved.Stats.CreditPence);
+        host.Paused = true;
+        WaitFor(host, s => s.Paused);
+        host.RequestRestoreState(path);
+
+        CabinetSnapshot restored = WaitFor(host, s => host.LastSnapshotResult!.StartsWith("Machine restored", StringComparison.Ordinal));
+        Assert.Equal(saved.Cycles, restored.Cycles);
+        Assert.Equal(saved.Stats.CreditPence, restored.Stats.CreditPence);
+    }
+
+    [Fact]
+    public void ARewindGoesBackToItsGameAndAReleasedPointFails()
+    {
+        using EmulatorHost host = StartHost();
+        WaitFor(host, _ => host.RewindFrames.Count >= 3);
+        host.Paused = true;
+        WaitFor(host, s => s.Paused);
+        GameRewindFrame frame = host.RewindFrames[^1];
+
+        host.RequestRewind(frame.Id);
+        CabinetSnapshot snapshot = WaitFor(host, s => host.LastRewindResult is not null && s.Stats.CreditPence == frame.CreditPence);
+        Assert.StartsWith($"Rewound to game {frame.GameNumber}:", host.LastRewindResult);
+        // The frame rewound to is now the newest one retained.
+        Assert.Equal(frame.Id, host.RewindFrames[0].Id);
+        Assert.Equal(frame.BankPence, snapshot.Stats.BankPence);
+
+        host.RequestRewind(long.MaxValue);
+        WaitFor(host, _ => host.LastRewindResult!.StartsWith("Rewind failed", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public void ARamDumpWritesTheBatteryToItsFile()
+    {
+        using EmulatorHost host = StartHost();
+        WaitFor(host, s => s.Stats.GamesPlayed >= 1);
+
+        host.RequestRamDump();
+
+        WaitFor(host, _ => host.LastRamDumpPath is not null);
+        byte[] dump = File.ReadAllBytes(host.LastRamDumpPath!);
+        Assert.Equal("MARK", Encoding.ASCII.GetString(dump, 0x100, 4));
+    }
+
+    [Fact]
+    public void ABatteryHeldByAnotherClaimRunsTheCabinetOnAScratchCopy()
+    {
+        CabinetProfile profile = CabinetProfileFactory.FromRom(WriteRom("board"));
+        Directory.CreateDirectory(Path.GetDirectoryName(profile.BatteryPath)!);
+        byte[] shared = [1, 2, 3, 4];
+        File.WriteAllBytes(profile.BatteryPath, shared);
+        using BatteryLock? otherCabinet = BatteryLock.TryAcquire(profile.BatteryPath);
+        Assert.NotNull(otherCabinet);
+
+        CabinetClaim claim = CabinetClaim.Take(profile.BatteryPath, profile.MachineStatePath);
+        string scratch = Path.GetDirectoryName(claim.BatteryPath)!;
+        using (var host = new EmulatorHost(profile, claim))
+        {
+            host.Start();
+            Assert.True(host.IsScratchSession);
+            Assert.Equal(shared, File.ReadAllBytes(host.BatterySramPath));
+            WaitFor(host, s => s.Stats.GamesPlayed >= 1);
+        }
+
+        // The copy went with the session; the battery the other cabinet holds was never written.
+        Assert.False(Directory.Exists(scratch));
+        Assert.Equal(shared, File.ReadAllBytes(profile.BatteryPath));
+    }
+
+    [Fact]
+    public void TheActivityLogStoresEachGameOfTheMachine()
+    {
+        string name = "o'brien; drop table games";
+        long games;
+        string sha;
+        using (EmulatorHost host = StartHost(name))
+        {
+            sha = host.Profile.RomSha256;
+            games = WaitFor(host, s => s.Stats.GamesPlayed >= 3).Stats.GamesPlayed;
+        }
+
+        using var connection = new SqliteConnection("Data Source=" + Path.Combine(_root, "data", "logs", "activity.db"));
+        connection.Open();
+        using SqliteCommand sessions = connection.CreateCommand();
+        sessions.CommandText = "SELECT layout_name, rom_sha256, is_scratch, games, staked_pence FROM sessions";
+        using (SqliteDataReader reader = sessions.ExecuteReader())
+        {
+            Assert.True(reader.Read());
+            Assert.Equal(name, reader.GetString(0));
+            Assert.Equal(sha, reader.GetString(1));
+            Assert.Equal(0, reader.GetInt32(2));
+            Assert.True(reader.GetInt64(3) >= games);
+            Assert.Equal(reader.GetInt64(3) * 20, reader.GetInt64(4));
+        }
+
+        using SqliteCommand rows = connection.CreateCommand();
+        rows.CommandText = "SELECT game_no, stake_pence, credit_pence FROM games ORDER BY game_no";
+        using SqliteDataReader game = rows.ExecuteReader();
+        Assert.True(game.Read());
+        Assert.Equal(1, game.GetInt32(0));
+        Assert.Equal(20, game.GetInt32(1));
+        Assert.Equal(Credit - 20, game.GetInt32(2));
+    }
+
+    private const int Credit = 1_000_000;
+
+    private EmulatorHost StartHost(string name = "board")
+    {
+        CabinetProfile profile = CabinetProfileFactory.FromRom(WriteRom(name));
+        var host = new EmulatorHost(profile, CabinetClaim.Take(profile.BatteryPath, profile.MachineStatePath));
+        host.Start();
+        return host;
+    }
+
+    private static CabinetSnapshot WaitFor(EmulatorHost host, Func<CabinetSnapshot, bool> until)
+    {
+        DateTime deadline = DateTime.UtcNow + Patience;
+        while (true)
+        {
+            Assert.True(host.TryGetSnapshot(out CabinetSnapshot snapshot));
+            Assert.Null(snapshot.ErrorMessage);
+            if (until(snapshot))
+            {
+                return snapshot;
+            }
+
+            Assert.True(DateTime.UtcNow < deadline, "The host never published the awaited state; last: " + snapshot.BootGate);
+            Thread.Sleep(10);
+        }
+    }
+
+    /// <summary>
+    /// Writes the test program as an S19 file: vectors at the DRAM base, code after them.
+    /// </summary>
+    private string WriteRom(string name)
+    {
+        var code = new List<byte>();
+        void Words(params uint[] words)
+        {
+            foreach (uint word in words)
+            {
+                code.Add((byte)(word >> 8));
+                code.Add((byte)word);
+            }
+        }
+
+        Words(0x601F, 0x0000, 0x6000, 0x0008);      // SP, PC
+        Words(0x227C, 0x2000, 0x2D00);              // movea.l #display clock,a1
+        Words(0x247C, 0x2000, 0x2D01);              // movea.l #display data,a2
+        Words(0x7000, 0x7201);                      // moveq #0,d0; moveq #1,d1
+        foreach (byte value in new byte[] { 0xAF, (byte)'H', (byte)'I' })
+        {
+            for (int bit = 7; bit >= 0; bit--)
+            {
+                // Clock low, data (the line is inverted), clock high.
+                Words(0x1280, ((value >> bit) & 1) == 1 ? 0x1480u : 0x1481u, 0x1281);
+            }
+        }
+
+        Words(0x7414);                              // moveq #20,d2
+        Words(0x267C, 0x6011, 0xCB10, 0x2682);      // stake word = d2
+        Words(0x287C, 0x6011, 0xCB14);              // movea.l #credit word,a4
+        Words(0x28BC, Credit >> 16, Credit & 0xFFFF); // move.l #Credit,(a4)
+        Words(0x2A7C, 0x1000, 0x0100);              // movea.l #battery+0x100,a5
+        Words(0x2ABC, 0x4D41, 0x524B);              // move.l #'MARK',(a5)
+        Words(0x263C, 0x0004, 0x0000);              // loop: move.l #0x40000,d3
+        Words(0x5383, 0x66FC);                      // subq.l #1,d3; bne.s *-2
+        Words(0x9594, 0x60F2);                      // sub.l d2,(a4); bra.s loop
+
+        var lines = new List<string>();
+        for (int offset = 0; offset < code.Count; offset += 16)
+        {
+            byte[] chunk = code.Skip(offset).Take(16).ToArray();
+            lines.Add(Record("S3", 0x6000_0000u + (uint)offset, chunk));
+        }
+
+        lines.Add(Record("S7", 0x6000_0008u, []));
+        string path = Path.Combine(_root, name + ".s19");
+        File.WriteAllLines(path, lines);
+        return path;
+    }
+
+    private static string Record(string type, uint address, byte[] data)
+    {
+        byte[] body = [(byte)(data.Length + 5), (byte)(address >> 24), (byte)(address >> 16), (byte)(address >> 8), (byte)address, .. data];
+        byte checksum = (byte)~body.Aggregate(0, (sum, value) => sum + value);
+        return type + Convert.ToHexString(body) + checksum.ToString("X2");
+    }
+}
