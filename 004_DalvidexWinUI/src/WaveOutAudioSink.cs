@@ -212,7 +212,7 @@ internal sealed unsafe class WaveOutAudioSink : IDisposable
         _log.Dispose();
     }
 
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential, Pack = 2)]
     private struct WaveFormat
     {
         public ushort FormatTag;
