@@ -206,7 +206,8 @@ public sealed class EmulatorHostTests : IDisposable
     }
 
     /// <summary>
-    /// Writes the test program as an S19 file: vectors at the DRAM base, code after them.
+    /// Writes the test program as an S19 file, vectors at the DRAM base and code after them, in a
+    /// folder of its own that also serves as its CompactFlash card.
     /// </summary>
     private string WriteRom(string name)
     {
@@ -251,7 +252,11 @@ public sealed class EmulatorHostTests : IDisposable
         }
 
         lines.Add(Record("S7", 0x6000_0008u, []));
-        string path = Path.Combine(_root, name + ".s19");
+        // The ROM's folder is its CompactFlash root; the card carries the program in Standard.
+        string folder = Path.Combine(_root, name);
+        Directory.CreateDirectory(Path.Combine(folder, "Standard"));
+        File.WriteAllLines(Path.Combine(folder, "Standard", "dram.s19"), lines);
+        string path = Path.Combine(folder, name + ".s19");
         File.WriteAllLines(path, lines);
         return path;
     }
