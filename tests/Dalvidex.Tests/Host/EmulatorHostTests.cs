@@ -7,6 +7,7 @@
  */
 using System.Text;
 using Dalvidex.Core.State;
+using Dalvidex.Tests.Core;
 using Dalvidex.WinUI;
 using Microsoft.Data.Sqlite;
 
@@ -206,65 +207,41 @@ public sealed class EmulatorHostTests : IDisposable
     }
 
     /// <summary>
-    /// Writes the test program as an S19 file, vectors at the DRAM base and code after them, in a
-    /// folder of its own that also serves as its CompactFlash card.
+    /// Writes the test program as <c>name.s19</c> beside the card it is built on (TestImages), so the
+    /// ROM's folder is its CompactFlash root and its name the machine's.
     /// </summary>
-    private string WriteRom(string name)
+    private static string WriteRom(string name)
     {
-        var code = new List<byte>();
-        void Words(params uint[] words)
+        var code = new List<ushort>
         {
-            foreach (uint word in words)
-            {
-                code.Add((byte)(word >> 8));
-                code.Add((byte)word);
-            }
-        }
-
-        Words(0x601F, 0x0000, 0x6000, 0x0008);      // SP, PC
-        Words(0x227C, 0x2000, 0x2D00);              // movea.l #display clock,a1
-        Words(0x247C, 0x2000, 0x2D01);              // movea.l #display data,a2
-        Words(0x7000, 0x7201);                      // moveq #0,d0; moveq #1,d1
+            0x227C, 0x2000, 0x2D00,                 // movea.l #display clock,a1
+            0x247C, 0x2000, 0x2D01,                 // movea.l #display data,a2
+            0x7000, 0x7201,                         // moveq #0,d0; moveq #1,d1
+        };
         foreach (byte value in new byte[] { 0xAF, (byte)'H', (byte)'I' })
         {
             for (int bit = 7; bit >= 0; bit--)
             {
                 // Clock low, data (the line is inverted), clock high.
-                Words(0x1280, ((value >> bit) & 1) == 1 ? 0x1480u : 0x1481u, 0x1281);
+                code.AddRange([0x1280, ((value >> bit) & 1) == 1 ? (ushort)0x1480 : (ushort)0x1481, 0x1281]);
             }
         }
 
-        Words(0x7414);                              // moveq #20,d2
-        Words(0x267C, 0x6011, 0xCB10, 0x2682);      // stake word = d2
-        Words(0x287C, 0x6011, 0xCB14);              // movea.l #credit word,a4
-        Words(0x28BC, Credit >> 16, Credit & 0xFFFF); // move.l #Credit,(a4)
-        Words(0x2A7C, 0x1000, 0x0100);              // movea.l #battery+0x100,a5
-        Words(0x2ABC, 0x4D41, 0x524B);              // move.l #'MARK',(a5)
-        Words(0x263C, 0x0004, 0x0000);              // loop: move.l #0x40000,d3
-        Words(0x5383, 0x66FC);                      // subq.l #1,d3; bne.s *-2
-        Words(0x9594, 0x60F2);                      // sub.l d2,(a4); bra.s loop
-
-        var lines = new List<string>();
-        for (int offset = 0; offset < code.Count; offset += 16)
-        {
-            byte[] chunk = code.Skip(offset).Take(16).ToArray();
-            lines.Add(Record("S3", 0x6000_0000u + (uint)offset, chunk));
-        }
-
-        lines.Add(Record("S7", 0x6000_0008u, []));
-        // The ROM's folder is its CompactFlash root; the card carries the program in Standard.
-        string folder = Path.Combine(_root, name);
-        Directory.CreateDirectory(Path.Combine(folder, "Standard"));
-        File.WriteAllLines(Path.Combine(folder, "Standard", "dram.s19"), lines);
-        string path = Path.Combine(folder, name + ".s19");
-        File.WriteAllLines(path, lines);
+        code.AddRange(
+        [
+            0x7414,                                 // moveq #20,d2
+            0x267C, 0x6011, 0xCB10, 0x2682,         // stake word = d2
+            0x287C, 0x6011, 0xCB14,                 // movea.l #credit word,a4
+            0x28BC, Credit >> 16, Credit & 0xFFFF,  // move.l #Credit,(a4)
+            0x2A7C, 0x1000, 0x0100,                 // movea.l #battery+0x100,a5
+            0x2ABC, 0x4D41, 0x524B,                 // move.l #'MARK',(a5)
+            0x263C, 0x0004, 0x0000,                 // loop: move.l #0x40000,d3
+            0x5383, 0x66FC,                         // subq.l #1,d3; bne.s *-2
+            0x9594, 0x60F2,                         // sub.l d2,(a4); bra.s loop
+        ]);
+        (_, string card) = new TestImages().Code(TestImages.Entry, [.. code]).Save();
+        string path = Path.Combine(card, name + ".s19");
+        File.Copy(Path.Combine(card, "Standard", "dram.s19"), path);
         return path;
-    }
-
-    private static string Record(string type, uint address, byte[] data)
-    {
-        byte[] body = [(byte)(data.Length + 5), (byte)(address >> 24), (byte)(address >> 16), (byte)(address >> 8), (byte)address, .. data];
-        byte checksum = (byte)~body.Aggregate(0, (sum, value) => sum + value);
-        return type + Convert.ToHexString(body) + checksum.ToString("X2");
     }
 }
