@@ -7,6 +7,7 @@
  */
 using System.Text;
 using Dalvidex.Core.State;
+using Dalvidex.Layout;
 using Dalvidex.Tests.Core;
 using Dalvidex.WinUI;
 using Microsoft.Data.Sqlite;
@@ -48,6 +49,34 @@ public sealed class EmulatorHostTests : IDisposable
         Assert.Equal(CabinetRunState.Booting, snapshot.State);
         Assert.True(snapshot.Instructions > 0);
         Assert.Contains("<AF>HI", snapshot.DisplayText, StringComparison.Ordinal);
+    }
+
+    [Fact]
+    public void ABundleCarryingItsCardOpensAndBootsFromTheCardCache()
+    {
+        string rom = WriteRom("board");
+        byte[] program = File.ReadAllBytes(rom);
+        var manifest = new LayoutManifest
+        {
+            Id = "carried",
+            Name = "Carried card",
+            Roms = [new RomBinding { Role = RomRole.Program, Path = "card/board.s19", CompactFlashPath = "card" }],
+        };
+        string bundle = Path.Combine(Directory.CreateDirectory(Path.Combine(_root, "bundles")).FullName, "carried.dalvidex");
+        LayoutBundleWriter.WriteFile(
+            new LayoutBundle(manifest, new() { ["card/board.s19"] = program, ["card/Standard/dram.s19"] = program }),
+            bundle);
+
+        CabinetProfile profile = CabinetProfileFactory.FromLayout(LayoutBundleReader.ReadManifestFile(bundle), bundle);
+        using var host = new EmulatorHost(profile, CabinetClaim.Take(profile.BatteryPath, profile.MachineStatePath));
+        host.Start();
+
+        string cache = Path.Combine(_root, "data", "card-cache");
+        Assert.StartsWith(cache, profile.RomPath);
+        Assert.Equal(Path.GetDirectoryName(profile.RomPath), profile.CompactFlashRoot);
+        WaitFor(host, s => s.VfdText.StartsWith("HI", StringComparison.Ordinal));
+        // A second open finds the cards already extracted.
+        Assert.Equal(profile.RomPath, CabinetProfileFactory.FromLayout(LayoutBundleReader.ReadManifestFile(bundle), bundle).RomPath);
     }
 
     [Fact]
