@@ -6,6 +6,7 @@
  * every delay, which the accounting counts as a game.
  */
 using System.Text;
+using Dalvidex.Core.Soak;
 using Dalvidex.Core.State;
 using Dalvidex.Layout;
 using Dalvidex.Tests.Core;
@@ -80,6 +81,34 @@ public sealed class EmulatorHostTests : IDisposable
     }
 
     [Fact]
+    public void ALinkedCabinetStepsItsMasterAndItsStationTogether()
+    {
+        var manifest = new LayoutManifest
+        {
+            Id = "linked",
+            Name = "Linked",
+            Roms =
+            [
+                new RomBinding { Role = RomRole.Program, Path = WriteRom("master", "HI") },
+                new RomBinding { Role = RomRole.Sibling, Path = WriteRom("station", "ST"), Board = 1 },
+            ],
+        };
+        CabinetProfile profile = CabinetProfileFactory.FromLayout(manifest, Path.Combine(_root, "linked.dalvidex"));
+        // A master with a battery boots at once; one without is first run up to a power cycle.
+        Directory.CreateDirectory(Path.GetDirectoryName(profile.BatteryPath)!);
+        File.WriteAllBytes(profile.BatteryPath, new byte[16]);
+        using var host = new EmulatorHost(profile, CabinetClaim.Take(profile.BatteryPath, profile.MachineStatePath));
+        host.Start();
+
+        WaitFor(host, s =>
+            s.VfdText.StartsWith("HI", StringComparison.Ordinal) &&
+            s.Boards is [{ Board: 1 } station] && station.VfdText.StartsWith("ST", StringComparison.Ordinal));
+        Assert.Single(host.ClaimedStations);
+        // Only the station plays on a linked cabinet: its games feed the totals.
+        WaitFor(host, s => s.Totals.GamesPlayed >= 1 && s.Boards[0].Stats.GamesPlayed >= 1);
+    }
+
+    [Fact]
     public void AnInputAndACoinReachTheBoard()
     {
         using EmulatorHost host = StartHost();
@@ -110,8 +139,8 @@ public sealed class EmulatorHostTests : IDisposable
         WaitFor(host, s => s.Paused);
         host.RequestRestoreState(path);
 
-        CabinetSnapshot restored = WaitFor(host, s => host.LastSnapshotResult!.StartsWith("Machine restored", StringComparison.Ordinal));
-        Assert.Equal(saved.Cycles, restored.Cycles);
+        CabinetSnapshot restored = WaitFor(host, s => s.Cycles == saved.Cycles);
+        Assert.StartsWith("Machine restored", host.LastSnapshotResult);
         Assert.Equal(saved.Stats.CreditPence, restored.Stats.CreditPence);
     }
 
@@ -146,6 +175,26 @@ public sealed class EmulatorHostTests : IDisposable
         WaitFor(host, _ => host.LastRamDumpPath is not null);
         byte[] dump = File.ReadAllBytes(host.LastRamDumpPath!);
         Assert.Equal("MARK", Encoding.ASCII.GetString(dump, 0x100, 4));
+    }
+
+    [Fact]
+    public void AResetKeepsTheBatteryAndARamClearWipesIt()
+    {
+        using EmulatorHost host = StartHost();
+        WaitFor(host, s => s.Stats.GamesPlayed >= 1);
+        host.Paused = true;
+        CabinetSnapshot running = WaitFor(host, s => s.Paused);
+
+        host.RequestReset();
+        WaitFor(host, s => s.Cycles < running.Cycles);
+        Assert.Equal("MARK", Encoding.ASCII.GetString(File.ReadAllBytes(host.BatterySramPath), 0x100, 4));
+
+        // The lifetime stats kept beside the battery go with it.
+        string lifetime = CabinetLifetimeStatsStore.SidecarPath(host.BatterySramPath);
+        File.WriteAllText(lifetime, "{}");
+        host.RequestRamClear();
+        WaitFor(host, _ => !File.Exists(host.BatterySramPath));
+        Assert.False(File.Exists(lifetime));
     }
 
     [Fact]
@@ -236,10 +285,11 @@ public sealed class EmulatorHostTests : IDisposable
     }
 
     /// <summary>
-    /// Writes the test program as <c>name.s19</c> beside the card it is built on (TestImages), so the
-    /// ROM's folder is its CompactFlash root and its name the machine's.
+    /// Writes the test program, showing <paramref name="text"/>, as <c>name.s19</c> beside the card it
+    /// is built on (TestImages), so the ROM's folder is its CompactFlash root and its name the
+    /// machine's.
     /// </summary>
-    private static string WriteRom(string name)
+    private static string WriteRom(string name, string text = "HI")
     {
         var code = new List<ushort>
         {
@@ -247,7 +297,7 @@ public sealed class EmulatorHostTests : IDisposable
             0x247C, 0x2000, 0x2D01,                 // movea.l #display data,a2
             0x7000, 0x7201,                         // moveq #0,d0; moveq #1,d1
         };
-        foreach (byte value in new byte[] { 0xAF, (byte)'H', (byte)'I' })
+        foreach (byte value in (byte[])[0xAF, .. Encoding.ASCII.GetBytes(text)])
         {
             for (int bit = 7; bit >= 0; bit--)
             {
