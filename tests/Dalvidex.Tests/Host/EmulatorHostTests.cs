@@ -1,9 +1,9 @@
 /*
  * The engine host's jobs, run through its own source linked from the app: a cabinet opened from a
  * hand-made S19 image starts on the host's thread and publishes what the image does. The image
- * writes "HI" to the VFD over the display's clock and data lines, puts a marker in battery SRAM,
- * sets a 20p stake and a credit in the PTP meter words, then takes one stake off the credit after
- * every delay, which the accounting counts as a game.
+ * writes its text ("HI" unless a test names another) to the VFD over the display's clock and data
+ * lines, puts a marker in battery SRAM, sets a 20p stake and a credit in the PTP meter words, then
+ * takes one stake off the credit after every delay, which the accounting counts as a game.
  */
 using System.Text;
 using Dalvidex.Core.Soak;
