@@ -373,6 +373,8 @@ public sealed partial class MainWindow : Window
     private async void OnMenuDeveloperLogging(object sender, RoutedEventArgs e)
     {
         await ShowLoggingDialogAsync();
+        // The switches saved as they toggled; the menu's tick now follows what they left on.
+        UpdateLoggingMenuIndicator();
         RootGrid.Focus(FocusState.Programmatic);
     }
 
@@ -967,6 +969,8 @@ public sealed partial class MainWindow : Window
         {
             RenderBareRom(plan.Profile);
         }
+        // The status bar names the layout now shown, as after a save that rebinds.
+        UpdateRomIdentity();
         // The claim is taken before rebinding. The stats panel and the host both use the claim's
         // battery path rather than the profile's directly, and its IsScratch flag sets the session
         // mode.

@@ -139,6 +139,9 @@ public sealed partial class MainWindow
         // Settings must load first because the startup plan is resolved from them on the next
         // lines.
         _settings = LoadSettings();
+        // The corrections are installed before the startup plan reads its bundle and before
+        // anything loads the program records, so both are corrected as they are read.
+        LoadPublishedCorrections();
         _modeRequest = CabinetModeArguments.Parse(Environment.GetCommandLineArgs().Skip(1));
         _startup = StartupPlan.Resolve(_settings);
         CrashBreadcrumb.SetLoadedLayout(_startup.Profile.Name);
@@ -176,7 +179,6 @@ public sealed partial class MainWindow
         RegisterSettings();
         RegisterStatsPanel();
         RegisterCabinetLayoutHandlers();
-        LoadPublishedCorrections();
         InitialiseEditor();
         InitialiseZoomChrome();
         ApplyStartupPlan();
@@ -184,7 +186,12 @@ public sealed partial class MainWindow
         RegisterCabinetInputHandlers();
         RegisterAccelerators();
         UpdateRomIdentity();
-        SetStatus(_calibrationNotice);
+        // Only a running machine has reel strips to report on; without one the start-up notice
+        // ApplyStartupPlan showed stays in the status bar.
+        if (_machineOpen)
+        {
+            SetStatus(_calibrationNotice);
+        }
         ApplyLaunchMode();
         ApplyScratchSession(_machineOpen && _host.IsScratchSession);
         RegisterUpdateChecks();
@@ -578,7 +585,7 @@ public sealed partial class MainWindow
     /// <summary>
     /// Installs the table read from the layouts folder when published corrections are enabled, and
     /// installs null otherwise; load problems are only traced as warnings. The constructor runs
-    /// this before ApplyStartupPlan.
+    /// this before StartupPlan.Resolve reads the bundle it was launched on.
     /// </summary>
     private void LoadPublishedCorrections()
     {

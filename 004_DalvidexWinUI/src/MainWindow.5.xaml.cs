@@ -1071,6 +1071,8 @@ namespace Dalvidex.WinUI
             // Only after a successful write does the window take the new path and reset the model
             // to the manifest as written, including any canvas fit.
             _layoutPath = path;
+            // A layout saved for the first time now has a file to keep its autosave beside.
+            StartOrStopAutosave();
             _editModel?.ResetTo(manifest);
             _settings.RememberActiveSkin(manifest.Id, _activeSkinId);
             SaveSettings();

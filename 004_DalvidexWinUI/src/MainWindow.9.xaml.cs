@@ -708,6 +708,9 @@ public sealed partial class MainWindow
         _layoutAssets = assets;
         _layoutArtwork = artwork;
         _layoutPath = path;
+        // The autosave follows the path: a layout opened in edit mode gains it, one without a file
+        // loses it.
+        StartOrStopAutosave();
         _editModel = new LayoutEditModel(manifest);
         // Loaded before anything renders, so the first paint already has the layout's skin.
         InitialiseSkinState(manifest);
