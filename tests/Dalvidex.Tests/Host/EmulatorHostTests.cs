@@ -193,8 +193,42 @@ public sealed class EmulatorHostTests : IDisposable
         string lifetime = CabinetLifetimeStatsStore.SidecarPath(host.BatterySramPath);
         File.WriteAllText(lifetime, "{}");
         host.RequestRamClear();
-        WaitFor(host, _ => !File.Exists(host.BatterySramPath));
-        Assert.False(File.Exists(lifetime));
+        // The battery goes before its sidecar, so both are awaited.
+        WaitFor(host, _ => !File.Exists(host.BatterySramPath) && !File.Exists(lifetime));
+    }
+
+    [Fact]
+    public void ClearingTheSessionStartsItsFiguresAgainWhileTheMachinePlaysOn()
+    {
+        using EmulatorHost host = StartHost();
+        WaitFor(host, s => s.Stats.GamesPlayed >= 2);
+        host.Paused = true;
+        WaitFor(host, s => s.Paused);
+
+        host.ClearSessionStats();
+
+        CabinetSnapshot cleared = WaitFor(host, s => s.Stats.GamesPlayed == 0);
+        Assert.Equal(0, cleared.Stats.StakedPence);
+        host.Paused = false;
+        WaitFor(host, s => s.Stats.GamesPlayed >= 1);
+    }
+
+    [Fact]
+    public void APlugFitmentSetOnTheBenchIsWornFromTheBoardsNextPowerUp()
+    {
+        using EmulatorHost host = StartHost();
+        WaitFor(host, _ => host.BoardFitments.Count == 1);
+        Assert.Null(host.BoardFitments[0].Override);
+
+        var fitment = new PlugFitmentOverride { StakeKey = 5, DilBits = 0b101 };
+        host.SetFitmentOverride(EmulatorHost.MasterBoard, fitment);
+        host.RequestReset();
+
+        WaitFor(host, _ => host.BoardFitments[0].Override is not null);
+        CabinetBoardFitment worn = host.BoardFitments[0];
+        Assert.Equal(fitment, worn.Override);
+        Assert.Equal(5, worn.Plugs.StakeKey);
+        Assert.Equal(0b101, worn.Dils.ToBits());
     }
 
     [Fact]
