@@ -80,8 +80,7 @@ public static class LayoutBundleWriter
 	private static Dictionary<string, byte[]> Carried(JsonNode manifest, Dictionary<string, byte[]> assets, IEnumerable<string?> claimedPaths)
 	{
 		var carried = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
-		var named = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-		CollectStrings(manifest, named);
+		var named = NamedBy(manifest);
 		foreach (var claimed in claimedPaths)
 		{
 			if (claimed is null || !File.Exists(claimed))
@@ -94,8 +93,7 @@ public static class LayoutBundleWriter
 			{
 				var name = entry.FullName.Replace('\\', '/');
 				if (entry.Name.Length == 0 || name == LayoutBundleReader.ManifestEntry || assets.ContainsKey(name) || carried.ContainsKey(name)
-					|| !named.Any(reference => name.Equals(reference, StringComparison.OrdinalIgnoreCase)
-						|| name.StartsWith(reference.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase)))
+					|| !named(name))
 				{
 					continue;
 				}
@@ -108,6 +106,25 @@ public static class LayoutBundleWriter
 		}
 
 		return carried;
+	}
+
+	/// <summary>
+	/// Whether a string in <paramref name="manifest"/> names an archive path - exactly, or as
+	/// the folder it sits in, ignoring case: the rule for the files a manifest needs.
+	/// </summary>
+	public static Func<string, bool> NamedBy(LayoutManifest manifest) =>
+		NamedBy(JsonSerializer.SerializeToNode(manifest, LayoutJson.Options));
+
+	private static Func<string, bool> NamedBy(JsonNode? manifest)
+	{
+		var named = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+		CollectStrings(manifest, named);
+		return path =>
+		{
+			var name = path.Replace('\\', '/');
+			return named.Any(reference => name.Equals(reference, StringComparison.OrdinalIgnoreCase)
+				|| name.StartsWith(reference.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase));
+		};
 	}
 
 	private static void CollectStrings(JsonNode? node, HashSet<string> strings)

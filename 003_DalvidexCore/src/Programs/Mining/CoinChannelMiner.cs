@@ -31,9 +31,20 @@ public sealed class CoinChannelMiner
     /// <summary>
     /// The image's coin table, or null when no load names one or loads name different tables.
     /// </summary>
-    public CoinChannelMatch? Mine(ReadOnlySpan<byte> image, uint baseAddress)
+    public CoinChannelMatch? Mine(ReadOnlySpan<byte> image, uint baseAddress) =>
+        LoadedTable(image, baseAddress,
+            static (image, baseAddress, address) => TryReadTable(image, baseAddress, address, out var pence) ? pence : null)
+            is { } table ? new CoinChannelMatch(table.Address, table.Values) : null;
+
+    /// <summary>
+    /// The one table the image's <c>lea abs.l,An</c> loads name, as <paramref name="read"/> reads it
+    /// (null where the bytes at an address are no table); null when no load names one or loads name
+    /// different tables. Loads of one table repeat freely.
+    /// </summary>
+    internal static (uint Address, int[] Values)? LoadedTable(
+        ReadOnlySpan<byte> image, uint baseAddress, Func<ReadOnlySpan<byte>, uint, uint, int[]?> read)
     {
-        CoinChannelMatch? match = null;
+        (uint Address, int[] Values)? match = null;
         for (var offset = 0; offset + 6 <= image.Length; offset += 2)
         {
             if ((BinaryPrimitives.ReadUInt16BigEndian(image[offset..]) & ~AddressRegisterMask) != LoadEffectiveAddressLong)
@@ -42,18 +53,17 @@ public sealed class CoinChannelMiner
             }
 
             var address = BinaryPrimitives.ReadUInt32BigEndian(image[(offset + 2)..]);
-            if (!TryReadTable(image, baseAddress, address, out var pence))
+            if (read(image, baseAddress, address) is not { } values)
             {
                 continue;
             }
 
-            // Loads of one table repeat freely; a second table makes the choice ambiguous.
-            if (match is not null && match.TableAddress != address)
+            if (match is not null && match.Value.Address != address)
             {
                 return null;
             }
 
-            match ??= new CoinChannelMatch(address, pence);
+            match ??= (address, values);
         }
 
         return match;

@@ -1,10 +1,10 @@
 /*
  * Scans a ROM or DRAM image for address-register loads whose operand points inside the image at
  * a community message table: one byte per message id from 0, each a whole frame's length, closed
- * by a zero byte. Find walks the loads, TryReadTable checks the table, and a match comes back only
- * when every load that resolves a table names the same one.
+ * by a zero byte. Find walks the loads with the coin-channel miner's LoadedTable, TryReadTable
+ * checks the table, and a match comes back only when every load that resolves a table names the
+ * same one.
  */
-using System.Buffers.Binary;
 using Dalvidex.Core.Devices;
 
 namespace Dalvidex.Core.Programs.Mining;
@@ -19,38 +19,14 @@ namespace Dalvidex.Core.Programs.Mining;
 /// </remarks>
 public static class CommunityMessageTableMiner
 {
-    private const ushort LoadEffectiveAddressLong = 0x41F9;
-    private const ushort AddressRegisterMask = 0x0E00;
     private const int MinimumMessages = CommunityMaster.HighestMessageId + 1;
     private const int MaximumMessages = 64;
     private const int MaximumFrameLength = 31;
 
-    public static CommunityMessageTableMatch? Find(ReadOnlySpan<byte> image, uint baseAddress)
-    {
-        CommunityMessageTableMatch? match = null;
-        for (var offset = 0; offset + 6 <= image.Length; offset += 2)
-        {
-            if ((BinaryPrimitives.ReadUInt16BigEndian(image[offset..]) & ~AddressRegisterMask) != LoadEffectiveAddressLong)
-            {
-                continue;
-            }
-
-            var address = BinaryPrimitives.ReadUInt32BigEndian(image[(offset + 2)..]);
-            if (!TryReadTable(image, baseAddress, address, out var lengths))
-            {
-                continue;
-            }
-
-            if (match is not null && match.TableAddress != address)
-            {
-                return null;
-            }
-
-            match ??= new CommunityMessageTableMatch(address, lengths);
-        }
-
-        return match;
-    }
+    public static CommunityMessageTableMatch? Find(ReadOnlySpan<byte> image, uint baseAddress) =>
+        CoinChannelMiner.LoadedTable(image, baseAddress,
+            static (image, baseAddress, address) => TryReadTable(image, baseAddress, address, out var lengths) ? lengths : null)
+            is { } table ? new CommunityMessageTableMatch(table.Address, table.Values) : null;
 
     private static bool TryReadTable(ReadOnlySpan<byte> image, uint baseAddress, uint address, out int[] lengths)
     {

@@ -21,11 +21,8 @@ namespace Dalvidex.Core.Programs.Mining;
 public sealed class CommunityWiringMiner
 {
     private const ushort StoreByteImmediateToAbsolute = 0x13FC;
-    private const ushort PushEffectiveAddressLong = 0x4879;
     private const int HeaderLength = 16;
-    private const int SeatWindow = 128;
     private const int MaximumSeatDevices = 4;
-    private const ushort Terminator = 0xFFFF;
 
     /// <summary>The transmit registers, in the image's channel order 0 to 3.</summary>
     private static readonly uint[] TransmitRegisters =
@@ -84,61 +81,14 @@ public sealed class CommunityWiringMiner
     }
 
     /// <summary>
-    /// The one list pushed in the window before the header, or none when no push or more than one
-    /// resolves a list.
+    /// The one list pushed in the window before the header, read as the terminal-id handler's
+    /// selector lists are; none when no push or more than one resolves a list, or the list holds
+    /// more than four devices or one outside the DIL banks.
     /// </summary>
-    private static int[] FindSeatDevices(ReadOnlySpan<byte> image, uint baseAddress, int headerOffset)
-    {
-        int[] found = [];
-        for (var offset = Math.Max(0, headerOffset - SeatWindow); offset + 6 <= headerOffset; offset += 2)
-        {
-            if (BinaryPrimitives.ReadUInt16BigEndian(image[offset..]) != PushEffectiveAddressLong ||
-                !TryReadDevices(image, baseAddress, BinaryPrimitives.ReadUInt32BigEndian(image[(offset + 2)..]), out var devices))
-            {
-                continue;
-            }
-
-            if (found.Length != 0)
-            {
-                return [];
-            }
-
-            found = devices;
-        }
-
-        return found;
-    }
-
-    private static bool TryReadDevices(ReadOnlySpan<byte> image, uint baseAddress, uint listAddress, out int[] devices)
-    {
-        devices = [];
-        if (listAddress < baseAddress)
-        {
-            return false;
-        }
-
-        var offset = (long)listAddress - baseAddress;
-        var found = new List<int>();
-        // Up to four DIL selectors and the terminator: a fifth selector, a selector outside the DIL
-        // banks or an empty list rejects it.
-        while (found.Count <= MaximumSeatDevices && offset + 2 <= image.Length)
-        {
-            var selector = BinaryPrimitives.ReadUInt16BigEndian(image[(int)offset..]);
-            if (selector == Terminator)
-            {
-                devices = [.. found];
-                return found.Count > 0;
-            }
-
-            if (selector is < CommunityWiringMatch.FirstDilDevice or > CommunityWiringMatch.LastDilDevice)
-            {
-                return false;
-            }
-
-            found.Add(selector);
-            offset += 2;
-        }
-
-        return false;
-    }
+    private static int[] FindSeatDevices(ReadOnlySpan<byte> image, uint baseAddress, int headerOffset) =>
+        TerminalIdentityMiner.TryFindList(image, baseAddress, headerOffset, out _, out var selectors)
+            && selectors.Length <= MaximumSeatDevices
+            && selectors.All(selector => selector <= CommunityWiringMatch.LastDilDevice)
+            ? [.. selectors.Select(selector => (int)selector)]
+            : [];
 }

@@ -71,7 +71,7 @@ public sealed class TerminalIdentityMiner
     /// The device-selector list raised before the failure code, the one load in the window
     /// standing on a sane 0xFFFF-terminated list of up to eight selectors.
     /// </summary>
-    private static bool TryFindList(
+    internal static bool TryFindList(
         ReadOnlySpan<byte> image,
         uint baseAddress,
         int raiseOffset,
