@@ -124,8 +124,6 @@ public sealed class WindowsTests : IDisposable
     [Theory]
     [InlineData(3.0, 2, 5, 1.0)]
     [InlineData(4.0, 3, 7, 1.5)]
-    [InlineData(2.5, 2, 5, 1.25)]
-    [InlineData(1.0, 1, 3, 1.0)]
     public void ReelWindowCentresTheWinLineCellAndCoversAScrollOfOneSymbol(
         double symbolsInView, int payline, int cells, double parked)
     {

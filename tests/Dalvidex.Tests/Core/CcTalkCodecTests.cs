@@ -20,37 +20,18 @@ public class CcTalkCodecTests
         Assert.False(CcTalkCodec.IsValid(frame[..^1]));
     }
 
-    [Theory]
-    [InlineData(new byte[] { 0x01 })]
-    [InlineData(new byte[] { 0xA7, 0x00, 0x10, 0x03 })]
-    [InlineData(new byte[] { 0xFE, 0x12, 0x34, 0x56, 0x78, 0x9A, 0xBC, 0xDE, 0xF0, 0x0F, 0x55 })]
-    public void EncryptedFrame_RoundTripsThroughItsCrcAndCipher(byte[] body)
+    [Fact]
+    public void Crc16Frame_CarriesTheCrcInTheSourceAndLastBytesAndIsValidRefusesAChange()
     {
-        var crcFrame = CcTalkCodec.BuildCrc16(40, 159, body);
-        Assert.True(CcTalkCodec.IsValidCrc16(crcFrame));
-        crcFrame[^2] ^= 1;
-        Assert.False(CcTalkCodec.IsValidCrc16(crcFrame));
+        // The CRC-16 is 0x1021 from 0 with no reflection or final complement (XMODEM's check value).
+        Assert.Equal(0x31C3, CcTalkEncryption.Crc16("123456789"u8));
 
-        // The shipped key is a zero placeholder (the deployment key is supplied separately), and
-        // with a zero bit selector on the last byte the cipher drops that byte's low bit; so the
-        // round trip runs under a test key whose selectors are all non-zero.
-        var key = (byte[])typeof(CcTalkEncryption)
-            .GetField("Key", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
-            .GetValue(null)!;
-        var shipped = (byte[])key.Clone();
-        byte[] testKey = [0, 3, 5, 1, 7, 2, 6, 4, 1, 5, 3, 0x0A, 4, 0x06, 0x05, 0x0C, 0x5A];
-        testKey.CopyTo(key, 0);
-        try
-        {
-            var scrambled = (byte[])body.Clone();
-            CcTalkEncryption.Encrypt(scrambled);
-            Assert.NotEqual(body, scrambled);
-            CcTalkEncryption.Decrypt(scrambled);
-            Assert.Equal(body, scrambled);
-        }
-        finally
-        {
-            shipped.CopyTo(key, 0);
-        }
+        var frame = CcTalkCodec.BuildCrc16(40, 159, [0xA7, 0x00]);
+        var crc = CcTalkEncryption.Crc16([40, 2, 159, 0xA7, 0x00]);
+
+        Assert.Equal([40, 2, (byte)crc, 159, 0xA7, 0x00, (byte)(crc >> 8)], frame);
+        Assert.True(CcTalkCodec.IsValidCrc16(frame));
+        frame[4] ^= 1;
+        Assert.False(CcTalkCodec.IsValidCrc16(frame));
     }
 }

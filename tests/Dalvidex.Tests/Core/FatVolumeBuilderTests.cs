@@ -4,12 +4,16 @@ using Dalvidex.Core.Storage;
 
 namespace Dalvidex.Tests.Core;
 
-public class FatVolumeBuilderTests
+public sealed class FatVolumeBuilderTests : IDisposable
 {
+    private readonly string _root = Directory.CreateTempSubdirectory("dalvidex-fat-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
     [Fact]
     public void Build_Fat16_PutsTheProgramFolderFilesInTheRootReadableBySector()
     {
-        var root = Directory.CreateTempSubdirectory().FullName;
+        var root = _root;
         var program = Directory.CreateDirectory(Path.Combine(root, "Standard")).FullName;
         var contents = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("S0030000FC\n", 600)));
         File.WriteAllBytes(Path.Combine(program, "dram.s19"), contents);
@@ -63,7 +67,7 @@ public class FatVolumeBuilderTests
     [Fact]
     public void ResolveCardSource_RefusesARootWithTwoProgramFolders()
     {
-        var root = Directory.CreateTempSubdirectory().FullName;
+        var root = _root;
         foreach (var folder in new[] { "One", "Two" })
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, folder)).FullName, "dram.s19"), "");
 

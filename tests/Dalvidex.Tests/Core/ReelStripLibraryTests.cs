@@ -26,6 +26,7 @@ public class ReelStripLibraryTests
         var store = new ProgramRecordStore(Path.Combine(folder, "user"), Path.Combine(folder, "shipped"));
 
         var catalog = ReelStripLibrary.Load(path).ForImage(Image.ToLowerInvariant(), store);
+        Directory.Delete(folder, recursive: true);
 
         // Resting on step 1 is travel 0, which puts the last stop on the payline; four more steps
         // move back one stop and a third of the way into the next.

@@ -18,7 +18,7 @@ public class S19ImageTests
     [Fact]
     public void Load_FlattensRecordsFromTheLowestAddressAndKeepsTheEntry()
     {
-        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "dram.s19");
+        var path = Path.GetTempFileName();
         File.WriteAllLines(path,
         [
             Record('0', 0, 2, "HDR"u8.ToArray()),
@@ -28,6 +28,7 @@ public class S19ImageTests
         ]);
 
         var image = S19Image.Load(path);
+        File.Delete(path);
 
         Assert.Equal(0x6000_0000u, image.BaseAddress);
         Assert.Equal(0x6000_0008u, image.EntryAddress);

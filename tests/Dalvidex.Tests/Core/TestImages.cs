@@ -71,11 +71,12 @@ internal sealed class TestImages
 
     /// <summary>
     /// Writes the program as S3 records (all-zero lines but the last are left out; the loader fills
-    /// the gaps) and an S7 entry record, and loads it back.
+    /// the gaps) and an S7 entry record on a new card folder inside <paramref name="folder"/>, which
+    /// the test deletes, and loads it back.
     /// </summary>
-    public (S19Image Image, string CompactFlashRoot) Save()
+    public (S19Image Image, string CompactFlashRoot) Save(string folder)
     {
-        var root = Directory.CreateTempSubdirectory("dalvidex-card").FullName;
+        var root = Directory.CreateDirectory(Path.Combine(folder, "card-" + Guid.NewGuid().ToString("N"))).FullName;
         var program = Directory.CreateDirectory(Path.Combine(root, "Standard")).FullName;
         var lines = new List<string>();
         for (var offset = 0; offset < _bytes.Length; offset += 16)

@@ -289,7 +289,7 @@ public sealed class EmulatorHostTests : IDisposable
     /// is built on (TestImages), so the ROM's folder is its CompactFlash root and its name the
     /// machine's.
     /// </summary>
-    private static string WriteRom(string name, string text = "HI")
+    private string WriteRom(string name, string text = "HI")
     {
         var code = new List<ushort>
         {
@@ -318,7 +318,7 @@ public sealed class EmulatorHostTests : IDisposable
             0x5383, 0x66FC,                         // subq.l #1,d3; bne.s *-2
             0x9594, 0x60F2,                         // sub.l d2,(a4); bra.s loop
         ]);
-        (_, string card) = new TestImages().Code(TestImages.Entry, [.. code]).Save();
+        (_, string card) = new TestImages().Code(TestImages.Entry, [.. code]).Save(_root);
         string path = Path.Combine(card, name + ".s19");
         File.Copy(Path.Combine(card, "Standard", "dram.s19"), path);
         return path;
