@@ -193,8 +193,8 @@ public sealed class EmulatorHostTests : IDisposable
         string lifetime = CabinetLifetimeStatsStore.SidecarPath(host.BatterySramPath);
         File.WriteAllText(lifetime, "{}");
         host.RequestRamClear();
-        WaitFor(host, _ => !File.Exists(host.BatterySramPath));
-        Assert.False(File.Exists(lifetime));
+        // The host deletes the battery and then its sidecar.
+        WaitFor(host, _ => !File.Exists(host.BatterySramPath) && !File.Exists(lifetime));
     }
 
     [Fact]
