@@ -13,9 +13,13 @@ namespace Dalvidex.Core;
 public sealed record CabinetPlugs
 {
     /// <summary>
-    /// The profile-plug outputs most programs read the percentage key on: the four that follow
-    /// the two DIL banks' devices 32 to 47, lowest key bit first.
+    /// The profile-plug outputs most programs read the percentage key on, lowest key bit first.
     /// </summary>
+    /// <remarks>
+    /// No program record or table names these devices; CabinetPercentagePlugWiring implies only
+    /// that they lie outside the DIL banks' 32 to 47, so the four that follow the banks are assumed.
+    /// Nothing drives a profile-plug device into the board yet, so the choice changes no run.
+    /// </remarks>
     public static IReadOnlyList<int> StandardPercentageDevices { get; } = [48, 49, 50, 51];
 
     /// <summary>

@@ -73,12 +73,7 @@ public sealed class GameRewindBuffer
     public GameRewindFrame Restore(Machine machine, long id)
     {
         ArgumentNullException.ThrowIfNull(machine);
-        LinkedListNode<GameRewindFrame>? node = _frames.First;
-        while (node is not null && node.Value.Id != id)
-        {
-            node = node.Next;
-        }
-
+        LinkedListNode<GameRewindFrame>? node = Find(id);
         if (node is null)
         {
             throw new ArgumentOutOfRangeException(nameof(id), "That rewind frame is no longer retained.");
@@ -88,12 +83,7 @@ public sealed class GameRewindBuffer
         // The machine is restored before any frame is pruned, so a throwing restore removes
         // nothing.
         MachineState.Restore(machine, stream);
-        // Drops only frames newer than the target; the target stays, so it can be restored again.
-        while (!ReferenceEquals(_frames.First, node))
-        {
-            RemoveNewest();
-        }
-
+        DropNewerThan(node);
         return node.Value;
     }
 
@@ -103,23 +93,35 @@ public sealed class GameRewindBuffer
     /// </summary>
     public GameRewindFrame? Take(long id)
     {
+        LinkedListNode<GameRewindFrame>? node = Find(id);
+        if (node is not null)
+        {
+            DropNewerThan(node);
+        }
+
+        return node?.Value;
+    }
+
+    private LinkedListNode<GameRewindFrame>? Find(long id)
+    {
         LinkedListNode<GameRewindFrame>? node = _frames.First;
         while (node is not null && node.Value.Id != id)
         {
             node = node.Next;
         }
 
-        if (node is null)
-        {
-            return null;
-        }
+        return node;
+    }
 
+    /// <summary>
+    /// Drops only frames newer than the target; the target stays, so it can be restored again.
+    /// </summary>
+    private void DropNewerThan(LinkedListNode<GameRewindFrame> node)
+    {
         while (!ReferenceEquals(_frames.First, node))
         {
             RemoveNewest();
         }
-
-        return node.Value;
     }
 
     public void Clear()

@@ -57,19 +57,11 @@ internal sealed class MiningRom(int length)
     {
         for (var offset = 0; offset < Bytes.Length; offset += 16)
         {
-            var data = Bytes.AsSpan(offset, Math.Min(16, Bytes.Length - offset));
-            yield return Record('3', At(offset), data);
+            yield return S19ImageTests.Record('3', At(offset), 4, Bytes[offset..Math.Min(offset + 16, Bytes.Length)]);
         }
 
-        yield return Record('7', Base, []);
+        yield return S19ImageTests.Record('7', Base, 4);
     }
 
     public S19Image ToS19() => S19Image.Parse(S19Lines());
-
-    private static string Record(char type, uint address, ReadOnlySpan<byte> data)
-    {
-        byte[] body = [(byte)(data.Length + 5), (byte)(address >> 24), (byte)(address >> 16), (byte)(address >> 8), (byte)address, .. data];
-        var checksum = (byte)~body.Sum(value => (int)value);
-        return $"S{type}{Convert.ToHexString(body)}{checksum:X2}";
-    }
 }
