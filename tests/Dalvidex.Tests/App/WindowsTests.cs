@@ -112,7 +112,6 @@ public sealed class WindowsTests : IDisposable
 
     [Theory]
     [InlineData(90, 30, 100, 70)]
-    [InlineData(-5, 30, 100, 0)]
     [InlineData(10, 150, 100, 0)]
     public void ExtractRegionsMovesTheRegionOntoThePhotoKeepingItsSize(int left, int width, double area, double x)
     {

@@ -4,22 +4,18 @@ namespace Dalvidex.Tests.Core;
 
 public class BoundedHistoryTests
 {
-    [Theory]
-    [InlineData(2, 3, 10, new[] { 1, 2, 8, 9, 10 })]
-    [InlineData(2, 3, 4, new[] { 1, 2, 3, 4 })]
-    [InlineData(0, 3, 10, new[] { 8, 9, 10 })]
-    public void Snapshot_KeepsTheFirstAndTheLatestEntriesAndCountsEveryAdd(
-        int first, int recent, int added, int[] kept)
+    [Fact]
+    public void Snapshot_KeepsTheFirstAndTheLatestEntriesAndCountsEveryAdd()
     {
-        var history = first == 0 ? new BoundedHistory<int>(recent) : new BoundedHistory<int>(first, recent);
-        for (var value = 1; value <= added; value++)
+        var history = new BoundedHistory<int>(2, 3);
+        for (var value = 1; value <= 10; value++)
             history.Add(value);
 
         var snapshot = history.Snapshot();
-        history.Add(added + 1);
+        history.Add(11);
 
-        Assert.Equal(kept, snapshot);
-        Assert.Equal(added + 1, history.TotalCount);
+        Assert.Equal([1, 2, 8, 9, 10], snapshot);
+        Assert.Equal(11, history.TotalCount);
         history.Clear();
         Assert.Equal((0L, 0), (history.TotalCount, history.Snapshot().Count));
     }

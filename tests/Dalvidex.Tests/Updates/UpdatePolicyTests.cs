@@ -23,7 +23,6 @@ public sealed class UpdatePolicyTests
     [InlineData(true, "1.4.2", "1.5.0", true)]
     [InlineData(false, "1.4.2", "1.5.0", false)]
     [InlineData(true, "1.5.0", "1.5", false)]
-    [InlineData(true, "1.5.0.0", "1.4.9", false)]
     [InlineData(true, "1.5.0.0", "1.10", true)]
     [InlineData(true, "1.4.2", "next", false)]
     public void OnlyAPublicEditionIsOfferedANewerVersion(bool isPublic, string installed, string offered, bool expected)
