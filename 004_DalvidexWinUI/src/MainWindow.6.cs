@@ -372,7 +372,7 @@ public sealed partial class MainWindow : Window
         /// <summary>
         /// An empty name is stored as null by NullIfEmpty.
         /// </summary>
-        internal void CommitName(string text) =>
+        internal void CommitName(string? text) =>
             owner.Commit<LayoutElement>(id, source => source with { Name = NullIfEmpty(text) });
 
         internal void CommitX(double value) =>

@@ -168,17 +168,19 @@ public sealed partial class MainWindow : Window
                 Foreground = (Brush)Application.Current.Resources["TextSecondaryBrush"],
             });
 
-            // The typed lambda parameter selects Commit<LayoutElement>, so these common rows work
-            // for every element kind.
-            AddTextRow("Name", element.Name, value => Commit(id, (LayoutElement e) => e with { Name = value }));
-            _xBox = AddNumberRow("X", element.X, value => Commit(id, (LayoutElement e) => e with { X = value }));
-            _yBox = AddNumberRow("Y", element.Y, value => Commit(id, (LayoutElement e) => e with { Y = value }));
-            _widthBox = AddNumberRow("Width", element.Width, value => Commit(id, (LayoutElement e) => e with { Width = value }));
-            _heightBox = AddNumberRow("Height", element.Height, value => Commit(id, (LayoutElement e) => e with { Height = value }));
-            AddCheckRow("Hidden while playing", element.HideInViewMode, value => Commit(id, (LayoutElement e) => e with { HideInViewMode = value }), "Keeps the element in the layout but off the finished cabinet. Any shortcut it carries still works, so a coin slot can be invisible and still take a coin.");
+            // These common rows commit through Commit<LayoutElement>, so they work for every
+            // element kind: a blank name is stored as null, and width and height are held at zero
+            // or more.
+            var commits = new ElementPropertyCommits { owner = this, id = id };
+            AddTextRow("Name", element.Name, commits.CommitName);
+            _xBox = AddNumberRow("X", element.X, commits.CommitX);
+            _yBox = AddNumberRow("Y", element.Y, commits.CommitY);
+            _widthBox = AddNumberRow("Width", element.Width, commits.CommitWidth);
+            _heightBox = AddNumberRow("Height", element.Height, commits.CommitHeight);
+            AddCheckRow("Hidden while playing", element.HideInViewMode, commits.CommitHidden, "Keeps the element in the layout but off the finished cabinet. Any shortcut it carries still works, so a coin slot can be invisible and still take a coin.");
             // Without an edit model the box shows unlocked, and the lock callback then does
             // nothing.
-            AddCheckRow("Locked", _editModel?.IsLocked(element) ?? false, value => SetElementLock(id, value), "A locked element cannot be selected or dragged by clicking the glass; right-click it and choose Unlock, or use the padlock in the elements list. Only the backdrop starts locked, and only where one covers the whole canvas, because it lies under everything and is easy to nudge by accident.");
+            AddCheckRow("Locked", _editModel?.IsLocked(element) ?? false, commits.CommitLocked, "A locked element cannot be selected or dragged by clicking the glass; right-click it and choose Unlock, or use the padlock in the elements list. Only the backdrop starts locked, and only where one covers the whole canvas, because it lies under everything and is easy to nudge by accident.");
             AddBoardRow(id, element);
             AddPhotoAnchorRows(id, element);
             // Kind-specific rows always follow the common ones.

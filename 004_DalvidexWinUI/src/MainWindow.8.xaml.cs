@@ -42,8 +42,9 @@ public sealed partial class MainWindow
         };
         ToolTipService.SetToolTip(heights, "How many symbol pitches tall the window is, centred on the win line. An even value shows half a symbol at the top and bottom, which is the flat-glass cabinet look; an odd value shows whole symbols. Half steps only.");
 
-        // Every value change commits at once, so each spin click becomes its own commit.
-        heights.ValueChanged += (_, args) => Commit<ReelWindowElement>(id, source => source with { SymbolsInView = args.NewValue });
+        // Every value change commits at once, so each spin click becomes its own commit; an
+        // emptied box is ignored, and the value is snapped to a half step, with 3 stored as null.
+        heights.ValueChanged += new ReelWindowCommits { owner = this, id = id }.OnSymbolsInViewChanged;
 
         Button fit = new()
         {

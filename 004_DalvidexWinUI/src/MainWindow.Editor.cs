@@ -1,14 +1,12 @@
 /*
- * Small editor members the property dock, the extract commands and the key capture row call: the
- * selection by id, the reel window's fit to its symbols, the keys a layout shortcut may use, and
- * adding a lamp or button from sprite files. Several of them run the program's own closure and
- * state-machine classes, whose fields are declared here beside them.
+ * Small editor members the property dock and the extract commands call: the selection by id, the
+ * reel window's fit to its symbols, and adding a lamp or button from sprite files. Several of them
+ * run the program's own closure and state-machine classes, whose fields are declared here beside
+ * them.
  */
 using System.Runtime.CompilerServices;
 using Microsoft.UI.Xaml;
-using Dalvidex.Editing;
 using Dalvidex.Layout;
-using Windows.System;
 
 namespace Dalvidex.WinUI;
 
@@ -34,18 +32,6 @@ public sealed partial class MainWindow
     /// <summary>Fits the reel window's height to its symbols' true shape, keeping its win line.</summary>
     private void FitSymbolsToAspect(string id) =>
         new ReelWindowCommits { owner = this, id = id }.OnFitToWinLine(this, new RoutedEventArgs());
-
-    private static bool IsModifierKey(VirtualKey key) => VirtualKeys.IsModifier((int)key);
-
-    /// <summary>The modifiers held as a key is captured, as the mask a key chord stores.</summary>
-    private static int CaptureModifiers() => HeldModifiers();
-
-    /// <summary>
-    /// Whether a layout shortcut may use the key: one a player can find by its name on the
-    /// keyboard, so the shortcut shown on the button is one that can be pressed.
-    /// </summary>
-    private static bool PermittedAliasKey(uint key) =>
-        !KeyChordRules.KeyName((int)key).StartsWith("key ", StringComparison.Ordinal);
 
     /// <summary>Adds a lamp, or a button, from a dark sprite file and an optional lit one.</summary>
     private Task AddSpriteElementAsync(bool asButton)

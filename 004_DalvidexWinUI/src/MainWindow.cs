@@ -338,37 +338,19 @@ public sealed partial class MainWindow
 
     // One shortcut row: a read-only display of the current binding, a Capture button that takes focus so it receives key
     // events - WinUI routes those to the focused control, not the window - and a Clear button.
-    void AddKeyCaptureRow(string id, KeyChord current, Action<KeyChord> commit)
+    void AddKeyCaptureRow(string id, KeyChord? current, Action<KeyChord?> commit)
     {
         var display = new TextBlock { Text = KeyChordRules.Describe(current), FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
         var capture = new Button { Content = "Capture...", IsTabStop = true };
         var clear = new Button { Content = "Clear" };
-        // Focusing the button sends the following key presses to its KeyDown handler.
-        capture.Click += (_, _) => { display.Text = "press keys..."; capture.Focus(FocusState.Programmatic); };
-        capture.KeyDown += (_, ke) =>
-        {
-            // Modifiers are read from the keys held at the moment the non-modifier key goes down.
-            var modifiers = CaptureModifiers();
-            // Escape restores the shown binding without committing anything, and focus stays on
-            // the button.
-            if (ke.Key == VirtualKey.Escape) { display.Text = KeyChordRules.Describe(current); return; }
-            // Enter and lone modifier presses neither commit nor reset the display, so the user
-            // can hold Ctrl or Shift first and the capture keeps waiting.
-            if (ke.Key == VirtualKey.Enter || IsModifierKey(ke.Key)) return;
-            // A key that needs a modifier but arrived without one, or one PermittedAliasKey
-            // refuses, only restores the display; nothing is committed.
-            if ((KeyChordRules.NeedsModifierFor((uint)ke.Key) && modifiers == 0) || !PermittedAliasKey((uint)ke.Key))
-            {
-                display.Text = KeyChordRules.Describe(current);
-                return;
-            }
-            ke.Handled = true;
-            commit(new KeyChord((int)ke.Key, modifiers));
-        };
-        // Escape, a rejected key and losing focus all restore the chord this row was built with,
-        // because that value was captured once at construction.
-        capture.LostFocus += (_, _) => display.Text = KeyChordRules.Describe(current);
-        clear.Click += (_, _) => commit(null!);
+        // The scope takes the capture: Click focuses the button so the following key presses reach
+        // its KeyDown handler, which refuses the editor's own shortcuts and chords another button
+        // already carries; Esc or losing focus ends the capture without committing anything.
+        var scope = new ChordCaptureScope { owner = this, capture = capture, id = id, commit = commit, display = display };
+        capture.Click += scope.OnCaptureClick;
+        capture.KeyDown += scope.OnCaptureKeyDown;
+        capture.LostFocus += scope.OnCaptureLostFocus;
+        clear.Click += scope.OnClearClick;
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 4, 0, 0) };
         row.Children.Add(new TextBlock { Text = "Shortcut:", VerticalAlignment = VerticalAlignment.Center });
         row.Children.Add(display);
