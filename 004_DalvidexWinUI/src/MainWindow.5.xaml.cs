@@ -635,7 +635,8 @@ namespace Dalvidex.WinUI
         {
             // The row is shown only when the element's own board can anchor to the photo. The
             // apply delegate receives an element, a single slot (Dark or Lit) and an asset path,
-            // and returns the element with that slot set; FillSlotsAsync calls it once per slot.
+            // and returns the element with that slot set; ReExtractElementAsync calls it once per
+            // slot.
             int board = BoardOf(id);
             if (!CanAnchorToPhoto(board))
                 return;
@@ -671,14 +672,10 @@ namespace Dalvidex.WinUI
             flyout.Items.Clear();
             bool lit = HasLitBackdrop(BoardOf(id));
 
-            // Each item starts FillSlotsAsync without awaiting it, and passes no box, so the
-            // element's own rectangle is what gets cut.
-            void Add(ExtractSlots slots, string text, bool enabled)
-            {
-                MenuFlyoutItem item = new() { Text = text, IsEnabled = enabled };
-                item.Click += (_, _) => _ = FillSlotsAsync(id, slots, apply, box: null);
-                flyout.Items.Add(item);
-            }
+            // Each entry is a sub-menu from ExtractMenuScope: cut under the element's own
+            // rectangle, or draw a box on the photo first.
+            void Add(ExtractSlots slots, string text, bool enabled) =>
+                new ExtractMenuScope { owner = this, id = id, apply = apply, flyout = flyout }.AddSlotMenu(slots, text, enabled);
 
             // Both and Lit need the lit photo, so they are disabled without one; Dark is always
             // offered.

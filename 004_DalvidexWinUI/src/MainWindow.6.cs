@@ -201,11 +201,11 @@ public sealed partial class MainWindow : Window
         {
             MenuFlyoutSubItem item = new MenuFlyoutSubItem { Text = label, IsEnabled = enabled };
             MenuFlyoutItem under = new MenuFlyoutItem { Text = "Under this element" };
-            under.Click += (_, _) => owner.FillSlotsAsync(id, slots, apply, null);
+            under.Click += (_, _) => owner.ReExtractElementAsync(id, null, slots, apply);
             item.Items.Add(under);
             MenuFlyoutItem draw = new MenuFlyoutItem { Text = "Draw a box..." };
             draw.Click += (_, _) => owner.BeginPendingExtract(new PendingExtract(label.ToLowerInvariant(),
-                box => owner.FillSlotsAsync(id, slots, apply, box)));
+                box => owner.ReExtractElementAsync(id, box, slots, apply)));
             item.Items.Add(draw);
             flyout.Items.Add(item);
         }
