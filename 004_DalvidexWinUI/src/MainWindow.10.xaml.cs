@@ -367,12 +367,12 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Each logging switch saves as it toggles: a player who enables a channel to chase
-    /// a symptom does not also have to remember to press Save afterwards.
+    /// Opens the logging settings: the channels, the log folder and how long logs are kept,
+    /// saved and applied together.
     /// </summary>
     private async void OnMenuDeveloperLogging(object sender, RoutedEventArgs e)
     {
-        await ShowLoggingDialogAsync();
+        await OnLoggingSettingsClick(sender, e);
         RootGrid.Focus(FocusState.Programmatic);
     }
 

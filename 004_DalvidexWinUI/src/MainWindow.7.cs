@@ -231,8 +231,8 @@ public sealed partial class MainWindow
 
     async Task OnLoggingSettingsClick(object sender, RoutedEventArgs e)
     {
-        // Changes go into the control values and the chosenDirectory local and are applied to
-        // settings only on Save, so Cancel leaves everything as it was.
+        // Changes go into the control values and the chosen folder and are applied to settings
+        // only on Save, so Cancel leaves everything as it was.
         var settings = _settings.Logging;
         var autoplay = Channel("Autoplay decisions and presses", settings.Autoplay);
         var game = Channel("Game, stake, win, credit and bank movements", settings.Game);
@@ -262,44 +262,12 @@ public sealed partial class MainWindow
         // Enabled only while a custom folder is chosen, since there is nothing to reset otherwise.
         var useDefault = new Button { Content = "Use default", IsEnabled = chosenDirectory != null };
         var open = new Button { Content = "Open folder" };
-        choose.Click += async delegate
-        {
-            var picker = new FolderPicker();
-            // A FolderPicker needs at least one filter entry, and "*" accepts everything.
-            picker.FileTypeFilter.Add("*");
-            picker.SuggestedStartLocation = PickerLocationId.ComputerFolder;
-            // WinUI 3 desktop pickers must be tied to a window handle before they can show.
-            InitWithParent(picker);
-            var folder = await picker.PickSingleFolderAsync();
-            // A cancelled pick returns null and leaves the current choice untouched.
-            if (folder != null)
-            {
-                chosenDirectory = folder.Path;
-                directoryBox.Text = folder.Path;
-                useDefault.IsEnabled = true;
-            }
-        };
-        useDefault.Click += delegate
-        {
-            chosenDirectory = null;
-            directoryBox.Text = DalvidexStorage.LogsDirectory;
-            useDefault.IsEnabled = false;
-        };
-        // Creates the folder first, because the default or a newly chosen folder may not exist
-        // yet. Any failure is swallowed, which leaves the path visible in the text box.
-        open.Click += delegate
-        {
-            try
-            {
-                var folder = chosenDirectory ?? DalvidexStorage.LogsDirectory;
-                Directory.CreateDirectory(folder);
-                Windows.System.Launcher.LaunchFolderPathAsync(folder);
-            }
-            catch
-            {
-                // The text box still carries the path.
-            }
-        };
+        // The folder buttons share LogFolderSettings, which keeps the box, the chosen folder and
+        // the default button in step and reports a folder that cannot be chosen or opened.
+        var logFolder = new LogFolderSettings { owner = this, chosenDirectory = chosenDirectory, directoryBox = directoryBox, useDefault = useDefault };
+        choose.Click += logFolder.ChooseFolder;
+        useDefault.Click += logFolder.UseDefaultFolder;
+        open.Click += logFolder.OpenFolder;
         var location = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         location.Children.Add(choose);
         location.Children.Add(useDefault);
@@ -357,7 +325,7 @@ public sealed partial class MainWindow
         settings.CcTalk = cctalk.IsChecked.GetValueOrDefault();
         settings.Reels = reels.IsChecked.GetValueOrDefault();
         settings.Errors = errors.IsChecked.GetValueOrDefault();
-        settings.Directory = chosenDirectory;
+        settings.Directory = logFolder.chosenDirectory;
         // A cleared NumberBox reports NaN, and in that case the previous retention is kept.
         // Otherwise the value is truncated, so 7.9 becomes 7 days.
         settings.RetentionDays = double.IsNaN(retention.Value) ? settings.RetentionDays : (int)retention.Value;

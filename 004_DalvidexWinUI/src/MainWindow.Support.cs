@@ -1,17 +1,12 @@
 /*
- * Two small helpers the main window's pieces call: tying a WinRT picker to this window, which an
- * unpackaged desktop app must do before the picker can show, and the stacking position just above
- * the current selection, where a freshly cut element goes.
+ * A small helper the main window's pieces call: the stacking position just above the current
+ * selection, where a freshly cut element goes.
  */
-using WinRT.Interop;
 
 namespace Dalvidex.WinUI;
 
 public sealed partial class MainWindow
 {
-    /// <summary>Ties a WinRT picker to this window's handle, as the closure form in MainWindow.13 does.</summary>
-    private void InitWithParent(object picker) => InitializeWithWindow.Initialize(picker, WindowHandle);
-
     /// <summary>
     /// The model index just above the topmost selected element, so a new element lands over what
     /// was selected; the top of the stack when nothing is selected.
