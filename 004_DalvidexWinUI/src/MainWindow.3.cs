@@ -46,8 +46,9 @@ namespace Dalvidex.WinUI
         }
 
         /// <summary>
-        /// Runs only in edit mode with a loaded model. The dialog gets the current manifest and the
-        /// active style id, and a null result leaves everything as it was.
+        /// Runs only in edit mode with a loaded model. The dialog's StyleManager applies each
+        /// duplicate, rename and delete at once, as its own undoable style edit, and hands Import
+        /// and the photo skin on to their own commands.
         /// </summary>
         private async void OnMenuManageCabinetStyles(object sender, RoutedEventArgs e)
         {
@@ -56,25 +57,34 @@ namespace Dalvidex.WinUI
                 return;
             }
 
-            // The manifest from before the dialog is kept so the undo entry can restore it.
-            var before = _editModel.ToManifest();
-            var returned = await CabinetStylesPage.ShowAsync(Content.XamlRoot, before, _activeSkinId);
-            if (returned is null)
+            var manager = new StyleManager
             {
-                return;
-            }
-
-            // Unlike ApplySkinManifestEdit, no equality check runs here, so any non-null result is
-            // applied and recorded for undo.
-            _editModel.ResetTo(returned);
-            _undo.Push(new ManifestReplaceAction(_editModel, before, returned));
-            MarkDirty();
-            RenderWorkingLayout();
-            RebuildCabinetStyleChrome();
-            RebuildElementList();
-            UpdatePropertyDock();
-            UpdateEditMenuState();
-            SetStatus("Cabinet styles updated.");
+                owner = this,
+                styles = new ListView { SelectionMode = ListViewSelectionMode.Single, MinHeight = 150, MaxHeight = 260 },
+                name = new TextBox { Header = "Style name" },
+                rename = new Button { Content = "Rename" },
+                delete = new Button { Content = "Delete" },
+                message = new TextBlock { TextWrapping = TextWrapping.Wrap },
+            };
+            var duplicate = new Button { Content = "Duplicate" };
+            var import = new Button { Content = "Import skin..." };
+            var fromImage = new Button { Content = "Add photo skin from image..." };
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { duplicate, manager.rename, manager.delete, import } };
+            manager.dialog = new ContentDialog
+            {
+                Title = "Manage cabinet styles",
+                Content = new StackPanel { Spacing = 12, Children = { manager.styles, manager.name, buttons, fromImage, manager.message } },
+                CloseButtonText = "Done",
+                XamlRoot = Content.XamlRoot,
+            };
+            manager.styles.SelectionChanged += manager.OnSelectionChanged;
+            duplicate.Click += manager.Duplicate;
+            manager.rename.Click += manager.Rename;
+            manager.delete.Click += manager.Delete;
+            import.Click += manager.ImportSkin;
+            fromImage.Click += manager.AddPhotoSkin;
+            manager.Reload();
+            await manager.dialog.ShowAsync();
         }
 
         /// <summary>
