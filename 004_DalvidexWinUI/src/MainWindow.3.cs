@@ -100,10 +100,13 @@ namespace Dalvidex.WinUI
 
             var before = _editModel.ToManifest();
             var backdrops = before.Elements.OfType<BackgroundElement>().ToList();
-            // The target is the selected BackgroundElement, or the only backdrop when there is
-            // exactly one. For example, with two backdrops and neither selected, the target is
-            // null and only a status message results.
+            // The target is the selected BackgroundElement, else the backdrop on the board being
+            // worked on, else the only backdrop when there is exactly one. For example, with two
+            // backdrops, neither selected nor on the working board, the target is null and only a
+            // status message results.
+            var capture = new BackdropSkinCapture { owner = this };
             var target = backdrops.FirstOrDefault(b => b.Id == SelectedElementId)
+                ?? backdrops.FirstOrDefault(capture.IsOnWorkingBoard)
                 ?? (backdrops.Count == 1 ? backdrops[0] : null);
             if (target is null)
             {
@@ -121,8 +124,11 @@ namespace Dalvidex.WinUI
                 return;
             }
 
-            // The new style copies the background colour and each element's visibility from the
-            // style now in effect, so switching to it starts from the look already on screen.
+            // The new style copies the background colour and captures each element as the style
+            // now in effect shows it, so switching to it starts from the look already on screen,
+            // except that the target backdrop shows the picked photo, filling its box.
+            capture.target = target;
+            capture.assetPath = assetPath;
             var portrait = CabinetSkinVisuals.Resolve(before, _activeSkinId);
             var name = UniqueStyleName(before, Path.GetFileNameWithoutExtension(assetPath));
             var added = new CabinetSkin
@@ -131,7 +137,7 @@ namespace Dalvidex.WinUI
                 Name = name,
                 BackgroundColour = portrait.BackgroundColour,
                 Overrides = portrait.Elements
-                    .Select(element => new SkinElementOverride(element.Id, visible: element.Visible))
+                    .Select(capture.Capture)
                     .ToList()
             };
             // The record copy appends the new skin to a new list, so the before manifest stays
