@@ -323,8 +323,9 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         ToolTipService.SetToolTip(paste, "Bind the lamp reference on the clipboard, copied from the lamp matrix.");
         paste.Click += async (_, _) =>
         {
-            // A clipboard that holds no usable lamp reference is ignored without a message.
-            if (await TryReadLampReferenceAsync(board) is not { } lamp)
+            // A clipboard that names no lamp of this board binds nothing; PasteLampNameAsync puts
+            // the reason in the status bar.
+            if (await PasteLampNameAsync(board) is not { } lamp)
                 return;
             commit(lamp);
             current = lamp;

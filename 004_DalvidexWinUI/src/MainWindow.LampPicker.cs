@@ -3,10 +3,8 @@
  * lit dot, the whole matrix as a grid of cells, a text filter and a lit-only filter, Identify to
  * flash the element on the canvas, and Learn to rank the lamps that change while the machine runs.
  * OpenLampPicker builds the controls and hands them to a bt, which handles their events; a timer
- * reads the board's lamp states while the flyout is open. Paste reads a lamp reference copied from
- * the lamp matrix window off the clipboard.
+ * reads the board's lamp states while the flyout is open.
  */
-using System.Text.RegularExpressions;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -14,7 +12,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Dalvidex.Core.Devices;
 using Dalvidex.Editing;
-using Windows.ApplicationModel.DataTransfer;
 using Shapes = Microsoft.UI.Xaml.Shapes;
 
 namespace Dalvidex.WinUI;
@@ -263,37 +260,5 @@ public sealed partial class MainWindow
             bool lit = cell.Row < matrix.Count && (matrix[cell.Row] & (1u << cell.Column)) != 0;
             cell.Cell.Background = lit ? on : off;
         }
-    }
-
-    /// <summary>
-    /// The lamp reference on the clipboard, as the lamp matrix copies it: a lamp's name, or an rNcM
-    /// address that names one on this board. Null when the clipboard holds neither.
-    /// </summary>
-    private async Task<string?> TryReadLampReferenceAsync(int board)
-    {
-        string text;
-        try
-        {
-            DataPackageView clipboard = Clipboard.GetContent();
-            if (!clipboard.Contains(StandardDataFormats.Text))
-            {
-                return null;
-            }
-            text = (await clipboard.GetTextAsync()).Trim();
-        }
-        catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or UnauthorizedAccessException)
-        {
-            // Another program holding the clipboard reads as an empty one.
-            return null;
-        }
-        IReadOnlyDictionary<string, CabinetLampDefinition> lamps = LampCatalogueFor(board);
-        if (lamps.TryGetValue(text, out CabinetLampDefinition? lamp))
-        {
-            return lamp.Name;
-        }
-        Match address = Regex.Match(text, @"^r(\d{1,2})c(\d{1,2})$", RegexOptions.IgnoreCase);
-        return address.Success
-            ? NamedLampAt(lamps, int.Parse(address.Groups[1].Value), int.Parse(address.Groups[2].Value))?.Name
-            : null;
     }
 }
