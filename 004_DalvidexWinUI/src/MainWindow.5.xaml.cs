@@ -528,7 +528,7 @@ namespace Dalvidex.WinUI
             // The element list, the selection and the dirty flag follow the model change; from
             // here on the layout counts as unsaved.
             RebuildElementList();
-            SetSelection([element.Id]);
+            SelectOnly(element.Id);
             MarkDirty();
 
             // The message says whether a lit crop came too, and ends with the next step for this

@@ -1,8 +1,8 @@
 /*
- * Small editor members the property dock and the extract commands call: the selection by id, the
- * reel window's fit to its symbols, and adding a lamp or button from sprite files. Several of them
- * run the program's own closure and state-machine classes, whose fields are declared here beside
- * them.
+ * Small editor members the property dock and the extract commands call: the selected element's
+ * id, the reel window's fit to its symbols, and adding a lamp or button from sprite files. Several
+ * of them run the program's own closure and state-machine classes, whose fields are declared here
+ * beside them.
  */
 using System.Runtime.CompilerServices;
 using Microsoft.UI.Xaml;
@@ -20,14 +20,6 @@ public sealed partial class MainWindow
 
     /// <summary>The element selected last, which single-element commands work on; null with nothing selected.</summary>
     private string? SelectedElementId => _selected.Count > 0 ? _selected[^1] : null;
-
-    /// <summary>Replaces the selection with <paramref name="ids"/> and redraws it.</summary>
-    private void SetSelection(IEnumerable<string> ids)
-    {
-        _selected.Clear();
-        _selected.AddRange(ids);
-        OnSelectionChanged();
-    }
 
     /// <summary>Fits the reel window's height to its symbols' true shape, keeping its win line.</summary>
     private void FitSymbolsToAspect(string id) =>
