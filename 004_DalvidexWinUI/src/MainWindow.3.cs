@@ -46,8 +46,9 @@ namespace Dalvidex.WinUI
         }
 
         /// <summary>
-        /// Runs only in edit mode with a loaded model. The dialog gets the current manifest and the
-        /// active style id, and a null result leaves everything as it was.
+        /// Runs only in edit mode with a loaded model. The dialog's StyleManager applies each
+        /// duplicate, rename and delete at once, as its own undoable style edit, and hands Import
+        /// and the photo skin on to their own commands.
         /// </summary>
         private async void OnMenuManageCabinetStyles(object sender, RoutedEventArgs e)
         {
@@ -56,25 +57,34 @@ namespace Dalvidex.WinUI
                 return;
             }
 
-            // The manifest from before the dialog is kept so the undo entry can restore it.
-            var before = _editModel.ToManifest();
-            var returned = await CabinetStylesPage.ShowAsync(Content.XamlRoot, before, _activeSkinId);
-            if (returned is null)
+            var manager = new StyleManager
             {
-                return;
-            }
-
-            // Unlike ApplySkinManifestEdit, no equality check runs here, so any non-null result is
-            // applied and recorded for undo.
-            _editModel.ResetTo(returned);
-            _undo.Push(new ManifestReplaceAction(_editModel, before, returned));
-            MarkDirty();
-            RenderWorkingLayout();
-            RebuildCabinetStyleChrome();
-            RebuildElementList();
-            UpdatePropertyDock();
-            UpdateEditMenuState();
-            SetStatus("Cabinet styles updated.");
+                owner = this,
+                styles = new ListView { SelectionMode = ListViewSelectionMode.Single, MinHeight = 150, MaxHeight = 260 },
+                name = new TextBox { Header = "Style name" },
+                rename = new Button { Content = "Rename" },
+                delete = new Button { Content = "Delete" },
+                message = new TextBlock { TextWrapping = TextWrapping.Wrap },
+            };
+            var duplicate = new Button { Content = "Duplicate" };
+            var import = new Button { Content = "Import skin..." };
+            var fromImage = new Button { Content = "Add photo skin from image..." };
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { duplicate, manager.rename, manager.delete, import } };
+            manager.dialog = new ContentDialog
+            {
+                Title = "Manage cabinet styles",
+                Content = new StackPanel { Spacing = 12, Children = { manager.styles, manager.name, buttons, fromImage, manager.message } },
+                CloseButtonText = "Done",
+                XamlRoot = Content.XamlRoot,
+            };
+            manager.styles.SelectionChanged += manager.OnSelectionChanged;
+            duplicate.Click += manager.Duplicate;
+            manager.rename.Click += manager.Rename;
+            manager.delete.Click += manager.Delete;
+            import.Click += manager.ImportSkin;
+            fromImage.Click += manager.AddPhotoSkin;
+            manager.Reload();
+            await manager.dialog.ShowAsync();
         }
 
         /// <summary>
@@ -90,10 +100,13 @@ namespace Dalvidex.WinUI
 
             var before = _editModel.ToManifest();
             var backdrops = before.Elements.OfType<BackgroundElement>().ToList();
-            // The target is the selected BackgroundElement, or the only backdrop when there is
-            // exactly one. For example, with two backdrops and neither selected, the target is
-            // null and only a status message results.
+            // The target is the selected BackgroundElement, else the backdrop on the board being
+            // worked on, else the only backdrop when there is exactly one. For example, with two
+            // backdrops, neither selected nor on the working board, the target is null and only a
+            // status message results.
+            var capture = new BackdropSkinCapture { owner = this };
             var target = backdrops.FirstOrDefault(b => b.Id == SelectedElementId)
+                ?? backdrops.FirstOrDefault(capture.IsOnWorkingBoard)
                 ?? (backdrops.Count == 1 ? backdrops[0] : null);
             if (target is null)
             {
@@ -111,8 +124,11 @@ namespace Dalvidex.WinUI
                 return;
             }
 
-            // The new style copies the background colour and each element's visibility from the
-            // style now in effect, so switching to it starts from the look already on screen.
+            // The new style copies the background colour and captures each element as the style
+            // now in effect shows it, so switching to it starts from the look already on screen,
+            // except that the target backdrop shows the picked photo, filling its box.
+            capture.target = target;
+            capture.assetPath = assetPath;
             var portrait = CabinetSkinVisuals.Resolve(before, _activeSkinId);
             var name = UniqueStyleName(before, Path.GetFileNameWithoutExtension(assetPath));
             var added = new CabinetSkin
@@ -121,7 +137,7 @@ namespace Dalvidex.WinUI
                 Name = name,
                 BackgroundColour = portrait.BackgroundColour,
                 Overrides = portrait.Elements
-                    .Select(element => new SkinElementOverride(element.Id, visible: element.Visible))
+                    .Select(capture.Capture)
                     .ToList()
             };
             // The record copy appends the new skin to a new list, so the before manifest stays
