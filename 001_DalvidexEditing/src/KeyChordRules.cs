@@ -54,10 +54,6 @@ public static class KeyChordRules
         return false;
     }
 
-    /// <summary>True when the key alone is one of the editor's own shortcuts (Delete, the arrows,
-    /// the function keys), so a button can take it only with a modifier held.</summary>
-    public static bool NeedsModifierFor(uint key) => IsReserved((int)key, 0);
-
     /// <summary>The first other button already carrying the chord, else null:
     /// two buttons sharing a chord would race.</summary>
     public static LayoutElement? FindConflict(IEnumerable<LayoutElement> elements, string selfId, int key, int modifiers)

@@ -15,18 +15,6 @@ namespace Dalvidex.Layout;
 /// </remarks>
 public sealed record SkinElementOverride
 {
-	/// <summary>An override of nothing yet, for the element <see cref="ElementId"/> names.</summary>
-	public SkinElementOverride()
-	{
-	}
-
-	/// <summary>An override that only shows or hides the element.</summary>
-	public SkinElementOverride(string elementId, bool visible)
-	{
-		ElementId = elementId;
-		Visuals = new JsonObject { ["hideInViewMode"] = !visible };
-	}
-
 	/// <summary>The <see cref="LayoutElement.Id"/> of the element this override restyles.</summary>
 	public string ElementId { get; init; } = string.Empty;
 

@@ -90,7 +90,5 @@ public sealed class EditingToolsTests
         ];
         Assert.Equal("b", KeyChordRules.FindConflict(buttons, "a", 32, 0)?.Id);
         Assert.Null(KeyChordRules.FindConflict(buttons, "a", 32, 1));
-        Assert.True(KeyChordRules.NeedsModifierFor(46));
-        Assert.False(KeyChordRules.NeedsModifierFor(32));
     }
 }

@@ -45,7 +45,7 @@ public sealed class LayoutJobsTests
             CanvasHeight = 300,
             Roms = [new RomBinding { Role = RomRole.Program, Path = "roms/station.s19" }],
             Elements = [new ReelWindowElement { Id = "reel", X = 10, Y = 20, Width = 200, Height = 250 }],
-            Skins = [new CabinetSkin { Id = Guid.NewGuid(), Name = "Gold", Overrides = [new SkinElementOverride("reel", visible: false)] }],
+            Skins = [new CabinetSkin { Id = Guid.NewGuid(), Name = "Gold", Overrides = [new SkinElementOverride { ElementId = "reel", Visuals = new() { ["hideInViewMode"] = true } }] }],
         };
 
         var linked = LinkedCabinetComposer.Compose(station, master: null, masterRom: null, "AB12", stations: 2);

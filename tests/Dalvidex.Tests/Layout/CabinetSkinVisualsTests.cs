@@ -17,7 +17,7 @@ public sealed class CabinetSkinVisualsTests
         Skins =
         [
             new CabinetSkin { Id = Night, Name = "Night", BackgroundColour = "#111111", Overrides = [CabinetSkinVisuals.Capture(Lamp with { OnColour = "#00FF00", CornerRadius = 0 }, Lamp.Id)] },
-            new CabinetSkin { Id = Day, Name = "Day", Overrides = [new SkinElementOverride("text", visible: false)] },
+            new CabinetSkin { Id = Day, Name = "Day", Overrides = [new SkinElementOverride { ElementId = "text", Visuals = new() { ["hideInViewMode"] = true } }] },
         ],
     };
 
