@@ -64,6 +64,49 @@ public sealed partial class MainWindow : Window
         SetStatus("Re-check notes written to " + Path.GetFileName(target) + ".");
     }
 
+    /// <summary>
+    /// Builds one list row per frame, in the order `_host.RewindFrames` returns them. Each row's
+    /// Tag carries the frame Id, which is read back after Restore to pick the frame.
+    /// </summary>
+    private async void OnRewind(object sender, RoutedEventArgs e)
+    {
+        IReadOnlyList<GameRewindFrame> frames = _host.RewindFrames;
+        var list = new ListView { SelectionMode = ListViewSelectionMode.Single, MinWidth = 430, MaxHeight = 360 };
+        foreach (var frame in frames)
+            list.Items.Add(new ListViewItem
+            {
+                Content = $"Game {frame.GameNumber:N0}   {frame.CapturedAt.ToLocalTime():HH:mm:ss}   credit {Pounds(frame.CreditPence)}   bank {Pounds(frame.BankPence)}",
+                Tag = frame.Id,
+            });
+        // Preselecting the first row lets Restore work straight away; with no frames the list
+        // stays empty and Restore starts disabled.
+        if (list.Items.Count > 0) list.SelectedIndex = 0;
+        var content = new StackPanel
+        {
+            Spacing = 10,
+            Children =
+            {
+                new TextBlock { Text = frames.Count == 0 ? "No completed games have reached a rewind boundary yet." : "Newest completed game first. Restoring removes only the newer entries.", TextWrapping = TextWrapping.Wrap },
+                list,
+            },
+        };
+        var dialog = new ContentDialog
+        {
+            Title = "Rewind", Content = content, PrimaryButtonText = "Restore", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary,
+            IsPrimaryButtonEnabled = list.SelectedItem != null, XamlRoot = RootGrid.XamlRoot,
+        };
+        // Keeps Restore enabled only while a row is selected, so the Tag read below has a row to
+        // come from.
+        list.SelectionChanged += (_, _) => dialog.IsPrimaryButtonEnabled = list.SelectedItem != null;
+        // The pattern matches only when Tag holds a boxed long, which is the type stored from
+        // `frame.Id`. The restore is only requested here; the status says it is under way, not
+        // finished.
+        if (await dialog.ShowAsync() == ContentDialogResult.Primary && list.SelectedItem is ListViewItem { Tag: long id })
+        {
+            _host.RequestRewind(id);
+            SetStatus("Restoring the selected completed game.");
+        }
+    }
 
     /// <summary>
     /// Offers recovery at most once per window. A missing XamlRoot returns before the flag is set,

@@ -1,15 +1,14 @@
 /*
  * The main window's prompts and menu commands that open dialogs: the save prompt every command
  * that replaces the layout asks first, the autosave recovery offered once the window has loaded,
- * the rewind and arcade dialogs behind their menu items, and building a new linked cabinet. It also
- * reports where the reel strips came from, refreshes gallery thumbnails after a factory reset, and
- * pluralises counts.
+ * the rewind and arcade menu items handed to their dialogs, and building a new linked cabinet.
+ * It also reports where the reel strips came from, refreshes gallery thumbnails after a factory
+ * reset, and pluralises counts.
  */
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Dalvidex.Core.Devices;
 using Dalvidex.Core.Programs;
-using Dalvidex.Core.State;
 using Dalvidex.Editing;
 using Dalvidex.Layout;
 
@@ -58,50 +57,6 @@ public sealed partial class MainWindow
     private Task ShowArcadeDialogAsync() => OnVenueArcadeClick(RootGrid, new RoutedEventArgs());
 
     private void OnMenuMachineRewind(object sender, RoutedEventArgs e) => OnRewind(sender, e);
-
-    /// <summary>
-    /// Builds one list row per frame, in the order `_host.RewindFrames` returns them. Each row's
-    /// Tag carries the frame Id, which is read back after Restore to pick the frame.
-    /// </summary>
-    private async void OnRewind(object sender, RoutedEventArgs e)
-    {
-        IReadOnlyList<GameRewindFrame> frames = _host.RewindFrames;
-        var list = new ListView { SelectionMode = ListViewSelectionMode.Single, MinWidth = 430, MaxHeight = 360 };
-        foreach (var frame in frames)
-            list.Items.Add(new ListViewItem
-            {
-                Content = $"Game {frame.GameNumber:N0}   {frame.CapturedAt.ToLocalTime():HH:mm:ss}   credit {Pounds(frame.CreditPence)}   bank {Pounds(frame.BankPence)}",
-                Tag = frame.Id,
-            });
-        // Preselecting the first row lets Restore work straight away; with no frames the list
-        // stays empty and Restore starts disabled.
-        if (list.Items.Count > 0) list.SelectedIndex = 0;
-        var content = new StackPanel
-        {
-            Spacing = 10,
-            Children =
-            {
-                new TextBlock { Text = frames.Count == 0 ? "No completed games have reached a rewind boundary yet." : "Newest completed game first. Restoring removes only the newer entries.", TextWrapping = TextWrapping.Wrap },
-                list,
-            },
-        };
-        var dialog = new ContentDialog
-        {
-            Title = "Rewind", Content = content, PrimaryButtonText = "Restore", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary,
-            IsPrimaryButtonEnabled = list.SelectedItem != null, XamlRoot = RootGrid.XamlRoot,
-        };
-        // Keeps Restore enabled only while a row is selected, so the Tag read below has a row to
-        // come from.
-        list.SelectionChanged += (_, _) => dialog.IsPrimaryButtonEnabled = list.SelectedItem != null;
-        // The pattern matches only when Tag holds a boxed long, which is the type stored from
-        // `frame.Id`. The restore is only requested here; the status says it is under way, not
-        // finished.
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary && list.SelectedItem is ListViewItem { Tag: long id })
-        {
-            _host.RequestRewind(id);
-            SetStatus("Restoring the selected completed game.");
-        }
-    }
 
     /// <summary>
     /// Builds a linked cabinet from a station machine, seated as many times as asked, with an
