@@ -18,8 +18,6 @@ public sealed class CoinEventScheduler
     private int _nextEvent;
     private long _sequence;
 
-    public IReadOnlyList<ScheduledCoinEvent> Events => _events.Select(item => item.Event).ToArray();
-
     /// <summary>
     /// Cycle of the next unapplied event, or long.MaxValue when none remain.
     /// </summary>
