@@ -174,10 +174,10 @@ public sealed class LayoutEditModel
     public void Commit(object owner, LayoutElement changed)
     {
         ArgumentNullException.ThrowIfNull(changed);
-        var before = Find(changed.Id)
-            ?? throw new InvalidOperationException($"The layout carries no element '{changed.Id}' to commit.");
+        var before = Find(changed.Id);
+        // Replace refuses an id the layout lacks, so a step is only recorded for an element found.
         Replace(changed);
-        History?.Push(new ElementReplaceAction(this, [(before, changed)]));
+        History?.Push(new ElementReplaceAction(this, [(before!, changed)]));
     }
 
     /// <summary>
