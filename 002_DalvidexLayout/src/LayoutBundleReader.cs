@@ -41,13 +41,19 @@ public static class LayoutBundleReader
 				continue;
 			}
 
-			using var source = entry.Open();
-			using var bytes = new MemoryStream();
-			source.CopyTo(bytes);
-			assets[entry.FullName.Replace('\\', '/')] = bytes.ToArray();
+			assets[entry.FullName.Replace('\\', '/')] = ReadEntry(entry);
 		}
 
 		return new LayoutBundle(manifest, assets) { Hotfix = hotfix };
+	}
+
+	/// <summary>The bytes of one archive entry.</summary>
+	internal static byte[] ReadEntry(ZipArchiveEntry entry)
+	{
+		using var source = entry.Open();
+		using var bytes = new MemoryStream();
+		source.CopyTo(bytes);
+		return bytes.ToArray();
 	}
 
 	/// <summary>

@@ -98,10 +98,7 @@ public static class LayoutBundleWriter
 					continue;
 				}
 
-				using var source = entry.Open();
-				using var bytes = new MemoryStream();
-				source.CopyTo(bytes);
-				carried[name] = bytes.ToArray();
+				carried[name] = LayoutBundleReader.ReadEntry(entry);
 			}
 		}
 
