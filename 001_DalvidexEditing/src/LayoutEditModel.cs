@@ -193,12 +193,6 @@ public sealed class LayoutEditModel
         History?.Push(new ManifestReplaceAction(this, before, ToManifest()));
     }
 
-    /// <summary>
-    /// Take the layout as it stands now as the baseline: the edits recorded so far can no longer
-    /// be undone.
-    /// </summary>
-    public void CommitBaseline() => History?.Clear();
-
     /// <summary>Remove the element with <paramref name="id"/>; false when it is not in the layout.</summary>
     public bool Remove(string id)
     {

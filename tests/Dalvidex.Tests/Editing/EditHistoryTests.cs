@@ -93,8 +93,6 @@ public sealed class EditHistoryTests
         Assert.Equal(["back", "lamp", "start"], Order(model));
         Assert.True(undo.Redo() && undo.Redo());
         Assert.Equal(["lamp", copy.Id], Order(model));
-        model.CommitBaseline();
-        Assert.False(undo.CanUndo || undo.CanRedo);
     }
 
     [Fact]
