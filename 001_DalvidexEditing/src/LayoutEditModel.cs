@@ -174,10 +174,10 @@ public sealed class LayoutEditModel
     public void Commit(object owner, LayoutElement changed)
     {
         ArgumentNullException.ThrowIfNull(changed);
-        var before = Find(changed.Id)
-            ?? throw new InvalidOperationException($"The layout carries no element '{changed.Id}' to commit.");
+        var before = Find(changed.Id);
+        // Replace refuses an id the layout lacks, so a step is only recorded for an element found.
         Replace(changed);
-        History?.Push(new ElementReplaceAction(this, [(before, changed)]));
+        History?.Push(new ElementReplaceAction(this, [(before!, changed)]));
     }
 
     /// <summary>
@@ -192,12 +192,6 @@ public sealed class LayoutEditModel
         change();
         History?.Push(new ManifestReplaceAction(this, before, ToManifest()));
     }
-
-    /// <summary>
-    /// Take the layout as it stands now as the baseline: the edits recorded so far can no longer
-    /// be undone.
-    /// </summary>
-    public void CommitBaseline() => History?.Clear();
 
     /// <summary>Remove the element with <paramref name="id"/>; false when it is not in the layout.</summary>
     public bool Remove(string id)
