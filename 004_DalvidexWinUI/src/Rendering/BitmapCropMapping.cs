@@ -26,13 +26,14 @@ public static class BitmapCropMapping
             return (0, 0, 0, 0);
         }
 
-        // The scale is canvas units per photo pixel. The small allowance keeps an edge that lands
-        // on a pixel boundary, give or take rounding, from taking in the next pixel.
+        // The box in photo pixels is the anchor it would be saved with. The small allowance keeps
+        // an edge that lands on a pixel boundary, give or take rounding, from taking in the next pixel.
         const double Allowance = 1e-9;
-        int left = (int)Math.Floor((x - frame.OriginX) / frame.ScaleX + Allowance);
-        int top = (int)Math.Floor((y - frame.OriginY) / frame.ScaleY + Allowance);
-        int right = (int)Math.Ceiling((x + width - frame.OriginX) / frame.ScaleX - Allowance);
-        int bottom = (int)Math.Ceiling((y + height - frame.OriginY) / frame.ScaleY - Allowance);
+        PhotoAnchor pixels = PhotoAnchorGeometry.AnchorFor(x, y, width, height, frame);
+        int left = (int)Math.Floor(pixels.X + Allowance);
+        int top = (int)Math.Floor(pixels.Y + Allowance);
+        int right = (int)Math.Ceiling(pixels.X + pixels.Width - Allowance);
+        int bottom = (int)Math.Ceiling(pixels.Y + pixels.Height - Allowance);
         left = Math.Max(0, left);
         top = Math.Max(0, top);
         right = Math.Min(naturalWidth, right);
