@@ -100,10 +100,7 @@ internal static class UpdateChecker
                 return false;
             }
 
-            Directory.CreateDirectory(folder);
-            string temporary = target + ".download";
-            File.WriteAllText(temporary, json);
-            File.Move(temporary, target, overwrite: true);
+            AtomicFile.WriteAllText(target, json);
             ContentHotfixTable.Install(ContentHotfixTable.TryLoadFrom(layoutsFolder) ?? ContentHotfixTable.Empty);
             return true;
         }
