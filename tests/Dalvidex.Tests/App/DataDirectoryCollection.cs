@@ -1,3 +1,5 @@
+using Dalvidex.Core.State;
+
 namespace Dalvidex.Tests.App;
 
 /// <summary>
@@ -7,25 +9,25 @@ namespace Dalvidex.Tests.App;
 [CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class DataDirectoryCollection
 {
-    public const string Name = "DALVIDEX_DATA_DIR";
+    public const string Name = DalvidexDataDirectory.EnvironmentVariable;
 }
 
 /// <summary>A temporary data directory, set as DALVIDEX_DATA_DIR for the life of the test.</summary>
 internal sealed class TempDataDirectory : IDisposable
 {
-    private readonly string? _previous = Environment.GetEnvironmentVariable("DALVIDEX_DATA_DIR");
+    private readonly string? _previous = Environment.GetEnvironmentVariable(DalvidexDataDirectory.EnvironmentVariable);
 
     public TempDataDirectory()
     {
         Path = Directory.CreateTempSubdirectory("dalvidex-app-").FullName;
-        Environment.SetEnvironmentVariable("DALVIDEX_DATA_DIR", Path);
+        Environment.SetEnvironmentVariable(DalvidexDataDirectory.EnvironmentVariable, Path);
     }
 
     public string Path { get; }
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("DALVIDEX_DATA_DIR", _previous);
+        Environment.SetEnvironmentVariable(DalvidexDataDirectory.EnvironmentVariable, _previous);
         try { Directory.Delete(Path, recursive: true); } catch (IOException) { }
     }
 }

@@ -9,18 +9,14 @@ using System.Text;
 using Dalvidex.Core.Soak;
 using Dalvidex.Core.State;
 using Dalvidex.Layout;
+using Dalvidex.Tests.App;
 using Dalvidex.Tests.Core;
 using Dalvidex.WinUI;
 using Microsoft.Data.Sqlite;
 
 namespace Dalvidex.Tests.Host;
 
-[CollectionDefinition(nameof(HostDataDirectory), DisableParallelization = true)]
-public sealed class HostDataDirectory
-{
-}
-
-[Collection(nameof(HostDataDirectory))]
+[Collection(DataDirectoryCollection.Name)]
 public sealed class EmulatorHostTests : IDisposable
 {
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(60);

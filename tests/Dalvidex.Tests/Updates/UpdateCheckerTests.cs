@@ -3,6 +3,7 @@ using System.Text;
 using Dalvidex.Core.Content;
 using Dalvidex.Core.State;
 using Dalvidex.Stubs;
+using Dalvidex.Tests.App;
 using Dalvidex.WinUI;
 using Dalvidex.WinUI.Updates;
 
@@ -12,13 +13,7 @@ namespace Dalvidex.Tests.Updates;
 /// The checker reads process-wide state (the feed address, the data directory and the installed
 /// hot-fix table), so these tests run alone.
 /// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class UpdateFeedCollection
-{
-    public const string Name = "Update feed";
-}
-
-[Collection(UpdateFeedCollection.Name)]
+[Collection(DataDirectoryCollection.Name)]
 public sealed class UpdateCheckerTests : IDisposable
 {
     private const string Table = """{"schema":1,"programs":{"game-a":{"fill":{"meta":{"title":"Game A"}}}}}""";
