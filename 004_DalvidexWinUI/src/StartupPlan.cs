@@ -50,10 +50,16 @@ internal sealed record StartupPlan(
         // Both outputs start cleared, so a failing path leaves plan null.
         plan = null;
         failure = null;
+        // Only what the command line would take opens: a .dalvidex bundle or a loose .s19 image.
+        if (!IsOpenable(path))
+        {
+            failure = $"Could not open {Path.GetFileName(path)}: only a .dalvidex layout or an .s19 image opens.";
+            return false;
+        }
 
         try
         {
-            // Any path not ending in .dalvidex is treated as a loose ROM image.
+            // Any openable path not ending in .dalvidex is a loose ROM image.
             if (path.EndsWith(".dalvidex", StringComparison.OrdinalIgnoreCase))
             {
                 LayoutBundle bundle = LayoutBundleReader.ReadFile(path);

@@ -31,12 +31,15 @@ public sealed class StartupPlanTests
         Assert.Equal(rom, bundlePlan.Profile.RomPath);
         Assert.Equal(bundlePath, bundlePlan.Profile.LayoutPath);
 
-        // A file that is no bundle, and a bundle whose ROM is not there, each say why.
+        // A file that is no bundle, a bundle whose ROM is not there, and a file that is neither
+        // a bundle nor an image each say why.
         string broken = Path.Combine(folder, "broken.dalvidex");
         File.WriteAllText(broken, "not a bundle");
         string orphan = Path.Combine(folder, "orphan.dalvidex");
         LayoutBundleWriter.WriteFile(new LayoutBundle(Manifest("missing.s19"), new(StringComparer.OrdinalIgnoreCase)), orphan);
-        foreach (string path in new[] { broken, orphan })
+        string notes = Path.Combine(folder, "notes.txt");
+        File.WriteAllText(notes, "S00600004844521B\nS9030000FC\n");
+        foreach (string path in new[] { broken, orphan, notes })
         {
             Assert.False(StartupPlan.TryOpen(path, out StartupPlan? none, out failure));
             Assert.Null(none);
