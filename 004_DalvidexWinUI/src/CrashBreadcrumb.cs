@@ -1,8 +1,9 @@
 /*
- * A small breadcrumb file in the log folder that says whether the last session ended cleanly.
- * Start reads what the previous session left: a file still marked running means that session
- * crashed or hung, and its last layout and last UI heartbeat go into the crash log. It then marks
- * this session running. SetLoadedLayout records the machine being run, UiBeat refreshes the
+ * A small breadcrumb file in the log folder that says whether a session ended cleanly. Each
+ * running copy of the app keeps its own file open, so another copy cannot take it while it runs.
+ * Start reads the files that ended copies left: one still marked running means that session
+ * crashed or hung, and its last layout and last UI heartbeat go into the crash log once, as the
+ * file is removed. It then marks this session running. SetLoadedLayout records the machine being run, UiBeat refreshes the
  * heartbeat at most every few seconds from the refresh timer, and MarkCleanExit marks the file
  * clean when the main window closes. Failing to write the file never stops the app.
  */
@@ -23,20 +24,26 @@ internal static class CrashBreadcrumb
     private static DateTimeOffset _lastBeat;
     private static DateTimeOffset _lastWrite;
     private static string _layout = string.Empty;
+    private static FileStream? _file;
 
-    /// <summary>The breadcrumb file; its folder is created when the path is read.</summary>
-    public static string FilePath => Path.Combine(DalvidexStorage.LogsDirectory, "session.breadcrumb");
+    /// <summary>This copy's breadcrumb file; its folder is created when the path is read.</summary>
+    public static string FilePath => Path.Combine(DalvidexStorage.LogsDirectory, $"session-{Environment.ProcessId}.breadcrumb");
 
     public static void Start()
     {
         lock (Gate)
         {
-            try
+            _file?.Dispose();
+            _file = null;
+            foreach (string path in Directory.GetFiles(DalvidexStorage.LogsDirectory, "session*.breadcrumb"))
             {
-                if (File.Exists(FilePath))
+                try
                 {
-                    Dictionary<string, string> previous = File.ReadAllLines(FilePath)
-                        .Select(line => line.Split('=', 2))
+                    // A copy that still runs holds its file open, so only an ended copy's file opens here.
+                    using var stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose);
+                    using var reader = new StreamReader(stream);
+                    Dictionary<string, string> previous = reader.ReadToEnd().Split('\n')
+                        .Select(line => line.TrimEnd('\r').Split('=', 2))
                         .Where(parts => parts.Length == 2)
                         .ToDictionary(parts => parts[0], parts => parts[1], StringComparer.Ordinal);
                     if (previous.GetValueOrDefault("state") == "running")
@@ -48,13 +55,21 @@ internal static class CrashBreadcrumb
                             isTerminating: false);
                     }
                 }
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
-            {
-                // An unreadable breadcrumb only loses the report about the previous session.
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+                {
+                    // A copy still running, or an unreadable breadcrumb, is not reported.
+                }
             }
 
             _started = _lastBeat = DateTimeOffset.Now;
+            try
+            {
+                _file = new FileStream(FilePath, FileMode.Create, FileAccess.Write, FileShare.Read);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // Without its file this session leaves no breadcrumb.
+            }
             Write("running");
         }
     }
@@ -81,15 +96,21 @@ internal static class CrashBreadcrumb
     public static void MarkCleanExit()
     {
         lock (Gate)
+        {
             Write("clean");
+            _file?.Dispose();
+            _file = null;
+        }
     }
 
     private static void Write(string state)
     {
+        if (_file is null)
+            return;
         try
         {
             _lastWrite = DateTimeOffset.Now;
-            File.WriteAllLines(FilePath,
+            string[] lines =
             [
                 "state=" + state,
                 "pid=" + Environment.ProcessId.ToString(CultureInfo.InvariantCulture),
@@ -97,7 +118,11 @@ internal static class CrashBreadcrumb
                 "beat=" + _lastBeat.ToString("o", CultureInfo.InvariantCulture),
                 // A line break in a name would split the key=value line.
                 "layout=" + _layout.Replace('\r', ' ').Replace('\n', ' '),
-            ]);
+            ];
+            _file.SetLength(0);
+            using var writer = new StreamWriter(_file, leaveOpen: true);
+            foreach (string line in lines)
+                writer.WriteLine(line);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
             or ArgumentException or NotSupportedException or System.Security.SecurityException)

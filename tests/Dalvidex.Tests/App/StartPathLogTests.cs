@@ -46,6 +46,29 @@ public sealed class StartPathLogTests
     }
 
     [Fact]
+    public void A_copy_that_still_runs_is_never_reported_and_one_that_died_is_reported_once()
+    {
+        using var data = new TempDataDirectory();
+        string logs = Path.Combine(data.Path, "logs");
+        Directory.CreateDirectory(logs);
+        string crashLog = Path.Combine(logs, "crash.log");
+        File.WriteAllLines(Path.Combine(logs, "session-1.breadcrumb"), ["state=running", "layout=Died"]);
+        string live = Path.Combine(logs, "session-2.breadcrumb");
+        File.WriteAllLines(live, ["state=running", "layout=Alive"]);
+
+        // The other copy holds its file open while it runs, as this one does.
+        using (new FileStream(live, FileMode.Open, FileAccess.Write, FileShare.Read))
+        {
+            CrashBreadcrumb.Start();
+            CrashBreadcrumb.Start();
+            CrashBreadcrumb.MarkCleanExit();
+        }
+        string log = File.ReadAllText(crashLog);
+        Assert.Single(log.Split("layout 'Died'").Skip(1));
+        Assert.DoesNotContain("Alive", log);
+    }
+
+    [Fact]
     public void Channel_lines_reach_the_channels_daily_file_on_one_line()
     {
         using var data = new TempDataDirectory();
