@@ -164,15 +164,16 @@ public static class SkinImport
     }
 
     /// <summary>
-    /// Only these four element kinds carry an image path. Any other element is returned as is, with
-    /// nothing remapped.
+    /// Only these five element kinds carry image paths, and every one of them (the lit ones too) is
+    /// remapped. Any other element is returned as is, with nothing remapped.
     /// </summary>
     private static LayoutElement WithImportedAssets(LayoutElement element, Func<string?, string?> remap) => element switch
     {
-        BackgroundElement background => background with { Image = remap(background.Image) },
+        BackgroundElement background => background with { Image = remap(background.Image), LitImage = remap(background.LitImage) },
         StaticImageElement image => image with { Image = remap(image.Image) },
-        LampElement lamp => lamp with { Image = remap(lamp.Image) },
-        ButtonElement button => button with { Image = remap(button.Image) },
+        LampElement lamp => lamp with { Image = remap(lamp.Image), LitImage = remap(lamp.LitImage) },
+        ButtonElement button => button with { Image = remap(button.Image), LitImage = remap(button.LitImage) },
+        GlassOverlayElement glass => glass with { Image = remap(glass.Image) },
         _ => element,
     };
 }

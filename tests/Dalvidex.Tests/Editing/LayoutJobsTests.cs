@@ -105,6 +105,21 @@ public sealed class LayoutJobsTests
     }
 
     [Fact]
+    public void An_imported_skin_brings_the_lit_and_glass_pictures_with_it()
+    {
+        var sourceAssets = new Dictionary<string, byte[]> { ["donor/dark.png"] = [1], ["donor/lit.png"] = [2], ["donor/glass.png"] = [3] };
+        var targetAssets = new Dictionary<string, byte[]>();
+
+        var overrides = SkinImport.MatchVisuals(
+            [new LampElement { Id = "a", Name = "Hold", Image = "donor/dark.png", LitImage = "donor/lit.png" }, new GlassOverlayElement { Id = "b", Name = "Glass", Image = "donor/glass.png" }],
+            [new LampElement { Id = "t1", Name = "Hold" }, new GlassOverlayElement { Id = "t2", Name = "Glass" }],
+            sourceAssets, targetAssets, out _);
+
+        Assert.Equal(["dark.png", "lit.png", "glass.png"], new[] { overrides[0].Visuals!["image"], overrides[0].Visuals!["litImage"], overrides[1].Visuals!["image"] }.Select(path => path!.GetValue<string>()));
+        Assert.Equal(["dark.png", "glass.png", "lit.png"], targetAssets.Keys.Order());
+    }
+
+    [Fact]
     public void Paid_out_coins_settle_inside_the_tray_and_clear_only_once_settled()
     {
         var pile = new CoinPile(220, 115, 0, seed: 7);
