@@ -482,7 +482,9 @@ public sealed partial class MainWindow : Window
             () => new SettingsWindow(this));
     }
 
-    private void OnMenuFileExit(object sender, RoutedEventArgs e) => Close();
+    // Close() raises no AppWindow.Closing, so Exit asks the close button's unsaved-changes question
+    // itself; Cancel leaves the window, the layout and its autosave as they were.
+    private void OnMenuFileExit(object sender, RoutedEventArgs e) => ConfirmCloseAsync();
 
     private void OnMenuViewToolbar(object sender, RoutedEventArgs e) => SetToolbarShown(MenuShowToolbar.IsChecked);
     private void OnMenuViewStatsPanel(object sender, RoutedEventArgs e) => SetStatsPanelShown(MenuStatsPanel.IsChecked);
@@ -687,8 +689,8 @@ public sealed partial class MainWindow : Window
         // falls through to null.
         for (int attempt = 0; attempt < 2; attempt++)
         {
-            // The scaffold flag is fixed to true on the first pass; only the second pass reads the
-            // radio button.
+            // The rows are built for the choice as it stood before this pass (the scaffold on the
+            // first); the radio button is read again once the dialog returns.
             bool scaffold = attempt == 0 || fromScaffold.IsChecked == true;
             ItemsMathPanel panel = attempt == 0
                 ? LayoutDialogs.BuildDefaultNumberRowsFrom(
@@ -712,6 +714,7 @@ public sealed partial class MainWindow : Window
             {
                 return null;
             }
+            scaffold = fromScaffold.IsChecked == true;
             // The message index from a failed parse selects the matching text from the dialog's
             // width messages.
             if (!panel.TryGetNumber(out double requestedWidth, out int widthMessage))

@@ -34,7 +34,8 @@ namespace Dalvidex.WinUI;
 public sealed partial class MainWindow : Window
 {
     /// <summary>
-    /// The action list is one press entry per catalog switch, then six coin entries. The coin
+    /// The action list is one press entry per catalog switch, then a coin entry per acceptor
+    /// channel 1 to 16 (and one for the button's own channel if it lies outside them). The coin
     /// entries keep the button's current input name and carry only a channel, so choosing a coin
     /// changes the channel and leaves the input as it was.
     /// </summary>
@@ -46,13 +47,17 @@ public sealed partial class MainWindow : Window
         {
             choices.Add(new ButtonAction($"Press {key}", key, null));
         }
-        for (int channel = 1; channel <= 6; channel++)
+        for (int channel = 1; channel <= 16; channel++)
         {
             choices.Add(new ButtonAction($"Insert a coin on channel {channel}", input, channel));
         }
+        if (coinChannel is < 1 or > 16)
+        {
+            choices.Add(new ButtonAction($"Insert a coin on channel {coinChannel}", input, coinChannel));
+        }
         // With a coin channel, the current choice is that channel's coin entry, so channel 3
-        // selects "Insert a coin on channel 3"; `First` finds no match, and throws, for a channel
-        // outside 1 to 6. Without one, the press entry whose key matches the input ignoring case
+        // selects "Insert a coin on channel 3"; every channel has an entry, so `First` always
+        // finds one. Without one, the press entry whose key matches the input ignoring case
         // is chosen. An input name the catalog lacks falls back to the first key in ordinal order.
         var current = coinChannel is { } channelNow
             ? choices.First(choice => choice.CoinChannel == channelNow)
@@ -478,6 +483,10 @@ public sealed partial class MainWindow : Window
             _editModel.Add(copy);
             _selected.Add(copy.Id);
         }
+        // Pinned copies are re-anchored at their own box (the undo step keeps the re-anchored copy),
+        // or the next render would carry them back onto the source's photo pixels.
+        ReanchorAfterGesture(inserts.Select(item => item.Element.Id));
+        inserts = inserts.Select(item => (item.Index, _editModel.Find(item.Element.Id) ?? item.Element)).ToList();
         _undo.Push(new ElementAddRemoveAction(_editModel, inserts, added: true));
         AfterStructuralEdit(verb + " " + Describe(inserts.Count) + ".");
     }

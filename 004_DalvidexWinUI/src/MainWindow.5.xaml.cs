@@ -525,8 +525,11 @@ namespace Dalvidex.WinUI
                 () => _editModel.Add(element, AboveSelection())
             );
 
-            // The element list, the selection and the dirty flag follow the model change; from
-            // here on the layout counts as unsaved.
+            // The artwork gains the new sprites and the canvas is redrawn, then the element list,
+            // the selection and the dirty flag follow the model change; from here on the layout
+            // counts as unsaved.
+            RefreshLayoutArtwork();
+            RenderWorkingLayout();
             RebuildElementList();
             SelectOnly(element.Id);
             MarkDirty();

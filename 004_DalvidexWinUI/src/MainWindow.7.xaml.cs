@@ -273,14 +273,16 @@ public sealed partial class MainWindow : Window
             }
 
             model.ResetTo(after);
-            _undo.Push(new ManifestReplaceAction(model, before, after));
+            ReanchorAfterGesture([id]);
+            _undo.Push(new ManifestReplaceAction(model, before, model.ToManifest()));
         }
         else
         {
             // Without a skin only the one element is replaced, and the undo action keeps the old
-            // and new pair.
+            // and new pair, the new one re-anchored at its box so the next render leaves it there.
             model.Replace(replacement);
-            _undo.Push(new ElementReplaceAction(model, [(element, replacement)]));
+            ReanchorAfterGesture([id]);
+            _undo.Push(new ElementReplaceAction(model, [(element, model.Find(id)!)]));
         }
 
         // These refreshes run only after a change was really recorded; the edit menu follows last
