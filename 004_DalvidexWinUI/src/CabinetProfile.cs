@@ -3,7 +3,7 @@
  * and CompactFlash paths, the ROM's SHA-256, and the battery and machine-state paths of a scope
  * from CabinetScope. FromLayout finds the host ROM and checks its hash against the manifest. It
  * then migrates flat saves into the layout's scope and builds a station profile for every other
- * sibling-role ROM. FromRom has no layout and scopes by the ROM's hash. ROM and CompactFlash
+ * station-role ROM. FromRom has no layout and scopes by the ROM's hash. ROM and CompactFlash
  * references share one lookup over the card cache, bundle folder, repository root and program
  * folder, in that order. The ROM hash also switches AutoCommission and DoorRestsClosedCircuit.
  */
@@ -72,7 +72,7 @@ internal sealed record CabinetProfile(
 
     /// <summary>
     /// The host board's seat on the harness (its board plus one) when the host itself is a
-    /// sibling-role ROM; null otherwise.
+    /// station-role ROM; null otherwise.
     /// </summary>
     public int? HostBoardSeat { get; init; }
 
@@ -114,9 +114,10 @@ internal static class CabinetProfileFactory
         // With no host board there is nothing to boot, so the build stops here.
         var host = manifest.HostBoard()
             ?? throw new FileNotFoundException($"The layout '{manifest.Name}' declares no game ROM.");
-        // Only a sibling-role host is kept, because that is what gives it a harness seat and takes
-        // its board out of the station list.
-        var siblingHost = host.Role == RomRole.Sibling ? host : null;
+        // Only a station-role host (Player, as the composer and the roster write it, or Sibling in a
+        // hand-made layout) is kept, because that is what gives it a harness seat and takes its
+        // board out of the station list.
+        var siblingHost = host.Role is RomRole.Player or RomRole.Sibling ? host : null;
 
         // The exception carries the manifest's own reference as its file name, since no resolved
         // path exists.
@@ -179,7 +180,7 @@ internal static class CabinetProfileFactory
     /// rom's content digest, computed here from the image rather than trusted from the manifest.
     /// </summary>
     /// <param name="hostSeatBoard">
-    /// The host's own board when the host is itself a sibling-role ROM; that board is left out here.
+    /// The host's own board when the host is itself a station-role ROM; that board is left out here.
     /// </param>
     private static IReadOnlyList<CabinetStationProfile> BuildStations(
         LayoutManifest manifest, string bundlePath, string scope, int? hostSeatBoard = null)
@@ -189,9 +190,9 @@ internal static class CabinetProfileFactory
         // parsed once; keys compare without case.
         var digestByPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        // A host that is itself a sibling-role ROM is the profile's own board, not a station.
+        // A host that is itself a station-role ROM is the profile's own board, not a station.
         foreach (var rom in manifest.Roms
-                     .Where(rom => rom.Role == RomRole.Sibling && rom.Board != hostSeatBoard)
+                     .Where(rom => rom.Role is RomRole.Player or RomRole.Sibling && rom.Board != hostSeatBoard)
                      .OrderBy(rom => rom.Board))
         {
             // Station ROMs are found the same way as the host's, and one missing ROM stops the

@@ -214,8 +214,8 @@ public sealed class EmulatorHost : IDisposable
     }
 
     /// <summary>
-    /// Called from RunOnePowerUp after new accounting objects are built. The first game of the
-    /// power-up is then measured from zero.
+    /// Called from RunOnePowerUp after new accounting objects are built, and whenever the session
+    /// accounting is cleared. The first game after either is then measured from zero.
     /// </summary>
     private void ResetActivityTracking()
     {
@@ -1062,6 +1062,8 @@ public sealed class EmulatorHost : IDisposable
         {
             accounting.ClearSession();
         }
+
+        ResetActivityTracking();
     }
 
     /// <summary>True when the cabinet has linked stations.</summary>
@@ -1116,6 +1118,8 @@ public sealed class EmulatorHost : IDisposable
                 // reported as a failed rewind.
                 frame = _gameRewind.Take(frameId)
                     ?? throw new KeyNotFoundException("that point has been released");
+                // New points are numbered on from the point rewound to.
+                _rewindBoundaryGameNumber = frame.GameNumber + 1;
             }
 
             // After the master is restored, the buffered audio and the session counters are
@@ -1172,6 +1176,17 @@ public sealed class EmulatorHost : IDisposable
     /// </summary>
     public void RequestRestoreBattery(string path)
     {
+        // A file the battery loader would refuse is refused before anything is copied or cycled.
+        try
+        {
+            new PlutoBus().LoadBatterySram(File.ReadAllBytes(path));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            _lastSnapshotResult = $"Battery restore failed: {e.Message}|{Environment.TickCount64}";
+            return;
+        }
+
         _pendingBatteryRestore = path;
         _restartRequest = (int)RestartKind.RestoreBattery;
     }

@@ -112,9 +112,12 @@ public sealed record CommunityFitment(
         ArgumentNullException.ThrowIfNull(machine);
         if (Mined is null)
             return null;
-        // The terminal number comes from the DIL switches as they stand at attach time; a later
-        // switch change needs a fresh Attach.
-        int Terminal = Mined.Seat(machine.Dils.ToBits());
+        // The terminal number comes from the DIL switches as they stand at attach time where the
+        // image straps its seat to them, else from the terminal plug; a later switch change needs a
+        // fresh Attach. Without a seat (switches all off, no plug) no bank is attached.
+        int Terminal = SeatOnALink(Mined, machine.Dils.ToBits(), PlutoFpga.TerminalForPlugNibble(machine.Bus.Fpga.TerminalIdPlugNibble));
+        if (Terminal < 2)
+            return null;
         // Only the UART ports and DUART channel A get a bank. Channel B yields null here even
         // though AttachTo can wire it.
         return Mined.Port switch

@@ -6,14 +6,14 @@ namespace Dalvidex.Tests.Core;
 
 public sealed class MiningCommunityTests
 {
-    private const uint DuartChannelA = 0x2000_1173;
+    internal const uint DuartChannelA = 0x2000_1173;
     private static readonly int[] ReplyLengths = [4, 5, 6, 4, 4, 5, 11, 10, 4, 4, 4, 5, 5, 6, 5];
 
     /// <summary>
     /// A station image: the seat list (bank 2 switches 1 and 2) pushed before a frame header sent on
     /// the given register, and a message table a lea loads.
     /// </summary>
-    private static MiningRom Station(uint transmit)
+    internal static MiningRom Station(uint transmit)
     {
         var rom = new MiningRom(0x400)
             .Put(0x300, 40, 41, 0xFFFF)

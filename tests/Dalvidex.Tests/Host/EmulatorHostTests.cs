@@ -3,11 +3,13 @@
  * hand-made S19 image starts on the host's thread and publishes what the image does. The image
  * writes its text ("HI" unless a test names another) to the VFD over the display's clock and data
  * lines, puts a marker in battery SRAM, sets a 20p stake and a credit in the PTP meter words, then
- * takes one stake off the credit after every delay, which the accounting counts as a game.
+ * takes one stake off the credit after every delay, which the accounting counts as a game. Where a
+ * test asks, the image also carries a station's community code, its seat strapped to the switches.
  */
 using System.Text;
 using Dalvidex.Core.Soak;
 using Dalvidex.Core.State;
+using Dalvidex.Editing;
 using Dalvidex.Layout;
 using Dalvidex.Tests.App;
 using Dalvidex.Tests.Core;
@@ -39,7 +41,8 @@ public sealed class EmulatorHostTests : IDisposable
     [Fact]
     public void TheHostStartsAndPublishesTheTextTheImageWrote()
     {
-        using EmulatorHost host = StartHost();
+        // The image's community code finds its seat switches all off: the cabinet runs with no bank.
+        using EmulatorHost host = StartHost(community: true);
 
         CabinetSnapshot snapshot = WaitFor(host, s => s.VfdText.StartsWith("HI", StringComparison.Ordinal));
 
@@ -102,6 +105,13 @@ public sealed class EmulatorHostTests : IDisposable
         Assert.Single(host.ClaimedStations);
         // Only the station plays on a linked cabinet: its games feed the totals.
         WaitFor(host, s => s.Totals.GamesPlayed >= 1 && s.Boards[0].Stats.GamesPlayed >= 1);
+
+        // The composer and the roster name stations Player: with no master the first is the seated host.
+        CabinetProfile grown = CabinetProfileFactory.FromLayout(
+            LinkedCabinetRoster.AddStation(manifest with { Roms = [manifest.Roms[1] with { Role = RomRole.Player }] }),
+            Path.Combine(_root, "grown.dalvidex"));
+        Assert.Equal(2, grown.HostBoardSeat);
+        Assert.Equal([2], grown.Stations.Select(station => station.Board));
     }
 
     [Fact]
@@ -155,6 +165,10 @@ public sealed class EmulatorHostTests : IDisposable
         // The frame rewound to is now the newest one retained.
         Assert.Equal(frame.Id, host.RewindFrames[0].Id);
         Assert.Equal(frame.BankPence, snapshot.Stats.BankPence);
+        // Points taken after it are numbered on from it.
+        host.Paused = false;
+        WaitFor(host, _ => host.RewindFrames[0].Id != frame.Id);
+        Assert.Equal(frame.GameNumber + 1, host.RewindFrames.Last(point => point.Id > frame.Id).GameNumber);
 
         host.RequestRewind(long.MaxValue);
         WaitFor(host, _ => host.LastRewindResult!.StartsWith("Rewind failed", StringComparison.Ordinal));
@@ -171,6 +185,19 @@ public sealed class EmulatorHostTests : IDisposable
         WaitFor(host, _ => host.LastRamDumpPath is not null);
         byte[] dump = File.ReadAllBytes(host.LastRamDumpPath!);
         Assert.Equal("MARK", Encoding.ASCII.GetString(dump, 0x100, 4));
+    }
+
+    [Fact]
+    public void ABatteryRestoreRefusesAFileTheBatteryLoaderWouldRefuse()
+    {
+        using EmulatorHost host = StartHost();
+        string notABattery = Path.Combine(_root, "not-a-battery.nvram");
+        File.WriteAllBytes(notABattery, new byte[Dalvidex.Core.Memory.PlutoBus.BatterySramSize + 1]);
+
+        host.RequestRestoreBattery(notABattery);
+
+        WaitFor(host, _ => host.LastSnapshotResult is not null);
+        Assert.StartsWith("Battery restore failed", host.LastSnapshotResult);
     }
 
     [Fact]
@@ -207,6 +234,15 @@ public sealed class EmulatorHostTests : IDisposable
         Assert.Equal(0, cleared.Stats.StakedPence);
         host.Paused = false;
         WaitFor(host, s => s.Stats.GamesPlayed >= 1);
+
+        // The activity log (written out once the host is closed) counts the games again from the
+        // first, with no row for a game 0.
+        host.Dispose();
+        using var connection = new SqliteConnection("Data Source=" + Path.Combine(_root, "data", "logs", "activity.db"));
+        connection.Open();
+        using SqliteCommand first = connection.CreateCommand();
+        first.CommandText = "SELECT MIN(game_no) FROM games";
+        Assert.Equal(1L, first.ExecuteScalar());
     }
 
     [Fact]
@@ -289,9 +325,9 @@ public sealed class EmulatorHostTests : IDisposable
 
     private const int Credit = 1_000_000;
 
-    private EmulatorHost StartHost(string name = "board")
+    private EmulatorHost StartHost(string name = "board", bool community = false)
     {
-        CabinetProfile profile = CabinetProfileFactory.FromRom(WriteRom(name));
+        CabinetProfile profile = CabinetProfileFactory.FromRom(WriteRom(name, community: community));
         var host = new EmulatorHost(profile, CabinetClaim.Take(profile.BatteryPath, profile.MachineStatePath));
         host.Start();
         return host;
@@ -319,7 +355,7 @@ public sealed class EmulatorHostTests : IDisposable
     /// is built on (TestImages), so the ROM's folder is its CompactFlash root and its name the
     /// machine's.
     /// </summary>
-    private string WriteRom(string name, string text = "HI")
+    private string WriteRom(string name, string text = "HI", bool community = false)
     {
         var code = new List<ushort>
         {
@@ -348,7 +384,9 @@ public sealed class EmulatorHostTests : IDisposable
             0x5383, 0x66FC,                         // subq.l #1,d3; bne.s *-2
             0x9594, 0x60F2,                         // sub.l d2,(a4); bra.s loop
         ]);
-        (_, string card) = new TestImages().Code(TestImages.Entry, [.. code]).Save(_root);
+        (_, string card) = new TestImages().Code(TestImages.Entry, [.. code])
+            .Data(TestImages.Base + 0x100, community ? MiningCommunityTests.Station(MiningCommunityTests.DuartChannelA).Bytes[0x100..] : [])
+            .Save(_root);
         string path = Path.Combine(card, name + ".s19");
         File.Copy(Path.Combine(card, "Standard", "dram.s19"), path);
         return path;
