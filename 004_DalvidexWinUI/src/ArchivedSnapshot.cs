@@ -1,7 +1,7 @@
 /*
  * One snapshot kept in a machine's snapshot folder: a save state of the whole machine or a copy of
  * its battery-backed memory. The kind is read from the file's extension and the time it was taken
- * from the file itself. NewPath names a new file by the local time to the second; Scan lists a
+ * from the file itself. NewPath names a new file by the local time to the millisecond; Scan lists a
  * folder's snapshots newest first and ignores every other file.
  */
 namespace Dalvidex.WinUI;
@@ -16,9 +16,9 @@ public sealed record ArchivedSnapshot(string Path, bool IsBattery, DateTime Save
     public static string FolderFor(string batteryPath) =>
         System.IO.Path.Combine(DalvidexStorage.DataDirectory, "snapshots", System.IO.Path.GetFileNameWithoutExtension(batteryPath));
 
-    /// <summary>"state-20240131-142205.state" or "battery-20240131-142205.nvram" in <paramref name="folder"/>.</summary>
+    /// <summary>"state-20240131-142205-000.state" or "battery-20240131-142205-000.nvram" in <paramref name="folder"/>.</summary>
     public static string NewPath(string folder, bool battery, DateTime now) =>
-        System.IO.Path.Combine(folder, (battery ? "battery-" : "state-") + now.ToString("yyyyMMdd-HHmmss")
+        System.IO.Path.Combine(folder, (battery ? "battery-" : "state-") + now.ToString("yyyyMMdd-HHmmss-fff")
             + (battery ? BatteryExtension : StateExtension));
 
     /// <summary>The snapshots in <paramref name="folder"/>, newest first; none when it does not exist.</summary>

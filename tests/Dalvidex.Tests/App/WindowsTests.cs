@@ -184,7 +184,9 @@ public sealed class WindowsTests : IDisposable
         ArchivedSnapshot[] archive = ArchivedSnapshot.Scan(_folder);
 
         Assert.Equal(new[] { (battery, true), (state, false) }, archive.Select(item => (item.Path, item.IsBattery)));
-        Assert.Equal("state-20240131-142205.state", Path.GetFileName(state));
+        Assert.Equal("state-20240131-142205-000.state", Path.GetFileName(state));
+        // A second save within the same second keeps a file of its own.
+        Assert.NotEqual(state, ArchivedSnapshot.NewPath(_folder, battery: false, older.AddMilliseconds(500)));
         Assert.Empty(ArchivedSnapshot.Scan(Path.Combine(_folder, "none")));
     }
 }
