@@ -154,7 +154,7 @@ internal static class CabinetProfileFactory
             AutoCommission: IsPTP(bytes),
             LayoutPath: bundlePath,
             LayoutId: manifest.Id,
-            Name: manifest.Name)
+            Name: string.IsNullOrWhiteSpace(manifest.Name) ? Path.GetFileNameWithoutExtension(bundlePath) : manifest.Name)
         {
             Stations = BuildStations(manifest, bundlePath, scope, siblingHost?.Board),
             DoorRestsClosedCircuit = IsDoubleDeckerMaster(bytes),

@@ -56,7 +56,7 @@ public sealed class EmulatorHostTests : IDisposable
         var manifest = new LayoutManifest
         {
             Id = "carried",
-            Name = "Carried card",
+            Name = " ",
             Roms = [new RomBinding { Role = RomRole.Program, Path = "card/board.s19", CompactFlashPath = "card" }],
         };
         string bundle = Path.Combine(Directory.CreateDirectory(Path.Combine(_root, "bundles")).FullName, "carried.dalvidex");
@@ -65,6 +65,8 @@ public sealed class EmulatorHostTests : IDisposable
             bundle);
 
         CabinetProfile profile = CabinetProfileFactory.FromLayout(LayoutBundleReader.ReadManifestFile(bundle), bundle);
+        // A layout with no name runs, and its logs are named after its file.
+        Assert.Equal("carried", profile.Name);
         using var host = new EmulatorHost(profile, CabinetClaim.Take(profile.BatteryPath, profile.MachineStatePath));
         host.Start();
 
