@@ -2265,6 +2265,7 @@ public sealed class EmulatorHost : IDisposable
         ref long reelFailureLoopBaseline)
     {
         Machine machine = cabinet.Master;
+        int activationStartGames = 0;
         // Publishes once before the first batch, so the UI sees the new power-up at once.
         PublishSnapshot(cabinet, bootComplete, measuredMhz, reelFailureLoopBaseline);
         // Exits on cancellation or any restart request, checked once per batch.
@@ -2423,6 +2424,7 @@ public sealed class EmulatorHost : IDisposable
                     // A pending activation records the current games and time as the origin for
                     // the game limit.
                     driver.BeginActivation(gamesOnBoards, nowMs);
+                    activationStartGames = gamesOnBoards;
                     _autoplayActivationPending = false;
                 }
 
@@ -2430,7 +2432,7 @@ public sealed class EmulatorHost : IDisposable
                     driver.EvaluateCabinetStop(gamesOnBoards, drift, nowMs, checkpointAllows);
                 if (stopReason != AutoplayStopReason.None)
                 {
-                    StopAutoplay(stopReason, gamesOnBoards, drift);
+                    StopAutoplay(stopReason, gamesOnBoards - activationStartGames, drift);
                 }
 
                 // Rechecked because StopAutoplay may have just cleared the flag.

@@ -289,6 +289,21 @@ public sealed class EmulatorHostTests : IDisposable
         Assert.Equal(Credit - 20, game.GetInt32(2));
     }
 
+    [Fact]
+    public void AutoplayStopsAtItsLimitCountingOnlyTheGamesOfThisActivation()
+    {
+        CabinetProfile profile = CabinetProfileFactory.FromRom(WriteRom("board", lamp: true));
+        using var host = new EmulatorHost(profile, CabinetClaim.Take(profile.BatteryPath, profile.MachineStatePath));
+        host.ConfigureAutoplayOptions(8, null, false);
+        host.Start();
+        WaitFor(host, s => s.BootComplete && s.Stats.GamesPlayed >= 2);
+
+        host.Autoplay = true;
+
+        WaitFor(host, _ => host.AutoplayStopNotice is not null);
+        Assert.StartsWith("Autoplay stopped after 8 cabinet games this activation.|", host.AutoplayStopNotice);
+    }
+
     private const int Credit = 1_000_000;
 
     private EmulatorHost StartHost(string name = "board")
@@ -321,7 +336,7 @@ public sealed class EmulatorHostTests : IDisposable
     /// is built on (TestImages), so the ROM's folder is its CompactFlash root and its name the
     /// machine's.
     /// </summary>
-    private string WriteRom(string name, string text = "HI")
+    private string WriteRom(string name, string text = "HI", bool lamp = false)
     {
         var code = new List<ushort>
         {
@@ -336,6 +351,11 @@ public sealed class EmulatorHostTests : IDisposable
                 // Clock low, data (the line is inverted), clock high.
                 code.AddRange([0x1280, ((value >> bit) & 1) == 1 ? (ushort)0x1480 : (ushort)0x1481, 0x1281]);
             }
+        }
+
+        if (lamp)
+        {
+            code.AddRange([0x13C1, 0x2000, 0x0D80]);  // move.b d1,lamp byte 0: a lit lamp completes the boot
         }
 
         code.AddRange(
