@@ -1921,6 +1921,9 @@ public sealed class EmulatorHost : IDisposable
                     // The old claim is disposed only when a different object replaces it.
                     if (!ReferenceEquals(claim, _claim))
                     {
+                        // Published before the new battery shows, so no snapshot of the old
+                        // session is read once it does.
+                        Volatile.Write(ref _publishedSnapshot, EmptySnapshot(CabinetRunState.Booting, "Powering the board back up"));
                         _claim.Dispose();
                         _claim = claim;
                     }

@@ -973,7 +973,10 @@ public sealed partial class MainWindow : Window
         // battery path rather than the profile's directly, and its IsScratch flag sets the session
         // mode.
         CabinetClaim claim = CabinetClaim.Take(plan.Profile.BatteryPath, plan.Profile.MachineStatePath);
-        CabinetStatsPanel.AttachMachine(claim.BatteryPath);
+        // The old lifetime is saved to its own file while the host still holds it; OnRenderFrame
+        // attaches the panel to the new battery once the host has rebound.
+        CabinetStatsPanel.SaveLifetime();
+        _statsRebindBatteryPath = claim.BatteryPath;
         _host.RequestRebindScope(plan.Profile, claim);
         SetStatus($"Opened {plan.Profile.Name}.");
         ApplyScratchSession(claim.IsScratch);

@@ -315,6 +315,13 @@ namespace Dalvidex.WinUI
         /// </summary>
         private void OnRenderFrame(object? sender, object e)
         {
+            // Read before the snapshot: once the host shows the new battery, no snapshot of the
+            // old session follows.
+            if (_statsRebindBatteryPath is { } battery && battery == _host.BatterySramPath)
+            {
+                CabinetStatsPanel.AttachMachine(battery);
+                _statsRebindBatteryPath = null;
+            }
             // Frames are skipped after close and whenever the host has no snapshot to give.
             if (_closed || !_host.TryGetSnapshot(out var snapshot) || snapshot is null)
             {

@@ -97,6 +97,8 @@ public sealed partial class MainWindow
     private readonly List<int> _stationStatsBoards = [];
     private int _selectedStatsBoard = -1;
     private string _stationStatsKey = string.Empty;
+    /// <summary>The battery the cabinet panel attaches to once the host has rebound to it.</summary>
+    private string? _statsRebindBatteryPath;
     private readonly List<int> _autoplayStations = [];
     /// <summary>
     /// The full toolbar in its fixed order, separators included; CommandsToOverflow and

@@ -1108,7 +1108,8 @@ namespace Dalvidex.WinUI
                 // session.
                 CabinetProfile profile = CabinetProfileFactory.FromLayout(manifest, path);
                 CabinetClaim claim = CabinetClaim.Take(profile.BatteryPath, profile.MachineStatePath);
-                CabinetStatsPanel.AttachMachine(claim.BatteryPath);
+                CabinetStatsPanel.SaveLifetime();
+                _statsRebindBatteryPath = claim.BatteryPath;
                 _host.RequestRebindScope(profile, claim);
                 // This status replaces the plain save message set above.
                 SetStatus($"{saved} It is a cabinet of its own, so the machine has been powered up on its own battery.");

@@ -304,6 +304,28 @@ public sealed class EmulatorHostTests : IDisposable
         Assert.StartsWith("Autoplay stopped after 8 cabinet games this activation.|", host.AutoplayStopNotice);
     }
 
+    [Fact]
+    public void OnceTheHostShowsTheReboundBatteryNoSnapshotCarriesTheOldSession()
+    {
+        using EmulatorHost host = StartHost();
+        WaitFor(host, s => s.Stats.GamesPlayed >= 2);
+        host.Paused = true;
+        WaitFor(host, s => s.Paused);
+        CabinetProfile other = CabinetProfileFactory.FromRom(WriteRom("other", "OT"));
+        CabinetClaim claim = CabinetClaim.Take(other.BatteryPath, other.MachineStatePath);
+
+        host.RequestRebindScope(other, claim);
+
+        // The stats panel attaches to the new battery as soon as the host shows it.
+        DateTime deadline = DateTime.UtcNow + Patience;
+        while (host.BatterySramPath != claim.BatteryPath)
+        {
+            Assert.True(DateTime.UtcNow < deadline);
+        }
+        Assert.True(host.TryGetSnapshot(out CabinetSnapshot snapshot));
+        Assert.Equal(0, snapshot.Stats.GamesPlayed);
+    }
+
     private const int Credit = 1_000_000;
 
     private EmulatorHost StartHost(string name = "board")
