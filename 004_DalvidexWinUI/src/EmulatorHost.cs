@@ -1936,6 +1936,9 @@ public sealed class EmulatorHost : IDisposable
                     // The old claim is disposed only when a different object replaces it.
                     if (!ReferenceEquals(claim, _claim))
                     {
+                        // Published before the new battery shows, so no snapshot of the old
+                        // session is read once it does.
+                        Volatile.Write(ref _publishedSnapshot, EmptySnapshot(CabinetRunState.Booting, "Powering the board back up"));
                         _claim.Dispose();
                         _claim = claim;
                     }
@@ -2280,6 +2283,7 @@ public sealed class EmulatorHost : IDisposable
         ref long reelFailureLoopBaseline)
     {
         Machine machine = cabinet.Master;
+        int activationStartGames = 0;
         // Publishes once before the first batch, so the UI sees the new power-up at once.
         PublishSnapshot(cabinet, bootComplete, measuredMhz, reelFailureLoopBaseline);
         // Exits on cancellation or any restart request, checked once per batch.
@@ -2438,6 +2442,7 @@ public sealed class EmulatorHost : IDisposable
                     // A pending activation records the current games and time as the origin for
                     // the game limit.
                     driver.BeginActivation(gamesOnBoards, nowMs);
+                    activationStartGames = gamesOnBoards;
                     _autoplayActivationPending = false;
                 }
 
@@ -2445,7 +2450,7 @@ public sealed class EmulatorHost : IDisposable
                     driver.EvaluateCabinetStop(gamesOnBoards, drift, nowMs, checkpointAllows);
                 if (stopReason != AutoplayStopReason.None)
                 {
-                    StopAutoplay(stopReason, gamesOnBoards, drift);
+                    StopAutoplay(stopReason, gamesOnBoards - activationStartGames, drift);
                 }
 
                 // Rechecked because StopAutoplay may have just cleared the flag.

@@ -59,7 +59,7 @@ public sealed class EmulatorHostTests : IDisposable
         var manifest = new LayoutManifest
         {
             Id = "carried",
-            Name = "Carried card",
+            Name = " ",
             Roms = [new RomBinding { Role = RomRole.Program, Path = "card/board.s19", CompactFlashPath = "card" }],
         };
         string bundle = Path.Combine(Directory.CreateDirectory(Path.Combine(_root, "bundles")).FullName, "carried.dalvidex");
@@ -68,6 +68,8 @@ public sealed class EmulatorHostTests : IDisposable
             bundle);
 
         CabinetProfile profile = CabinetProfileFactory.FromLayout(LayoutBundleReader.ReadManifestFile(bundle), bundle);
+        // A layout with no name runs, and its logs are named after its file.
+        Assert.Equal("carried", profile.Name);
         using var host = new EmulatorHost(profile, CabinetClaim.Take(profile.BatteryPath, profile.MachineStatePath));
         host.Start();
 
@@ -323,6 +325,43 @@ public sealed class EmulatorHostTests : IDisposable
         Assert.Equal(Credit - 20, game.GetInt32(2));
     }
 
+    [Fact]
+    public void AutoplayStopsAtItsLimitCountingOnlyTheGamesOfThisActivation()
+    {
+        CabinetProfile profile = CabinetProfileFactory.FromRom(WriteRom("board", lamp: true));
+        using var host = new EmulatorHost(profile, CabinetClaim.Take(profile.BatteryPath, profile.MachineStatePath));
+        host.ConfigureAutoplayOptions(8, null, false);
+        host.Start();
+        WaitFor(host, s => s.BootComplete && s.Stats.GamesPlayed >= 2);
+
+        host.Autoplay = true;
+
+        WaitFor(host, _ => host.AutoplayStopNotice is not null);
+        Assert.StartsWith("Autoplay stopped after 8 cabinet games this activation.|", host.AutoplayStopNotice);
+    }
+
+    [Fact]
+    public void OnceTheHostShowsTheReboundBatteryNoSnapshotCarriesTheOldSession()
+    {
+        using EmulatorHost host = StartHost();
+        WaitFor(host, s => s.Stats.GamesPlayed >= 2);
+        host.Paused = true;
+        WaitFor(host, s => s.Paused);
+        CabinetProfile other = CabinetProfileFactory.FromRom(WriteRom("other", "OT"));
+        CabinetClaim claim = CabinetClaim.Take(other.BatteryPath, other.MachineStatePath);
+
+        host.RequestRebindScope(other, claim);
+
+        // The stats panel attaches to the new battery as soon as the host shows it.
+        DateTime deadline = DateTime.UtcNow + Patience;
+        while (host.BatterySramPath != claim.BatteryPath)
+        {
+            Assert.True(DateTime.UtcNow < deadline);
+        }
+        Assert.True(host.TryGetSnapshot(out CabinetSnapshot snapshot));
+        Assert.Equal(0, snapshot.Stats.GamesPlayed);
+    }
+
     private const int Credit = 1_000_000;
 
     private EmulatorHost StartHost(string name = "board", bool community = false)
@@ -355,7 +394,7 @@ public sealed class EmulatorHostTests : IDisposable
     /// is built on (TestImages), so the ROM's folder is its CompactFlash root and its name the
     /// machine's.
     /// </summary>
-    private string WriteRom(string name, string text = "HI", bool community = false)
+    private string WriteRom(string name, string text = "HI", bool community = false, bool lamp = false)
     {
         var code = new List<ushort>
         {
@@ -370,6 +409,11 @@ public sealed class EmulatorHostTests : IDisposable
                 // Clock low, data (the line is inverted), clock high.
                 code.AddRange([0x1280, ((value >> bit) & 1) == 1 ? (ushort)0x1480 : (ushort)0x1481, 0x1281]);
             }
+        }
+
+        if (lamp)
+        {
+            code.AddRange([0x13C1, 0x2000, 0x0D80]);  // move.b d1,lamp byte 0: a lit lamp completes the boot
         }
 
         code.AddRange(
