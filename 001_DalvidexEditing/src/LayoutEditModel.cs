@@ -222,8 +222,13 @@ public sealed class LayoutEditModel
         }
 
         var remaining = new List<LayoutElement>(_elements.Count);
+        var seen = new HashSet<string>(StringComparer.Ordinal);
         foreach (var id in order)
         {
+            if (!seen.Add(id))
+            {
+                throw new ArgumentException("A paint order has to name every element exactly once.", nameof(order));
+            }
             var element = Find(id)
                 ?? throw new ArgumentException($"The paint order names '{id}', which is not in this layout.", nameof(order));
             remaining.Add(element);

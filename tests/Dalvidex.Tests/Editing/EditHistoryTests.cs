@@ -111,6 +111,7 @@ public sealed class EditHistoryTests
         Assert.Equal(before, ElementOrder.MoveSelectionOneStep(before, ["start"], towardsFront: true));
         Assert.Throws<ArgumentException>(() => model.Reorder(["lamp", "start"]));
         Assert.Throws<ArgumentException>(() => model.Reorder(["lamp", "start", "gone"]));
+        Assert.Throws<ArgumentException>(() => model.Reorder(["lamp", "lamp", "start"]));
         Assert.Equal(before, Order(model));
     }
 }
