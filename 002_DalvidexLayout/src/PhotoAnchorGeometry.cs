@@ -80,9 +80,9 @@ public static class PhotoAnchorGeometry
 				var height = sourceHeight * factor;
 				return ((elementWidth - width) / 2, (elementHeight - height) / 2, width, height);
 			case ImageFit.None:
-				// The photograph's pixel count is taken as its size in layout points, at the
-				// screen's top-left, so Frame then derives a scale of exactly 1 on each axis.
-				return (0, 0, sourceWidth, sourceHeight);
+				// The photograph's pixel count is taken as its size in layout points, centred
+				// in the screen, so Frame then derives a scale of exactly 1 on each axis.
+				return ((elementWidth - sourceWidth) / 2, (elementHeight - sourceHeight) / 2, sourceWidth, sourceHeight);
 			default:
 				// Stretch is documented to fill the screen, so it is the default
 				// arm: an unrecognised value (a name this build does not know,

@@ -53,6 +53,9 @@ public sealed class LaunchModeTests
         var derived = PhotoAnchorGeometry.DeriveBoxes(elements, name => name == "photo.jpg" ? (640, 480) : null);
 
         Assert.Equal((200d, 132d, 80d, 40d), (derived[1].X, derived[1].Y, derived[1].Width, derived[1].Height));
+        // At its own size the 640x480 photograph is centred in the 1280x1024 box, at (320, 272).
+        derived = PhotoAnchorGeometry.DeriveBoxes([(BackgroundElement)elements[0] with { Fit = ImageFit.None }, elements[1]], _ => (640, 480));
+        Assert.Equal((420d, 322d, 40d, 20d), (derived[1].X, derived[1].Y, derived[1].Width, derived[1].Height));
         Assert.Same(elements, PhotoAnchorGeometry.DeriveBoxes(elements, _ => null));
     }
 }
