@@ -313,14 +313,14 @@ public sealed class PlutoAudioCodec
             throw new StateFormatException(
                 $"Machine state was saved at a {sampleRateHz} Hz codec rate; this machine runs at {SampleRateHz} Hz.");
         }
-        _cycleAccumulator = reader.ReadInt64();
-        _pendingLeft = reader.ReadInt16();
-        _haveLeft = reader.ReadBoolean();
-        FramesProduced = reader.ReadInt64();
-        FramesDropped = reader.ReadInt64();
-        PortWriteCount = reader.ReadInt64();
-        Volume = reader.ReadByte();
-        VolumeWriteCount = reader.ReadInt64();
+        var cycleAccumulator = reader.ReadInt64();
+        var pendingLeft = reader.ReadInt16();
+        var haveLeft = reader.ReadBoolean();
+        var framesProduced = reader.ReadInt64();
+        var framesDropped = reader.ReadInt64();
+        var portWriteCount = reader.ReadInt64();
+        var volume = reader.ReadByte();
+        var volumeWriteCount = reader.ReadInt64();
 
         // The ring length is sample rate × 2 × buffered seconds, so this check also refuses a
         // different buffered-seconds setting.
@@ -348,6 +348,15 @@ public sealed class PlutoAudioCodec
         {
             throw new StateFormatException("Machine state carries an invalid audio ring cursor.");
         }
+
+        _cycleAccumulator = cycleAccumulator;
+        _pendingLeft = pendingLeft;
+        _haveLeft = haveLeft;
+        FramesProduced = framesProduced;
+        FramesDropped = framesDropped;
+        PortWriteCount = portWriteCount;
+        Volume = volume;
+        VolumeWriteCount = volumeWriteCount;
 
         // Applied under the lock so Read never sees new samples with old cursors.
         lock (_gate)
