@@ -119,10 +119,11 @@ public sealed class ContentHotfixTable
         // message naming 2 and 1.
         if (root.TryGetPropertyValue("schema", out var schemaNode))
         {
-            if (schemaNode?.GetValue<int>() is { } schema && schema != SupportedSchema)
+            if (schemaNode is not null &&
+                (schemaNode is not JsonValue schemaValue || !schemaValue.TryGetValue<int>(out var schema) || schema != SupportedSchema))
             {
                 throw new JsonException(
-                    $"The hot-fix table declares schema {schema}; this build reads " +
+                    $"The hot-fix table declares schema {schemaNode.ToJsonString()}; this build reads " +
                     $"schema {SupportedSchema}.");
             }
         }
@@ -356,7 +357,8 @@ public sealed class ContentHotfixTable
 
                 // The path must be a JSON string. A missing, null or blank path is refused, and an
                 // accepted path is stored trimmed.
-                var path = change.TryGetPropertyValue("path", out var pathNode) ? pathNode?.GetValue<string?>() : null;
+                var path = change.TryGetPropertyValue("path", out var pathNode) && pathNode is JsonValue pathValue &&
+                           pathValue.TryGetValue<string>(out var pathText) ? pathText : null;
                 if (string.IsNullOrWhiteSpace(path))
                 {
                     throw new JsonException($"A \"replace\" of {section} entry \"{key}\" has no \"path\".");

@@ -41,6 +41,8 @@ public class ContentHotfixTableTests
 
     [Theory]
     [InlineData("""{ "schema": 2 }""")]
+    [InlineData("""{ "schema": "1" }""")]
+    [InlineData("""{ "programs": { "a": { "replace": [ { "path": 5, "was": 1, "now": 2 } ] } } }""")]
     [InlineData("""{ "programs": { "a": { "replace": [ { "path": "x", "now": 1 } ] } } }""")]
     [InlineData("""{ "layouts": [] }""")]
     public void Parse_RefusesATableItCannotApplySafely(string json)
