@@ -650,9 +650,9 @@ public sealed class Coldfire
                 return;
         }
 
-        // Mask 0xF1C0 ignores the register field in bits 11-9 and requires bit 8 set with bits 7-6
-        // clear; this form takes its bit number from that data register.
-        if ((opcode & 0xF1C0) == 0x0100)
+        // Mask 0xF100 ignores the register field in bits 11-9 and the operation in bits 7-6 and
+        // requires bit 8 set; this form takes its bit number from that data register.
+        if ((opcode & 0xF100) == 0x0100)
         {
             ExecuteBitOperation(opcode, GetDataRegister((opcode >> 9) & 7));
             return;
@@ -1952,7 +1952,7 @@ public sealed class Coldfire
         }
         var unsignedRemainder = dividend % divisor;
         SetDataRegister(destinationRegister, (unsignedRemainder << 16) | unsignedQuotient);
-        SetDivideFlags(unsignedQuotient);
+        SetDivideFlags(SignExtend(unsignedQuotient, OperandSize.Word));
     }
 
     private void DivideLong(uint source, int quotientRegister, int remainderRegister, bool signed, bool remainderOnly)
