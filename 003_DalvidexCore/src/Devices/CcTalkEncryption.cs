@@ -159,7 +159,7 @@ public static class CcTalkEncryption
         for (int i = 0; i < body.Length; i++)
         {
             int bit = BitSelectors[(i + SelectorOffset) % BitSelectors.Length];
-            if ((body[i] & (1 << bit)) != 0)
+            if ((body[i] & (1 << bit)) != 0 && (bit != 0 || i != body.Length - 1))
             {
                 parity ^= 0x80;
             }
