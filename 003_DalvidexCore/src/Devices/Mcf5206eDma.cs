@@ -93,7 +93,7 @@ public sealed class Mcf5206eDma
     public Func<uint, int, uint>? BusRead { get; set; }
 
     /// <summary>
-    /// Receives the address, a width of 1, 2, 4 or 16 bytes, and the value with its first byte in
+    /// Receives the address, a width of 1, 2 or 4 bytes, and the value with its first byte in
     /// the highest bits.
     /// </summary>
     public Action<uint, int, uint>? BusWrite { get; set; }
@@ -248,7 +248,7 @@ public sealed class Mcf5206eDma
         if ((Control & ControlExternalRequest) == 0 && (Control & ControlStart) != 0)
         {
             // Simple transfer: the whole run moves now.
-            while (ByteCount > 0 && (Status & StatusDone) == 0)
+            while (ByteCount > 0 && (Status & StatusDone) == 0 && BusRead is not null && BusWrite is not null)
             {
                 TransferUnit();
             }
@@ -282,7 +282,7 @@ public sealed class Mcf5206eDma
         {
             // The last piece may be shorter than the element size. With a count of 1 and word
             // writes, the write below also shrinks to 1 byte.
-            var amount = Math.Min(sourceSize, quantum - index);
+            var amount = Math.Min(Math.Min(sourceSize, sizeof(uint)), quantum - index);
             var value = read(SourceAddress, amount);
             for (var lane = 0; lane < amount; lane++)
             {
@@ -301,7 +301,7 @@ public sealed class Mcf5206eDma
 
         for (var index = 0; index < quantum;)
         {
-            var amount = Math.Min(destinationSize, quantum - index);
+            var amount = Math.Min(Math.Min(destinationSize, sizeof(uint)), quantum - index);
             uint value = 0;
             for (var lane = 0; lane < amount; lane++)
             {
