@@ -103,7 +103,7 @@ public sealed class Mcf5206eUart
     {
         byte result = offset switch
         {
-            0x00 => _modeRegisters[_modeRegisterIndex],
+            0x00 => ReadModeRegister(),
             0x04 => ReadStatus(),
             0x0c => ReadReceiveBuffer(),
             0x10 => 0,
@@ -179,6 +179,13 @@ public sealed class Mcf5206eUart
         _receiveFifo.Clear();
         _pendingPeripheralBytes.Clear();
         UpdateInterrupt();
+    }
+
+    private byte ReadModeRegister()
+    {
+        byte value = _modeRegisters[_modeRegisterIndex];
+        _modeRegisterIndex = Math.Min(1, _modeRegisterIndex + 1);
+        return value;
     }
 
     private byte ReadStatus()
