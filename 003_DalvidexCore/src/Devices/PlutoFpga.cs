@@ -1193,6 +1193,8 @@ public sealed class PlutoFpga
         _offsetStatistics.Clear();
         _serialTransmissions.Clear();
         _assertedInputScanCounts.Clear();
+        _serialTransmissionCounts[2] = 0;
+        _serialTransmissionCounts[3] = 0;
         // Re-drives the serial interrupt line from the restored UART state.
         UpdateSerialInterrupt();
     }
