@@ -81,7 +81,7 @@ public sealed class LinkedCabinetRunner : IDisposable
             // the threads.
             if (_stopping) return;
             try { board.RunCycles(_sliceCycles); }
-            catch (Exception ex) { if (_boardFault == null) _boardFault = ex; }
+            catch (Exception ex) { Interlocked.CompareExchange(ref _boardFault, ex, null); }
             _barrier.SignalAndWait(); // deterministic link exchange happens now
         }
     }
