@@ -404,7 +404,9 @@ public sealed class Machine
     {
         // Validate the input name eagerly so an impossible event is rejected at
         // schedule time instead of throwing on the run loop's back half.
-        Bus.Fpga.Input(inputEvent.Name);
+        var input = Bus.Fpga.Input(inputEvent.Name);
+        if (input.Source == CabinetInputSource.I2cRegister && DiagnosticI2cSlave is null)
+            throw new InvalidOperationException($"Cabinet input '{inputEvent.Name}' requires the address-0x60 I2C device.");
         InputEvents.Schedule(inputEvent);
     }
 
