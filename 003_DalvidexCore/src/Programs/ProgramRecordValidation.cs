@@ -55,6 +55,7 @@ public static class ProgramRecordValidation
         ArgumentNullException.ThrowIfNull(record);
         // When record.Reels is null, the geometry comparison is skipped and only the strip table's
         // own consistency is checked.
+        ValidateReels(record.Reels);
         ValidateStrips(record.Strips, record.Reels);
     }
 
