@@ -92,7 +92,10 @@ public sealed class ReelArtworkFitment
                 // Set names compare ordinally, so names differing only in case are distinct sets.
                 // Each set is checked on its own and must declare at least one symbol, even if no
                 // program references it.
-                sets.Add(set.Name, ParseSymbols(set.Value, $"sets.{set.Name}"));
+                if (!sets.TryAdd(set.Name, ParseSymbols(set.Value, $"sets.{set.Name}")))
+                {
+                    throw new JsonException($"sets.{set.Name} is declared twice.");
+                }
             }
         }
 
