@@ -358,7 +358,7 @@ public sealed class CabinetAutoplay
         if (nudgeOffer && TakeNudges)
         {
             // The lit NUDGE lamps are the presses the game will still accept this spin.
-            int nudgesRemaining = CountRemainingNudges(lamps);
+            int nudgesRemaining = CountRemainingNudges(aliases, lamps);
             if (nudgesRemaining == 0)
             {
                 LastTickExit = nudgeLampOpen
@@ -712,10 +712,10 @@ public sealed class CabinetAutoplay
 
     /// <summary>How many of the three contract NUDGE lamps are lit -- every one of them is a press the
     /// game will accept this spin.</summary>
-    private static int CountRemainingNudges(IReadOnlyDictionary<string, bool> lamps)
+    private static int CountRemainingNudges(CabinetLampAliases aliases, IReadOnlyDictionary<string, bool> lamps)
     {
         return Enumerable.Range(1, ReelButtons.Length)
-            .Count(index => lamps.TryGetValue($"nudge-{index}", out var lit) && lit);
+            .Count(index => aliases.IsLit(lamps, $"nudge-{index}"));
     }
 
     private NudgePlan? BuildNudgePlan(Machine machine, int nudgesRemaining)
