@@ -141,7 +141,7 @@ public sealed class ActivityLog : IDisposable {
             if (_writer.IsAlive) _writer.Join(TimeSpan.FromSeconds(3));
         } catch (ThreadStateException) {
         }
-        _queue.Dispose();
+        if (!_writer.IsAlive) _queue.Dispose();
     }
 
     void WriterLoop() {
