@@ -2199,6 +2199,7 @@ public sealed partial class CabinetView : MuiUserControl
             : null;
         LayoutCanvas.RenderTransform = shift;
         GlowOverlay.RenderTransform = shift;
+        GlassReflectionOverlay.RenderTransform = shift;
         EditOverlay.RenderTransform = shift;
         // The content size may have changed, so the pan is re-clamped before the transform is
         // written.
