@@ -239,15 +239,26 @@ internal static class DalvidexWindowChrome
             {
                 return;
             }
-            // The return value is the number of icons extracted; zero means the executable has
-            // none at index 0.
-            if (ExtractIconEx(exe, 0, out IntPtr large, out IntPtr small, 1) == 0)
+            // The icon is extracted once and the same handle is shared by every window.
+            IntPtr icon = _appIcon;
+            if (icon == IntPtr.Zero)
             {
-                return;
+                // The return value is the number of icons extracted; zero means the executable has
+                // none at index 0.
+                if (ExtractIconEx(exe, 0, out IntPtr large, out IntPtr small, 1) == 0)
+                {
+                    return;
+                }
+                // The large icon is preferred, and the small one is used only when no large one came
+                // back.
+                icon = large != IntPtr.Zero ? large : small;
+                IntPtr unused = icon == large ? small : large;
+                if (unused != IntPtr.Zero)
+                {
+                    DestroyIcon(unused);
+                }
+                _appIcon = icon;
             }
-            // The large icon is preferred, and the small one is used only when no large one came
-            // back.
-            IntPtr icon = large != IntPtr.Zero ? large : small;
             if (icon == IntPtr.Zero)
             {
                 return;
@@ -263,4 +274,10 @@ internal static class DalvidexWindowChrome
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern uint ExtractIconEx(string file, int index, out IntPtr large, out IntPtr small, uint icons);
+
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(IntPtr icon);
+
+    // The executable's icon handle, kept for the life of the process and shared by all windows.
+    private static IntPtr _appIcon;
 }
