@@ -268,6 +268,14 @@ public sealed class EmulatorHost : IDisposable
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             // A store that cannot be created logs nothing; live play is unaffected.
+            try
+            {
+                _activityLog?.Dispose();
+            }
+            catch (IOException)
+            {
+            }
+
             _activityLog = null;
             _playStatsLog = null;
         }
