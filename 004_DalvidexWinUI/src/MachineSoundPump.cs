@@ -3,8 +3,8 @@
  * on each pass. It feeds the front door's counters and reels, and those of each board, to that
  * board's own MachineSoundDirector, which is created on first use with one shared sound bank.
  * Around each director update the pump reads the director's event counters and running flags, then
- * diffs them to log what that update raised. Dispose cancels the loop, waits briefly for the
- * thread and then silences every director.
+ * diffs them to log what that update raised. Dispose cancels the loop and waits briefly for the
+ * thread, and every director is silenced once the loop ends.
  */
 using System.Diagnostics;
 using Dalvidex.Core.Audio;
@@ -30,8 +30,8 @@ namespace Dalvidex.WinUI;
 internal sealed class MachineSoundPump : IDisposable
 {
     /// <summary>
-    /// Caps how long Dispose waits for the pump thread; when the wait runs out, Dispose still goes
-    /// on to silence the directors.
+    /// Caps how long Dispose waits for the pump thread; when the wait runs out, the pump thread
+    /// still silences the directors once its loop ends.
     /// </summary>
     private static readonly TimeSpan JoinTimeout = TimeSpan.FromSeconds(1);
 
@@ -80,9 +80,6 @@ internal sealed class MachineSoundPump : IDisposable
         // case is skipped.
         if (_thread.IsAlive && Thread.CurrentThread != _thread)
             _thread.Join(JoinTimeout);
-        // The pump thread is down, so no director is mid-tick.
-        foreach (MachineSoundDirector director in _directors.Values)
-            director.Silence();
         _stop.Dispose();
     }
 
@@ -101,6 +98,11 @@ internal sealed class MachineSoundPump : IDisposable
             // per poll.
             Thread.Sleep(PollIntervalMs);
         }
+
+        // Silenced here, on the pump thread, so a tick that outlasts Dispose's join never races
+        // this.
+        foreach (MachineSoundDirector director in _directors.Values)
+            director.Silence();
     }
 
     private void Tick()
