@@ -219,6 +219,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             StrokeDashArray = new DoubleCollection { 3, 3 },
             Fill = _marqueeFill,
             IsHitTestVisible = false,
+            Width = 0,
+            Height = 0,
         };
         Canvas.SetLeft(_marquee, _marqueeStart.X);
         Canvas.SetTop(_marquee, _marqueeStart.Y);
@@ -472,6 +474,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
 
     private void RedoEdit()
     {
+        FinishNudgeBurst();
         if (!_undo.Redo())
         {
             SetStatus("There is nothing to redo.");
