@@ -174,6 +174,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         // Element types without an image case are returned unchanged.
         Commit<LayoutElement>(id, element => element switch
         {
+            CabBg background => background with { Image = assetPath },
             StaticImageElement still => still with { Image = assetPath },
             CabGlass glass => glass with { Image = assetPath },
             LampElement lamp => lamp with { Image = assetPath },
