@@ -77,7 +77,7 @@ public sealed partial class MainWindow
         // Centre included, is 1.
         anchorBox.SelectedIndex = currentAnchor == ArcadeAnchor.Left ? 0 : currentAnchor == ArcadeAnchor.Right ? 2 : 1;
         var autoplayCheck = new CheckBox { Content = "Start autoplay on every machine", IsChecked = _settings.ArcadeAutoplay };
-        var soundCheck = new CheckBox { Content = "Launch with sound", IsChecked = _settings.SoundOnAtLoad };
+        var soundCheck = new CheckBox { Content = "Launch with sound", IsChecked = _settings.ArcadeSound };
         var statsCheck = new CheckBox { Content = "Include the stats panel", IsChecked = _settings.ArcadeIncludeStats };
         var closeLauncherCheck = new CheckBox
         {
