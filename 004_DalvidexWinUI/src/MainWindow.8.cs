@@ -136,12 +136,12 @@ public sealed partial class MainWindow : Window
         string text;
         try
         {
-            // Either exception caught below is reported the same way as an empty clipboard, so a
+            // Any exception caught below is reported the same way as an empty clipboard, so a
             // paste never throws to the caller.
             string clipboardText = await Clipboard.GetContent().GetTextAsync();
             text = clipboardText.Trim();
         }
-        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or COMException)
         {
             SetStatus("There is no text on the clipboard to paste.");
             return null;
