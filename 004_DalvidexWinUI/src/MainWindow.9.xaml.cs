@@ -253,9 +253,10 @@ public sealed partial class MainWindow
         // MinPressHoldMs 100, a 30 ms tap would pass 70 and a 250 ms hold would pass 0.
         var elapsedMs = (int)(DateTime.UtcNow - held.At).TotalMilliseconds;
 
-        // The binding is looked up again at release and resolves against the current _activeBoard,
-        // but the release is still sent to the board recorded at press time.
-        if (TryLayoutChord(key, out var chordInput, out var chordCoin, out _))
+        // The binding is looked up again at release, preferring the row for the board recorded at
+        // press time, and the release is sent to that board.
+        if (TryLayoutChordOnBoard(key, held.Board, out var chordInput, out var chordCoin)
+            || TryLayoutChord(key, out chordInput, out chordCoin, out _))
         {
             // Coin channels are strobes: a release must not touch them.
             if (chordCoin is null)
@@ -272,6 +273,23 @@ public sealed partial class MainWindow
             _host.SetInputState(input, down: false, Math.Max(0, MinPressHoldMs - elapsedMs), held.Board);
         }
         return true;
+    }
+
+    /// <summary>The unmodified chord row for a key on one given board, if there is one.</summary>
+    private bool TryLayoutChordOnBoard(VirtualKey key, int board, out string input, out int? coinChannel)
+    {
+        input = string.Empty;
+        coinChannel = null;
+        foreach (var (chord, rowInput, rowCoin, rowBoard) in Cabinet.KeyBindings)
+        {
+            if (chord.Modifiers == 0 && chord.Key == (int)key && rowBoard == board)
+            {
+                input = rowInput;
+                coinChannel = rowCoin;
+                return true;
+            }
+        }
+        return false;
     }
 
     /// <summary>
@@ -315,7 +333,8 @@ public sealed partial class MainWindow
         // press.
         foreach (var (key, held) in _heldKeys.ToArray())
         {
-            if (TryLayoutChord(key, out var input, out var coin, out _))
+            if (TryLayoutChordOnBoard(key, held.Board, out var input, out var coin)
+                || TryLayoutChord(key, out input, out coin, out _))
             {
                 if (coin is null)
                 {
@@ -799,7 +818,8 @@ public sealed partial class MainWindow
             return result;
         }
 
-        var dir = Path.Combine(DalvidexStorage.DataDirectory, "layout-cache", layoutId is { Length: > 0 } ? layoutId : "unnamed");
+        var folder = Path.GetFileName(layoutId);
+        var dir = Path.Combine(DalvidexStorage.DataDirectory, "layout-cache", folder is { Length: > 0 } and not "." and not ".." ? folder : "unnamed");
         Directory.CreateDirectory(dir);
         foreach (var (path, bytes) in assets)
         {
