@@ -377,10 +377,16 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            return process.HasExited;
+            bool exited = process.HasExited;
+            if (exited)
+            {
+                process.Dispose();
+            }
+            return exited;
         }
         catch
         {
+            process.Dispose();
             return true;
         }
     });
