@@ -126,7 +126,15 @@ public sealed class PlayStatsLog : IDisposable
         catch (IOException)
         {
             // Leaving the writer null is what makes the next EmitGame try to open the file again.
+            StreamWriter? failed = _writer;
             _writer = null;
+            try
+            {
+                failed?.Dispose();
+            }
+            catch (IOException)
+            {
+            }
         }
         catch (UnauthorizedAccessException)
         {
