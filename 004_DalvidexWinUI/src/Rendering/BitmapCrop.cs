@@ -38,6 +38,7 @@ public static class BitmapCrop
             decoder.DpiY > 0 ? decoder.DpiY : 96,
             pixels.DetachPixelData());
         await encoder.FlushAsync();
+        output.Seek(0);
 
         using var result = new MemoryStream();
         await output.AsStreamForRead().CopyToAsync(result);
