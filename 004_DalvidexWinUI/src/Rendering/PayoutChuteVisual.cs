@@ -199,6 +199,7 @@ internal sealed class PayoutChuteVisual : Canvas
         while (_visuals.Count < coins.Count)
         {
             var visual = new CoinVisual(_pile.CoinDiameter, _face, _edge, _legend);
+            visual.IsHitTestVisible = _clickable;
             visual.Tapped += OnCoinTapped;
             visual.ShowClearCursor();
             ToolTipService.SetToolTip(visual, "Click to take the coins from the tray");
