@@ -48,6 +48,7 @@ public static class SpriteChromaKey
             decoder.DpiY > 0 ? decoder.DpiY : 96,
             bgra);
         await encoder.FlushAsync();
+        output.Seek(0);
 
         using MemoryStream copy = new();
         await output.AsStreamForRead().CopyToAsync(copy);
