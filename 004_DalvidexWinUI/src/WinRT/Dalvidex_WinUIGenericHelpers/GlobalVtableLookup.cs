@@ -311,7 +311,7 @@ namespace WinRT.Dalvidex_WinUIGenericHelpers
             {
                 return "Windows.Foundation.Collections.IVectorView`1<Object>";
             }
-            if (typeString == "Dalvidex.WinUI.MainWindow.RecentEntry[]")
+            if (typeString == "Dalvidex.WinUI.MainWindow+RecentEntry[]")
             {
                 return "Microsoft.UI.Xaml.Interop.IBindableVector";
             }
@@ -436,10 +436,10 @@ namespace WinRT.Dalvidex_WinUIGenericHelpers
                 return "Windows.Foundation.Collections.IIterable`1<Object>";
             }
             // An adapter over sequences of characters, for example over strings viewed as
-            // IEnumerable of Char, yields iterables of Char.
+            // IEnumerable of Char, yields iterables of Char16, the Windows Runtime name of Char.
             if (typeString == "ABI.System.Collections.Generic.ToAbiEnumeratorAdapter`1[System.Collections.Generic.IEnumerable`1[System.Char]]")
             {
-                return "Windows.Foundation.Collections.IIterator`1<Windows.Foundation.Collections.IIterable`1<Char>>";
+                return "Windows.Foundation.Collections.IIterator`1<Windows.Foundation.Collections.IIterable`1<Char16>>";
             }
             // The read-only form of the string-to-byte-array map gets the same IIterable`1<Object>
             // name as the Dictionary and ConstantSplittableMap forms.
