@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Window
     private StackPanel LeftCommandStrip = new();
     private AppBarButton ToolbarOverflowButton = new();
     private WrapPanel ToolbarOverflowPanel = new();
-    private AppBarButton OpenRomButton = new();
+    private AppBarButton OpenLayoutButton = new();
     /// <summary>
     /// Like the board filter, this selector raises SelectionChanged on selection changes made in
     /// code as well as on user picks.
@@ -326,7 +326,7 @@ public sealed partial class MainWindow : Window
     private MenuFlyoutItem MenuFileNewLinkedCabinet = new();
     private MenuFlyoutItem MenuFileOpenLayout = new();
     /// <summary>
-    /// This is the only control subscribed to OnMenuFileOpenRom. The toolbar's OpenRomButton is
+    /// This is the only control subscribed to OnMenuFileOpenRom. The toolbar's OpenLayoutButton is
     /// subscribed to OnMenuFileOpenLayout, and WelcomeOpenRomButton to OnWelcomeOpenRom.
     /// </summary>
     private MenuFlyoutItem MenuFileOpenRom = new();
@@ -381,7 +381,7 @@ public sealed partial class MainWindow : Window
         StatsPanelToggle.Click += OnStatsPanelToggled;
         SettingsButton.Click += OnMenuSettings;
         HideToolbarButton.Click += OnHideToolbarClick;
-        OpenRomButton.Click += OnMenuFileOpenLayout;
+        OpenLayoutButton.Click += OnMenuFileOpenLayout;
         SkinSelector.SelectionChanged += OnSkinSelectorChanged;
         ResetButton.Click += OnResetClick;
         ClearRamButton.Click += OnClearRamClick;

@@ -346,7 +346,7 @@ public sealed partial class MainWindow
 
         FrameworkElement[] strip =
         [
-            Command(OpenRomButton, new SymbolIcon(Symbol.OpenFile), "Open", "Open a layout (Ctrl+O)"),
+            Command(OpenLayoutButton, new SymbolIcon(Symbol.OpenFile), "Open", "Open a layout (Ctrl+O)"),
             SkinSelectorSeparator,
             SkinSelector,
             new AppBarSeparator(),
