@@ -43,7 +43,7 @@ namespace Dalvidex.WinUI;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class hg
+    private sealed partial class FontFamilyEdit
     {
         /// <summary>
         /// Builds a copy of the display whose FontFamily comes from value after NullIfEmpty,

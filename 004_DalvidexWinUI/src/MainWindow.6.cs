@@ -25,7 +25,7 @@ public sealed partial class MainWindow : Window
 {
     /// <summary>Lamp picker flyout: search filter, identify and learn toggles,
     /// and the live lamp-state refresh.</summary>
-    private sealed partial class bt
+    private sealed partial class LampPickerScope
     {
         /// <summary>
         /// Named rows are collapsed outright when they miss the query or, with lit-only on, are
@@ -71,17 +71,17 @@ public sealed partial class MainWindow : Window
         internal void OnShowLitUnchecked(object sender, RoutedEventArgs args) => ApplyFilter();
 
         /// <summary>
-        /// Switching on asks amx to start identify for this picker's element; switching off stops
+        /// Switching on asks the owner to start identify for this picker's element; switching off stops
         /// it. Closing the flyout also stops it.
         /// </summary>
         internal void OnIdentifyToggled(object sender, RoutedEventArgs args)
         {
             if (identify.IsOn)
             {
-                amx.StartLampIdentify(elementId);
+                owner.StartLampIdentify(elementId);
                 return;
             }
-            amx.StopLampIdentify();
+            owner.StopLampIdentify();
         }
 
         /// <summary>
@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
             {
                 TextBlock label = new TextBlock
                 {
-                    Text = amx.LampLabel(entry.Slug, board),
+                    Text = owner.LampLabel(entry.Slug, board),
                     VerticalAlignment = VerticalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis,
                 };
@@ -154,9 +154,9 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal void OnTimerTick(DispatcherQueueTimer sender, object args)
         {
-            if (!amx.TryGetLampStates(board, out IReadOnlyList<uint> matrix, out IReadOnlyDictionary<string, bool> named))
+            if (!owner.TryGetLampStates(board, out IReadOnlyList<uint> matrix, out IReadOnlyDictionary<string, bool> named))
                 return;
-            amx.RefreshLampPicker(namedRows, matrixCells, matrix, named);
+            owner.RefreshLampPicker(namedRows, matrixCells, matrix, named);
             if (showLit.IsChecked.GetValueOrDefault())
                 ApplyFilter();
             if (learn.IsOn && learnRanking.Observe(named) > 0)
@@ -169,8 +169,8 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal void OnFlyoutOpened(object sender, object args)
         {
-            if (amx.TryGetLampStates(board, out IReadOnlyList<uint> matrix, out IReadOnlyDictionary<string, bool> named))
-                amx.RefreshLampPicker(namedRows, matrixCells, matrix, named);
+            if (owner.TryGetLampStates(board, out IReadOnlyList<uint> matrix, out IReadOnlyDictionary<string, bool> named))
+                owner.RefreshLampPicker(namedRows, matrixCells, matrix, named);
             search.Focus(FocusState.Programmatic);
             timer.Start();
         }
@@ -178,7 +178,7 @@ public sealed partial class MainWindow : Window
         internal void OnFlyoutClosed(object sender, object args)
         {
             timer.Stop();
-            amx.StopLampIdentify();
+            owner.StopLampIdentify();
         }
     }
 

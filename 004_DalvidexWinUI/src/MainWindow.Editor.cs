@@ -13,7 +13,7 @@ namespace Dalvidex.WinUI;
 public sealed partial class MainWindow
 {
     /// <summary>The font family an LED display edit sets.</summary>
-    private sealed partial class hg
+    private sealed partial class FontFamilyEdit
     {
         public string? value;
     }

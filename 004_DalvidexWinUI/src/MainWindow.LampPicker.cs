@@ -2,7 +2,7 @@
  * The lamp picker a lamp reference row opens: a flyout listing the board's named lamps with a live
  * lit dot, the whole matrix as a grid of cells, a text filter and a lit-only filter, Identify to
  * flash the element on the canvas, and Learn to rank the lamps that change while the machine runs.
- * OpenLampPicker builds the controls and hands them to a bt, which handles their events; a timer
+ * OpenLampPicker builds the controls and hands them to a LampPickerScope, which handles their events; a timer
  * reads the board's lamp states while the flyout is open.
  */
 using Microsoft.UI.Dispatching;
@@ -19,9 +19,9 @@ namespace Dalvidex.WinUI;
 public sealed partial class MainWindow
 {
     /// <summary>The picker's state: what it picks for, and the controls its handlers read.</summary>
-    private sealed partial class bt
+    private sealed partial class LampPickerScope
     {
-        public MainWindow amx = null!;
+        public MainWindow owner = null!;
         public int board;
         public string elementId = null!;
         public Action<string> pick = null!;
@@ -53,9 +53,9 @@ public sealed partial class MainWindow
     {
         int board = _editModel?.Find(elementId)?.Board ?? 0;
         IReadOnlyDictionary<string, CabinetLampDefinition> lamps = LampCatalogueFor(board);
-        var picker = new bt
+        var picker = new LampPickerScope
         {
-            amx = this,
+            owner = this,
             board = board,
             elementId = elementId,
             pick = pick,
