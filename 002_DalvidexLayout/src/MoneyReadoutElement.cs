@@ -55,7 +55,7 @@ public sealed record MoneyReadoutElement : LayoutElement
 	public string? Colour { get; init; }
 
 	/// <summary>
-	/// How the text sits in its box, as #88.  Defaults to <see cref="TextAlign.Centre"/>
+	/// How the text sits in its box.  Defaults to <see cref="TextAlign.Centre"/>
 	/// to preserve the renderer's existing look.
 	/// </summary>
 	public TextAlign Align { get; init; } = TextAlign.Centre;

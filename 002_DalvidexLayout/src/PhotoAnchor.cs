@@ -3,11 +3,11 @@ namespace Dalvidex.Layout;
 /// <summary>
 /// An element's placement relative to the gaming-screen photograph rather than
 /// to the screen - the frame record written when an element is drawn over the
-/// snapc (specification 15.17).
+/// photograph.
 /// </summary>
 /// <remarks>
 /// <para>
-/// The snapc is scaled to fit and centred in the layout's backdrop
+/// The photograph is scaled to fit and centred in the layout's backdrop
 /// (<see cref="PhotoAnchorGeometry.DisplayedImageBounds"/>), so a button drawn
 /// over it once came up wherever the app measured to - the canvas rather than
 /// the picture - and only looked right on the machine the layout was drawn on.
@@ -25,7 +25,7 @@ namespace Dalvidex.Layout;
 /// <para>
 /// The four fields are device pixels of the element's photograph - the same frame
 /// as the element's own <see cref="LayoutElement.X"/>/<see cref="LayoutElement.Y"/>,
-/// which are layout points (specification 15.15's two frames, 15.16's four rules).
+/// which are layout points.
 /// </para>
 /// </remarks>
 public sealed record PhotoAnchor

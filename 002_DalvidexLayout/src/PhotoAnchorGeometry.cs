@@ -18,7 +18,7 @@ namespace Dalvidex.Layout;
 /// Where the displayed photograph sits in a layout's backdrop, the mapping from
 /// device pixels of a photograph to layout points, and the conversions between
 /// <see cref="PhotoAnchor"/> and the absolute <see cref="LayoutElement"/> box -
-/// the one rule the editor and the app both apply (specification 15.17).
+/// the one rule the editor and the app both apply.
 /// </summary>
 /// <remarks>
 /// A pure function of the layout's gaming size and the photograph's pixel size -
@@ -42,7 +42,7 @@ public static class PhotoAnchorGeometry
 	/// <see cref="ImageFit.Fill"/> gives the whole screen; <see cref="ImageFit.None"/>
 	/// gives the picture at its own size, centred.  This driver never draws a
 	/// background at <see cref="ImageFit.None"/> - the screen is too large for an
-	/// image that was not uploaded for it (spec 15.13) - but the geometry is defined
+	/// image that was not uploaded for it - but the geometry is defined
 	/// for it anyway, so a value read from a layout maps rather than throwing.
 	/// </para>
 	/// <para>
@@ -118,7 +118,7 @@ public static class PhotoAnchorGeometry
 	/// <summary>
 	/// The frame of a layout's photograph, from its two placement facts - where it
 	/// is drawn (the fit and the photograph's size) and the gaming size that is its
-	/// coordinate space (`27g`) - or the default (not usable) when the layout draws
+	/// coordinate space - or the default (not usable) when the layout draws
 	/// none (a custom background, no background at all).
 	/// </summary>
 	/// <remarks>
@@ -127,7 +127,7 @@ public static class PhotoAnchorGeometry
 	/// (width, height) in device pixels, or <c>null</c> when those are not known: no
 	/// photograph is loaded, or its size could not be read.  The function is supplied
 	/// rather than the photograph's bytes because the layout library is synchronous
-	/// and the image library is not (<c>UnpackPreview</c> is, since 15.16.2), and
+	/// and the image library is not (<c>UnpackPreview</c> is), and
 	/// because the caller already holds the answer - it computed it to draw the
 	/// photograph.
 	/// </para>
@@ -154,7 +154,7 @@ public static class PhotoAnchorGeometry
 	/// <summary>
 	/// The frame of the photograph on one board's screen: that board's own image
 	/// background when the layout draws one, otherwise the only frame there is -
-	/// two photographs of different sizes cannot share one frame (specification 15.20).
+	/// two photographs of different sizes cannot share one frame.
 	/// </summary>
 	/// <remarks>
 	/// The no-arrangement form, <see cref="TryGetFrame(IReadOnlyList{LayoutElement}, Func{string, ValueTuple{int, int}?}, out PhotoFrame)"/>,
@@ -254,7 +254,7 @@ public static class PhotoAnchorGeometry
 
 	/// <summary>
 	/// The anchor an absolute element box becomes under a frame - the editor's half
-	/// of the rule, recomputed from <c>X/Y/W/H</c> at every save (specification 15.17).
+	/// of the rule, recomputed from <c>X/Y/W/H</c> at every save.
 	/// </summary>
 	public static PhotoAnchor AnchorFor(double x, double y, double width, double height, in PhotoFrame frame) => new()
 	{
@@ -266,7 +266,7 @@ public static class PhotoAnchorGeometry
 
 	/// <summary>
 	/// The elements with each <see cref="LayoutElement.PhotoAnchor"/> resolved to a
-	/// box under the layout's own photograph - the app's load-time step (spec 15.17):
+	/// box under the layout's own photograph - the app's load-time step:
 	/// every other consumer sees ordinary elements with ordinary boxes.
 	/// </summary>
 	/// <remarks>

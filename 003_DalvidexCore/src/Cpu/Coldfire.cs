@@ -16,7 +16,7 @@ namespace Dalvidex.Core.Cpu;
 
 /// <summary>
 /// Accurate-enough interpreter for the documented ColdFire V4e instruction repertoire,
-/// with Tier 2 exception frames, interrupts, RTE and memory-mapped interrupt acknowledge.
+/// with exception frames, interrupts, RTE and memory-mapped interrupt acknowledge.
 /// Every opcode reaches an explicit Case statement: valid opcode-field combinations
 /// that cannot legally execute on the V4e cause an explicit Illegal-Instruction
 /// exception instead of producing invented behaviour.
@@ -237,7 +237,7 @@ public sealed class Coldfire
         // Cleared first because TakeException and every counted access only add to it.
         _stepCycles = 0;
 
-        // Tier 2: unmasked interrupts are accepted between instructions. A rising
+        // Unmasked interrupts are accepted between instructions. A rising
         // interrupt clears the bounded HALT state; masked interrupts do not.
         if (TryTakeInterrupt())
         {
@@ -256,7 +256,7 @@ public sealed class Coldfire
         }
         if ((PC & 1u) != 0)
         {
-            // Tier 2: odd instruction fetch address (vector 3), returning to the
+            // Odd instruction fetch address (vector 3), returning to the
             // odd address instead of erroring the emulation.
             InstructionStart = PC;
             // The odd-PC path opens no ring entry and counts no instruction; since the saved PC is
@@ -1906,7 +1906,7 @@ public sealed class Coldfire
         var divisor = (ushort)source;
         if (divisor == 0)
         {
-            // Tier 2: ColdFire functional divide-by-zero exception (vector 5).
+            // ColdFire functional divide-by-zero exception (vector 5).
             TakeException(5, InstructionStart);
             return;
         }
@@ -1960,7 +1960,7 @@ public sealed class Coldfire
         // A zero divisor raises vector 5 before any register or flag changes.
         if (source == 0)
         {
-            // Tier 2: ColdFire functional divide-by-zero exception (vector 5).
+            // ColdFire functional divide-by-zero exception (vector 5).
             TakeException(5, InstructionStart);
             return;
         }

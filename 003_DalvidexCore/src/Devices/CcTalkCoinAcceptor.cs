@@ -60,7 +60,7 @@ public sealed class CcTalkCoinAcceptor : ICcTalkPeripheral
 
     /// <summary>
     /// Whether a credit code would be processed at all: the master inhibit's accept enable set and
-    /// the channel's per-channel enable. This after-state matters (ADR-0040): the host acknowledges
+    /// the channel's per-channel enable. This after-state matters: the host acknowledges
     /// enables and disables before it has issued the follow-up that moves both.
     /// </summary>
     public bool IsChannelAccepting(byte creditCode)
@@ -70,7 +70,7 @@ public sealed class CcTalkCoinAcceptor : ICcTalkPeripheral
             return false;
         }
         // Bit 0: accept. Clear it and no channel's per-channel bit changes anything — the muted
-        // machine (ADR-0046). Both bits must be set for a coin to be processed.
+        // machine. Both bits must be set for a coin to be processed.
         if ((MasterInhibit & 1) == 0)
         {
             return false;
@@ -83,7 +83,7 @@ public sealed class CcTalkCoinAcceptor : ICcTalkPeripheral
 
     /// <summary>
     /// The channels that have ever been accepting — a declaration's recorded side, kept beside
-    /// <see cref="KnowsChannelValues"/> because only the exchange holds them (ADR-0084).
+    /// <see cref="KnowsChannelValues"/> because only the exchange holds them.
     /// </summary>
     public IReadOnlyList<int> EverAcceptingChannels
     {
@@ -142,7 +142,7 @@ public sealed class CcTalkCoinAcceptor : ICcTalkPeripheral
         {
             throw new ArgumentOutOfRangeException(nameof(sorterPath), "An accepted coin must report a non-zero sorter path.");
         }
-        // A denied coin (ADR-0040) is refused, not buffered: the device writes nothing, so the
+        // A denied coin is refused, not buffered: the device writes nothing, so the
         // host learns of the difference only when a declared credit fails to appear.
         if (!IsChannelAccepting(creditCode))
         {

@@ -15,7 +15,7 @@ public static class CcTalkEncryption
 {
     /// <summary>
     /// The leading body bytes that stay plain under both encrypted modes, so a device can
-    /// answer destination 1, type 0, which no key schedule covers (ADR-0123).
+    /// answer destination 1, type 0, which no key schedule covers.
     /// </summary>
     public const int PlaintextPrefixLength = 2;
 
@@ -57,7 +57,7 @@ public static class CcTalkEncryption
     /// <summary>
     /// The CRC guarding encrypted frames, computed over the destination byte, the length count
     /// and the encrypted body. The polynomial is 0x1021, init 0x0000, MSB-first with no final
-    /// complement and width-masked shifts (ADR-0072).
+    /// complement and width-masked shifts.
     /// </summary>
     public static ushort Crc16(ReadOnlySpan<byte> destinationLengthAndBody)
     {
