@@ -1,5 +1,5 @@
 /*
- * Builds the main window's visual tree out of the controls MainWindow.5.cs creates, as a XAML page
+ * Builds the main window's visual tree out of the controls MainWindow.Controls.cs creates, as a XAML page
  * would have: RootGrid's five rows (title bar, toolbar, notice bar, body, status bar), the body's
  * columns of docks, dividers, cabinet card, side panel and statistics dock, the toolbar with its
  * overflow drawer, the menu bar, and the welcome and machine gallery overlays over the body. Menu

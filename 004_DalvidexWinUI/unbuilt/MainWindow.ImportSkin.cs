@@ -1,8 +1,8 @@
 // Out of the build: File > Import Skin as written against another skin model. Its helper types
 // (CabinetSkinFileImporter, SkinImportResult, CabinetSkinStyleMerger, SkinMessages,
 // RiscOsSkinSidecarStore, CabinetSkinAssetResolution, SkinNotes) exist nowhere in the four parts.
-// The menu item runs ImportCabinetStyleAsync (src/MainWindow.g.cs) instead. Moved unchanged from
-// src/MainWindow.6.xaml.cs.
+// The menu item runs ImportCabinetStyleAsync (src/MainWindow.ExtractAndImport.cs) instead. Moved unchanged from
+// src/MainWindow.6.xaml.cs (now src/MainWindow.FormatPainterAndGroups.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,8 @@
 /*
- * Kept out of the build (see README): the parts of MainWindow.14.xaml.cs written against another
- * model (LayoutStyle, MachineStore, PhotoPanel, CabinetTailor, DalvidexEditModel, EmulatorSize...),
- * which exists nowhere in the four parts, and the second copy of LocalStamp. Moved unchanged.
+ * Kept out of the build (see README): the parts of MainWindow.14.xaml.cs (now
+ * MainWindow.ReviewDialogs.cs) written against another model (LayoutStyle, MachineStore,
+ * PhotoPanel, CabinetTailor, DalvidexEditModel, EmulatorSize...), which exists nowhere in the four
+ * parts, and the second copy of LocalStamp. Moved unchanged.
  */
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
