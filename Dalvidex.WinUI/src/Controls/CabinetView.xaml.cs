@@ -19,15 +19,12 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
+using Microsoft.UI;
 using Microsoft.UI.Input;
 using Microsoft.UI.Text;
 using Windows.Foundation;
 using Windows.System;
 using FontWeight = Windows.UI.Text.FontWeight;
-using MuiCanvas = Microsoft.UI.Xaml.Controls.Canvas;
-using MuiColors = Microsoft.UI.Colors;
-using MuiGrid = Microsoft.UI.Xaml.Controls.Grid;
-using MuiUserControl = Microsoft.UI.Xaml.Controls.UserControl;
 using Dalvidex.Layout;
 using Dalvidex.Core.Devices;
 using Dalvidex.Core.Reels;
@@ -42,7 +39,7 @@ namespace Dalvidex.WinUI.Controls;
 /// reels, displays, and the ROM it simulates. A stock machine and a converted one are both just
 /// data this builds — the difference is what the manifest says, nothing here.
 /// </summary>
-public sealed partial class CabinetView : MuiUserControl
+public sealed partial class CabinetView : UserControl
 {
     /// <summary>
     /// Each lamp visual paired with the board it belongs to. ApplyLampStates walks this list on
@@ -73,7 +70,7 @@ public sealed partial class CabinetView : MuiUserControl
     /// handler can find what to resize. Clear unhooks the handler from every key before the map is
     /// emptied.
     /// </summary>
-    private readonly Dictionary<MuiGrid, ReelViewport> _reelViewports = [];
+    private readonly Dictionary<Grid, ReelViewport> _reelViewports = [];
     private readonly List<(VfdDisplayElement Element, DisplayVisual Visual)> _vfdDisplays = [];
     private readonly List<(LedDisplayElement Element, DisplayVisual Visual)> _ledDisplays = [];
     private readonly List<(MoneyReadoutElement Element, TextBlock Text)> _moneyReadouts = [];
@@ -483,8 +480,8 @@ public sealed partial class CabinetView : MuiUserControl
         var visual = placed.Visual;
         if (bounds.Width > 0) visual.Width = bounds.Width;
         if (bounds.Height > 0) visual.Height = bounds.Height;
-        MuiCanvas.SetLeft(visual, bounds.X);
-        MuiCanvas.SetTop(visual, bounds.Y);
+        Canvas.SetLeft(visual, bounds.X);
+        Canvas.SetTop(visual, bounds.Y);
         placed.Glow?.Offset(bounds.X - placed.Element.X, bounds.Y - placed.Element.Y);
     }
 
@@ -931,7 +928,7 @@ public sealed partial class CabinetView : MuiUserControl
             // An artworked face is the sprite; otherwise the lamp's dark tint, or the
             // button's dim colour when it drives no lamp.
             Background = sprites is not null
-                ? new SolidColorBrush(MuiColors.Transparent)
+                ? new SolidColorBrush(Colors.Transparent)
                 : tint?.Fill ?? LayoutBrushes.Resolve(element.DimColour, "CabinetSurfaceRaisedBrush"),
             BorderBrush = LayoutBrushes.Resolve(element.BorderColour, "CabinetBorderBrush"),
             BorderThickness = new Thickness(sprites is null ? 1 : 0),
@@ -1509,7 +1506,7 @@ public sealed partial class CabinetView : MuiUserControl
         var paylineOverlay = new Border
         {
             VerticalAlignment = VerticalAlignment.Center,
-            Background = new SolidColorBrush(MuiColors.Transparent),
+            Background = new SolidColorBrush(Colors.Transparent),
             BorderBrush = LayoutBrushes.Resolve(element.PaylineColour, "CabinetAccentBrush"),
             BorderThickness = new Thickness(element.ShowPayline ? 3 : 0),
             IsHitTestVisible = false,
@@ -1553,7 +1550,7 @@ public sealed partial class CabinetView : MuiUserControl
         return visual;
     }
 
-    private Border[]? BuildRowBacklights(ReelWindowElement element, MuiGrid clipHost)
+    private Border[]? BuildRowBacklights(ReelWindowElement element, Grid clipHost)
     {
         // Returns null when no row names a lamp. Otherwise the array always has three slots, with
         // null for a row that names no lamp.
@@ -1576,7 +1573,7 @@ public sealed partial class CabinetView : MuiUserControl
             // transparent.
             var tint = new LampTint(RowBacklightColour,
                 Windows.UI.Color.FromArgb(0, RowBacklightColour.R, RowBacklightColour.G, RowBacklightColour.B),
-                MuiColors.Transparent, MuiColors.Transparent);
+                Colors.Transparent, Colors.Transparent);
             var highlight = new Border
             {
                 Background = tint.Fill,
@@ -1678,15 +1675,15 @@ public sealed partial class CabinetView : MuiUserControl
             Foreground = LayoutBrushes.FromResource("CabinetTextMutedBrush"),
             IsHitTestVisible = false,
         };
-        MuiCanvas.SetLeft(caption, element.X);
-        MuiCanvas.SetTop(caption, element.Y + element.Height + below);
+        Canvas.SetLeft(caption, element.X);
+        Canvas.SetTop(caption, element.Y + element.Height + below);
         LayoutCanvas.Children.Add(caption);
         return caption;
     }
 
     private void OnReelViewportSizeChanged(object sender, SizeChangedEventArgs e)
     {
-        if (sender is not MuiGrid grid) return;
+        if (sender is not Grid grid) return;
         if (!_reelViewports.TryGetValue(grid, out var viewport)) return;
         // Nothing more happens when Resize reports no change; after a change the strip is scrolled
         // back to 0.
@@ -2014,8 +2011,8 @@ public sealed partial class CabinetView : MuiUserControl
         // Radii of half the height give the bar fully rounded ends.
         _activeMarker.RadiusX = bar.Height / 2;
         _activeMarker.RadiusY = bar.Height / 2;
-        MuiCanvas.SetLeft(_activeMarker, bar.X);
-        MuiCanvas.SetTop(_activeMarker, bar.Y);
+        Canvas.SetLeft(_activeMarker, bar.X);
+        Canvas.SetTop(_activeMarker, bar.Y);
         _activeMarker.Visibility = Visibility.Visible;
     }
 
@@ -2052,8 +2049,8 @@ public sealed partial class CabinetView : MuiUserControl
                 StrokeThickness = _frameThickness,
                 IsHitTestVisible = false,
             };
-            MuiCanvas.SetLeft(box, bounds.X);
-            MuiCanvas.SetTop(box, bounds.Y);
+            Canvas.SetLeft(box, bounds.X);
+            Canvas.SetTop(box, bounds.Y);
             // Under the glow, so a lit lamp or reel window reads above its own frame.
             GlowOverlay.Children.Insert(0, box);
             _boardFrames.Add((board, box));
@@ -2091,8 +2088,8 @@ public sealed partial class CabinetView : MuiUserControl
             }
         }
 
-        MuiCanvas.SetLeft(visual, element.X);
-        MuiCanvas.SetTop(visual, element.Y);
+        Canvas.SetLeft(visual, element.X);
+        Canvas.SetTop(visual, element.Y);
         LayoutCanvas.Children.Add(visual);
         // Registered by id after being added to the canvas; a later element with the same id
         // replaces this entry.
