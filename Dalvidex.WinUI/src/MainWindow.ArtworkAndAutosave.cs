@@ -27,8 +27,6 @@ using Microsoft.Web.WebView2.Core;
 using Dalvidex.Core.Devices;
 using Dalvidex.Layout;
 using Dalvidex.Editing;
-using CabBg = Dalvidex.Layout.BackgroundElement;
-using CabGlass = Dalvidex.Layout.GlassOverlayElement;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
 
@@ -149,9 +147,9 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         var selected = ResolveActiveElement(_editModel!.Find(id)!);
         var current = selected switch
         {
-            CabBg background => background.Image,
+            BackgroundElement background => background.Image,
             StaticImageElement still => still.Image,
-            CabGlass glass => glass.Image,
+            GlassOverlayElement glass => glass.Image,
             LampElement lamp => lamp.Image,
             ButtonElement button => button.Image,
             _ => null,
@@ -165,7 +163,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         }
         // With no active skin, a background change goes through the backdrop path, because
         // elements anchored to the photo may move as well.
-        if (selected is CabBg backdrop && _activeSkinId is null)
+        if (selected is BackgroundElement backdrop && _activeSkinId is null)
         {
             ChangeBackdropArtwork(backdrop, assetPath);
             return;
@@ -174,9 +172,9 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         // Element types without an image case are returned unchanged.
         Commit<LayoutElement>(id, element => element switch
         {
-            CabBg background => background with { Image = assetPath },
+            BackgroundElement background => background with { Image = assetPath },
             StaticImageElement still => still with { Image = assetPath },
-            CabGlass glass => glass with { Image = assetPath },
+            GlassOverlayElement glass => glass with { Image = assetPath },
             LampElement lamp => lamp with { Image = assetPath },
             ButtonElement button => button with { Image = assetPath },
             _ => element,
@@ -208,7 +206,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         SetStatus(note);
     }
 
-    private void ChangeBackdropArtwork(CabBg backdrop, string assetPath)
+    private void ChangeBackdropArtwork(BackgroundElement backdrop, string assetPath)
     {
         if (_editModel is null)
             return;
