@@ -26,10 +26,10 @@ public sealed partial class MainWindow : Window
     /// <summary>Where a drag lands: on the 8 unit grid while Snap to grid is on, else exactly where
     /// it was put.</summary>
     private ElementBounds GridSnapPosition(ElementBounds bounds)
-        => _snapToGrid ? GridSnap.SnapPosition(bounds, 8d) : bounds;
+        => _snapToGrid ? GridSnap.SnapPosition(bounds, GridSnap.DefaultStep) : bounds;
 
     private ElementBounds GridSnapBox(ElementBounds bounds)
-        => _snapToGrid ? GridSnap.SnapBox(bounds, 8d) : bounds;
+        => _snapToGrid ? GridSnap.SnapBox(bounds, GridSnap.DefaultStep) : bounds;
 
     private void PaintFormat(string targetId)
     {
@@ -275,7 +275,7 @@ public sealed partial class MainWindow : Window
 
         if (!_snapToGrid || !_editMode || _editModel == null) return;
 
-        double grid = 8d;
+        double grid = GridSnap.DefaultStep;
         double width = _editModel.CanvasWidth;
         double height = _editModel.CanvasHeight;
         if (grid <= 0 || width <= 0 || height <= 0) return;
