@@ -10,7 +10,6 @@ using System;
 using System.IO;
 using System.Text;
 
-using DateTime = System.DateTime;
 
 namespace Dalvidex.WinUI;
 
