@@ -1,7 +1,7 @@
 /*
  * Holds the main window's fixed settings, small record types and helpers for drawing the canvas
  * grid and editor chrome and for reporting download progress. Ruler sorts each grid line geometry
- * into the major or minor group of a CabinetBuilder by its index. Chrome turns one filled group
+ * into the major or minor group of a GridRulings by its index. Chrome turns one filled group
  * into a single path that does not take hits, places it behind the editor layer's other content
  * and records it in _gridLines. Downloading writes a whole-number percentage into the notice bar.
  */
@@ -95,13 +95,13 @@ public sealed partial class MainWindow : Window
     /// Indexes 0, 4 and 8 go to major and 1, 2 and 3 to minor; a negative index such as -4 also
     /// gives remainder 0 and goes to major, while -1 gives -1 and goes to minor.
     /// </summary>
-    private void Ruler(int index, Geometry line, ref CabinetBuilder rulings)
+    private void Ruler(int index, Geometry line, ref GridRulings rulings)
     {
         // Every fourth line is a major one.
         (index % 4 == 0 ? rulings.major : rulings.minor).Children.Add(line);
     }
 
-    private void Chrome(GeometryGroup lines, Windows.UI.Color colour, ref CabinetBuilder rulings)
+    private void Chrome(GeometryGroup lines, Windows.UI.Color colour, ref GridRulings rulings)
     {
         // An empty group adds nothing, so neither the editor layer nor _gridLines gets an empty
         // path.

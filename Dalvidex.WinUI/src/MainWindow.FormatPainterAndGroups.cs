@@ -282,7 +282,7 @@ public sealed partial class MainWindow : Window
 
         var minor = new GeometryGroup();
         var major = new GeometryGroup();
-        var rulings = new CabinetBuilder { minor = minor, major = major };
+        var rulings = new GridRulings { minor = minor, major = major };
         void AddGridLine(int index, Geometry line) => Ruler(index, line, ref rulings);
         void FinishGridLines(GeometryGroup lines, Color colour) => Chrome(lines, colour, ref rulings);
         for (int i = 0; i * grid <= width; i++)

@@ -11,7 +11,7 @@ namespace Dalvidex.WinUI;
 /// The grid rulings under construction: major and minor lines kept apart so each is drawn in its
 /// own colour.
 /// </summary>
-internal struct CabinetBuilder
+internal struct GridRulings
 {
     public GeometryGroup major;
     public GeometryGroup minor;
