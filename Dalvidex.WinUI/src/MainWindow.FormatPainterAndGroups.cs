@@ -432,7 +432,7 @@ public sealed partial class MainWindow : Window
             right = System.Math.Max(right, element.X + element.Width);
             bottom = System.Math.Max(bottom, element.Y + element.Height);
         }
-        return any ? new ElementBounds(left, top, right - left, bottom - top) : (ElementBounds?)null;
+        return any ? new ElementBounds(left, top, right - left, bottom - top) : null;
     }
 
     private void OnMenuArrangeGroup(object sender, RoutedEventArgs e) => GroupSelection();

@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
             CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Primary,
             XamlRoot = RootGrid.XamlRoot,
-            RequestedTheme = (ElementTheme)RootGrid.ActualTheme,
+            RequestedTheme = RootGrid.ActualTheme,
         };
         // Cancelling, or closing with no int selected, both count as backing out. The settings are
         // touched only after a primary press with a valid count.
@@ -361,7 +361,7 @@ public sealed partial class MainWindow : Window
             CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Close,
             XamlRoot = RootGrid.XamlRoot,
-            RequestedTheme = (ElementTheme)RootGrid.ActualTheme,
+            RequestedTheme = RootGrid.ActualTheme,
         };
         return await dialog.ShowAsync() == ContentDialogResult.Primary;
     }
@@ -445,7 +445,7 @@ public sealed partial class MainWindow : Window
             CloseButtonText = "Close",
             DefaultButton = ContentDialogButton.Close,
             XamlRoot = RootGrid.XamlRoot,
-            RequestedTheme = (ElementTheme)RootGrid.ActualTheme,
+            RequestedTheme = RootGrid.ActualTheme,
         };
         await dialog.ShowAsync();
     }
@@ -708,7 +708,7 @@ public sealed partial class MainWindow : Window
                 CloseButtonText = "Cancel",
                 DefaultButton = ContentDialogButton.Primary,
                 XamlRoot = RootGrid.XamlRoot,
-                RequestedTheme = (ElementTheme)RootGrid.ActualTheme,
+                RequestedTheme = RootGrid.ActualTheme,
             };
             if (await dialog.ShowAsync() != ContentDialogResult.Primary)
             {

@@ -255,7 +255,7 @@ public sealed partial class MainWindow : Window
         var replacement = transform(element);
         // Records compare by value, so an edit that changes nothing, such as typing the same X
         // again, adds no undo entry and does not mark the layout dirty.
-        if (replacement == (LayoutElement)element)
+        if (replacement == element)
         {
             return;
         }

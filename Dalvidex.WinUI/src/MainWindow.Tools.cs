@@ -36,7 +36,7 @@ public sealed partial class MainWindow
             CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Primary,
             XamlRoot = RootGrid.XamlRoot,
-            RequestedTheme = (ElementTheme)RootGrid.ActualTheme,
+            RequestedTheme = RootGrid.ActualTheme,
         };
         switch (await dialog.ShowAsync())
         {

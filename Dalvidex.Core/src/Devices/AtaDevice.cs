@@ -593,7 +593,7 @@ public sealed class AtaDevice
     private void FailCommand(byte error)
     {
         _error = error;
-        _status = (byte)(StatusDeviceReady | StatusError);
+        _status = StatusDeviceReady | StatusError;
         _activeTransfer = null;
         RaiseInterrupt();
     }

@@ -65,7 +65,7 @@ public sealed class Mcf5206eInterruptController : IInterruptSource
         // example, source 3 becomes 3 << 2 = 0x0C.
         for (int source = 1; source <= 7; source++)
             _interruptControl[source] = (byte)(source << 2);
-        _interruptControl[8] = (byte)(7 << 2);
+        _interruptControl[8] = 7 << 2;
         // Sources 9 to 11 start with AVEC set and level zero, so FindWinner ignores them until
         // software gives them a level.
         _interruptControl[9] = 0x80;

@@ -69,7 +69,7 @@ public sealed class Mcf5206eUart
     /// 9615, and 130 * 32 * 10 = 41,600 cycles per byte.
     /// </summary>
     public ushort BaudDivisor => unchecked((ushort)((_baudGeneratorMsb << 8) | _baudGeneratorLsb));
-    public double BaudRate => BaudDivisor is >= 2 ? (double)SystemClockHz / (32d * BaudDivisor) : 0d;
+    public double BaudRate => BaudDivisor is >= 2 ? SystemClockHz / (32d * BaudDivisor) : 0d;
     /// <summary>
     /// Divisors below 2 give BaudRate 0 and one cycle per byte, so transfers still finish on the
     /// next Advance.

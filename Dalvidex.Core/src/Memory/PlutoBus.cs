@@ -238,7 +238,7 @@ public sealed class PlutoBus : IBus
             return ReadArray(_internalSram, address - InternalSramBase, width);
         }
 
-        if (IsWithin(address, width, DramBaseAddress, (uint)DramSize))
+        if (IsWithin(address, width, DramBaseAddress, DramSize))
         {
             return ReadArray(_dram, address - DramBaseAddress, width);
         }
@@ -313,7 +313,7 @@ public sealed class PlutoBus : IBus
             return;
         }
 
-        if (IsWithin(address, width, DramBaseAddress, (uint)DramSize))
+        if (IsWithin(address, width, DramBaseAddress, DramSize))
         {
             WriteArray(_dram, address - DramBaseAddress, width, maskedValue);
             return;

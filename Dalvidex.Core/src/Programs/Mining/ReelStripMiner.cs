@@ -189,7 +189,7 @@ public sealed class ReelStripMiner
             // A single-member group has no pairs, so the default tuple's null Second falls back to
             // the highest address. For example, members at 0x100, 0x116 and 0x200 keep 0x116,
             // because only the first pair is exactly 22 bytes apart.
-            var first = ordered.Zip(ordered.Skip(1)).LastOrDefault(pair => pair.Second.Address - pair.First.Address == (uint)DescriptorBytes).Second ?? ordered[^1];
+            var first = ordered.Zip(ordered.Skip(1)).LastOrDefault(pair => pair.Second.Address - pair.First.Address == DescriptorBytes).Second ?? ordered[^1];
             canonical.Add(first);
         }
         // Grouping does not preserve address order, so the list is re-sorted and callers and the
