@@ -52,10 +52,9 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal Dalvidex.Layout.LayoutElement SetFontFamily(Dalvidex.Layout.LedDisplayElement source)
         {
-            Dalvidex.Layout.LedDisplayElement result = source with {
+            return source with {
                 FontFamily = NullIfEmpty(this.value)
             };
-            return result;
         }
     }
 
@@ -73,10 +72,9 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal Dalvidex.Layout.LayoutElement SetCharacterSpacing(Dalvidex.Layout.LedDisplayElement source)
         {
-            Dalvidex.Layout.LedDisplayElement result = source with {
+            return source with {
                 CharacterSpacing = this.value
             };
-            return result;
         }
     }
 
@@ -94,10 +92,9 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal Dalvidex.Layout.LayoutElement SetGlassColour(Dalvidex.Layout.LedDisplayElement source)
         {
-            Dalvidex.Layout.LedDisplayElement result = source with {
+            return source with {
                 GlassColour = NullIfEmpty(this.value)
             };
-            return result;
         }
     }
 
@@ -113,10 +110,9 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal Dalvidex.Layout.LayoutElement SetBorderColour(Dalvidex.Layout.LedDisplayElement source)
         {
-            Dalvidex.Layout.LedDisplayElement result = source with {
+            return source with {
                 BorderColour = NullIfEmpty(this.value)
             };
-            return result;
         }
     }
 
@@ -135,8 +131,7 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal bool IsNotActive(Dalvidex.Layout.CabinetSkin skin)
         {
-            bool result = skin.Id != this.active;
-            return result;
+            return skin.Id != this.active;
         }
 
         /// <summary>
@@ -145,8 +140,7 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal bool IsMissingElement(string id)
         {
-            bool result = this.owner._editModel?.Find(id) == null;
-            return result;
+            return this.owner._editModel?.Find(id) == null;
         }
     }
 
@@ -161,8 +155,7 @@ public sealed partial class MainWindow : Window
         {
             // Ordinal comparison that ignores case, so "Side-Art" matches "side-art"; slug must be
             // non-null because the call is made on it, while a null text never matches.
-            bool result = slug.Equals(this.text, System.StringComparison.OrdinalIgnoreCase);
-            return result;
+            return slug.Equals(this.text, System.StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -588,10 +581,9 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal CabinetSkin Apply(CabinetSkin skin)
         {
-            CabinetSkin result = skin.Id == this.id ? skin with {
+            return skin.Id == this.id ? skin with {
                 Name = this.trimmed
             } : skin;
-            return result;
         }
     }
 
@@ -605,8 +597,7 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal bool Keeps(CabinetSkin skin)
         {
-            bool result = skin.Id != this.id;
-            return result;
+            return skin.Id != this.id;
         }
     }
 
@@ -620,8 +611,7 @@ public sealed partial class MainWindow : Window
         {
             // Matches backdrops on the board the window is currently editing, as reported by
             // WorkingBoard.
-            bool result = backdrop.Board == this.owner.WorkingBoard();
-            return result;
+            return backdrop.Board == this.owner.WorkingBoard();
         }
 
         internal SkinElementOverride Capture(LayoutElement element)
