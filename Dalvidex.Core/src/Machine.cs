@@ -200,16 +200,13 @@ public sealed class Machine
     /// </summary>
     private const int WatchedPcFilterSize = 8192;
     private const uint WatchedPcFilterMask = WatchedPcFilterSize - 1;
-    /// <summary>
-    /// The first eighteen entries repeat the constants above as literals, so changing one of those
-    /// constants means changing its entry here as well.
-    /// </summary>
     private static readonly uint[] WatchedPcs =
     {
-        0x6002507C, 0x6002507E, 0x600253D0, 0x60022EF8, 0x600517A4,
-        0x600517EA, 0x60046498, 0x60046630, 0x60046976, 0x60046ACC,
-        0x6004692A, 0x60046AC6, 0x60058CE8, 0x60058AB8, 0x60058F74,
-        0x6002246A, 0x6003052C, 0x60031466,
+        ChecksumHoldPc, ChecksumPassPc, ChecksumCopyPc, RamClearedLogPc, RamClearPrimaryRangePc,
+        RamClearSecondaryRangePc, SerialConsumerTickPc, SerialRingWaitPc, SerialRingReplyDequeuePc,
+        SerialRingDirectDequeuePc, SerialRingReplySendPc, SerialRingDirectSendPc,
+        SerialTransmitFifoFullPc, SerialUartIsrPc, SerialUartTransmitDrainPc,
+        ReelFailureLoopPc, ReelMoveSeedPc, ReelOptoPulsePc,
         Device45FailWritePc, Device46FailWritePc, FaultBitmapBuilderPc,
         CoinTimerCheckPc, CoinDirtyCheckPc, CoinEnableSendPc
     };
@@ -481,8 +478,8 @@ public sealed class Machine
     public void Reset()
     {
         Bus.ResetDevices();
-        ResetSp = Bus.ReadLong(0x60000000);
-        ResetPc = Bus.ReadLong(0x60000004);
+        ResetSp = Bus.ReadLong(PlutoBus.DramBaseAddress);
+        ResetPc = Bus.ReadLong(PlutoBus.DramBaseAddress + 4);
         // Marks the reset PC's slot so ObserveWatchedPc runs there and can log jumps back to the
         // entry point.
         _watchedPcFilter[WatchedPcSlot(ResetPc)] = true;
@@ -588,8 +585,8 @@ public sealed class Machine
         // the next Step.
         TotalBoardResetCount++;
         Bus.ResetDevices();
-        ResetSp = Bus.ReadLong(0x60000000);
-        ResetPc = Bus.ReadLong(0x60000004);
+        ResetSp = Bus.ReadLong(PlutoBus.DramBaseAddress);
+        ResetPc = Bus.ReadLong(PlutoBus.DramBaseAddress + 4);
         _watchedPcFilter[WatchedPcSlot(ResetPc)] = true;
         Cpu.Reset(ResetSp, ResetPc, true);
     }
@@ -777,15 +774,15 @@ public sealed class Machine
     private void CaptureReelMoveSeed()
     {
         if (_reelMoveSeeds.Count >= ReelSeedCaptureCapacity) return;
-        uint g0c0 = Cpu.A0;
-        if (g0c0 < ReelHwBase) return;
-        uint delta = g0c0 - ReelHwBase;
+        uint hwBlock = Cpu.A0;
+        if (hwBlock < ReelHwBase) return;
+        uint delta = hwBlock - ReelHwBase;
         if (delta % 32 != 0) return;
         int reel = (int)(delta / 32);
-        if (reel < 0 || reel >= 6) return;
-        uint g0c4 = Cpu.A2;
-        short motorTarget = (short)Bus.ReadWord(Bus.ReadLong(g0c4 + 12));
-        short homeSlot = (short)Bus.ReadWord(g0c4 + 16);
+        if (reel < 0 || reel >= PlutoFpga.ReelCount) return;
+        uint moveRecord = Cpu.A2;
+        short motorTarget = (short)Bus.ReadWord(Bus.ReadLong(moveRecord + 12));
+        short homeSlot = (short)Bus.ReadWord(moveRecord + 16);
         _reelMoveSeeds.Add(new ReelMoveSeed(
             Cpu.Cycles, reel, (short)Cpu.D0, motorTarget, homeSlot));
     }
@@ -801,7 +798,7 @@ public sealed class Machine
         uint delta = hwBlock - ReelHwBase;
         if (delta % 32 != 0) return;
         int reel = (int)(delta / 32);
-        if (reel >= 0 && reel < 6) _reelOptoPulseCounts[reel]++;
+        if (reel >= 0 && reel < PlutoFpga.ReelCount) _reelOptoPulseCounts[reel]++;
     }
 
     /// <summary>
