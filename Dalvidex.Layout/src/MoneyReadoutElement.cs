@@ -37,7 +37,7 @@ public sealed record MoneyReadoutElement : LayoutElement
 
 	/// <summary>
 	/// A font family name, or <c>null</c> for the platform's default monospace
-	/// face.  The name is handed to Avalonia, which falls back silently to its
+	/// face.  The name is handed to WinUI, which falls back silently to its
 	/// own default if the face is not present - <c>validate-layout</c> cannot
 	/// check a font is installed, since that choice is made where the layout is
 	/// used (unlike an image, a template or a theme, which travel in the zip).

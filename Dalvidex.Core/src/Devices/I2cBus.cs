@@ -9,7 +9,7 @@
 namespace Dalvidex.Core.Devices;
 
 /// <summary>
-/// Bridges HuC6261 TCB commands to seven-bit I2C peripherals.
+/// Bridges the MCF5206e M-Bus master's transfers to seven-bit I2C peripherals.
 /// </summary>
 public sealed class I2cBus
 {

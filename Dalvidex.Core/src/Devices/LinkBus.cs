@@ -5,7 +5,7 @@
  */
 namespace Dalvidex.Core.Devices;
 
-/// <summary>Crossbar connecting at least two HuC6261 TCB link ports.</summary>
+/// <summary>Crossbar connecting at least two serial link ports.</summary>
 public sealed class LinkBus
 {
     private readonly List<LinkPort> _ports = new();
@@ -38,7 +38,7 @@ public sealed class LinkBus
 }
 
 /// <summary>
-/// Passive TCB MMIO endpoint. Firmware byte transfers are observable by the
+/// Passive serial link endpoint. Firmware byte transfers are observable by the
 /// host/test until a second peripheral is connected through LinkBus.
 /// </summary>
 public sealed class LinkPort : ICcTalkPeripheral
