@@ -47,9 +47,9 @@ public static class ImageAssetImporter
             // stored.
             bytes = File.ReadAllBytes(path);
         }
-        catch (Exception error2) when (error2 is IOException or UnauthorizedAccessException)
+        catch (Exception readError) when (readError is IOException or UnauthorizedAccessException)
         {
-            error = "Could not read " + Path.GetFileName(path) + ": " + error2.Message;
+            error = "Could not read " + Path.GetFileName(path) + ": " + readError.Message;
             return false;
         }
         // The extension alone is not enough: a file renamed to .png whose content ImageDimensions

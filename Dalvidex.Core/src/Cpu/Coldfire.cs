@@ -1122,15 +1122,15 @@ public sealed class Coldfire
             WriteEa(destination, EvaluateCondition((opcode >> 8) & 15) ? 0xFFu : 0x00u);
             return;
         }
-        var mode2 = (opcode >> 3) & 7;
+        var destinationMode = (opcode >> 3) & 7;
         // A quick add to an address register always works on 32 bits; other destinations use the
         // size field, where 3 throws.
-        var size = mode2 == 1 ? OperandSize.Long : DecodeSize((opcode >> 6) & 3);
+        var size = destinationMode == 1 ? OperandSize.Long : DecodeSize((opcode >> 6) & 3);
         var rawData = (uint)((opcode >> 9) & 7);
         // The three-bit data field encodes 1 to 8, with 0 meaning 8. Example: 0x5088 is ADDQ.L
         // #8,A0.
         var data = rawData == 0 ? 8u : rawData;
-        var effectiveAddress = DecodeEa(mode2, opcode & 7, size);
+        var effectiveAddress = DecodeEa(destinationMode, opcode & 7, size);
         var current = ReadEa(effectiveAddress);
         // An address-register destination changes the whole register with no flag change; any
         // other destination goes through Add or Subtract and sets N, Z, V, C and X.

@@ -171,7 +171,7 @@ public sealed class CalypsoVideo
             return null;
         }
 
-        var rgba = new byte[width * height * 4];
+        var bgra = new byte[width * height * 4];
         uint origin = layer.DisplayOffset & VideoMemoryMask;
         for (int y = 0; y < height; y++)
         {
@@ -191,15 +191,15 @@ public sealed class CalypsoVideo
                 // Copying a channel's top bits into the low bits spreads 0 to 31 over the full 0
                 // to 255 range: 31 gives 255, 16 gives 132 and 0 gives 0. Bytes are written blue,
                 // green, red, then opaque alpha.
-                rgba[dst] = (byte)((blue << 3) | (blue >> 2));
-                rgba[dst + 1] = (byte)((green << 3) | (green >> 2));
-                rgba[dst + 2] = (byte)((red << 3) | (red >> 2));
-                rgba[dst + 3] = 0xFF;
+                bgra[dst] = (byte)((blue << 3) | (blue >> 2));
+                bgra[dst + 1] = (byte)((green << 3) | (green >> 2));
+                bgra[dst + 2] = (byte)((red << 3) | (red >> 2));
+                bgra[dst + 3] = 0xFF;
                 dst += 4;
             }
         }
 
-        return new CalypsoFrame(width, height, rgba, layer.Index);
+        return new CalypsoFrame(width, height, bgra, layer.Index);
     }
 
     private static CalypsoLayer ReadLayer(byte[] memory, int index)
@@ -208,12 +208,12 @@ public sealed class CalypsoVideo
         // Bit 31 selects 16 bits per pixel, bits 16 to 27 give the stride in 64-byte units, and
         // bits 0 to 11 give the height. For example, 0x8014_00F0 yields 16bpp, a stride of 20 × 64
         // = 1280 bytes and a height of 240.
-        uint reg2 = ReadRegister32(memory, baseOffset);
+        uint modeWord = ReadRegister32(memory, baseOffset);
         return new CalypsoLayer(
             Index: index,
-            BitsPerPixel: (reg2 & DisplayEnableBit) != 0 ? 16 : 8,
-            StrideBytes: (int)((reg2 >>> 16) & 0xFFF) * 64,
-            Height: (int)(reg2 & 0xFFF),
+            BitsPerPixel: (modeWord & DisplayEnableBit) != 0 ? 16 : 8,
+            StrideBytes: (int)((modeWord >>> 16) & 0xFFF) * 64,
+            Height: (int)(modeWord & 0xFFF),
             OriginOffset: ReadRegister32(memory, baseOffset + 4) & VideoMemoryMask,
             DisplayOffset: ReadRegister32(memory, baseOffset + 8) & VideoMemoryMask);
     }

@@ -174,17 +174,17 @@ public sealed class CommunityDuart
         ArgumentOutOfRangeException.ThrowIfNegative(cycles);
         // Each channel's transmit holding register empties again. A new holding-empty condition
         // is an edge like any other, so it signals the interrupt.
-        bool Edged = false;
-        foreach (Channel Item in _channels)
+        bool holdingEmptied = false;
+        foreach (Channel channel in _channels)
         {
-            if (!Item.TransmitHolding)
+            if (!channel.TransmitHolding)
             {
-                Item.TransmitHolding = true;
-                Edged = true;
+                channel.TransmitHolding = true;
+                holdingEmptied = true;
             }
         }
 
-        if (Edged)
+        if (holdingEmptied)
             _interruptChanged();
     }
 
@@ -192,8 +192,8 @@ public sealed class CommunityDuart
     {
         // Reset returns each channel to its power-on state and clears the mask, so no interrupt
         // can assert until the cabinet writes the mask again.
-        foreach (Channel Item in _channels)
-            Item.Reset();
+        foreach (Channel channel in _channels)
+            channel.Reset();
         _interruptMask = 0;
         _interruptChanged();
     }

@@ -136,7 +136,7 @@ public sealed class DoorListMiner
 
     private static bool FeedsInputQuery(ReadOnlySpan<byte> image, uint listAddress)
     {
-        ReadOnlySpan<ushort> switchSelectors = stackalloc ushort[]
+        ReadOnlySpan<ushort> loadAddressOpcodes = stackalloc ushort[]
         {
             0x41F9, // LEA abs.l,A0
             0x43F9, // LEA abs.l,A1
@@ -155,7 +155,7 @@ public sealed class DoorListMiner
             }
 
             var opcode = BinaryPrimitives.ReadUInt16BigEndian(image[offset..]);
-            if (!switchSelectors.Contains(opcode))
+            if (!loadAddressOpcodes.Contains(opcode))
             {
                 continue;
             }

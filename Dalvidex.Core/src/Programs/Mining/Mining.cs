@@ -182,14 +182,14 @@ public sealed class MoneyWordCrossReference
 
             // A site whose context is missing or ambiguous in the target is skipped rather than
             // counted or failed.
-            if (!UniqueMatch(target, window, sharedMask, out var start2))
+            if (!UniqueMatch(target, window, sharedMask, out var targetWindowOffset))
             {
                 continue;
             }
 
             // The word's own bytes are usually masked as address-shaped, so they may differ here
             // from the reference word.
-            var found = BinaryPrimitives.ReadUInt32BigEndian(target.Slice(start2 + delta, 4));
+            var found = BinaryPrimitives.ReadUInt32BigEndian(target.Slice(targetWindowOffset + delta, 4));
 
             // The first good site fixes the address, and any later site that disagrees fails the
             // whole word at once.

@@ -62,10 +62,10 @@ public sealed class ReelStripMiner
         {
             // Only a single most complete chain is accepted; equally complete chains remain ambiguous and must not be silently collapsed.
             int longest = matches.Max(match => match.Count);
-            var extensions = matches.Where(match => match.Count == longest).ToArray();
-            if (extensions.Length == 1)
-                return Succeeded(image, baseAddress, extensions[0]);
-            return Failed($"{extensions.Length} equally complete descriptor chains remain ambiguous");
+            var longestChains = matches.Where(match => match.Count == longest).ToArray();
+            if (longestChains.Length == 1)
+                return Succeeded(image, baseAddress, longestChains[0]);
+            return Failed($"{longestChains.Length} equally complete descriptor chains remain ambiguous");
         }
 
         // The reason names the earliest stage that found nothing. When every stage found
@@ -155,13 +155,13 @@ public sealed class ReelStripMiner
         initialiser = default;
         if (offset < 0 || offset + InitialiserBytes > image.Length)
             return false;
-        uint constructor = Long(image, offset), definition = Long(image, offset + 4), pointer1 = Long(image, offset + 8), pointer2 = Long(image, offset + 12);
+        uint handler = Long(image, offset), definition = Long(image, offset + 4), pointer1 = Long(image, offset + 8), pointer2 = Long(image, offset + 12);
         // The first pointer becomes the handler and must lie in the image. The second must be the
         // exact address of a found definition, and the other two must point past the image end.
-        if (!IsImagePointer(image, baseAddress, constructor) || !definitions.TryGetValue(definition, out var target)
+        if (!IsImagePointer(image, baseAddress, handler) || !definitions.TryGetValue(definition, out var target)
             || !IsRuntimePointer(image, baseAddress, pointer1) || !IsRuntimePointer(image, baseAddress, pointer2))
             return false;
-        initialiser = new Initialiser(baseAddress + (uint)offset, constructor, target);
+        initialiser = new Initialiser(baseAddress + (uint)offset, handler, target);
         return true;
     }
 
@@ -189,8 +189,8 @@ public sealed class ReelStripMiner
             // A single-member group has no pairs, so the default tuple's null Second falls back to
             // the highest address. For example, members at 0x100, 0x116 and 0x200 keep 0x116,
             // because only the first pair is exactly 22 bytes apart.
-            var first = ordered.Zip(ordered.Skip(1)).LastOrDefault(pair => pair.Second.Address - pair.First.Address == DescriptorBytes).Second ?? ordered[^1];
-            canonical.Add(first);
+            var keptDescriptor = ordered.Zip(ordered.Skip(1)).LastOrDefault(pair => pair.Second.Address - pair.First.Address == DescriptorBytes).Second ?? ordered[^1];
+            canonical.Add(keptDescriptor);
         }
         // Grouping does not preserve address order, so the list is re-sorted and callers and the
         // diagnostic text see descriptors in image order.
