@@ -69,7 +69,7 @@ public sealed record CommunityFitment(
         ArgumentNullException.ThrowIfNull(image);
         // The miner reads the image bytes against a fixed base of 0x60000000, the same base
         // ReplyLengthsFor uses when it searches DRAM.
-        return new CommunityWiringMiner().Mine(image.Data, 0x60000000u);
+        return new CommunityWiringMiner().Mine(image.Data, PlutoBus.DramBaseAddress);
     }
 
     /// <summary>

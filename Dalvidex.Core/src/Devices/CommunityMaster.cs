@@ -6,6 +6,7 @@
  * checks. Lengths come from a mined table when one is given, otherwise from a learner fed the same
  * bytes, and then from a fixed table.
  */
+using Dalvidex.Core.Memory;
 using Dalvidex.Core.Programs.Mining;
 
 namespace Dalvidex.Core.Devices;
@@ -89,7 +90,7 @@ public sealed class CommunityMaster
         ArgumentNullException.ThrowIfNull(machine);
         // Searches the machine's DRAM with the same 0x60000000 base the fitment uses for mining,
         // and returns null where no table is found.
-        return CommunityMessageTableMiner.Find(machine.Bus.Dram, 0x60000000u)?.AsMap();
+        return CommunityMessageTableMiner.Find(machine.Bus.Dram, PlutoBus.DramBaseAddress)?.AsMap();
     }
 
     /// <summary>Whether <see cref="ReplyLengthFor" /> is answering from the image.</summary>

@@ -288,12 +288,12 @@ public sealed class MbarBlock
         {
             // UART registers are passed relative to the module base. The Mbus module, by contrast,
             // receives the absolute offset.
-            return Uart1.Read(offset - 0x140);
+            return Uart1.Read(offset - MbarRegisters.Uart1Base);
         }
 
         if (IsUart2RegisterOffset(offset))
         {
-            return Uart2.Read(offset - 0x180);
+            return Uart2.Read(offset - MbarRegisters.Uart2Base);
         }
 
         if (Mcf5206eMbus.IsRegisterOffset(offset))
@@ -348,13 +348,13 @@ public sealed class MbarBlock
     {
         if (IsUart1RegisterOffset(offset))
         {
-            Uart1.Write(offset - 0x140, value);
+            Uart1.Write(offset - MbarRegisters.Uart1Base, value);
             return;
         }
 
         if (IsUart2RegisterOffset(offset))
         {
-            Uart2.Write(offset - 0x180, value);
+            Uart2.Write(offset - MbarRegisters.Uart2Base, value);
             return;
         }
 
@@ -484,17 +484,17 @@ public sealed class MbarBlock
     /// </summary>
     private bool TryGetTimer(uint offset, out Mcf5206eTimer timer, out uint timerOffset)
     {
-        if (offset is >= 0x100 and < 0x120)
+        if (offset is >= MbarRegisters.Timer1Base and < MbarRegisters.Timer2Base)
         {
             timer = Timer1;
-            timerOffset = offset - 0x100;
+            timerOffset = offset - MbarRegisters.Timer1Base;
             return true;
         }
 
-        if (offset is >= 0x120 and < 0x140)
+        if (offset is >= MbarRegisters.Timer2Base and < MbarRegisters.Uart1Base)
         {
             timer = Timer2;
-            timerOffset = offset - 0x120;
+            timerOffset = offset - MbarRegisters.Timer2Base;
             return true;
         }
 
@@ -509,17 +509,17 @@ public sealed class MbarBlock
     /// </summary>
     private bool TryGetDma(uint offset, out Mcf5206eDma channel, out uint channelOffset)
     {
-        if (offset is >= 0x200 and < 0x220)
+        if (offset is >= MbarRegisters.Dma0Base and < MbarRegisters.Dma0Base + Mcf5206eDma.RegisterBlockSize)
         {
             channel = Dma0;
-            channelOffset = offset - 0x200;
+            channelOffset = offset - MbarRegisters.Dma0Base;
             return true;
         }
 
-        if (offset is >= 0x240 and < 0x260)
+        if (offset is >= MbarRegisters.Dma1Base and < MbarRegisters.Dma1Base + Mcf5206eDma.RegisterBlockSize)
         {
             channel = Dma1;
-            channelOffset = offset - 0x240;
+            channelOffset = offset - MbarRegisters.Dma1Base;
             return true;
         }
 

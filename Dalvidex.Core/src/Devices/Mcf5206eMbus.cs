@@ -99,11 +99,11 @@ public sealed class Mcf5206eMbus
     public byte Read(uint offset) => offset switch
     {
         // MADR reads back address bits one through seven with bit zero clear (MCF5206eUM, Table 13-2).
-        0x1e0 => Madr,
-        0x1e4 => Mfdr,
-        0x1e8 => Mbcr,
-        0x1ec => Mbsr,
-        0x1f0 => ReadMbdr(),
+        MbarRegisters.Madr => Madr,
+        MbarRegisters.Mfdr => Mfdr,
+        MbarRegisters.Mbcr => Mbcr,
+        MbarRegisters.Mbsr => Mbsr,
+        MbarRegisters.Mbdr => ReadMbdr(),
         _ => throw new ArgumentOutOfRangeException(nameof(offset))
     };
 
@@ -112,11 +112,11 @@ public sealed class Mcf5206eMbus
         switch (offset)
         {
             // Bit zero is dropped so MADR always holds a shifted 7-bit address.
-            case 0x1e0: Madr = unchecked((byte)(value & 0xfe)); break;
-            case 0x1e4: Mfdr = unchecked((byte)(value & 0x3f)); break;
-            case 0x1e8: WriteMbcr(value); break;
-            case 0x1ec: WriteMbsr(value); break;
-            case 0x1f0: WriteMbdr(value); break;
+            case MbarRegisters.Madr: Madr = unchecked((byte)(value & 0xfe)); break;
+            case MbarRegisters.Mfdr: Mfdr = unchecked((byte)(value & 0x3f)); break;
+            case MbarRegisters.Mbcr: WriteMbcr(value); break;
+            case MbarRegisters.Mbsr: WriteMbsr(value); break;
+            case MbarRegisters.Mbdr: WriteMbdr(value); break;
             default: throw new ArgumentOutOfRangeException(nameof(offset));
         }
     }
@@ -163,7 +163,8 @@ public sealed class Mcf5206eMbus
     }
 
     /// <summary>True for the five M-Bus register offsets.</summary>
-    public static bool IsRegisterOffset(uint offset) => offset is 0x1e0 or 0x1e4 or 0x1e8 or 0x1ec or 0x1f0;
+    public static bool IsRegisterOffset(uint offset) => offset is MbarRegisters.Madr or MbarRegisters.Mfdr or MbarRegisters.Mbcr
+        or MbarRegisters.Mbsr or MbarRegisters.Mbdr;
 
     private void WriteMbcr(byte value)
     {

@@ -27,8 +27,8 @@ public sealed class CommunityWiringMiner
     /// <summary>The transmit registers, in the image's channel order 0 to 3.</summary>
     private static readonly uint[] TransmitRegisters =
     [
-        0xF000_0000 + 0x140 + 0x0C,
-        0xF000_0000 + 0x180 + 0x0C,
+        0xF000_0000 + MbarRegisters.Uart1Base + 0x0C,
+        0xF000_0000 + MbarRegisters.Uart2Base + 0x0C,
         0x2000_0000 + PlutoFpga.CommunityDuartOffset + 3,
         0x2000_0000 + PlutoFpga.CommunityDuartOffset + CommunityDuart.ChannelStride + 3,
     ];
