@@ -121,19 +121,19 @@ internal static class CabinetProfileFactory
 
         // The exception carries the manifest's own reference as its file name, since no resolved
         // path exists.
-        var reference = ResolveRom(host.Path, bundlePath)
+        var romPath = ResolveRom(host.Path, bundlePath)
             ?? throw new FileNotFoundException(
                 $"The layout '{manifest.Name}' references a ROM that is not here.", host.Path);
 
         // Convert.ToHexString gives uppercase hex; the comparison below ignores case, so a
         // lowercase digest in a manifest still matches.
-        var bytes = Sha256(reference);
+        var romSha256 = Sha256(romPath);
         // An empty or absent manifest digest skips the check and accepts any file at that path; a
         // mismatch throws rather than booting saves meant for another dump.
-        if (!string.IsNullOrEmpty(host.Sha256) && !string.Equals(bytes, host.Sha256, StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrEmpty(host.Sha256) && !string.Equals(romSha256, host.Sha256, StringComparison.OrdinalIgnoreCase))
         {
             throw new FileNotFoundException(
-                $"The ROM at '{reference}' is not the dump '{manifest.Name}' was built against.", reference);
+                $"The ROM at '{romPath}' is not the dump '{manifest.Name}' was built against.", romPath);
         }
 
         // The scope comes from the manifest id alone, so moving or renaming the bundle keeps the
@@ -147,18 +147,18 @@ internal static class CabinetProfileFactory
         // shared path second, with the ROM's folder as the last resort. A sibling host on board 2
         // gets HostBoardSeat 3.
         var profile = new CabinetProfile(
-            RomPath: reference,
-            CompactFlashRoot: ResolveCompactFlashRoot(host.CompactFlashPath ?? manifest.CompactFlashPath, reference, bundlePath),
-            RomSha256: bytes,
+            RomPath: romPath,
+            CompactFlashRoot: ResolveCompactFlashRoot(host.CompactFlashPath ?? manifest.CompactFlashPath, romPath, bundlePath),
+            RomSha256: romSha256,
             BatteryPath: CabinetScope.BatteryPath(scope),
             MachineStatePath: CabinetScope.MachineStatePath(scope),
-            AutoCommission: IsPTP(bytes),
+            AutoCommission: IsPTP(romSha256),
             LayoutPath: bundlePath,
             LayoutId: manifest.Id,
             Name: string.IsNullOrWhiteSpace(manifest.Name) ? Path.GetFileNameWithoutExtension(bundlePath) : manifest.Name)
         {
             Stations = BuildStations(manifest, bundlePath, scope, siblingHost?.Board),
-            DoorRestsClosedCircuit = IsDoubleDeckerMaster(bytes),
+            DoorRestsClosedCircuit = IsDoubleDeckerMaster(romSha256),
             HostBoardSeat = siblingHost is null ? null : siblingHost.Board + 1,
             HostBoardNumber = host.Board,
             HostFitment = host.Fitment,

@@ -172,7 +172,7 @@ public sealed class EmulatorHost : IDisposable
     private CabinetAccounting? _accounting;
 
     /// <summary>The board whose games feed the activity log.</summary>
-    private Machine? _accountedBoard;
+    private Machine? _accountedMachine;
 
     /// <summary>
     /// RunnerBatchCycles is 200,000 / 40,000 = 5 ms of emulated time per linked batch.
@@ -1497,7 +1497,7 @@ public sealed class EmulatorHost : IDisposable
         CommunityBank? bank = linked ? null : community.Attach(machine);
         RunningCabinet cabinet = BuildRunningCabinet(machine, bank);
         _boardFitments = DescribeBoardFitments(cabinet);
-        // Seats must exist before ApplyAutoplayOptions, _accountedBoard and _accounting, which all
+        // Seats must exist before ApplyAutoplayOptions, _accountedMachine and _accounting, which all
         // read _seats.
         _seats = BuildAutoplaySeats(cabinet);
         ApplyAutoplayOptions();
@@ -1510,7 +1510,7 @@ public sealed class EmulatorHost : IDisposable
 
         // A power cycle begins a fresh autoplay activation.
         _autoplayActivationPending = _autoplay;
-        _accountedBoard = _seats[0].Machine;
+        _accountedMachine = _seats[0].Machine;
 
         _boardAccounting = BuildBoardAccounting(cabinet);
         // Seat 0's board: the master alone, or the first station on a linked cabinet.
@@ -1869,13 +1869,13 @@ public sealed class EmulatorHost : IDisposable
     /// A missing file, a read failure, or an image LoadBatterySram rejects with ArgumentException
     /// all return false.
     /// </summary>
-    private static bool TryRestoreStationBattery(Machine board, string batteryPath)
+    private static bool TryRestoreStationBattery(Machine machine, string batteryPath)
     {
         try
         {
             if (File.Exists(batteryPath))
             {
-                board.Bus.LoadBatterySram(File.ReadAllBytes(batteryPath));
+                machine.Bus.LoadBatterySram(File.ReadAllBytes(batteryPath));
                 return true;
             }
         }
@@ -2432,7 +2432,7 @@ public sealed class EmulatorHost : IDisposable
             }
 
             // Falls back to the master when no accounted board was set.
-            RecordActivityGame(_accountedBoard ?? machine);
+            RecordActivityGame(_accountedMachine ?? machine);
             RecordChannelSignals(cabinet);
 
             // Autoplay is evaluated only once boot has completed.

@@ -23,7 +23,7 @@ internal static partial class LogManager
             {
                 string directory;
                 lock (ConfigurationLock)
-                    directory = ResolveDirectory(_settings, createFallback: true);
+                    directory = ResolveDirectory(_settings, createDirectory: true);
                 Directory.CreateDirectory(directory);
                 string file = Path.Combine(directory,
                     ChannelName(entry.Channel) + "-" + entry.Timestamp.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ".log");

@@ -72,7 +72,7 @@ internal static partial class LogManager
         get
         {
             lock (ConfigurationLock)
-                return ResolveDirectory(_settings, createFallback: true);
+                return ResolveDirectory(_settings, createDirectory: true);
         }
     }
 
@@ -86,7 +86,7 @@ internal static partial class LogManager
         lock (ConfigurationLock)
         {
             _settings = settings;
-            ResolveDirectory(_settings, createFallback: true);
+            ResolveDirectory(_settings, createDirectory: true);
             if (!_started && !_stopped)
             {
                 _started = true;
@@ -175,7 +175,7 @@ internal static partial class LogManager
         int removed = 0;
         try
         {
-            string directory = ResolveDirectory(settings, createFallback: true);
+            string directory = ResolveDirectory(settings, createDirectory: true);
             foreach (string path in Directory.EnumerateFiles(directory, "*.log"))
             {
                 string file = Path.GetFileName(path);
@@ -206,17 +206,17 @@ internal static partial class LogManager
 
     /// <summary>
     /// Returns the full path of settings.Directory when one is set and usable, creating it when
-    /// createFallback is true. Otherwise it returns DalvidexStorage.LogsDirectory, and if that throws,
+    /// createDirectory is true. Otherwise it returns DalvidexStorage.LogsDirectory, and if that throws,
     /// a DALVIDEX\logs folder under the temp path, which is not created here.
     /// </summary>
-    private static string ResolveDirectory(LoggingSettings settings, bool createFallback)
+    private static string ResolveDirectory(LoggingSettings settings, bool createDirectory)
     {
         if (!string.IsNullOrWhiteSpace(settings.Directory))
         {
             try
             {
                 string selected = Path.GetFullPath(settings.Directory);
-                if (createFallback) Directory.CreateDirectory(selected);
+                if (createDirectory) Directory.CreateDirectory(selected);
                 return selected;
             }
             catch (Exception ex)

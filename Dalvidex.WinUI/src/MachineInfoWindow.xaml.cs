@@ -51,6 +51,6 @@ public sealed class MachineInfoWindow : Window
             SecondaryWindowLayout.Caption("SHA-256"),
             SecondaryWindowLayout.Mono(identity.Value.Sha256),
             SecondaryWindowLayout.Caption("CompactFlash root"),
-            SecondaryWindowLayout.Mono(identity.Value.Cartridge));
+            SecondaryWindowLayout.Mono(identity.Value.CompactFlashRoot));
     }
 }

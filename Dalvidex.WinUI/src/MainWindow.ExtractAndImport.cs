@@ -374,7 +374,7 @@ namespace Dalvidex.WinUI
 
             if (otherMachine)
             {
-                await PromptWriteReadMeCheckNotesAsync(Path.GetFileName(path), imported.Name);
+                await PromptWriteRecheckNotesAsync(Path.GetFileName(path), imported.Name);
             }
         }
     }

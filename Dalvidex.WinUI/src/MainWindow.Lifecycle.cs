@@ -69,10 +69,10 @@ public sealed partial class MainWindow
     // repeat arrives so an emulator or UI stall cannot read as release.
     private readonly Dictionary<VirtualKey, (int Board, DateTime At)> _heldKeys = [];
     /// <summary>
-    /// A set, so one device and slot pair is recorded as held at most once however many presses
+    /// A set, so one input and board pair is recorded as held at most once however many presses
     /// arrive.
     /// </summary>
-    private readonly HashSet<(string DeviceId, int Slot)> _pointerHeldInputs = [];
+    private readonly HashSet<(string Input, int Board)> _pointerHeldInputs = [];
     private readonly List<int> _playerBoards = [];
 
     /// <summary>Optional cabinet launch window/scene/simulation override.</summary>

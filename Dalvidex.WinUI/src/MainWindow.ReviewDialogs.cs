@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
     /// layout. The notes title is the edit model's manifest name, or else the layout file name
     /// without its extension: "C:\layouts\Club.dalvidex" gives "Club".
     /// </summary>
-    private async Task PromptWriteReadMeCheckNotesAsync(string? sourceFileName, string? styleName)
+    private async Task PromptWriteRecheckNotesAsync(string? sourceFileName, string? styleName)
     {
         // An unsaved layout has no folder to write the notes into, so it only gets a status hint.
         if (_layoutPath == null)

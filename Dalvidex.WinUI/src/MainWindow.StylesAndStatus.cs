@@ -409,14 +409,14 @@ namespace Dalvidex.WinUI
             // ApplyStatsPanelVisibility below shows the selected one.
             for (var index = 0; index < stations.Count; index++)
             {
-                var (profile, machineName) = stations[index];
+                var (profile, batteryPath) = stations[index];
                 var panel = new Dalvidex.WinUI.Controls.StatsPanel
                 {
                     BoardCaption = $"STATION {index + 1}",
                     Visibility = Visibility.Collapsed,
                     DockWidth = _statsDockWidth
                 };
-                panel.AttachMachine(machineName);
+                panel.AttachMachine(batteryPath);
                 panel.ClearSessionRequested += OnClearSessionRequested;
                 Grid.SetRow(panel, 1);
                 StatsDockHost.Children.Add(panel);
@@ -568,7 +568,7 @@ namespace Dalvidex.WinUI
                 + identity.Value.Sha256[..12];
         }
 
-        internal static (string Name, string Path, string Sha256, string Cartridge)? RomIdentity
+        internal static (string Name, string Path, string Sha256, string CompactFlashRoot)? RomIdentity
         {
             get
             {

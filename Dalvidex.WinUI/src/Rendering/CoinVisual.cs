@@ -49,7 +49,7 @@ internal sealed class CoinVisual : Canvas
     /// <summary>
     /// Assigns the system hand cursor as this element's protected cursor.
     /// </summary>
-    public void ShowClearCursor() => ProtectedCursor = InputSystemCursor.Create(InputSystemCursorShape.Hand);
+    public void ShowHandCursor() => ProtectedCursor = InputSystemCursor.Create(InputSystemCursorShape.Hand);
 
     /// <summary>
     /// One disc of the coin at the given fraction of the canvas, centred on it so every

@@ -201,7 +201,7 @@ internal sealed class PayoutChuteVisual : Canvas
             var visual = new CoinVisual(_pile.CoinDiameter, _face, _edge, _legend);
             visual.IsHitTestVisible = _clickable;
             visual.Tapped += OnCoinTapped;
-            visual.ShowClearCursor();
+            visual.ShowHandCursor();
             ToolTipService.SetToolTip(visual, "Click to take the coins from the tray");
             _visuals.Add(visual);
             Children.Add(visual);
