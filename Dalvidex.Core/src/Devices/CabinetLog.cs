@@ -105,8 +105,7 @@ public static class CabinetLampCatalog
 
     public static IReadOnlyDictionary<string, CabinetLampDefinition> Definitions => Lamps;
     public static IReadOnlyDictionary<string, CabinetLampDefinition> DoubleDeckerStation => StationLamps;
-    private const string DoubleDeckerStationImageSha256 =
-        "8D88C559CED24C98581A509D2E9C1CE4104C59F52764894CC8CF42FE81EA76C5";
+    private const string DoubleDeckerStationImageSha256 = CabinetPrograms.DoubleDeckerStation;
 
     public static IReadOnlyDictionary<string, CabinetLampDefinition> ForImage(string imageSha256) =>
         ForImage(imageSha256, ProgramRecordStore.Default);

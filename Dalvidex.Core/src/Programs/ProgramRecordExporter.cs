@@ -57,18 +57,18 @@ public sealed class ProgramRecordExporter
     {
         if (CabinetPrograms.Is(imageSha256, CabinetPrograms.PTP))
         {
-            return ("D0DA4CFD92F4ABF58EAE73B26CCEC8517223E7A9B61DA1FA5F537885C2440E9E", "PTP", ProgramRole.Single);
+            return (CabinetPrograms.PTP, "PTP", ProgramRole.Single);
         }
 
         if (CabinetPrograms.Is(imageSha256, CabinetPrograms.DoubleDeckerMaster))
         {
-            return ("9F067E61851E6F60669F61B95742F7830F7EB586049BCAB8CF02AAFFC631B4E4", "PT Double Decker Master",
+            return (CabinetPrograms.DoubleDeckerMaster, "PT Double Decker Master",
                 ProgramRole.Master);
         }
 
         if (CabinetPrograms.Is(imageSha256, CabinetPrograms.DoubleDeckerStation))
         {
-            return ("8D88C559CED24C98581A509D2E9C1CE4104C59F52764894CC8CF42FE81EA76C5", "PT Double Decker Station",
+            return (CabinetPrograms.DoubleDeckerStation, "PT Double Decker Station",
                 ProgramRole.Station);
         }
 

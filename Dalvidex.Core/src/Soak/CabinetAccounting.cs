@@ -91,7 +91,7 @@ public sealed class CabinetAccounting
         _audit = new RomAuditMeters(machine.Bus);
         // Compares the loaded image's hash with one fixed value; only that image is reported as
         // having its meters located.
-        _metersLocated = CabinetPrograms.Is(machine.ImageSha256, "D0DA4CFD92F4ABF58EAE73B26CCEC8517223E7A9B61DA1FA5F537885C2440E9E");
+        _metersLocated = CabinetPrograms.Is(machine.ImageSha256, CabinetPrograms.PTP);
         // Only whether a meter map exists for the image is kept; both out values are discarded.
         _moneyWordsKnown = CabinetMeterMap.TryForImage(machine.ImageSha256, out _, out _);
     }

@@ -30,7 +30,7 @@ public static class CabinetModeArguments
     public const string SkinFlag = "--skin";
 
     /// <summary>The flag that overrides the window the viewer otherwise opens at position and size.</summary>
-    public const string WindowFlag = "--window";
+    public const string WindowFlag = ArcadeWindowArgument.Flag;
 
     /// <summary>
     /// Parses the viewer's argument list for the overrides <see cref="CabinetModeRequest"/>
