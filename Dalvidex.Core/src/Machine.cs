@@ -401,9 +401,8 @@ public sealed class Machine
     {
         // Validate the input name eagerly so an impossible event is rejected at
         // schedule time instead of throwing on the run loop's back half.
-        var input = Bus.Fpga.Input(inputEvent.Name);
-        if (input.Source == CabinetInputSource.I2cRegister && DiagnosticI2cSlave is null)
-            throw new InvalidOperationException($"Cabinet input '{inputEvent.Name}' requires the address-0x60 I2C device.");
+        if (Bus.Fpga.Input(inputEvent.Name).Source == CabinetInputSource.I2cRegister)
+            RequireDiagnosticI2cSlave(inputEvent.Name);
         InputEvents.Schedule(inputEvent);
     }
 
@@ -459,16 +458,19 @@ public sealed class Machine
                 Bus.Fpga.SetInputState(input.Name, down);
                 return;
             case CabinetInputSource.I2cRegister:
-                if (DiagnosticI2cSlave is null)
-                    throw new InvalidOperationException($"Cabinet input '{name}' requires the address-0x60 I2C device.");
                 bool active = input.ActiveLow ? !down : down;
-                DiagnosticI2cSlave.SetMaskedContent(
+                RequireDiagnosticI2cSlave(name).SetMaskedContent(
                     checked((byte)input.Offset), checked((byte)input.Mask), active);
                 return;
             default:
                 throw new InvalidOperationException($"Unsupported input source {input.Source}.");
         }
     }
+
+    /// <summary>The address-0x60 slave a register-backed input is set through.</summary>
+    private DiagnosticI2cSlave RequireDiagnosticI2cSlave(string inputName) =>
+        DiagnosticI2cSlave
+        ?? throw new InvalidOperationException($"Cabinet input '{inputName}' requires the address-0x60 I2C device.");
 
     /// <summary>
     /// Full restart: devices are reset, the CPU starts from the vector pair, and counters and
