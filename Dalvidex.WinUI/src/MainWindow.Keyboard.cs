@@ -255,8 +255,7 @@ public sealed partial class MainWindow
 
         // The binding is looked up again at release, preferring the row for the board recorded at
         // press time, and the release is sent to that board.
-        if (TryLayoutChordOnBoard(key, held.Board, out var chordInput, out var chordCoin)
-            || TryLayoutChord(key, out chordInput, out chordCoin, out _))
+        if (TryHeldChord(key, held.Board, out var chordInput, out var chordCoin))
         {
             // Coin channels are strobes: a release must not touch them.
             if (chordCoin is null)
@@ -275,11 +274,12 @@ public sealed partial class MainWindow
         return true;
     }
 
-    /// <summary>The unmodified chord row for a key on one given board, if there is one.</summary>
-    private bool TryLayoutChordOnBoard(VirtualKey key, int board, out string input, out int? coinChannel)
+    /// <summary>
+    /// The unmodified chord row for a held key: the row for the board its press went to, else the
+    /// row TryLayoutChord finds.
+    /// </summary>
+    private bool TryHeldChord(VirtualKey key, int board, out string input, out int? coinChannel)
     {
-        input = string.Empty;
-        coinChannel = null;
         foreach (var (chord, rowInput, rowCoin, rowBoard) in Cabinet.KeyBindings)
         {
             if (chord.Modifiers == 0 && chord.Key == (int)key && rowBoard == board)
@@ -289,7 +289,7 @@ public sealed partial class MainWindow
                 return true;
             }
         }
-        return false;
+        return TryLayoutChord(key, out input, out coinChannel, out _);
     }
 
     /// <summary>
@@ -333,8 +333,7 @@ public sealed partial class MainWindow
         // press.
         foreach (var (key, held) in _heldKeys.ToArray())
         {
-            if (TryLayoutChordOnBoard(key, held.Board, out var input, out var coin)
-                || TryLayoutChord(key, out input, out coin, out _))
+            if (TryHeldChord(key, held.Board, out var input, out var coin))
             {
                 if (coin is null)
                 {
