@@ -30,7 +30,7 @@ public static class ProgramRecordJson
         }
 
         hotfix = ContentHotfixTable.ApplyCurrent(root, ContentHotfixKind.Program,
-            root.TryGetPropertyValue("sha256", out JsonNode? sha) ? sha?.GetValue<string>() : null);
+            root["sha256"] is JsonValue sha && sha.TryGetValue<string>(out var sha256) ? sha256 : null);
         return root.Deserialize<ProgramRecord>(Options)
             ?? throw new JsonException("The program record deserialised to null.");
     }

@@ -43,6 +43,7 @@ public sealed class ProgramsTests
         try
         {
             File.WriteAllText(Path.Combine(folder, "ported.json"), ProgramRecordJson.Serialize(Record()));
+            File.WriteAllText(Path.Combine(folder, "bad.json"), """{ "sha256": 5 }""");
             var store = new ProgramRecordStore(folder, Path.Combine(folder, "shipped"));
 
             Assert.True(CabinetMeterMap.TryForImage(Ported, store, out var money, out var provenance));
