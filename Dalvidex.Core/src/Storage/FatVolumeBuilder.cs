@@ -48,6 +48,8 @@ public static class FatVolumeBuilder
     /// </summary>
     const uint PartitionStartSector = 2048;
     const byte SectorsPerCluster = 8;
+    /// <summary>A FAT16 volume holds at most this many clusters; a card laid out with more is FAT32.</summary>
+    const uint MaximumFat16Clusters = 65524;
     const uint FatCopies = 2;
     /// <summary>
     /// 512 entries of 32 bytes fill exactly the 32 root sectors CalculateLayout reserves for FAT16.
@@ -287,7 +289,8 @@ public static class FatVolumeBuilder
 
     /// <summary>
     /// Tries 131072, 262144, 524288, 1048576 and 2097152 sectors in turn and returns the first
-    /// whose layout holds the required clusters plus two spare; past the largest it throws.
+    /// whose layout holds the required clusters plus two spare, and for FAT16 stays within its
+    /// cluster limit; past the largest it throws.
     /// </summary>
     static uint ChooseTotalSectors(FatTreeEntry root, FatFileSystemType fileSystemType)
     {
@@ -295,7 +298,10 @@ public static class FatVolumeBuilder
 
         for (var totalSectors = MinimumTotalSectors; totalSectors <= MaximumTotalSectors; totalSectors *= 2)
         {
-            if (requiredClusters + 2 <= CalculateLayout(fileSystemType, totalSectors).ClusterCount)
+            var clusterCount = CalculateLayout(fileSystemType, totalSectors).ClusterCount;
+            if (fileSystemType == FatFileSystemType.Fat16 && clusterCount > MaximumFat16Clusters)
+                break;
+            if (requiredClusters + 2 <= clusterCount)
                 return totalSectors;
         }
 
@@ -666,9 +672,8 @@ public static class FatVolumeBuilder
 
         foreach (var directory in EnumerateChildrenDepthFirst(root).Where(entry => entry.IsDirectory))
         {
-            // FindParent returns the root for top-level subdirectories, so their '..' entries take
-            // the root's FirstCluster.
-            var parent = ReferenceEquals(directory, root) ? null : FindParent(root, directory);
+            // A top-level subdirectory is given no parent, so its '..' entry names the root as 0.
+            var parent = FindParent(root, directory) is var found && ReferenceEquals(found, root) ? null : found;
             WriteClusterData(image, directory, BuildDirectoryBytes(directory, parent, layout, includeDots: true), layout);
         }
 
@@ -718,9 +723,8 @@ public static class FatVolumeBuilder
         if (includeDots)
         {
             WriteDirectoryEntry(bytes, entryIndex++, DotName(parent: false), attributes: 0x10, firstCluster: directory.FirstCluster, size: 0);
-            // '..' records 0 on FAT16 and when no parent is given; on FAT32 it records the
-            // parent's first cluster, which for a top-level directory is the root's cluster 2.
-            var parentCluster = parent is null || layout.FileSystemType == FatFileSystemType.Fat16 ? 0u : parent.FirstCluster;
+            // '..' records the parent's first cluster, or 0 when no parent is given.
+            var parentCluster = parent?.FirstCluster ?? 0u;
             WriteDirectoryEntry(bytes, entryIndex++, DotName(parent: true), attributes: 0x10, firstCluster: parentCluster, size: 0);
         }
 

@@ -65,6 +65,53 @@ public sealed class FatVolumeBuilderTests : IDisposable
     }
 
     [Fact]
+    public void Build_ADirectorysDotDotNamesItsParentsClusterAndTheRootAsZero()
+    {
+        var program = Directory.CreateDirectory(Path.Combine(_root, "Standard", "Sub")).Parent!.FullName;
+        File.WriteAllText(Path.Combine(program, "dram.s19"), "S0030000FC\n");
+
+        foreach (var type in new[] { FatFileSystemType.Fat16, FatFileSystemType.Fat32 })
+        {
+            var card = FatVolumeBuilder.Build(_root, type);
+            var sector = new byte[card.SectorSize];
+            card.ReadSector(0, sector);
+            var partitionStart = BinaryPrimitives.ReadUInt32LittleEndian(sector.AsSpan(454));
+            card.ReadSector(partitionStart, sector);
+            uint sectorsPerCluster = sector[13];
+            uint sectorsPerFat = BinaryPrimitives.ReadUInt16LittleEndian(sector.AsSpan(22));
+            if (sectorsPerFat == 0)
+                sectorsPerFat = BinaryPrimitives.ReadUInt32LittleEndian(sector.AsSpan(36));
+            var rootCluster = type == FatFileSystemType.Fat32 ? BinaryPrimitives.ReadUInt32LittleEndian(sector.AsSpan(44)) : 0u;
+            var rootStart = partitionStart + BinaryPrimitives.ReadUInt16LittleEndian(sector.AsSpan(14)) + sector[16] * sectorsPerFat;
+            var dataStart = rootStart + BinaryPrimitives.ReadUInt16LittleEndian(sector.AsSpan(17)) * 32u / (uint)card.SectorSize;
+
+            uint ClusterOf(uint directory, string name)
+            {
+                card.ReadSector(directory == 0 ? rootStart : dataStart + (directory - 2) * sectorsPerCluster, sector);
+                var entry = Enumerable.Range(0, card.SectorSize / 32).Select(index => index * 32)
+                    .First(offset => Encoding.ASCII.GetString(sector, offset, 11) == name);
+                return (uint)BinaryPrimitives.ReadUInt16LittleEndian(sector.AsSpan(entry + 20)) << 16
+                    | BinaryPrimitives.ReadUInt16LittleEndian(sector.AsSpan(entry + 26));
+            }
+
+            var standard = ClusterOf(rootCluster, "STANDARD   ");
+            Assert.Equal(0u, ClusterOf(standard, "..         "));
+            Assert.Equal(standard, ClusterOf(ClusterOf(standard, "SUB        "), "..         "));
+        }
+    }
+
+    [Fact]
+    public void Build_Fat16_RefusesContentBeyondItsClusterLimit()
+    {
+        var program = Directory.CreateDirectory(Path.Combine(_root, "Standard")).FullName;
+        File.WriteAllText(Path.Combine(program, "dram.s19"), "S0030000FC\n");
+        using (var large = File.Create(Path.Combine(program, "large.bin")))
+            large.SetLength(300L * 1024 * 1024);
+
+        Assert.Throws<InvalidDataException>(() => FatVolumeBuilder.Build(_root, FatFileSystemType.Fat16));
+    }
+
+    [Fact]
     public void ResolveCardSource_RefusesARootWithTwoProgramFolders()
     {
         var root = _root;
