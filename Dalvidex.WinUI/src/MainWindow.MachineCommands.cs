@@ -710,7 +710,12 @@ public sealed partial class MainWindow : Window
                 XamlRoot = RootGrid.XamlRoot,
                 RequestedTheme = RootGrid.ActualTheme,
             };
-            if (await dialog.ShowAsync() != ContentDialogResult.Primary)
+            ContentDialogResult result = await dialog.ShowAsync();
+            // The shared content and this pass's rows are let go, so a second pass can show the
+            // content in a new dialog with only its own rows.
+            dialog.Content = null;
+            content.Children.Remove(panel);
+            if (result != ContentDialogResult.Primary)
             {
                 return null;
             }
