@@ -110,6 +110,12 @@ public sealed partial class StatsPanel : UserControl
         // Throws for null, empty or whitespace paths, so the empty-path checks later only cover a
         // panel that was never attached.
         ArgumentException.ThrowIfNullOrWhiteSpace(batteryPath);
+        // The battery already attached keeps its fold: its saved lifetime holds the session still
+        // running, which loading it as the baseline would count a second time.
+        if (string.Equals(batteryPath, _batteryPath, StringComparison.OrdinalIgnoreCase))
+        {
+            return;
+        }
         _batteryPath = batteryPath;
         _baseline = CabinetLifetimeStatsStore.Load(batteryPath);
         _life = _baseline;
