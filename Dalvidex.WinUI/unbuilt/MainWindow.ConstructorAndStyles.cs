@@ -77,21 +77,21 @@ public sealed partial class MainWindow : Window
         // ready to rename.
         duplicate.Click += (_, _) => { _editModel.DuplicateCurrentLayoutStyle(); refresh(_editModel.SelectedLayoutStyleId); SetStatus("Style duplicated. Rename it, then Save."); };
         // The guard checks the list's selection: a built-in style, or no selection at all, gets
-        // the message instead. The rename goes through Mutate with a descriptive label.
-        rename.Click += (_, _) => { if (selectedStyle() is { IsBuiltIn: false }) { Mutate($"Rename style to '{name.Text}'", () => _editModel.RenameLayoutStyle(_editModel.SelectedLayoutStyleId, name.Text)); refresh(_editModel.SelectedLayoutStyleId); SetStatus("Renaming changes the style identity as well, so save as a new layout or overlay revision when prompted."); } else message.Text = "Built-in styles cannot be renamed."; };
+        // the message instead. The selected style is renamed through Mutate with a descriptive label.
+        rename.Click += (_, _) => { if (selectedStyle() is { IsBuiltIn: false } style) { Mutate($"Rename style to '{name.Text}'", () => _editModel.RenameLayoutStyle(style.Id, name.Text)); refresh(style.Id); SetStatus("Renaming changes the style identity as well, so save as a new layout or overlay revision when prompted."); } else message.Text = "Built-in styles cannot be renamed."; };
         // When the model refuses a delete with InvalidOperationException, its message is shown
         // inside the dialog. After a delete, refresh(null) lets the selection fall back to the
         // style the model flags as selected.
-        delete.Click += (_, _) => { if (selectedStyle() is { IsBuiltIn: false }) { try { _editModel.DeleteCurrentLayoutStyle(); refresh(null); SetStatus("Cabinet style deleted after explicit confirmation."); } catch (InvalidOperationException ex) { message.Text = ex.Message; } } else message.Text = "Built-in styles cannot be deleted."; };
+        delete.Click += (_, _) => { if (selectedStyle() is { IsBuiltIn: false } style) { try { _editModel.DeleteLayoutStyle(style.Id); refresh(null); SetStatus("Cabinet style deleted."); } catch (InvalidOperationException ex) { message.Text = ex.Message; } } else message.Text = "Built-in styles cannot be deleted."; };
         import.Click += async (_, _) =>
         {
-            // A desktop WinUI picker must be tied to a window handle before it is shown. Here it
-            // is initialised with each handle from `LocalFolder.ExplorerWindowHandles`.
+            // A desktop WinUI picker must be tied to a window handle before it is shown: this
+            // window's own.
             var picker = new Windows.Storage.Pickers.FileOpenPicker { ViewMode = Windows.Storage.Pickers.PickerViewMode.List, SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary };
             picker.FileTypeFilter.Add(".p2k");
             picker.FileTypeFilter.Add(".bin");
             picker.FileTypeFilter.Add(".s19");
-            foreach (var hwnd in LocalFolder.ExplorerWindowHandles()) InitializeWithWindow.Initialize(picker, hwnd);
+            InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
             var file = await picker.PickSingleFileAsync();
             // A cancelled picker returns null and leaves the model untouched.
             if (file == null) return;
