@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
             picker.FileTypeFilter.Add(".p2k");
             picker.FileTypeFilter.Add(".bin");
             picker.FileTypeFilter.Add(".s19");
-            InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+            InitializeWithWindow.Initialize(picker, WindowHandle);
             var file = await picker.PickSingleFileAsync();
             // A cancelled picker returns null and leaves the model untouched.
             if (file == null) return;
